@@ -1,0 +1,4 @@
+namespace ZalveRix.Core.CfmSum
+{
+    public enum FlowUnit { Cfm, Gpm }
+}

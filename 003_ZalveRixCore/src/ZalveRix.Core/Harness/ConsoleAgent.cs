@@ -1,0 +1,5 @@
+namespace ZalveRix.Core.Harness
+{
+    /// How a scenario ended.
+    public enum ScenarioStatus { Pass, Fail, Skip, Error }
+}

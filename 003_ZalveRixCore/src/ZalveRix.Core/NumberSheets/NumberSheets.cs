@@ -1,0 +1,4 @@
+namespace ZalveRix.Core.NumberSheets
+{
+    public enum SweepAction { Close, Forget, Keep }
+}

@@ -1,0 +1,9 @@
+namespace RevitTools.Ui.Hosting
+{
+    public enum DiffuserScope
+    {
+        Selection,
+        ActiveView,
+        WholeModel
+    }
+}

@@ -1,0 +1,9 @@
+namespace RevitTools.Ui.Hosting
+{
+    public enum DuctScope
+    {
+        Selection,
+        ActiveView,
+        WholeModel
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace RevitTools.Ui.Hosting
+{
+    public interface IModelWatch
+    {
+        event EventHandler ModelClosed;
+    }
+}

@@ -1,0 +1,9 @@
+namespace RevitTools.Ui.Hosting
+{
+    public enum RoomScope
+    {
+        Selection,
+        ActiveView,
+        WholeModel
+    }
+}

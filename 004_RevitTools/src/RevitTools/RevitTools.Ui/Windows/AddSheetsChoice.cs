@@ -1,0 +1,9 @@
+namespace RevitTools.Ui.Windows
+{
+    internal enum AddSheetsChoice
+    {
+        None,
+        Text,
+        Import
+    }
+}

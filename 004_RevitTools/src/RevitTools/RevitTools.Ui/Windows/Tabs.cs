@@ -1,0 +1,7 @@
+namespace RevitTools.Ui.Windows
+{
+    public enum SheetsTab
+    {
+        Create
+    }
+}

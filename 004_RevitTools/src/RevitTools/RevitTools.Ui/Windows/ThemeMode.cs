@@ -1,0 +1,8 @@
+namespace RevitTools.Ui.Windows
+{
+    public enum ThemeMode
+    {
+        Light,
+        Dark
+    }
+}
