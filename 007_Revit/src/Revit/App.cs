@@ -31,7 +31,7 @@ public sealed class App : IExternalApplication
             Log.Info("Data folder: " + RevitTools.Core.Diagnostics.LegacyFolders.MigrateDefault());
             RegistryMachineId.Install();
             RegistryOfflineSwitch.Install();
-            LicenseResult state = License.Current.Check(LicenseCheckPoint.Startup, "Startup");
+            LicenseResult state = License.Current.Check(LicenseCheckPoint.RibbonLoaded, "Startup");
             if (!state.Allowed)
                 Log.Warn("License check at startup: " + state.Message);
             RevitTasks.Initialize();

@@ -402,7 +402,7 @@ namespace RevitTools.Core.Licensing.Online
             LicenseStatus status = _service.Peek();
             LicenseVerdict verdict = status.Verdict;
             if (verdict == null || verdict.File == null || verdict.Seat == null || status.SourcePath == null) return null;
-            if (verdict.State != LicenseState.Licensed && verdict.State != LicenseState.UpdatesEnded && verdict.State != LicenseState.CheckInRequired) return null;
+            if (verdict.State != LicenseState.Valid && verdict.State != LicenseState.UpdatesEnded && verdict.State != LicenseState.CheckInRequired) return null;
             LicenseData data = verdict.File.Data;
             if (data.LeaseUntil == null) return null;
             return (status, data);
@@ -429,7 +429,7 @@ namespace RevitTools.Core.Licensing.Online
             _log(what + ": installed " + verdict.File.Data.LicenseId + " (" + verdict.State + ")");
             DateTime? lease = verdict.File.Data.LeaseUntil;
             string message = success.Replace("{lease}", lease == null ? "the next check-in" : LicenseData.FriendlyDate(lease.Value));
-            if (verdict.State != LicenseState.Licensed)
+            if (verdict.State != LicenseState.Valid)
                 message = "Saved, but it does not cover this version: " + verdict.Message;
             return new OnlineResult(OnlineResultKind.Done, message, "", verdict);
         }
