@@ -29,10 +29,10 @@ namespace RevitTools.Core.Takeoff
             List<TakeoffGroup> keys = groupings.Where(g => g != TakeoffGroup.None).Distinct().Take(3).ToList();
 
             // What was read, and how it is grouped and counted.
-            ReportContext.AddHeader(report, context,
+            ReportContext.AddHeader(report, context, new[] {
                 new KeyValuePair<string, string>("Scope", input.ScopeText),
                 new KeyValuePair<string, string>("Group by", keys.Count == 0 ? "(none)" : string.Join(", then ", keys.Select(TakeoffEngine.GroupName))),
-                new KeyValuePair<string, string>("Count by", countBy == CountBy.Level ? "Level" : countBy == CountBy.Model ? "Whole scope" : "Sheet (an element shown twice on one sheet counts once)"));
+                new KeyValuePair<string, string>("Count by", countBy == CountBy.Level ? "Level" : countBy == CountBy.Model ? "Whole scope" : "Sheet (an element shown twice on one sheet counts once)") });
 
             // Unconfirmed weight rules say so here: the lengths, areas and counts still stand.
             report.AddSummary("Notice", rules.Confirmed

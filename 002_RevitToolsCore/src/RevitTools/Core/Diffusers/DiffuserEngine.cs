@@ -109,6 +109,16 @@ namespace RevitTools.Core.Diffusers
             return result;
         }
 
+        /// <summary>The system's name, or the words "No system".</summary>
+        public static string SystemText(string system) =>
+            string.IsNullOrWhiteSpace(system) ? NoSystem : system.Trim();
+
+        /// <summary>The note on a system's line: how many of its terminals hold no airflow.</summary>
+        public static string SystemNote(SystemRow row) =>
+            row.WithoutFlow > 0
+                ? row.WithoutFlow + (row.WithoutFlow == 1 ? " has no airflow value" : " have no airflow value")
+                : string.Empty;
+
         public static string CfmText(double cfm) => Math.Round(cfm, MidpointRounding.AwayFromZero).ToString("#,0", CultureInfo.CurrentCulture);
 
         public static string Summary(DiffuserResult r) =>
