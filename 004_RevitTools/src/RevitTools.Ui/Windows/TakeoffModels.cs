@@ -37,7 +37,7 @@ public sealed class TakeoffElementView
         Measure = m;
         Id = item.Id;
         What = TakeoffText.KindName(item.Kind)
-               + (item.Kind == TakeoffKind.DuctPiece || item.Kind == TakeoffKind.PipePiece
+               + (item.Kind == TakeoffKind.DuctFitting || item.Kind == TakeoffKind.PipeFitting
                    ? ", " + TakeoffText.Fitting(item) : string.Empty);
         Level = item.Level;
         Size = TakeoffText.Size(item);

@@ -121,8 +121,8 @@ namespace RevitTools.Ui.Windows
                 r.DuctFittingAllowancePct = Parse(_ductFit.Text, r.DuctFittingAllowancePct));
             _pipeFit.LostFocus += (s, e) => Edit(r =>
                 r.PipeFittingAllowancePct = Parse(_pipeFit.Text, r.PipeFittingAllowancePct));
-            _allowance.Checked += (s, e) => Edit(r => r.FittingMode = FittingWeightMode.Allowance);
-            _estimate.Checked += (s, e) => Edit(r => r.FittingMode = FittingWeightMode.Estimate);
+            _allowance.Checked += (s, e) => Edit(r => r.FittingMode = FittingCountRule.InStraightAllowance);
+            _estimate.Checked += (s, e) => Edit(r => r.FittingMode = FittingCountRule.Estimate);
             _water.Checked += (s, e) => Edit(r => r.IncludeWater = true);
             _water.Unchecked += (s, e) => Edit(r => r.IncludeWater = false);
             _pipeTable.SelectionChanged += (s, e) =>
@@ -292,8 +292,8 @@ namespace RevitTools.Ui.Windows
                 _gauges.ItemsSource = rules.Gauges?.Rows;
 
                 _seam.Text = rules.SeamAllowancePct.ToString("0.#", CultureInfo.CurrentCulture);
-                _allowance.IsChecked = rules.FittingMode == FittingWeightMode.Allowance;
-                _estimate.IsChecked = rules.FittingMode == FittingWeightMode.Estimate;
+                _allowance.IsChecked = rules.FittingMode == FittingCountRule.InStraightAllowance;
+                _estimate.IsChecked = rules.FittingMode == FittingCountRule.Estimate;
                 _ductFit.Text = rules.DuctFittingAllowancePct.ToString("0.#", CultureInfo.CurrentCulture);
                 _pipeFit.Text = rules.PipeFittingAllowancePct.ToString("0.#", CultureInfo.CurrentCulture);
                 _water.IsChecked = rules.IncludeWater;

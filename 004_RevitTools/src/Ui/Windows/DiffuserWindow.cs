@@ -117,7 +117,7 @@ public sealed class DiffuserWindow : ToolWindow
 
         // The four (terminal count + Revit's airflow) answers.
         var tiles = new UniformGrid { Columns = 4, Margin = new Thickness(0, 4, 0, 0) };
-        foreach (var kind in new[] { AirKind.Supply, AirKind.Return, AirKind.Exhaust, AirKind.Outdoor })
+        foreach (var kind in new[] { AirKind.Supply, AirKind.Return, AirKind.Exhaust, AirKind.Outside })
         {
             var value = new TextBlock { Text = "-", FontSize = 26, FontWeight = FontWeights.SemiBold, Foreground = Theme.Text };
             var detail = new TextBlock { Text = string.Empty, Foreground = Theme.Muted };
@@ -282,8 +282,8 @@ public sealed class DiffuserRowView
     public DiffuserRowView(SystemRow row)
     {
         Source = row;
-        System = DiffuserEngine.SystemText(row.Name);
-        Air = row.Air == AirKind.Unassigned ? "-" : DiffuserEngine.Code(row.Air);
+        System = DiffuserEngine.SystemText(row.System);
+        Air = row.Kind == AirKind.Other ? "-" : DiffuserEngine.Code(row.Kind);
         Terminals = row.Terminals.ToString("#,0", CultureInfo.CurrentCulture);
         Cfm = DiffuserEngine.CfmText(row.Cfm);
         Note = DiffuserEngine.SystemNote(row);

@@ -17,12 +17,12 @@ internal sealed class OpenEndsCollector
     /// <summary>The categories read, with the kind each stands for; a fabrication part's kind is decided by <c>IsAStraight</c>.</summary>
     private static readonly (string Category, EndElementKind Kind)[] Categories =
     [
-        ("OST_DuctCurves", EndElementKind.Straight), ("OST_FlexDuctCurves", EndElementKind.Straight), ("OST_PlaceHolderDucts", EndElementKind.Straight),
-        ("OST_PipeCurves", EndElementKind.Straight), ("OST_FlexPipeCurves", EndElementKind.Straight), ("OST_PlaceHolderPipes", EndElementKind.Straight),
-        ("OST_CableTray", EndElementKind.Straight), ("OST_Conduit", EndElementKind.Straight),
+        ("OST_DuctCurves", EndElementKind.Curve), ("OST_FlexDuctCurves", EndElementKind.Curve), ("OST_PlaceHolderDucts", EndElementKind.Curve),
+        ("OST_PipeCurves", EndElementKind.Curve), ("OST_FlexPipeCurves", EndElementKind.Curve), ("OST_PlaceHolderPipes", EndElementKind.Curve),
+        ("OST_CableTray", EndElementKind.Curve), ("OST_Conduit", EndElementKind.Curve),
         ("OST_DuctFitting", EndElementKind.Fitting), ("OST_PipeFitting", EndElementKind.Fitting), ("OST_CableTrayFitting", EndElementKind.Fitting), ("OST_ConduitFitting", EndElementKind.Fitting),
-        ("OST_DuctAccessory", EndElementKind.Other), ("OST_PipeAccessory", EndElementKind.Other),
-        ("OST_DuctTerminal", EndElementKind.Terminal), ("OST_PlumbingFixtures", EndElementKind.Fixture), ("OST_Sprinklers", EndElementKind.Fixture),
+        ("OST_DuctAccessory", EndElementKind.Accessory), ("OST_PipeAccessory", EndElementKind.Accessory),
+        ("OST_DuctTerminal", EndElementKind.AirTerminal), ("OST_PlumbingFixtures", EndElementKind.PlumbingFixture), ("OST_Sprinklers", EndElementKind.PlumbingFixture),
         ("OST_MechanicalEquipment", EndElementKind.Equipment), ("OST_PlumbingEquipment", EndElementKind.Equipment),
         ("OST_FabricationDuctwork", EndElementKind.Fitting), ("OST_FabricationPipework", EndElementKind.Fitting), ("OST_FabricationContainment", EndElementKind.Fitting),
     ];
@@ -61,7 +61,7 @@ internal sealed class OpenEndsCollector
         }
 
         // The active view's subset; a view template is skipped.
-        if (_options.Scope is EndScope.Active && activeView is not null && !activeView.IsTemplate)
+        if (_options.Scope is EndScope.ActiveView && activeView is not null && !activeView.IsTemplate)
         {
             input.ViewElementIds = [];
             if (ElementFacts.TemporaryHideIsolate(activeView)) input.TemporaryHideIsolateViews.Add(activeView.Name);
@@ -119,7 +119,7 @@ internal sealed class OpenEndsCollector
         var isFabrication = e is FabricationPart;
         if (e is FabricationPart fp)
         {
-            try { kind = fp.IsAStraight() ? EndElementKind.Straight : EndElementKind.Fitting; }
+            try { kind = fp.IsAStraight() ? EndElementKind.Curve : EndElementKind.Fitting; }
             catch (ApplicationException) { kind = EndElementKind.Fitting; }
         }
 
@@ -151,8 +151,8 @@ internal sealed class OpenEndsCollector
 
     private static EndDomain DomainOf(Connector c) => c.Domain switch
     {
-        Domain.DomainHvac => EndDomain.Hvac,
-        Domain.DomainPiping => EndDomain.Piping,
+        Domain.DomainHvac => EndDomain.Duct,
+        Domain.DomainPiping => EndDomain.Pipe,
         Domain.DomainElectrical => EndDomain.Electrical,
         Domain.DomainCableTrayConduit => EndDomain.CableTrayConduit,
         _ => EndDomain.Other
@@ -227,8 +227,8 @@ internal sealed class OpenEndsCollector
             // Without a typed system, a duct or a pipe connector still gives its own system type.
             if (endConnector.SystemClassification.Length is 0)
             {
-                if (domain == EndDomain.Hvac) endConnector.SystemClassification = c.DuctSystemType.ToString();
-                else if (domain == EndDomain.Piping) endConnector.SystemClassification = c.PipeSystemType.ToString();
+                if (domain == EndDomain.Duct) endConnector.SystemClassification = c.DuctSystemType.ToString();
+                else if (domain == EndDomain.Pipe) endConnector.SystemClassification = c.PipeSystemType.ToString();
             }
         }
         catch (ApplicationException) { }

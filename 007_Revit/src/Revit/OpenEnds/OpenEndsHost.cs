@@ -36,7 +36,7 @@ internal sealed class OpenEndsHost : ReportHostBase, IOpenEndsHost
             {
                 // The active view, only when the report's document is the one the user is looking at.
                 var activeView = app.ActiveUIDocument is { } ui && ui.Document.Equals(Document) ? app.ActiveUIDocument.ActiveView : null;
-                if (request.Options.Scope is EndScope.Active && activeView is null)
+                if (request.Options.Scope is EndScope.ActiveView && activeView is null)
                     throw new InvalidOperationException($"Make a view of \"{Document.Title}\" active first, or pick another scope.");
 
                 var collector = new OpenEndsCollector(Document, request.Options, request.Progress);

@@ -19,15 +19,15 @@ internal sealed class TakeoffCollector
     private static readonly (BuiltInCategory Category, TakeoffKind Kind)[] Categories =
     {
         (BuiltInCategory.OST_DuctCurves, TakeoffKind.Duct),
-        (BuiltInCategory.OST_DuctFitting, TakeoffKind.Fitting),
-        (BuiltInCategory.OST_FlexDuctCurves, TakeoffKind.Flex),
+        (BuiltInCategory.OST_DuctFitting, TakeoffKind.DuctFitting),
+        (BuiltInCategory.OST_FlexDuctCurves, TakeoffKind.FlexDuct),
         (BuiltInCategory.OST_PipeCurves, TakeoffKind.Pipe),
         (BuiltInCategory.OST_PipeFitting, TakeoffKind.PipeFitting),
         (BuiltInCategory.OST_DuctAccessory, TakeoffKind.DuctAccessory),
         (BuiltInCategory.OST_PipeAccessory, TakeoffKind.PipeAccessory),
-        (BuiltInCategory.OST_DuctTerminal, TakeoffKind.Terminal),
+        (BuiltInCategory.OST_DuctTerminal, TakeoffKind.AirTerminal),
         (BuiltInCategory.OST_MechanicalEquipment, TakeoffKind.Equipment),
-        (BuiltInCategory.OST_PlumbingFixtures, TakeoffKind.Fixture),
+        (BuiltInCategory.OST_PlumbingFixtures, TakeoffKind.PlumbingFixture),
         (BuiltInCategory.OST_FabricationDuctwork, TakeoffKind.Duct),
         (BuiltInCategory.OST_FabricationPipework, TakeoffKind.Pipe)
     };
@@ -154,7 +154,7 @@ internal sealed class TakeoffCollector
             catch (Autodesk.Revit.Exceptions.ApplicationException) { straight = true; }
             if (!straight)
             {
-                item.Kind = kind == TakeoffKind.Pipe ? TakeoffKind.PipeFitting : TakeoffKind.Fitting;
+                item.Kind = kind == TakeoffKind.Pipe ? TakeoffKind.PipeFitting : TakeoffKind.DuctFitting;
             }
             Fabrication(e, item);
             return item;
@@ -170,7 +170,7 @@ internal sealed class TakeoffCollector
                 Insulation(e, item);
                 break;
 
-            case TakeoffKind.Flex:
+            case TakeoffKind.FlexDuct:
                 item.LengthFt = Length(e);
                 item.Shape = DuctShape.Round;
                 item.DiameterIn = Inches(e.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM));
@@ -186,7 +186,7 @@ internal sealed class TakeoffCollector
                 Insulation(e, item);
                 break;
 
-            case TakeoffKind.Fitting:
+            case TakeoffKind.DuctFitting:
             case TakeoffKind.PipeFitting:
                 Fitting(e, item);
                 break;
@@ -455,7 +455,7 @@ internal sealed class TakeoffCollector
     private void Fabrication(Element e, TakeoffItem item)
     {
         item.KnownWeightLb = Weight(e);
-        var fitting = item.Kind is TakeoffKind.Fitting or TakeoffKind.PipeFitting;
+        var fitting = item.Kind is TakeoffKind.DuctFitting or TakeoffKind.PipeFitting;
         if (fitting) { item.FittingKind = "fabrication fitting"; }
         item.LengthFt = fitting ? 0 : Length(e);
         if (item.LengthFt <= 0 && !fitting)

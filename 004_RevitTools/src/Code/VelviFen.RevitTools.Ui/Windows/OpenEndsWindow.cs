@@ -211,7 +211,7 @@ public sealed class OpenEndsWindow : ToolWindow
         advanced.Children.Add(Theme.Section("Element kinds"));
         foreach ((EndElementKind kind, string label) in new[]
         {
-            (EndElementKind.Segment, "Ducts, pipes, flex, placeholders"),
+            (EndElementKind.Curve, "Ducts, pipes, flex, placeholders"),
             (EndElementKind.Fitting, "Fittings"),
             (EndElementKind.Accessory, "Accessories"),
             (EndElementKind.AirTerminal, "Air terminals"),
@@ -361,8 +361,8 @@ public sealed class OpenEndsWindow : ToolWindow
             pair.Value.IsChecked = options.Kinds.Contains(pair.Key);
         }
         _scopeModel.IsChecked = options.Scope == EndScope.WholeModel;
-        _scopeView.IsChecked = options.Scope == EndScope.CurrentView;
-        _scopeLevels.IsChecked = options.Scope == EndScope.SelectedLevelsAndWorksets;
+        _scopeView.IsChecked = options.Scope == EndScope.ActiveView;
+        _scopeLevels.IsChecked = options.Scope == EndScope.LevelsAndWorksets;
         foreach (CheckBox box in _levelBoxes)
         {
             box.IsChecked = options.Levels.Contains((string)box.Tag);
@@ -394,8 +394,8 @@ public sealed class OpenEndsWindow : ToolWindow
         options.Kinds = new HashSet<EndElementKind>(_kinds
             .Where(pair => pair.Value.IsChecked == true)
             .Select(pair => pair.Key));
-        options.Scope = _scopeView.IsChecked == true ? EndScope.CurrentView
-            : _scopeLevels.IsChecked == true ? EndScope.SelectedLevelsAndWorksets
+        options.Scope = _scopeView.IsChecked == true ? EndScope.ActiveView
+            : _scopeLevels.IsChecked == true ? EndScope.LevelsAndWorksets
             : EndScope.WholeModel;
         options.Levels = _levelBoxes.Where(b => b.IsChecked == true).Select(b => (string)b.Tag).ToList();
         options.Worksets = _worksetBoxes.Where(b => b.IsChecked == true).Select(b => (string)b.Tag).ToList();

@@ -29,7 +29,7 @@ internal sealed class RoomRowView : INotifyPropertyChanged
         OaCfm = out_ ? "-" : OutsideAirEngine.Whole(row.OaCfm);
         _people = out_ ? string.Empty : OutsideAirEngine.PeopleText(row.People);
         Note =
-            row.LeftOut == LeftOutReason.CustomParameter ? "Left out: pick a space type" :
+            row.LeftOut == LeftOutReason.NoType ? "Left out: pick a space type" :
             row.LeftOut == LeftOutReason.Ambiguous ? $"Left out: matches {row.Candidates}. Pick one" :
             row.PeopleTyped ? "People typed" :
             row.TypePicked ? "Type picked" : string.Empty;
