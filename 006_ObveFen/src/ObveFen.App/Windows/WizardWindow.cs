@@ -41,7 +41,7 @@ namespace ObveFen.App.Windows
 
         protected Button CancelButton { get; }
 
-        protected WizardWindow(string windowTitle, IReadOnlyList<string> steps)
+        protected WizardWindow(string windowTitle, params string[] steps)
         {
             Title = windowTitle;
             Theme.Apply(this);
@@ -68,7 +68,7 @@ namespace ObveFen.App.Windows
             _status.Foreground = Theme.Muted;
 
             Steps = new StepGuide(steps);
-            if (steps.Count == 0)
+            if (steps.Length == 0)
             {
                 Steps.Visibility = Visibility.Collapsed;
             }
@@ -106,7 +106,7 @@ namespace ObveFen.App.Windows
             root.Children.Add(Steps);
 
             BackButton = Theme.Button("_Back");
-            NextButton = Theme.Button("_Next", accent: true);
+            NextButton = Theme.Button("_Next", primary: true);
             CancelButton = Theme.Button("Cancel");
             NextButton.IsDefault = true;
             CancelButton.IsCancel = true;
@@ -155,12 +155,12 @@ namespace ObveFen.App.Windows
         /// <summary>
         /// Sets the text of Back, Next and Cancel; a null text hides that button.
         /// </summary>
-        protected void SetButtons(string? back, string? next, string? cancel, bool nextEnabled = true)
+        protected void SetButtons(string? back, string? next, string? cancel = null, bool enabled = true)
         {
             Set(BackButton, back);
             Set(NextButton, next);
             Set(CancelButton, cancel);
-            NextButton.IsEnabled = nextEnabled && next != null;
+            NextButton.IsEnabled = enabled && next != null;
         }
 
         private static void Set(Button button, string? text)

@@ -101,7 +101,7 @@ namespace ObveFen.App.Windows
             for (int i = 0; i < popup.Buttons.Count; i++)
             {
                 var choice = popup.Buttons[i];
-                var button = Theme.Button(choice.Text, coral: choice.Look == PopupButtonLook.Coral);
+                var button = Theme.Button(choice.Text, primary: choice.Look == PopupButtonLook.Coral);
                 // Refusing and going away are not the installer's business
                 // to advertise: same box, ember words.
                 if (choice.Look == PopupButtonLook.Destructive) button.Foreground = Theme.Bad;

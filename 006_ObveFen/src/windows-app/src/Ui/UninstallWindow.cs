@@ -81,7 +81,7 @@ public sealed class UninstallWindow:WizardWindow {
     }
     catch(Exception ex)when(ex is IOException or UnauthorizedAccessException or Win32Exception or InvalidOperationException){
       _busy=false;
-      Result(Outcome.ForUninstall(_product,exitCode:2),purge,"Setup could not start the uninstaller: "+ex.Message);
+      Result(Outcome.ForUninstall(_product,code:2),purge,"Setup could not start the uninstaller: "+ex.Message);
       return;
     }
     void Show(System.Collections.Generic.IEnumerable<string> lines){
