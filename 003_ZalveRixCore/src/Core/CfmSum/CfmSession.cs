@@ -151,7 +151,7 @@ namespace ZalveRix.Core.CfmSum
             {
                 if (totals.Count(unit) == 0) continue;
                 var sub = totals.ByType.Where(t => t.Unit == unit)
-                    .Select(t => t.Letter + " " + CfmSumText.Amount(t.Value)).ToList();
+                    .Select(t => t.Type + " " + CfmSumText.Amount(t.Total)).ToList();
                 parts.Add(CfmSumText.Amount(totals.Total(unit)) + " " + CfmSumText.UnitName(unit)
                     + (sub.Count > 0 ? " (" + string.Join(", ", sub) + ")" : string.Empty));
             }

@@ -46,8 +46,8 @@ namespace ZalveRix.Core.NumberSheets
         public static Match Find(IReadOnlyList<TextCandidate> candidates, SheetTextPick pick, bool forY)
         {
             var notFound = forY ? SheetStatus.NoY : SheetStatus.NoX;
-            var unclear = forY ? SheetStatus.YUnclear : SheetStatus.Unclear;
-            var notOneNumber = forY ? SheetStatus.YNotOneNumber : SheetStatus.NotOneNumber;
+            var unclear = forY ? SheetStatus.MultipleY : SheetStatus.MultipleX;
+            var notOneNumber = forY ? SheetStatus.YNotOneNumber : SheetStatus.XNotOneNumber;
 
             // Same layer, the same kind and about the same height as the picked text, close to the spot.
             var near = candidates

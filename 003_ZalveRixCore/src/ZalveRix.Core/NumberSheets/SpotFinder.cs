@@ -14,8 +14,8 @@ namespace ZalveRix.Core.NumberSheets
         public static NumberPlanner.Match Find(IReadOnlyList<TextCandidate> candidates,
                                                SheetTextPick spot, bool forY, bool pair)
         {
-            SheetStatus lockedKind = forY ? SheetStatus.NotCombined : SheetStatus.NotSheetNumber;
-            SheetStatus skippedReason = forY ? SheetStatus.SkippedDrawingNumber : SheetStatus.SkippedTotal;
+            SheetStatus lockedKind = forY ? SheetStatus.MultipleY : SheetStatus.MultipleX;
+            SheetStatus skippedReason = forY ? SheetStatus.YNotOneNumber : SheetStatus.XNotOneNumber;
             var near = candidates
                 .Where(c => NumberText.Find(c.Contents, c.Kind == SheetTextKind.MultiLine).Count > 0 &&
                             Distance(c, spot) <= 0.5)

@@ -52,16 +52,7 @@ namespace ZalveRix.Core.PageSetup
             Setups.FirstOrDefault(s => string.Equals(s.Name, name, System.StringComparison.OrdinalIgnoreCase));
     }
 
-    // One page setup, with whether it still needs to be applied to the drawing it lives in.
-    public enum PageSetupStatus
-    {
-        Ready, WillReplace, AlreadySame, NoSetup, TooNew, Problem, Unchecked,
-        ReadOnly,
-        OpenInAutoCad,
-        Locked,
-        Ambiguous,
-        Modified,
-    }
+    // PageSetupStatus: the copy built is PageSetup.2.cs (the one PageSetupPlanner sets).
 
     // One layout in one drawing: what it would become, and whether that is worth doing.
     public sealed class PageSetupRow
@@ -81,7 +72,7 @@ namespace ZalveRix.Core.PageSetup
         public PageSetupStatus Status { get; set; }
         public bool Ticked { get; set; }
 
-        public bool IsReady => Ticked && (Status == PageSetupStatus.Ready || Status == PageSetupStatus.WillReplace);
+        public bool IsReady => Ticked && (Status == PageSetupStatus.WillChange || Status == PageSetupStatus.WillReplace);
 
         public bool NeedsAttention => Ticked && !IsReady
             && Status != PageSetupStatus.AlreadySame && Status != PageSetupStatus.NoSetup;

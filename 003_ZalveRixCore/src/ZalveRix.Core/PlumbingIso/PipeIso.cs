@@ -66,13 +66,7 @@ namespace ZalveRix.Core.PlumbingIso
         Cleanout,
     }
 
-    public enum PairUse
-    {
-        Block,
-        FixtureArm,
-        Trap,
-        None,
-    }
+    // PairUse: the copy built is Core/PlumbingIso/SymbolSet.cs.
 
     public enum PartPlacement
     {

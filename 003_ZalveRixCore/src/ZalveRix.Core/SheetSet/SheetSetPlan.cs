@@ -22,13 +22,5 @@ namespace ZalveRix.Core.SheetSet
         BackgroundMissing,
     }
 
-    /// <summary>What goes into one field of the title block.</summary>
-    public enum TitleField
-    {
-        Leave,
-        Number,
-        Title,
-        Project,
-        Date,
-    }
+    // TitleField: the copy built is SheetSet.cs.
 }

@@ -123,7 +123,7 @@ namespace ZalveRix.Core.Licensing.Online
             if (verdict?.File == null || verdict.Seat == null) return null;
             switch (verdict.State)
             {
-                case LicenseState.Activated:
+                case LicenseState.Valid:
                 case LicenseState.UpdatesEnded:
                 case LicenseState.CheckInRequired:
                     return verdict.File.Data;

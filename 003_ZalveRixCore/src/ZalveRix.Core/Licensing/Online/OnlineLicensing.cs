@@ -471,7 +471,7 @@ namespace ZalveRix.Core.Licensing.Online
             LicenseStatus status = _service.Peek();
             LicenseVerdict v = status.Verdict;
             if (v == null || v.File == null || v.Seat == null || status.SourcePath == null) { return null; }
-            if (v.State != LicenseState.Licensed && v.State != LicenseState.UpdatesEnded
+            if (v.State != LicenseState.Valid && v.State != LicenseState.UpdatesEnded
                 && v.State != LicenseState.CheckInRequired)
             {
                 return null;
@@ -504,7 +504,7 @@ namespace ZalveRix.Core.Licensing.Online
             DateTime? lease = verdict.File.Data.LeaseUntil;
             string message = success.Replace("{lease}",
                 lease.HasValue ? LicenseData.FriendlyDate(lease.Value) : "the next check-in");
-            if (verdict.State != LicenseState.Licensed)
+            if (verdict.State != LicenseState.Valid)
             {
                 // A license that does not cover this version is installed, but the message
                 // does not claim it is licensed.
