@@ -365,7 +365,7 @@ namespace RevitTools.Core.Sheets {
 				}
 				if (existingSheet == null)
 				{
-					planRow.Action = (flag ? SheetAction.PlaceholderCreate : SheetAction.Create);
+					planRow.Action = (flag ? SheetAction.NewPlaceholder : SheetAction.NewSheet);
 					continue;
 				}
 				planRow.SheetId = existingSheet.Id;
@@ -400,7 +400,7 @@ namespace RevitTools.Core.Sheets {
 					{
 						planRow.Reason = "The sheet keeps its title block (" + existingSheet.TitleBlock + "); the listed one is used for new sheets only";
 					}
-					planRow.Action = (num ? SheetAction.Rename : ((planRow.Parameters.Count > 0) ? SheetAction.ParametersOnly : SheetAction.NoChange));
+					planRow.Action = (num ? SheetAction.Rename : ((planRow.Parameters.Count > 0) ? SheetAction.SetParameters : SheetAction.Unchanged));
 				}
 			}
 			if (sheetPlan.Refused)

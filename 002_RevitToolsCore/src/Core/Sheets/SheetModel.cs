@@ -24,7 +24,7 @@ namespace RevitTools.Core.Sheets
         /// <summary>Why a row would not run; none when it will.</summary>
         public string SkipReason
         {
-            get { return Decision == EditDecision.Own ? null : OwnershipRules.Reason(Decision, Owner); }
+            get { return Decision == EditDecision.Edit ? null : OwnershipRules.Reason(Decision, Owner); }
         }
 
         /// <summary>Every parameter's value as shown in the project.</summary>

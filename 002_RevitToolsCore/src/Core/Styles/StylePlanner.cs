@@ -108,7 +108,7 @@ namespace RevitTools.Core.Styles
         public static Dictionary<long, MappingChoice> DefaultChoices(StyleAnalysis analysis)
         {
             var choices = new Dictionary<long, MappingChoice>();
-            foreach (var r in analysis.Rows.Where(r => r.Status != MappingStatus.NotUsed))
+            foreach (var r in analysis.Rows.Where(r => r.Status != StyleStatus.Unused))
                 choices[r.Type.Id] = new MappingChoice
                 {
                     FromTypeId = r.Type.Id,
@@ -206,7 +206,7 @@ namespace RevitTools.Core.Styles
                         change.Status = StyleChangeStatus.Refused;
                         change.Reason = row.Problem;
                     }
-                    else if (inst.Decision != RevitTools.Core.Editing.EditDecision.Editable)
+                    else if (inst.Decision != RevitTools.Core.Editing.EditDecision.Edit)
                     {
                         change.Status = StyleChangeStatus.Skipped;
                         change.Reason = RevitTools.Core.Editing.OwnershipRules.Reason(inst.Decision, inst.Owner);

@@ -11,7 +11,7 @@ namespace RevitTools.Core.Reports
         /// <summary>Plain text.</summary>
         Text,
         /// <summary>A whole number — counts.</summary>
-        Int,
+        Integer,
         /// <summary>A decimal figure — ratios, metres, minutes.</summary>
         Number
     }

@@ -263,13 +263,13 @@ namespace RevitTools.Core.Sheets
             // 6. The order. The sequencer folds a take straight into a move, so what it writes
             //    is every rename that changes a sheet, in an order nothing collides and no new
             //    sheet is still holding.
-            List<(long Sheet, string From, string To)> renamed = entries
+            List<(long Sheet, string From, string To)> numberMoves = entries
                 .Where(e => e.Sheet != null && e.Row.Changes &&
                             !string.Equals(e.Row.OldNumber, e.Row.NewNumber, StringComparison.Ordinal))
                 .Select(e => (e.Row.SheetId!.Value, e.Row.OldNumber, e.Row.NewNumber))
                 .ToList();
             plan.Steps.AddRange(RenumberSequencer.Order(
-                model.Sheets.Select(s => (s.Id, s.Number)), renamed));
+                model.Sheets.Select(s => (s.Id, s.Number)), numberMoves));
 
             int through = plan.Steps.Count(s => s.Temporary);
             if (through > 0)

@@ -50,7 +50,7 @@ namespace RevitTools.Core.Layout
 
             var table = new ReportTable(outcome == null ? "Preview" : "Result", PlanColumns);
             foreach (LayoutRow row in plan.Rows) {
-                string status = row.Status != LayoutRowStatus.Plan
+                string status = row.Status != LayoutRowStatus.Move
                     ? row.Status.ToString()
                     : outcome == null ? row.StatusText
                         : outcome.Applied

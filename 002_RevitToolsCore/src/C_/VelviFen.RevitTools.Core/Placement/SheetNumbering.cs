@@ -5,6 +5,7 @@ using RevitTools.Core.Sheets;
 
 namespace RevitTools.Core.Placement
 {
+#if NEWSHEETRULE_COPY // duplicate of NewSheetRule: the fuller copy in Placement/PlacerSettings.cs is built
     /// <summary>
     /// Numbers for a sheet created from a type of sheet picked in the tree, and
     /// its name. Held in numbers (a prefix, a first number, a step, digits and
@@ -31,6 +32,8 @@ namespace RevitTools.Core.Placement
         /// <summary>The name, with "{n}" where the number of made sheets goes.</summary>
         public string Name { get; set; } = string.Empty;
     }
+
+#endif
 
     /// <summary>Works through the free numbers for new sheets and their names, every time they are asked for one.</summary>
     public sealed class SheetNumbering
