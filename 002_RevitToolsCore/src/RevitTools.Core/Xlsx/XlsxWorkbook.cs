@@ -9,7 +9,7 @@ namespace RevitTools.Core.Xlsx;
 /// <summary>A workbook that could not be read as .xlsx.</summary>
 public sealed class XlsxException : System.Exception
 {
-    public XlsxException(string message, System.Exception? inner = null) : base(message, inner) { }
+    public XlsxException(string message, System.Exception inner = null) : base(message, inner) { }
 }
 
 /// <summary>
@@ -49,7 +49,7 @@ public sealed class XlsxWorkbook
             var sheets = new List<XlsxSheetInfo>();
             foreach (var s in book.Descendants(Main + "sheet"))
             {
-                rels.TryGetValue((string)s.Attribute(Rel + "id") ?? "", out string? target);
+                rels.TryGetValue((string)s.Attribute(Rel + "id") ?? "", out string target);
                 string part = target == null ? "" : target.StartsWith("/") ? target.Substring(1) : "xl/" + target;
                 string state = (string)s.Attribute("state") ?? "";
                 sheets.Add(new XlsxSheetInfo((string)s.Attribute("name") ?? "", part, state == "hidden" || state == "veryHidden"));
@@ -112,7 +112,7 @@ public sealed class XlsxWorkbook
         catch (System.Xml.XmlException ex) { throw new XlsxException("The workbook is damaged: " + ex.Message, ex); }
     }
 
-    private static XDocument? Xml(ZipArchive zip, string part)
+    private static XDocument Xml(ZipArchive zip, string part)
     {
         var entry = zip.GetEntry(part);
         if (entry == null) return null;
