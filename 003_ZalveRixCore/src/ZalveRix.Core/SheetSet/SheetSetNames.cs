@@ -5,6 +5,9 @@ namespace ZalveRix.Core.SheetSet
     /// <summary>Sheet number and name rules the paste and the list reader share.</summary>
     public static class SheetSetNames
     {
+        /// <summary>What a file-name pattern may hold, each filled from the sheet's row.</summary>
+        public static readonly string[] Placeholders = { "{number}", "{title}", "{project}" };
+
         /// <summary>
         /// True for a short run of letters, digits and - . _ / holding a digit (M-101, A2.01).
         /// Strict on purpose: a sentence, or anything with a space, reads as a name.
