@@ -59,6 +59,10 @@ namespace ZalveRix.Core.PlumbingIso
         public string Text { get; }
         public string Layer { get; }
         public Vec? Pointer { get; }
+
+        /// <summary>A stack note (UP, DN, VTR …), a continuation (TO BLDG SEWER …), or neither.</summary>
+        public TextKind Kind => IsoBuilder.IsStackNote(Text) ? TextKind.Stack
+            : IsoBuilder.IsContinuationNote(Text) ? TextKind.Full : TextKind.None;
     }
 
     public sealed class PlanCircle
@@ -175,7 +179,7 @@ namespace ZalveRix.Core.PlumbingIso
 
         public string ToJson()
         {
-            var o = new Licensing.JsonObject();
+            var o = new JsonObject();
             o.Add("version", 1L);
             o.Add("kind", Kind == DiagramKind.Waste ? "waste" : "water");
             if (WasteLayers != null) o.Add("wasteLayers", WasteLayers.Select(n => (object)n).ToList());
@@ -194,7 +198,7 @@ namespace ZalveRix.Core.PlumbingIso
             if (string.IsNullOrWhiteSpace(json)) return s;
             try
             {
-                if (!(Licensing.LicenseJson.Parse(json) is Licensing.JsonObject o)) return s;
+                if (!(Licensing.LicenseJson.Parse(json) is JsonObject o)) return s;
                 s.Kind = string.Equals(o.Get("kind") as string, "water", StringComparison.Ordinal)
                     ? DiagramKind.Water : DiagramKind.Waste;
                 if (o.Get("wasteLayers") is List<object> wl) s.WasteLayers = WallLayers.Clean(wl.OfType<string>());
@@ -211,7 +215,7 @@ namespace ZalveRix.Core.PlumbingIso
                     && IsoFloor.ValidSpacing(fgap))
                     s.FloorSpacingFt = fgap;
                 if (o.Get("floors") is List<object> fl)
-                    foreach (var fo in fl.OfType<Licensing.JsonObject>())
+                    foreach (var fo in fl.OfType<JsonObject>())
                     {
                         var floor = IsoFloor.FromJsonObject(fo);
                         if (floor != null) s.Floors.Add(floor);
@@ -251,7 +255,7 @@ namespace ZalveRix.Core.PlumbingIso
             if (at < 1 - 1e-9) yield return (A + (B - A) * at, B);
         }
 
-        public (Vec, double, Vec, double)? Space { get; internal set; }
+        public (Vec A, double ZA, Vec B, double ZB)? Space { get; internal set; }
         public IsoLineKind Kind { get; }
         public bool Tempered { get; internal set; }
         public bool Dashed => System == PipeSystem.Vent
@@ -322,7 +326,7 @@ namespace ZalveRix.Core.PlumbingIso
 
     public sealed class IsoCheck
     {
-        internal IsoCheck(string description, Vec diagramAt, Vec planAt)
+        internal IsoCheck(string description, Vec diagramAt, Vec planAt = default)
         { Description = description; DiagramAt = diagramAt; PlanAt = planAt; }
         public string Description { get; }
         public Vec DiagramAt { get; internal set; }

@@ -159,7 +159,7 @@ namespace ZalveRix.Core.PlumbingIso
                 // keyed noting. One per line, in order.
                 if (d.CodeCleanouts.Count > 0)
                 {
-                    var list = d.CodeCleanouts.Select(c => c.Number + " (" + IsoText.CodeCleanoutStateWord(c.State) + ")").ToList();
+                    var list = d.CodeCleanouts.Select(c => c.Fixture + " (" + IsoText.CodeCleanoutStateWord(c.State) + ")").ToList();
                     lines.Add(Line("Code cleanouts (IPC 708)", IsoText.CodeCleanoutsLine(list),
                         warn: d.CodeCleanouts.Any(c => c.State == CodeCleanoutState.Listed || c.State == CodeCleanoutState.Added), items: list));
                 }

@@ -51,7 +51,7 @@ namespace ZalveRix.Core.PlumbingIso
         {
             var o = new JsonObject();
             o.Add("version", 1L);
-            o.Add("kind", Kind == DiagramKind.Drainage ? "waste" : "water");
+            o.Add("kind", Kind == DiagramKind.WasteAndVent ? "waste" : "water");
             o.Add("layers", Layers.Select(x => (object)x).ToList());
             o.Add("riserFt", IsoFloor.N(RiserLengthFt));
             o.Add("plotScale", IsoLabels.Scale(PlotScale).Name);
@@ -74,7 +74,7 @@ namespace ZalveRix.Core.PlumbingIso
                 var s = new IsoSource
                 {
                     Kind = string.Equals(root.Get("kind") as string, "water", StringComparison.Ordinal)
-                        ? DiagramKind.DomesticWater : DiagramKind.Drainage,
+                        ? DiagramKind.DomesticWater : DiagramKind.WasteAndVent,
                 };
                 if (root.Get("layers") is List<object> layers) s.Layers.AddRange(WallLayers.Clean(layers.OfType<string>()));
                 if (IsoFloor.D(root.Get("riserFt")) is double riser && IsoSetup.ValidRiser(riser)) s.RiserLengthFt = riser;

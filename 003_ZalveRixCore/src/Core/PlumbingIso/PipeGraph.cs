@@ -16,6 +16,30 @@ namespace ZalveRix.Core.PlumbingIso
 
         public IEnumerable<PipeNode> Ends { get { return Nodes.Where(n => n.IsEnd); } }
 
+        // The number of independent loops: pipes, less joints, plus separate networks.
+        public int Cyclomatic
+        {
+            get
+            {
+                HashSet<PipeNode> seen = new HashSet<PipeNode>();
+                int networks = 0;
+                foreach (PipeNode start in Nodes.Where(n => seen.Add(n)))
+                {
+                    networks++;
+                    Stack<PipeNode> open = new Stack<PipeNode>(new[] { start });
+                    while (open.Count > 0)
+                    {
+                        PipeNode n = open.Pop();
+                        foreach (PipeEdge e in n.Edges.Where(e => seen.Add(e.Other(n))))
+                        {
+                            open.Push(e.Other(n));
+                        }
+                    }
+                }
+                return Edges.Count - Nodes.Count + networks;
+            }
+        }
+
         private readonly struct Piece
         {
             public Piece(Vec a, Vec b, PipeSystem system, string layer, string size)

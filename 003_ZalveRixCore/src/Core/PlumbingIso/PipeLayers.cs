@@ -75,7 +75,7 @@ namespace ZalveRix.Core.PlumbingIso
 
         public static bool Belongs(DiagramKind kind, PipeSystem system)
         {
-            return kind == DiagramKind.DrainWaste
+            return kind == DiagramKind.WasteAndVent
                 ? system == PipeSystem.Waste || system == PipeSystem.Vent
                 : system != PipeSystem.Waste && system != PipeSystem.Vent;
         }
@@ -89,7 +89,7 @@ namespace ZalveRix.Core.PlumbingIso
             {
                 return system.Value;
             }
-            return kind == DiagramKind.DrainWaste ? PipeSystem.Waste : PipeSystem.ColdWater;
+            return kind == DiagramKind.WasteAndVent ? PipeSystem.Waste : PipeSystem.ColdWater;
         }
 
         // Defaults to every layer in the drawing whose name places it in a

@@ -103,7 +103,7 @@ namespace ZalveRix.Core.PlumbingIso
             Vec[] p = type == RiserPart.WaterCloset || type == RiserPart.Urinal
                 ? new[] { new Vec(-0.9, 0), new Vec(0.9, 0),
                           new Vec(0.7, -0.9), new Vec(0.35, -1.4), new Vec(-0.35, -1.4), new Vec(-0.7, -0.9) }
-                : type >= RiserPart.Lavatory && type <= RiserPart.MopBasin
+                : type >= RiserPart.Lavatory && type <= RiserPart.MopSink
                     ? new[] { new Vec(-1.2, 0), new Vec(1.2, 0), new Vec(0.9, -1.0), new Vec(-0.9, -1.0) }
                     : new[] { new Vec(-1.0, 0), new Vec(1.0, 0), new Vec(1.0, -1.0), new Vec(-1.0, -1.0) };
             var path = p.Concat(new[] { p[0] });

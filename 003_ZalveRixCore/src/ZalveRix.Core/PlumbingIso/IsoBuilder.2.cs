@@ -39,7 +39,7 @@ namespace ZalveRix.Core.PlumbingIso
         {
             foreach (var other in g.Edges)
             {
-                if (other.System == stub.System || other.System == PipeSystem.DrainageSanitary ||
+                if (other.System == stub.System || other.System == PipeSystem.Waste ||
                     other.System == PipeSystem.Vent) continue;
                 var p = stub.A.At;
                 var r = stub.B.At - p;
@@ -59,7 +59,7 @@ namespace ZalveRix.Core.PlumbingIso
         {
             var candidates = new List<Vec> { inner.At };
             foreach (var m in inner.Edges.Where(e => e.System == stub.System &&
-                                                     e.System != PipeSystem.DrainageSanitary &&
+                                                     e.System != PipeSystem.Waste &&
                                                      e.System != PipeSystem.Vent &&
                                                      ReferenceEquals(e, stub) == false))
             {
@@ -72,6 +72,10 @@ namespace ZalveRix.Core.PlumbingIso
             var joints = g.Nodes.Where(nd => nd.Edges.Count != 2 ||
                 Math.Abs((nd.Edges[0].Other(nd).At - nd.At).Unit
                     .Dot((nd.Edges[1].Other(nd).At - nd.At).Unit)) < 0.99).ToList();
+            // A path weighs its length, and a joint it runs across costs a crossing.
+            double Weigh((Vec A, Vec B)[] path) => path.Sum(s => (s.B - s.A).Length) + JointCrossCost * joints
+                .Count(j => j != inner && j != stub.Other(inner) && path.Any(s =>
+                    AlignGeometry.SegmentDistance(s.A, s.B, Project(j.At, sk.Zs(j.System, riser))) < 0.5 * textH));
             var stable = stub.Other(inner).At;
             var baseline = Weigh(new[] { (Project(inner.At, z), Project(stable, z)),
                 (Project(stable, z), Project(stable, fixtureLevel)),
@@ -90,7 +94,7 @@ namespace ZalveRix.Core.PlumbingIso
             var o = Project(at, z);
             var len = riser;
             foreach (var e in g.Edges.Where(x => x.System != system &&
-                                                 x.System != PipeSystem.DrainageSanitary &&
+                                                 x.System != PipeSystem.Waste &&
                                                  x.System != PipeSystem.Vent))
             {
                 var zz = sk.Zs(e.System, riser);
@@ -113,7 +117,7 @@ namespace ZalveRix.Core.PlumbingIso
                 .OrderByDescending(e => e.Length).ThenBy(e => e.Id).FirstOrDefault();
             if (ret == null) return 0.0;
             bool axis = AlongX(ret);
-            double rs = xx(ret, axis);
+            double rs = AcrossCoordinate(ret, axis);
             if (g.Edges.Where(e => axis ? Math.Abs(e.A.At.Y - e.B.At.Y) <= e.Length * 1e-6 + 1e-12 :
                 Math.Abs(e.A.At.X - e.B.At.X) <= e.Length * 1e-6 + 1e-12).ToList().Count == 0)
                 return 0.0;
@@ -134,15 +138,15 @@ namespace ZalveRix.Core.PlumbingIso
             }
             if (up <= down) return 0.0;
 
-            var y = mains.Min(e => xx(e, axis));
-            var rx = xx(ret, axis);
+            var y = mains.Min(e => AcrossCoordinate(e, axis));
+            var rx = AcrossCoordinate(ret, axis);
             var target = y - ReturnBelowH * textH;
             if (rx <= target) return 0.0;
-            var line = mains.OrderBy(e => xx(e, axis)).First();
+            var line = mains.OrderBy(e => AcrossCoordinate(e, axis)).First();
             var other = ret.A.At;
             lockAcross = axis
-                ? new List<Vec> { new Vec(other.X, xw(line, axis)), new Vec(other.X, xw(ret, axis)) }
-                : new List<Vec> { new Vec(xw(line, axis), other.Y), new Vec(xw(ret, axis), other.Y) };
+                ? new List<Vec> { new Vec(other.X, AcrossCoordinate(line, axis)), new Vec(other.X, AcrossCoordinate(ret, axis)) }
+                : new List<Vec> { new Vec(AcrossCoordinate(line, axis), other.Y), new Vec(AcrossCoordinate(ret, axis), other.Y) };
             return target - rx;
         }
 
@@ -272,7 +276,7 @@ namespace ZalveRix.Core.PlumbingIso
         public static string ContinuationText(string note, PipeSystem system)
         {
             var text = Regex.Replace(note ?? string.Empty, @"\s+", " ").Trim();
-            if (system == PipeSystem.DrainageSanitary &&
+            if (system == PipeSystem.Waste &&
                 Regex.IsMatch(text, @"\bSEWER\b", RegexOptions.IgnoreCase) &&
                 !Regex.IsMatch(text, @"\b(SEE|CIVIL|SITE)\b", RegexOptions.IgnoreCase))
                 text += ", SEE CIVIL";

@@ -484,21 +484,21 @@ public static partial class IsoBuilder
 
         internal void ShiftVentGroups()
         {
-            IsoBuilder.VentShift value = new IsoBuilder.VentShift();
-            value.owner = this;
+            IsoBuilder.MoveScope value = new IsoBuilder.MoveScope();
+            value.scope = this;
             Dictionary<PipeNode, Vec> dictionary = new Dictionary<PipeNode, Vec>();
             value.tol = IsoBuilder.JoinToleranceFt * upf;
             foreach (var item4 in ventTies.OrderBy(IsoBuilder.Selectors.TieOrderSelector ?? (IsoBuilder.Selectors.TieOrderSelector = new Func<ValueTuple<Vec, PipeNode>, int>(IsoBuilder.Selectors.Instance.TieOrder))))
             {
-                IsoBuilder.VentGroup value2 = new IsoBuilder.VentGroup();
-                value2.shift = value;
+                IsoBuilder.LoopGroup value2 = new IsoBuilder.LoopGroup();
+                value2.move = value;
                 var value3 = item4;
                 if (dictionary.ContainsKey(value3.Item2))
                 {
                     continue;
                 }
 
-                Vec? axis = IsoBuilder.IsoAxis(value3.Item1 - value3.Item2.At);
+                Vec? axis = IsoBuilder.AxisDirection(value3.Item1 - value3.Item2.At);
                 if (!axis.HasValue)
                 {
                     continue;
@@ -513,31 +513,31 @@ public static partial class IsoBuilder
                     foreach (PipeEdge item5 in enumerable)
                     {
                         PipeNode item = item5.Other(value2.group[i]);
-                        if (!value2.group.Contains(item) && item.At.Dot(value2.u) < value2.depth - value2.shift.tol)
+                        if (!value2.group.Contains(item) && item.At.Dot(value2.u) < value2.depth - value2.move.tol)
                         {
                             value2.group.Add(item);
                         }
                     }
                 }
 
-                if (!ventTies.Where(value2.SameAxis).ToList().Any(value2.Conflicts) && !value2.group.Any(IsAnchored))
+                if (!ventTies.Where(value2.InGroup).ToList().Any(value2.IsOffLoop) && !value2.group.Any(IsAnchored))
                 {
-                    double num = value2.group.Max(value2.ReachOf);
+                    double num = value2.group.Max(value2.DepthGap);
                     value2.share = ((num > 1.0 * upf) ? (1.0 * upf / num) : 1.0);
                     bool flag = true;
                     using List<PipeNode>.Enumerator enumerator3 = value2.group.GetEnumerator();
                     while (enumerator3.MoveNext())
                     {
-                        IsoBuilder.GroupNode value4 = new IsoBuilder.GroupNode();
-                        value4.owner = value2;
+                        IsoBuilder.LoopNodeScope value4 = new IsoBuilder.LoopNodeScope();
+                        value4.loop = value2;
                         value4.n = enumerator3.Current;
-                        Vec vec = value4.owner.Shifted(value4.n);
-                        IEnumerable<PipeEdge> enumerable2 = value4.n.Edges.Where(value4.edgeCheck ?? (value4.edgeCheck = new Func<PipeEdge, bool>(value4.IsSideEdge)));
+                        Vec vec = value4.loop.Apart(value4.n);
+                        IEnumerable<PipeEdge> enumerable2 = value4.n.Edges.Where(value4.edgeCheck ?? (value4.edgeCheck = new Func<PipeEdge, bool>(value4.LeavesGroup)));
                         foreach (PipeEdge item6 in enumerable2)
                         {
                             Vec other = item6.Other(value4.n).At;
                             Vec vec2 = other - value4.n.At;
-                            if (!(Math.Abs(vec2.X * value4.owner.u.Y - vec2.Y * value4.owner.u.X) > value4.owner.shift.tol) && !((other - vec).Dot(value4.owner.u) <= value4.owner.shift.tol))
+                            if (!(Math.Abs(vec2.X * value4.loop.u.Y - vec2.Y * value4.loop.u.X) > value4.loop.move.tol) && !((other - vec).Dot(value4.loop.u) <= value4.loop.move.tol))
                             {
                                 continue;
                             }
@@ -553,7 +553,7 @@ public static partial class IsoBuilder
 
                     foreach (PipeNode node in value2.group)
                     {
-                        dictionary[node] = value2.Shifted(node);
+                        dictionary[node] = value2.Apart(node);
                     }
                 }
             }
@@ -571,7 +571,7 @@ public static partial class IsoBuilder
                 SketchLine sketchLine = sk.Lines[j];
                 if (sketchLine.System == PipeSystem.Vent)
                 {
-                    sk.Lines[j] = new SketchLine(value.Moved(sketchLine.P), sketchLine.Zp, value.Moved(sketchLine.Q), sketchLine.Zq, sketchLine.System, sketchLine.Kind, sketchLine.Size)
+                    sk.Lines[j] = new SketchLine(value.Remap(sketchLine.P), sketchLine.Zp, value.Remap(sketchLine.Q), sketchLine.Zq, sketchLine.System, sketchLine.Kind, sketchLine.Size)
                     {
                         Tempered = sketchLine.Tempered
                     };

@@ -7,7 +7,7 @@ namespace ZalveRix.Core.PlumbingIso
 {
     public static partial class IsoBuilder
     {
-        private sealed partial class fi
+        private sealed partial class BuildScope
         {
             internal void CheckParts()
             {
@@ -40,20 +40,20 @@ namespace ZalveRix.Core.PlumbingIso
                             if (downstreamLeg == null || downstream == null)
                             {
                                 // No cold pipe close enough to route in, or no outlet pipe on the valve.
-                                sk.Checks.Add((PlanPt.Of(p.PlanAt), deskZ, IsoText.MixingNoCold(p.Label()), p.PlanAt));
+                                sk.Checks.Add((PlanPt.Of(p.PlanAt), deskZ, IsoText.MixingNoCold(PartName(p)), p.PlanAt));
                                 break;
                             }
                             PlanPt at = sk.Squares[p.Mark];
                             double coldZ = sk.Zs(PipeSystem.ColdWater, riser);
                             double toppen = sk.SquareZ[p.Mark];
-                            if (xv(downstream)) at = PlanPt.Of(at.At);
+                            if (IsAxisAligned(downstream)) at = PlanPt.Of(at.At);
                             sk.Squares[p.Mark] = at;
                             for (int w = 0; w < sk.Notes.Count; w++)
                                 if (sk.Notes[w].Mark == p.Mark)
                                     sk.Notes[w] = new SketchNote(at, sk.Notes[w].Z, sk.Notes[w].Text, sk.Notes[w].Kind, sk.Notes[w].Down) { Mark = p.Mark };
-                            PlanPt target = xu(downstreamLeg, at.At);
+                            PlanPt target = ClosestOnEdge(downstreamLeg, at.At);
                             double portZ = toppen - PlumbingParts.MixingColdPortDrop(sk.SquareSymbols[p.Mark], textH);
-                            if (xv(downstream) && xv(downstreamLeg))
+                            if (IsAxisAligned(downstream) && IsAxisAligned(downstreamLeg))
                             {
                                 target = PlanPt.Of(target.At);
                                 // A square corner between the cold pipe and the valve, along the cold pipe's own line.
@@ -88,19 +88,19 @@ namespace ZalveRix.Core.PlumbingIso
                             p.BodyPorts.Add((axis * (downPort ? -extent : extent), downstream.System, true));
                             p.BodyPorts.Add((axis * (downPort ? extent : -extent), downstream.System, false));
                             p.BodyPorts.Add((new Vec(0, -bodyAlong), PipeSystem.ColdWater, true));
-                            sk.Checks.Add((at, toppen, IsoText.MixingColdDrawn(p.Label()), p.PlanAt));
+                            sk.Checks.Add((at, toppen, IsoText.MixingColdDrawn(PartName(p)), p.PlanAt));
                             if (downstream.System == PipeSystem.HotWater) MarkTempered(downstream, downPort ? downstream.B : downstream.A, at);
                             break;
                         }
                         case RiserPart.WaterHeater:
                         {
-                            if (!wired(p)) sk.Checks.Add((PlanPt.Of(p.PlanAt), deskZ, IsoText.HeaterNoShutoff(p.Label()), p.PlanAt));
-                            sk.Checks.Add((PlanPt.Of(p.PlanAt), deskZ, IsoText.HeaterNoRelief(p.Label()), p.PlanAt));
+                            if (!wired(p)) sk.Checks.Add((PlanPt.Of(p.PlanAt), deskZ, IsoText.HeaterNoShutoff(PartName(p)), p.PlanAt));
+                            sk.Checks.Add((PlanPt.Of(p.PlanAt), deskZ, IsoText.HeaterNoRelief(PartName(p)), p.PlanAt));
                             break;
                         }
                         case RiserPart.CirculatingPump:
                             if (sk.Parts.Count(x => x.Part == RiserPart.CirculatingPump) < 2)
-                                sk.Checks.Add((PlanPt.Of(p.PlanAt), deskZ, IsoText.PumpNoIsolation(p.Label()), p.PlanAt));
+                                sk.Checks.Add((PlanPt.Of(p.PlanAt), deskZ, IsoText.PumpNoIsolation(PartName(p)), p.PlanAt));
                             break;
                         case RiserPart.BoosterPump:
                         case RiserPart.ExpansionTank:
@@ -123,7 +123,7 @@ namespace ZalveRix.Core.PlumbingIso
                 {
                     if (sk.Parts.Any(x => x.Part == RiserPart.WaterHammerArrestor && group.Any(v => (v - x.PlanAt).Length <= reach))) continue;
                     Vec centre = group.Aggregate(new Vec(0, 0), (sum, v) => sum + v) * (1.0 / group.Count);
-                    sk.Checks.Add((PlanPt.Of(group[0]), sk.Zs(PipeSystem.ColdWater, riser), IsoText.NoArrestor(bho(centre)), centre));
+                    sk.Checks.Add((PlanPt.Of(group[0]), sk.Zs(PipeSystem.ColdWater, riser), IsoText.NoArrestor(NearPlace(centre)), centre));
                 }
             }
 
@@ -241,7 +241,7 @@ namespace ZalveRix.Core.PlumbingIso
 
             internal bool IsFlushFixture((PipeNode Node, FixturePoint Fixture) k)
             {
-                RiserPart? kind = FixtureTypes.Resolve(bgu(k.Fixture), k.Fixture.Name, k.Fixture.Layer, symbols?.Options.Picks).Item1;
+                RiserPart? kind = FixtureTypes.Resolve(TagOf(k.Fixture), k.Fixture.Name, k.Fixture.Layer, symbols?.Options.Picks).Item1;
                 return kind.HasValue && (kind.Value == RiserPart.WaterCloset || kind.Value == RiserPart.Urinal);
             }
 
@@ -273,17 +273,17 @@ namespace ZalveRix.Core.PlumbingIso
                     .FirstOrDefault(x => x != null);
                 bool toFixture = runEnds.Any(n => fixtureOf.ContainsKey(n) && !IsPortEnd(n));
                 string name = fixture == null ? string.Empty
-                    : bgu(fixture).Length > 0 ? bgu(fixture)
+                    : TagOf(fixture).Length > 0 ? TagOf(fixture)
                     : partEnds.ContainsValue(fixture) ? fixture.Label : string.Empty;
                 Vec mid = (longest.A.At + longest.B.At) * 0.5;
                 string text = name.Length > 0 ? word + " branch to " + name
-                    : fixture != null && noBlock.Contains(fixture) ? word + " branch to the fixture with no block" + bho(mid)
-                    : fixture != null && toFixture ? word + " branch to " + IsoText.UntaggedFixtureName(fixture.Name) + bho(mid).Replace(", at ", ", near ")
-                    : word + " pipe, " + IsoBuilder.Feet(length / upf) + biq(runEnds[0], runEnds[runEnds.Count - 1], new HashSet<PipeEdge>(run), mid);
+                    : fixture != null && noBlock.Contains(fixture) ? word + " branch to the fixture with no block" + NearPlace(mid)
+                    : fixture != null && toFixture ? word + " branch to " + IsoText.UntaggedFixtureName(fixture.Name) + NearPlace(mid).Replace(", at ", ", near ")
+                    : word + " pipe, " + IsoBuilder.Feet(length / upf) + Between(runEnds[0], runEnds[runEnds.Count - 1], new HashSet<PipeEdge>(run), mid);
                 int tagLine = !toFixture && lineOf.TryGetValue(longest, out int index) ? index : -1;
-                sk.NoSize.Add(new SketchNoSize(IsoBuilder.OnEdge(longest, 0.5), z, text, tagLine, IsoLabels.EmptySizeRoom(first.System), (bgt(longest.A) + bgt(longest.B)) * 0.5)
+                sk.NoSize.Add(new SketchNoSize(IsoBuilder.OnEdge(longest, 0.5), z, text, tagLine, IsoLabels.EmptySizeRoom(first.System), (OriginalAt(longest.A) + OriginalAt(longest.B)) * 0.5)
                 {
-                    Pieces = run.Select(x => (bgt(x.A), bgt(x.B))).ToList(),
+                    Pieces = run.Select(x => (OriginalAt(x.A), OriginalAt(x.B))).ToList(),
                     TagLines = tagLine < 0
                         ? new List<int>()
                         : run.Where(lineOf.ContainsKey).OrderByDescending(x => x.Length).Select(x => lineOf[x]).ToList()

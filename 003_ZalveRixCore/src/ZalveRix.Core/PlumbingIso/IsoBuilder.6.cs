@@ -142,7 +142,7 @@ namespace ZalveRix.Core.PlumbingIso
 
             internal bool IsOffLoop((Vec, PipeNode) v)
             {
-                var unit = UnitOf(v.Item1 - v.Item2.At);
+                var unit = AxisDirection(v.Item1 - v.Item2.At);
                 if (unit.HasValue && !(unit.Value.Dot(u) < 0.99))
                     return Math.Abs(v.Item1.Dot(u) - depth) > move.tol;
                 return true;
@@ -153,7 +153,7 @@ namespace ZalveRix.Core.PlumbingIso
             internal Vec Apart(PipeNode n) => n.At + u * ((depth - n.At.Dot(u)) * (1 + share));
         }
 
-        private sealed class LoopNodeScope
+        private sealed partial class LoopNodeScope
         {
             public PipeNode n;
             public LoopGroup loop;
@@ -323,7 +323,7 @@ namespace ZalveRix.Core.PlumbingIso
                 }
                 if (covered.HasValue)
                 {
-                    scope.sk.CodeCleanouts.Add((label, covered.Value ? CodeCleanoutState.Present : CodeCleanoutState.Covered));
+                    scope.sk.CodeCleanouts.Add((label, covered.Value ? CodeCleanoutState.Plan : CodeCleanoutState.Covered));
                     return;
                 }
                 var z = scope.sk.Zs(PipeSystem.Waste, scope.riser);

@@ -10,7 +10,7 @@ namespace ZalveRix.Core.PlumbingIso
 {
     public static partial class IsoBuilder
     {
-        private sealed partial class fi
+        private sealed partial class BuildScope
         {
             internal string fixtureText(ZalveRix.Core.Align.Vec plan)
             {
@@ -77,19 +77,21 @@ namespace ZalveRix.Core.PlumbingIso
                     }
                 }
                 var cos = new List<(ZalveRix.Core.Align.Vec, PipeNode, bool)>();
+                var walk = new DrainWalk { dist = dist, done = done, coReach = coReach, cos = cos, stub = stub, scope = this };
                 foreach (var sp in coSpots)
                 {
-                    cos.Add((sp, cleanoutOn(sp), true));
+                    cos.Add((sp, walk.NearestDrain(sp), true));
                     sk.CleanoutSpots.Add((sp, false, false));
                 }
                 var exitName = exitNames.Select(x => "\"" + Regex.Replace(continuations[x], @"\s+", " ").Trim() + "\"")
                     .FirstOrDefault();
+                walk.exitName = exitName;
                 foreach (var x in exitNames.OrderBy(n => n.Id))
                 {
                     var e = x.Edges.First();
                     var s = Math.Min(0.5, 2 * upf / Math.Max(e.Length, 1e-9));
                     var t = e.A == x ? s : 1 - s;
-                    place(
+                    walk.AddCleanout(
                         "where the building drain leaves, at \"" + Regex.Replace(continuations[x], @"\s+", " ").Trim()
                             + "\"", null, default,
                         OnEdge(e, t), OnEdge(e, t).At, x, 0, true);
@@ -107,12 +109,12 @@ namespace ZalveRix.Core.PlumbingIso
                                                               && (n.At - at).Length <= join * 2);
                     if (root != null)
                     {
-                        place("at the base of the stack", root, root.At - root.Edges[0].Other(root).At,
+                        walk.AddCleanout("at the base of the stack", root, root.At - root.Edges[0].Other(root).At,
                             null, root.At, null, 0, false);
                     }
                     else
                     {
-                        place("at the base of the stack", null, default, p.Item3, at, null, 0, false);
+                        walk.AddCleanout("at the base of the stack", null, default, p.Item3, at, null, 0, false);
                     }
                 }
                 if (exits.Count == 0)
@@ -152,19 +154,19 @@ namespace ZalveRix.Core.PlumbingIso
                     {
                         continue;
                     }
-                    var onChain = anchorOf(n, 6 * upf);
+                    var onChain = walk.UpstreamFixture(n, 6 * upf);
                     if (onChain != null)
                     {
-                        var part = FixtureTypes.Resolve(kindText(onChain), onChain.Name, onChain.Layer, symbols?.Options.Picks).Item1;
+                        var part = FixtureTypes.Resolve(TagOf(onChain), onChain.Name, onChain.Layer, symbols?.Options.Picks).Item1;
                         if (part == RiserPart.FloorDrain || part == RiserPart.Urinal
                             || part == RiserPart.Lavatory || part == RiserPart.Sink
                             || part == RiserPart.DrinkingFountain)
                         {
-                            var bend = branchAt(n);
+                            var bend = walk.Downstream(n);
                             var size = bend != null && sizes.TryGetValue(bend, out var sz) ? sz : null;
                             directed.Add((n, "at a change of direction of the "
                                 + (size ?? "waste") + " branch"
-                                + (kindText(onChain).Length > 0
+                                + (TagOf(onChain).Length > 0
                                     ? fixtureText(anchor.TryGetValue(onChain, out var ap) ? ap : onChain.At)
                                     : IsoText.AtFixture(IsoText.UntaggedFixtureName(onChain.Name), false))));
                             continue;
@@ -175,13 +177,13 @@ namespace ZalveRix.Core.PlumbingIso
                 var keep = sk.CodeCleanouts.Count;
                 foreach (var (n, _) in turns.OrderByDescending(x => dist[x.Item1]).ThenBy(x => x.Item1.Id))
                 {
-                    var e = branchAt(n);
+                    var e = walk.Downstream(n);
                     if (e == null)
                     {
                         continue;
                     }
                     anchorOut(n, e, 2 * upf, out var back);
-                    place("at a change of direction of the building drain", n, n.At - back, null, n.At, n, CleanoutRunFt, false);
+                    walk.AddCleanout("at a change of direction of the building drain", n, n.At - back, null, n.At, n, CleanoutRunFt, false);
                 }
                 sk.CodeCleanouts.Reverse(keep, sk.CodeCleanouts.Count - keep);
                 foreach (var (n, s) in directed.OrderBy(x => dist[x.Item1]).ThenBy(x => x.Item1.Id))
@@ -197,7 +199,7 @@ namespace ZalveRix.Core.PlumbingIso
                     var wcAt = new Dictionary<PipeNode, List<PipeNode>>();
                     foreach (var o in fixtureOf.Where(k => k.Key.System == PipeSystem.Waste))
                     {
-                        var part = FixtureTypes.Resolve(kindText(o.Value), o.Value.Name, o.Value.Layer, symbols?.Options.Picks).Item1;
+                        var part = FixtureTypes.Resolve(TagOf(o.Value), o.Value.Name, o.Value.Layer, symbols?.Options.Picks).Item1;
                         if (part != RiserPart.WaterCloset || o.Key.Edges.Count != 1)
                         {
                             continue;
@@ -228,7 +230,7 @@ namespace ZalveRix.Core.PlumbingIso
                     }
                     foreach (var j in wcAt.Keys.Where(dist.ContainsKey).OrderBy(x => x.Id))
                     {
-                        var bstub = branchAt(j);
+                        var bstub = walk.Downstream(j);
                         if (bstub == null)
                         {
                             continue;
@@ -277,11 +279,11 @@ namespace ZalveRix.Core.PlumbingIso
                         }
                         if (fixtureOf.ContainsKey(f))
                         {
-                            place("at the upstream end of the water closet branch", null, default, null, f.At, f, 0, false);
+                            walk.AddCleanout("at the upstream end of the water closet branch", null, default, null, f.At, f, 0, false);
                         }
                         else
                         {
-                            place("at the upstream end of the water closet branch", f, sp2, null, f.At, null, 0, false);
+                            walk.AddCleanout("at the upstream end of the water closet branch", f, sp2, null, f.At, null, 0, false);
                         }
                     }
                 }

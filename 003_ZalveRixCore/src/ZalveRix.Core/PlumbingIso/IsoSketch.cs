@@ -124,7 +124,7 @@ namespace ZalveRix.Core.PlumbingIso
     internal sealed class SketchLine
     {
         public SketchLine(PlanPt p, double zp, PlanPt q, double zq,
-                          PipeSystem system, IsoLineKind kind, string size)
+                          PipeSystem system, IsoLineKind kind, string size = null)
         {
             P = p; Zp = zp; Q = q; Zq = zq; System = system; Kind = kind; Size = size;
         }
@@ -205,7 +205,7 @@ namespace ZalveRix.Core.PlumbingIso
 
         public SymbolResolver Symbols { get; set; }
 
-        public int AddMark(PlanPt at, double z, IsoSymbol symbol, Action<IsoMark> hook)
+        public int AddMark(PlanPt at, double z, IsoSymbol symbol, Action<IsoMark> hook = null)
         {
             Squares.Add(at);
             SquareZ.Add(z);
@@ -260,7 +260,7 @@ namespace ZalveRix.Core.PlumbingIso
         public List<(PlanPt At, double Z, string Text, Vec PlanAt)> Checks { get; } = new List<(PlanPt At, double Z, string Text, Vec PlanAt)>();
 
         public List<(Vec At, bool Lifted, bool Snap)> CleanoutSpots { get; } = new List<(Vec At, bool Lifted, bool Snap)>();
-        public List<(string Room, CodeCleanoutState Special)> CodeCleanouts { get; } = new List<(string Room, CodeCleanoutState Special)>();
+        public List<(string Fixture, CodeCleanoutState State)> CodeCleanouts { get; } = new List<(string Fixture, CodeCleanoutState State)>();
 
         public List<(PlanPt At, double Z, bool Down, PlanPt PlanAt)> Through { get; } = new List<(PlanPt At, double Z, bool Down, PlanPt PlanAt)>();
 

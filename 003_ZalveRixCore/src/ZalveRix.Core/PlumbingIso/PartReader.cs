@@ -138,7 +138,7 @@ namespace ZalveRix.Core.PlumbingIso
             // that leg runs out.
             foreach (var port in sk.Ports.Where(q => q.Leg != null))
             {
-                var reach2 = new HashSet<Vec>(port.Leg.Points.Select(q => q.At));
+                var reach2 = new HashSet<Vec>(port.Leg.Points.Select(q => q.Pt));
                 foreach (var p in sk.Parts.Where(v => v.Placement == PartPlacement.Inline))
                 {
                     var m = sk.Squares[p.Mark];

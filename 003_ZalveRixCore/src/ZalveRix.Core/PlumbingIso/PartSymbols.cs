@@ -40,7 +40,7 @@ namespace ZalveRix.Core.PlumbingIso
             var box = pair != null && pair.HasBlock ? options.BlockBoxOf(pair.Block) : null;
             if (pair != null && box != null)
             {
-                var r = (placement == PartPlacement.OnAxis) ? Math.Atan2(ax.Y, ax.X) : 0.0;   // box along the run;
+                var r = (placement == PartPlacement.Inline) ? Math.Atan2(ax.Y, ax.X) : 0.0;   // box along the run;
                 var ca = Math.Cos(r); var sa = Math.Sin(r);                                  // other placements stay level
                 var c = box.Value;
                 var corners = new[] { c.Min, new Vec(c.Max.X, c.Min.Y), c.Max, new Vec(c.Min.X, c.Max.Y) }
@@ -57,14 +57,14 @@ namespace ZalveRix.Core.PlumbingIso
                 // --- hand-drawn: box parts (bar the booster pump) placed on the axis draw as equipment ---
                 var isBox = PlumbingParts.IsBoxPart(part) && part != RiserPart.BoosterPump;
                 var boxSize = isBox ? PlumbingParts.BoxSize(part, h) : new Vec(0, 0);
-                var shapes = PlumbingParts.StandardShapes(isBox && placement == PartPlacement.OnAxis ? RiserPart.Equipment : part, ax, h, boxSize);
+                var shapes = PlumbingParts.StandardShapes(isBox && placement == PartPlacement.Inline ? RiserPart.Equipment : part, ax, h, boxSize);
                 var all = shapes.SelectMany(x => x.Item1).ToList();
                 sym = new IsoSymbol(null, part, 1.0, false, null,
                     new Vec(all.Min(p => p.X), all.Min(p => p.Y)),
                     new Vec(all.Max(p => p.X), all.Max(p => p.Y))) { Shapes = shapes };
             }
             sym.IsPart = true;
-            if (placement == PartPlacement.OnAxis) sym.Axis = ax;
+            if (placement == PartPlacement.Inline) sym.Axis = ax;
             if (placement == PartPlacement.Box) sym.HasPorts = true;
             return sym;
         }

@@ -27,6 +27,8 @@ namespace ZalveRix.Core.PlumbingIso
     {
         WasteAndVent,
         DomesticWater,
+        Waste = WasteAndVent,
+        Water = DomesticWater,
     }
 
     public enum Facing

@@ -17,16 +17,19 @@ namespace ZalveRix.Core.PlumbingIso
             if (input == null) throw new ArgumentNullException(nameof(input));
 
             var (upf, riser, textH) = Sizes(input);
+            // The scope the pieces (IsoBuilder.4/.5/.6/.9) run in: SketchOf's tables, handed over as they are made.
+            var b = new BuildScope { input = input, upf = upf, riser = riser, textH = textH, symbols = symbols };
 
             // Every pipe the plan draws, with the bridges it leaves off closed here.
-            var edges = input.Pipes.Where(PipeGraph.IsPipe).ToList();
+            var edges = input.Pipes.Where(b.SegmentBelongs).ToList();
             edges.AddRange(Bridges(
-                edges, input.Symbols.Where(WaterSymbols.Of), JoinToleranceFt * upf));
+                edges, input.Symbols.Where(b.ZoneBelongs), JoinToleranceFt * upf));
             var graph = SharpBends(PipeGraph.Build(edges, JoinToleranceFt * upf), JoinToleranceFt * upf, upf,
                 out var arcAt);
+            b.arcAt = arcAt;
 
             // Every joint drawn as an arc rather than a corner.
-            var arcCorners = new HashSet<PipeNode>(graph.Nodes.Where(arcAt.ContainsKey));
+            var arcCorners = new HashSet<PipeNode>(graph.Nodes.Where(b.IsArcCorner));
 
             // Where each joint was before the plan was squared up.
             var origAt = new Dictionary<PipeNode, Vec>();
@@ -117,6 +120,10 @@ namespace ZalveRix.Core.PlumbingIso
             foreach (var pair in partEnds) fixtureOf[pair.Key] = pair.Value;
             var allFixtures = input.Fixtures.ToList();
             var noBlock = new HashSet<FixturePoint>();
+            (b.graph, b.arcCorners, b.origAt, b.sk, b.sizes, b.shown, b.collapsed, b.fixtureReach, b.anchor, b.ties) =
+                (graph, arcCorners, origAt, sk, sizes, shown, collapsed, fixtureReach, anchor, ties);
+            (b.fixtureOf, b.dropLines, b.temperedEdges, b.tags, b.ventReach, b.ventTies, b.partEnds, b.noBlock, b.water) =
+                (fixtureOf, dropLines, temperedEdges, tags, ventReach, ventTies, partEnds, noBlock, water);
 
             if (!water)
             {
@@ -125,12 +132,13 @@ namespace ZalveRix.Core.PlumbingIso
                 var nearReach = 3.0 * upf;
                 var ends = graph.Ends.ToList();
                 var marked = new HashSet<PipeNode>();
+                var sweep = new VentSweep { ends = ends, marked = marked, scope = b };
                 foreach (var text in input.Texts.Where(t => t.Kind == TextKind.Full))
-                    MarkNear(text.At, 3.0 * upf);
+                    sweep.Mark(text.At, 3.0 * upf);
                 foreach (var marker in input.Markers)
                 {
                     foreach (var target in marker.Targets)
-                        MarkNear(target, nearReach + marker.Radius);
+                        sweep.Mark(target, nearReach + marker.Radius);
                 }
                 var loose = graph.Ends
                     .Where(n => n.System == PipeSystem.Vent && !marked.Contains(n))
@@ -153,7 +161,7 @@ namespace ZalveRix.Core.PlumbingIso
             // Each end is tied to the fixture it serves; vents come after the waste they follow.
             foreach (var node in graph.Ends.OrderBy(n => n.System == PipeSystem.Vent ? 1 : 0).ToList())
             {
-                if (fixtureOf.ContainsKey(node) || NearCleanout(node)) continue;
+                if (fixtureOf.ContainsKey(node) || NearestFixture(input.Cleanouts, node.At, fixtureReach) != null) continue;
                 var fixture = NearestFixture(allFixtures, node.At, fixtureReach);
                 if (fixture == null && node.System == PipeSystem.Vent)
                 {
@@ -259,7 +267,7 @@ namespace ZalveRix.Core.PlumbingIso
                 }
                 if (isNew)
                 {
-                    var tag = TagOf(fixture);
+                    var tag = b.TagOf(fixture);
                     var recordAt = node.At;
                     sk.FixtureRecords.Add(new IsoFixtureRecord(recordAt, tag, ""));
                     PipeNode next;
@@ -280,7 +288,7 @@ namespace ZalveRix.Core.PlumbingIso
                         ? symbols?.WaterFixture(fixture, tag)
                         : sk.Symbols?.Fixture(fixture, tag, pipeDir);
                     var mark = sk.AddMark(PlanPt.Of(at), dip, symbol,
-                        m => NoteMark(m, fixture, tag, recordAt, pipeDir));
+                        m => RiserSymbols.Remember(m, fixture, tag, recordAt, pipeDir));
                     squareLines[fixture] = mark;
                     if (tag.Length > 0)
                     {
@@ -299,8 +307,8 @@ namespace ZalveRix.Core.PlumbingIso
                 dropLines[node] = (firstLine, sk.Lines.Count);
             }
 
-            RecordTables();
-            RecordCoordinates();
+            b.SpreadSizes();
+            b.PickShownEdges();
 
             // Keynotes are read per target: a stack note, a continuation, or a cleanout at a pipe end.
             var keynoteStacks = new List<(PlanText Label, KeynoteMarker Marker, string Where, string Note)>();
@@ -388,12 +396,13 @@ namespace ZalveRix.Core.PlumbingIso
                     continuations[end] = text.Text;
             }
 
-            SettleMarks();
+            (b.continuations, b.keynoteStacks) = (continuations, keynoteStacks);
+            b.ShiftVentGroups();
 
             var lineOf = new Dictionary<PipeEdge, int>();
             foreach (var edge in graph.Edges)
             {
-                sk.PipeRecords.Add(new IsoPipeRecord(RecordAt(edge.A), RecordAt(edge.B), edge.System,
+                sk.PipeRecords.Add(new IsoPipeRecord(b.OriginalAt(edge.A), b.OriginalAt(edge.B), edge.System,
                     sizes.TryGetValue(edge, out var recordSize) ? recordSize : null, ""));
                 if (collapsed.Contains(edge)) continue;
                 lineOf[edge] = sk.Lines.Count;
@@ -429,6 +438,7 @@ namespace ZalveRix.Core.PlumbingIso
             sk.PlanCleanoutCount = water ? 0 : input.Cleanouts.Count;
             var coSpots = new List<Vec>();
             var cleanoutAt = new Dictionary<FixturePoint, PipeNode>();
+            (b.lineOf, b.cleanoutEnds, b.usedCleanouts, b.coSpots) = (lineOf, cleanoutEnds, usedCleanouts, coSpots);
             foreach (var end in graph.Ends
                 .Where(n => !fixtureOf.ContainsKey(n))
                 .OrderBy(n => n.System == PipeSystem.Vent ? 1 : 0))
@@ -446,7 +456,7 @@ namespace ZalveRix.Core.PlumbingIso
                 if (cleanout != null && cleanoutAt[cleanout] != end) cleanout = null;
                 if (cleanout == null && !keyedCleanouts.Contains(end)) continue;
                 cleanoutEnds.Add(end);
-                AddCleanout(PlanPt.Of(end.At), sk.Zs(end.System, riser), cleanout);
+                b.AddCleanout(PlanPt.Of(end.At), sk.Zs(end.System, riser), cleanout);
             }
             foreach (var cleanout in water ? new List<FixturePoint>() : input.Cleanouts)
             {
@@ -469,7 +479,7 @@ namespace ZalveRix.Core.PlumbingIso
                     var outward = (near.At - along.Other(near).At).Unit;
                     var tip = near.At + outward * (1.5 * upf);
                     sk.Lines.Add(new SketchLine(PlanPt.Of(near.At), z, PlanPt.Of(tip), z, near.System, IsoLineKind.Pipe, null));
-                    AddCleanout(PlanPt.Of(tip), z, cleanout);
+                    b.AddCleanout(PlanPt.Of(tip), z, cleanout);
                     continue;
                 }
                 var pipe = graph.Edges
@@ -488,7 +498,7 @@ namespace ZalveRix.Core.PlumbingIso
                     var onPipe = OnEdge(pipe, how);
                     var z = sk.Zs(pipe.System, riser);
                     sk.Lines.Add(new SketchLine(onPipe, z, onPipe, z + riser * 0.5, pipe.System, IsoLineKind.Riser, null));
-                    AddCleanout(onPipe, z + riser * 0.5, cleanout);
+                    b.AddCleanout(onPipe, z + riser * 0.5, cleanout);
                 }
                 else
                 {
@@ -622,11 +632,13 @@ namespace ZalveRix.Core.PlumbingIso
 
             sk.KeynotesRead = keynoted.Count;
             var tagged = anchor
-                .Where(p => TagOf(p.Key).Length > 0)
-                .Select(p => (p.Value, TagOf(p.Key))).ToList();
+                .Where(p => b.TagOf(p.Key).Length > 0)
+                .Select(p => (p.Value, b.TagOf(p.Key))).ToList();
             var stackSpots = places.Select(pl => (pl.At, pl.System == PipeSystem.Waste ? "DN" : "UP")).ToList();
             var addedCos = new List<(int Note, int Check, string Reading, double At, int Key)>();
-            if (!water) CosAddedOnPipes();
+            (b.noteReach, b.join, b.places, b.stackNotes, b.tagged, b.stackSpots, b.addedCos) =
+                (noteReach, join, places, stackNotes, tagged, stackSpots, addedCos);
+            if (!water) b.placeCleanouts();
 
             // Numbered in where they are drawn rather than where they were met, and numbered on from
             // the cleanouts the sheet already carries, so the note and the check say the same number.
@@ -676,14 +688,15 @@ namespace ZalveRix.Core.PlumbingIso
                 loopEnds.Add(end);
                 loopEnds.Add(partner);
                 sk.Checks.Add((PlanPt.Of(end.At), sk.Zs(end.System, riser),
-                    IsoText.LoopOpen(TagNear((end.At + partner.At) * 0.5)), end.At));
+                    IsoText.LoopOpen(b.NearPlace((end.At + partner.At) * 0.5)), end.At));
             }
             foreach (var end in strayEnds.Where(n => !loopEnds.Contains(n)))
             {
                 sk.Checks.Add((PlanPt.Of(end.At), sk.Zs(end.System, riser),
-                    IsoText.OpenEnd(SystemWord(end.System), DistinctLine(end), water), end.At));
+                    IsoText.OpenEnd(SystemWord(end.System), b.EndLabel(end), water), end.At));
             }
-            if (water) CheckWaterConnections();
+            b.loopEnds = loopEnds;
+            if (water) b.CheckParts();
 
             if (!water && graph.Edges.Any(e => e.System == PipeSystem.Vent))
             {
@@ -694,8 +707,8 @@ namespace ZalveRix.Core.PlumbingIso
                 {
                     if (ventedFixtures.Contains(pair.Key)
                         || pulledTo.Values.Any(v => (v - pair.Value).Length <= ventReach)) continue;
-                    var tag = TagOf(pair.Key);
-                    var part = FixtureTypes.Resolve(tag, pair.Key.Name, pair.Key.Layer, symbols?.Options.Picks).Type;
+                    var tag = b.TagOf(pair.Key);
+                    var part = FixtureTypes.Resolve(tag, pair.Key.Name, pair.Key.Layer, symbols?.Options.Picks).part;
                     var label = tag.Length > 0 ? tag
                         : pair.Key.Name.Length > 0 ? "block " + pair.Key.Name : "a fixture with no block";
                     sk.Checks.Add((PlanPt.Of(pair.Value), dip,
@@ -704,12 +717,12 @@ namespace ZalveRix.Core.PlumbingIso
             }
             foreach (var (at, name) in cleanoutsLost)
             {
-                sk.Checks.Add((PlanPt.Of(at), 0.0, IsoText.CleanoutNotDrawn(name, TagNear(at)), at));
+                sk.Checks.Add((PlanPt.Of(at), 0.0, IsoText.CleanoutNotDrawn(name, b.NearPlace(at)), at));
             }
             // A part read off a pipe's own line, traced back to that pipe.
             foreach (var (number, at, edge, noteIt) in sk.PartsListedAt)
             {
-                var was = TagNear(at);
+                var was = b.NearPlace(at);
                 if (was.Length == 0 && edge != null && sizes.TryGetValue(edge, out var here))
                     was = IsoText.OnPipe(here);
                 if (was.Length == 0 && edge != null)
@@ -728,7 +741,7 @@ namespace ZalveRix.Core.PlumbingIso
 
             // Every diameter, written once per run rather than once per sketched piece.
             var labeled = new HashSet<PipeEdge>();
-            foreach (var first in graph.Edges.Where(e => sizes.ContainsKey(e)))
+            foreach (var first in graph.Edges.Where(b.IsUnsized))
             {
                 if (!labeled.Add(first)) continue;
                 var run = new List<PipeEdge> { first };
@@ -739,12 +752,12 @@ namespace ZalveRix.Core.PlumbingIso
                     var node = start;
                     for (var guard = 0; guard < 10000; guard++)
                     {
-                        var next = NextOnRun(prev, node);
+                        var next = b.BendNext(prev, node);
                         if (next == null && node.Edges.Count > 2 && !fixtureOf.ContainsKey(node))
                         {
                             // A straight-on continuation with no size of its own is the same run.
                             var straight = PipeGraph.StraightOn(prev, node);
-                            if (straight != null && !sizes.ContainsKey(straight) && !Descends(straight, node))
+                            if (straight != null && !sizes.ContainsKey(straight) && !b.LeadsToFixture(straight, node))
                             {
                                 next = straight;
                             }
@@ -761,7 +774,7 @@ namespace ZalveRix.Core.PlumbingIso
                 var arms = new List<(PipeNode End, List<PipeEdge> Edges, PipeNode Junction)>();
                 foreach (var end in stub.Distinct())
                 {
-                    if (!fixtureOf.ContainsKey(end) || StandsAlone(end)) continue;
+                    if (!fixtureOf.ContainsKey(end) || b.HasPortAt(end)) continue;
                     var armEdges = new List<PipeEdge>();
                     var walk = end;
                     var step = walk.Edges.FirstOrDefault(runSet.Contains);
@@ -779,14 +792,14 @@ namespace ZalveRix.Core.PlumbingIso
                 var rest = run.Where(e => !arms.Any(arm => arm.Edges.Contains(e))).ToList();
                 if (arms.Count == 0)
                 {
-                    LabelRun(run, stub);
+                    b.AddNoSize(run, stub);
                 }
                 else
                 {
                     if (rest.Count > 0)
-                        LabelRun(rest, stub.Select(n => arms.Where(arm => arm.End == n)
+                        b.AddNoSize(rest, stub.Select(n => arms.Where(arm => arm.End == n)
                             .Select(arm => arm.Junction).FirstOrDefault() ?? n).ToList());
-                    foreach (var arm in arms) LabelRun(arm.Edges, new List<PipeNode> { arm.End, arm.Junction });
+                    foreach (var arm in arms) b.AddNoSize(arm.Edges, new List<PipeNode> { arm.End, arm.Junction });
                 }
             }
 
@@ -795,7 +808,7 @@ namespace ZalveRix.Core.PlumbingIso
             {
                 foreach (var item in group.ToList())
                 {
-                    var where = TagNear(item.PlanAt);
+                    var where = b.NearPlace(item.PlanAt);
                     if (where.Length == 0 || item.Description.EndsWith(where, StringComparison.Ordinal)) continue;
                     var index = sk.NoSize.IndexOf(item);
                     sk.NoSize[index] = new SketchNoSize(item.At, item.Z, item.Description + where, item.TagLine, item.Room, item.PlanAt)

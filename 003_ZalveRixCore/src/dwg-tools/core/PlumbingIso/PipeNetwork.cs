@@ -42,6 +42,9 @@ namespace ZalveRix.Core.PlumbingIso
         public string Layer { get; }
         public string OwnSize { get; }
 
+        /// <summary>The loop the pipe is numbered into, or 0 where no loop is numbered.</summary>
+        public int Circuit { get; internal set; }
+
         public PipeNode Other(PipeNode n) => ReferenceEquals(n, A) ? B : A;
 
         public double Length => (B.At - A.At).Length;

@@ -391,7 +391,7 @@ public static class FixtureTags
                 continue;   // equally one way each: stays with neither
             var chosen = groups[0].group.OrderBy(c => Distance(pair.Key, c.From)).First();
             Settle(pair.Key, chosen, chosen.Lost && !chosen.Far  // held where its nearer was sold
-                ? (TagGuessKind?)TagGuessKind.Taken : TagGuessKind.Far);
+                ? (TagGuessKind?)TagGuessKind.NearerAnother : TagGuessKind.Far);
         }
 
         // Every conflicted fixture is too close to call, unless it ended
