@@ -36,6 +36,9 @@ public class MepToolsTests
         Assert.Equal(40 * 1.156, rows[0].WeightLb, 6);
         Assert.Equal(20 * 3.65, rows[1].WeightLb, 6);
         Assert.Equal((2, 1, 25.0), (rows[1].Pieces, rows[1].NoRule, rows[1].LengthFt));
+        var report = TakeoffReport.Build(input, new[] { TakeoffGroup.System }, TakeoffEngine.CountKinds.ToList(), CountBy.Sheet, false, rules, new Reports.RunContext());
+        Assert.Contains(new KeyValuePair<string, string>("Setting: Group by", "System (SA, RA, CHWS...)"), report.Summary);
+        Assert.Equal(new object[] { "SA", 10.0, 40.0, 0.0, 0.0, 46.2, 0, 1 }, report.Tables[0].Rows[0]);
 
         rules.Confirmed = false;
         Assert.Null(TakeoffEngine.Measure(duct, rules).WeightLb);
