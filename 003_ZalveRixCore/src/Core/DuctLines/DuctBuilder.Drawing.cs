@@ -18,7 +18,7 @@ namespace ZalveRix.Core.DuctLines
             private void MoveTakeoffsClear(HashSet<DuctEdge> drawn)
             {
                 double min = 0.25 * _upf;
-                Func<DuctEdge, double> tapWidth = e => _plan.Sizes[e].OpeningUnits(_upf);
+                Func<DuctEdge, double> tapWidth = e => _plan.Sizes[e].WidthUnits(_upf);
                 foreach (DuctNode t in _plan.Graph.Nodes.OrderBy(x => x.Id).ToList())
                 {
                     List<DuctEdge> branches = t.Edges.Where(drawn.Contains).ToList();
@@ -46,6 +46,8 @@ namespace ZalveRix.Core.DuctLines
                     double half = side.Max(e => _plan.Sizes[e].WidthUnits(_upf)) / 2;
                     double loss = side.Where(e => _plan.Sizes[e].Round).Select(tapWidth).DefaultIfEmpty(0).Max();
                     double intoMain = Math.Max(min, loss);
+                    // The straight main left along m past the tap's side and the fitting at m's far end, less the room asked for.
+                    double ProjOn(DuctNode at, DuctEdge m, double room) => m.Length - half - Reach(m.Other(at), m, drawn) - room;
                     double sideA = ProjOn(t, m1, intoMain), sideB = ProjOn(t, m2, intoMain);
                     double nearA = ProjOn(t, m1, min), nearB = ProjOn(t, m2, min);
                     DuctEdge toward = sideA < -1e-9 ? m1 : sideB < -1e-9 ? m2 : null;
@@ -183,7 +185,7 @@ namespace ZalveRix.Core.DuctLines
                 double stub = flare > 0 ? Math.Max(0.25 * _upf, 0.1 * wideW) + flare : 0;
                 bool round = _plan.Sizes[m].Round || _plan.Sizes[o].Round;
                 // A round elbow, or a rectangular elbow with a radius; otherwise a mitered rectangular ell.
-                if (round || _input.Fittings.Elbows == EndfittingDuctConfig.ElbowStyle.No)
+                if (round || _input.Fittings.Elbows == ElbowStyle.Radius)
                 {
                     double ri = round ? Math.Max(_input.Fittings.InnerRadius, 0.5) : _input.Fittings.InnerRadius;
                     return (ri * wideW + wideW / 2) * Math.Tan(turn / 2) + stub;
@@ -295,12 +297,12 @@ namespace ZalveRix.Core.DuctLines
                 double max = _input.Fittings.LongestFlexFt * _upf;
                 if (max <= 0) { return null; }
                 int n = ro.Chain.Count;
-                double w = ro.Chain[0].g.W;
-                Geom g0 = ro.Chain[n - 1].g;
-                Vec outward = Out(g0, ro.Chain[n - 1].node);
-                double hook = Entry(ro.Chain[n - 1].node.At, outward, g0.Len, ro.Outlet);
+                double w = ro.Chain[0].E.W;
+                Geom g0 = ro.Chain[n - 1].E;
+                Vec outward = Out(g0, ro.Chain[n - 1].From);
+                double hook = Entry(ro.Chain[n - 1].From.At, outward, g0.Len, ro.Outlet);
                 var segLen = new double[n];
-                for (int i = 0; i < n; i++) { segLen[i] = i + 1 < n ? (ro.Chain[i + 1].node.At - ro.Chain[i].node.At).Length : hook; }
+                for (int i = 0; i < n; i++) { segLen[i] = i + 1 < n ? (ro.Chain[i + 1].From.At - ro.Chain[i].From.At).Length : hook; }
                 double turnHalf = ro.Start.Edges.Where(e => _g.ContainsKey(e)).Select(e => _g[e].W).DefaultIfEmpty(0).Max() / 2;
                 double startMin = ro.Takeoff ? turnHalf + Math.Max(2 * w, 1 * _upf) + w : w;
                 double elbowLen = (Math.Max(_input.Fittings.InnerRadius, 0.5) + 0.5) * w + 0.25 * _upf;

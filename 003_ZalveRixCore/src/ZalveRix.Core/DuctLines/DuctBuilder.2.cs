@@ -57,6 +57,7 @@ namespace ZalveRix.Core.DuctLines
                 }
 
                 var parent = _g.Keys.ToDictionary(e => e, e => e);
+                DuctEdge Root(DuctEdge e) => ReferenceEquals(parent[e], e) ? e : Root(parent[e]);
                 foreach (var node in _plan.Graph.Nodes)
                 {
                     var edges = node.Edges.Where(_g.ContainsKey).ToList();
@@ -76,7 +77,7 @@ namespace ZalveRix.Core.DuctLines
                     }
                 }
 
-                var clusters = bad.GroupBy(x => (Root(Dir(x.a.Edge, x.n)), x.side))
+                var clusters = bad.GroupBy(x => (Root(Dir(x.a.E, x.n)), x.side))
                     .OrderBy(g => g.Min(x => x.n.Id))
                     .Select(g => (side: g.Key.Item2, main: _form.Write(g.First().b.Size), mainGeom: g.First().b, items: g.ToList(), at: g.First().n.At))
                     .ToList();
@@ -169,7 +170,7 @@ namespace ZalveRix.Core.DuctLines
                     {
                         continue;
                     }
-                    if (_input.RisesDrops.Any(ris => ReferenceEquals(ris.Item1, n) || ReferenceEquals(ris.Item2, n)))
+                    if (_input.RisesDrops.Any(ris => (ris.At - n.At).Length <= JoinToleranceFt * _upf))
                     {
                         continue;
                     }

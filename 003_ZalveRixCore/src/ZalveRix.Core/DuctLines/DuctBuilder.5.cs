@@ -404,7 +404,7 @@ namespace ZalveRix.Core.DuctLines
                         continue;
                     }
 
-                    bool turns = !g.Round && !g1.Round && _input.Fittings.Branches == ElbowStyle.Radius && Math.Abs(cross) > 0.7;
+                    bool turns = !g.Round && !g1.Round && _input.Fittings.Branches == BranchStyle.FortyFiveEntry && Math.Abs(cross) > 0.7;
                     double iin = Math.Min(side[-1], side[1]), iout = Math.Max(side[-1], side[1]);
                     if (turns)
                     {

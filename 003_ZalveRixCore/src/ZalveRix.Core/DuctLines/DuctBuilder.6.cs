@@ -138,12 +138,12 @@ namespace ZalveRix.Core.DuctLines
             private sealed class Runout
             {
                 public int HardSeg { get; set; } = -1;
-                public Runout(DuctNode end, DuctBlock outlet, List<(Geom, DuctNode)> chain,
+                public Runout(DuctNode end, DuctBlock outlet, List<(Geom E, DuctNode From)> chain,
                               DuctNode start, bool takeoff, bool flex, DuctSystem system)
                 { End = end; Outlet = outlet; Chain = chain; Start = start; Takeoff = takeoff; Flex = flex; System = system; }
                 public DuctNode End { get; }
                 public DuctBlock Outlet { get; }
-                public List<(Geom, DuctNode)> Chain { get; }
+                public List<(Geom E, DuctNode From)> Chain { get; }
                 public DuctNode Start { get; }
                 public bool Takeoff { get; }
                 public bool Flex { get; set; }

@@ -302,8 +302,8 @@ namespace ZalveRix.Core.DuctLines
             private readonly List<(Geom, DuctNode)> _cutBacks = new List<(Geom, DuctNode)>();
             private readonly Dictionary<DuctNode, int> _riseEnds = new Dictionary<DuctNode, int>();
             private readonly List<(Geom, double, int)> _riseMids = new List<(Geom, double, int)>();
-            private readonly Dictionary<int, (Vec, double, double, Vec)> _symbols =
-                new Dictionary<int, (Vec, double, double, Vec)>();
+            private readonly Dictionary<int, (Vec At, double RA, double RB, Vec Out)> _symbols =
+                new Dictionary<int, (Vec At, double RA, double RB, Vec Out)>();
 
             public Drawer(DuctInput input, DuctPlan plan, DuctResult result)
             {

@@ -168,7 +168,7 @@ namespace ZalveRix.Core.DuctLines
 
     public sealed class DuctPolyline
     {
-        public DuctPolyline(List<Vec> points, string layer, bool ribs) { Points = points ?? new List<Vec>(); Layer = layer ?? string.Empty; Ribs = ribs; }
+        public DuctPolyline(List<Vec> points, string layer, bool ribs = false) { Points = points ?? new List<Vec>(); Layer = layer ?? string.Empty; Ribs = ribs; }
         public List<Vec> Points { get; }
         public string Layer { get; }
         public bool Ribs { get; }

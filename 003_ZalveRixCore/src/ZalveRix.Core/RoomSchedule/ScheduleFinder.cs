@@ -43,7 +43,7 @@ namespace ZalveRix.Core.RoomSchedule
                 IReadOnlyList<(Vec a, Vec b)> unconfirmed = shapes.Doors.Count == 0
                     ? face.GapsClosed
                     : face.GapsClosed.Where(g => !RoomTracer.IsConfirmedDoor(g, shapes.Doors, unitsPerFoot)).ToList();
-                seeds.Add((tag, face.Outline, unconfirmed.Count > 0 ? RoomStatus.GapToAccept : RoomStatus.Clean, unconfirmed));
+                seeds.Add((tag, face.Outline, unconfirmed.Count > 0 ? RoomStatus.GapToAccept : RoomStatus.FromWalls, unconfirmed));
             }
             seeds = seeds.Where(s => ScheduleTags.Counts(s.tag, s.outline != null)).ToList();
 

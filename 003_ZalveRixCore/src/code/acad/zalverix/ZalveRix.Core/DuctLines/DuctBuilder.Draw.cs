@@ -79,7 +79,7 @@ namespace ZalveRix.Core.DuctLines
                             if (needFlex && !flex) shortNecks[OutletKey(r.Outlet)] = shortNecks.TryGetValue(OutletKey(r.Outlet), out var nd) ? nd + 1 : 1;
 
                             (int Count, double Round, string Why, Vec At) prev;
-                            var c = capped.TryGetValue(OutletKey(r.Outlet), out prev) ? prev : (0, round, neck.Why, last.From.At + outDir * entry);
+                            (int Count, double Round, string Why, Vec At) c = capped.TryGetValue(OutletKey(r.Outlet), out prev) ? prev : (0, round, neck.Why, last.From.At + outDir * entry);
                             capped[OutletKey(r.Outlet)] = (c.Count + 1, c.Round, c.Why, c.At);
                             if (round > g.Size.Depth + 1e-6)
                             {
@@ -348,7 +348,7 @@ namespace ZalveRix.Core.DuctLines
             private bool MainEnd(Runout ro)
             {
                 if (!ro.Takeoff) return false;
-                var edge = DuctGraph.StraightOn(ro.Chain[0].E, ro.Start);
+                var edge = DuctGraph.StraightOn(ro.Chain[0].E.E, ro.Start);
                 return edge != null && _g.ContainsKey(edge);
             }
 
@@ -397,7 +397,7 @@ namespace ZalveRix.Core.DuctLines
                     var (pos, dir) = At(pts, s);
                     ribs.Add(pos + dir.Perp * (side * w * 0.38));
                 }
-                if (ribs.Count >= 2) _r.Polylines.Add(new DuctPolyline(ribs, layer, Ribs: true));
+                if (ribs.Count >= 2) _r.Polylines.Add(new DuctPolyline(ribs, layer, ribs: true));
                 return total;
             }
 
