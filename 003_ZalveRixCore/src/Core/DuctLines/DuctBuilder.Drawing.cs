@@ -43,6 +43,7 @@ namespace ZalveRix.Core.DuctLines
                     if (m1 == null || m2 == null) { continue; }
                     bool mainRound = _plan.Sizes[m1].Round || _plan.Sizes[m2].Round;
                     List<DuctEdge> side = branches.Where(e => e != m1 && e != m2 && _plan.Sizes[e].Round != mainRound).ToList();
+                    if (side.Count == 0) { continue; }   // a branch of the main's own shape has no tap to keep clear
                     double half = side.Max(e => _plan.Sizes[e].WidthUnits(_upf)) / 2;
                     double loss = side.Where(e => _plan.Sizes[e].Round).Select(tapWidth).DefaultIfEmpty(0).Max();
                     double intoMain = Math.Max(min, loss);
