@@ -9,9 +9,11 @@ public class FilteredElementCollector : IEnumerable<Element>
     public FilteredElementCollector(Document document) => _items = document.Elements.ToList();
     public FilteredElementCollector(Document document, ElementId viewId)
     {
-        var hidden = (document.GetElement(viewId) as View)?.HiddenElementIds ?? [];
-        _items = document.Elements.Where(e => e.OwnerViewId == viewId
-            || (e.OwnerViewId == ElementId.InvalidElementId && e is not ElementType && e is not View && !hidden.Contains(e.Id))).ToList();
+        // A view holds what it owns; a model view also shows every model element it does not hide.
+        var view = document.GetElement(viewId) as View;
+        bool modelView = view is not (null or ViewSheet or ViewDrafting or ViewSchedule) && view.ViewType != ViewType.Legend;
+        _items = document.Elements.Where(e => e.OwnerViewId == viewId || (modelView && e.OwnerViewId == ElementId.InvalidElementId
+            && e is not (ElementType or View) && !view!.HiddenElementIds.Contains(e.Id))).ToList();
     }
     public FilteredElementCollector(Document document, ICollection<ElementId> ids) =>
         _items = document.Elements.Where(e => ids.Contains(e.Id)).ToList();

@@ -79,14 +79,14 @@ public class DesignOption : Element
 
 public class Category
 {
-    public ElementId Id { get; set; } = ElementId.InvalidElementId;
+    public ElementId Id => new(BuiltInCategory);
     public string Name { get; set; } = string.Empty;
     public BuiltInCategory BuiltInCategory { get; set; }
     public CategoryType CategoryType { get; set; }
     public static Category GetCategory(Document document, BuiltInCategory category)
     {
         Category? found = document.Categories.FirstOrDefault(c => c.BuiltInCategory == category);
-        if (found is null) document.Categories.Add(found = new Category { Id = new ElementId(category), Name = category.ToString(), BuiltInCategory = category });
+        if (found is null) document.Categories.Add(found = new Category { Name = category.ToString(), BuiltInCategory = category });
         return found;
     }
 }
