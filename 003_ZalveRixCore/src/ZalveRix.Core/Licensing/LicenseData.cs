@@ -103,10 +103,8 @@ namespace ZalveRix.Core.Licensing
             {
                 return "This license's updates rule (\"" + UpdatesRule + "\") needs a newer version of Setwise for AutoCAD.";
             }
-            if (Edition == LicenseEdition.Trial ? !Expires.HasValue : !UpdatesUntil.HasValue && UpdatesRule == null)
-            {
-                return Edition == LicenseEdition.Trial ? "The trial license has no end date." : "The license has no updates-until date.";
-            }
+            if (Edition == LicenseEdition.Trial && !Expires.HasValue) { return "The trial license has no end date."; }
+            if (Edition != LicenseEdition.Trial && !UpdatesUntil.HasValue && UpdatesRule == null) { return "The license has no updates-until date."; }
             if (Activations.Count == 0) { return "The license lists no activated computers. Every license file is made for the computers it is activated on."; }
             if (Seats > 0 && Activations.Count > Seats)
             {
