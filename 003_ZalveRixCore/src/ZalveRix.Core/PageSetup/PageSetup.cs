@@ -52,7 +52,18 @@ namespace ZalveRix.Core.PageSetup
             Setups.FirstOrDefault(s => string.Equals(s.Name, name, System.StringComparison.OrdinalIgnoreCase));
     }
 
-    // PageSetupStatus: the copy built is PageSetup.2.cs (the one PageSetupPlanner sets).
+#if PAGESETUPSTATUS_COPY // duplicate of PageSetupStatus: the copy in PageSetup.2.cs, which PageSetupPlanner sets, is built
+    // One page setup, with whether it still needs to be applied to the drawing it lives in.
+    public enum PageSetupStatus
+    {
+        Ready, WillReplace, AlreadySame, NoSetup, TooNew, Problem, Unchecked,
+        ReadOnly,
+        OpenInAutoCad,
+        Locked,
+        Ambiguous,
+        Modified,
+    }
+#endif
 
     // One layout in one drawing: what it would become, and whether that is worth doing.
     public sealed class PageSetupRow

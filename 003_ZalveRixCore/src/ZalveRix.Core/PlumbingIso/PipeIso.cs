@@ -68,7 +68,15 @@ namespace ZalveRix.Core.PlumbingIso
         Cleanout,
     }
 
-    // PairUse: the copy built is Core/PlumbingIso/SymbolSet.cs.
+#if PAIRUSE_COPY // duplicate of PairUse: the copy in Core/PlumbingIso/SymbolSet.cs is built
+    public enum PairUse
+    {
+        Block,
+        FixtureArm,
+        Trap,
+        None,
+    }
+#endif
 
     public enum PartPlacement
     {

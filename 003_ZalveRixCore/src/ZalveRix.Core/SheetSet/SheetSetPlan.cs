@@ -22,5 +22,15 @@ namespace ZalveRix.Core.SheetSet
         BackgroundMissing,
     }
 
-    // TitleField: the copy built is SheetSet.cs.
+#if TITLEFIELD_COPY // duplicate of TitleField: the copy in SheetSet.cs is built
+    /// <summary>What goes into one field of the title block.</summary>
+    public enum TitleField
+    {
+        Leave,
+        Number,
+        Title,
+        Project,
+        Date,
+    }
+#endif
 }
