@@ -134,8 +134,8 @@ internal sealed class OnlineActivationPanel : StackPanel
         _move.Visibility = lease && machine ? Visibility.Visible : Visibility.Collapsed;
         _convert.Visibility = lease && machine ? Visibility.Visible : Visibility.Collapsed;
         // Paid users see their licence, not the sales page.
-        _buy.Visibility = status.Mode == LicenseMode.Verdict
-            && status.Data?.Edition != LicenseEdition.Personal
+        _buy.Visibility = status.Mode == LicenseMode.Licensed
+            && status.Data?.Edition != LicenseEdition.Complimentary
             ? Visibility.Collapsed
             : Visibility.Visible;
     }
@@ -174,13 +174,13 @@ internal sealed class OnlineActivationPanel : StackPanel
 
         switch (result.Kind)
         {
-            case OnlineResultKind.Success:
+            case OnlineResultKind.Done:
                 _key.Clear();
                 ShowNameRow(false);
                 Show(result.Message,
                     result.Verdict?.State == LicenseState.Valid ? Theme.Good : Theme.Warning);
                 break;
-            case OnlineResultKind.MustConfirmName:
+            case OnlineResultKind.NeedsUserName:
                 // Round two: ask for the name and send it with the key.
                 ShowNameRow(true);
                 Show("Type your name, then click Activate.", Theme.Warning);
@@ -218,17 +218,17 @@ internal sealed class OnlineActivationPanel : StackPanel
         }
 
         OnlineResult? result = await Run(
-            "Checking in with velvifen.com...", online => online.CheckInAsync());
+            "Checking in with velvifen.com...", online => online.CheckInAsync(false));
         if (result is null)
         {
             return;
         }
 
-        if (result.Kind == OnlineResultKind.Success)
+        if (result.Kind == OnlineResultKind.Done)
         {
             Show(result.Message, Theme.Good);
         }
-        else if (result.Kind == OnlineResultKind.NotApplicable)
+        else if (result.Kind == OnlineResultKind.NothingToDo)
         {
             Show("This license does not need a check-in.", Theme.Muted);
         }
@@ -253,7 +253,7 @@ internal sealed class OnlineActivationPanel : StackPanel
         if (!MessageWindow.Confirm(
                 window, "Move this license to another computer?", text,
                 "Move license", "Not now", destructive: true,
-                kind: PopupKind.Dialog, product: _product))
+                kind: PopupKind.Question, product: _product))
         {
             return;
         }
@@ -265,7 +265,7 @@ internal sealed class OnlineActivationPanel : StackPanel
             return;
         }
 
-        if (result.Kind == OnlineResultKind.Success)
+        if (result.Kind == OnlineResultKind.Done)
         {
             Show(result.Message, Theme.Good);
         }
@@ -292,7 +292,7 @@ internal sealed class OnlineActivationPanel : StackPanel
         if (!MessageWindow.Confirm(
                 window, "Switch to an offline license?", text,
                 "Switch to offline", "Not now", false,
-                kind: PopupKind.Dialog, product: _product))
+                kind: PopupKind.Question, product: _product))
         {
             return;
         }
@@ -305,7 +305,7 @@ internal sealed class OnlineActivationPanel : StackPanel
             return;
         }
 
-        if (result.Kind == OnlineResultKind.Success)
+        if (result.Kind == OnlineResultKind.Done)
         {
             Show(result.Message,
                 result.Verdict?.State == LicenseState.Valid ? Theme.Good : Theme.Warning);

@@ -145,9 +145,9 @@ namespace RevitTools.Ui.Windows {
             WrapPanel kinds = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
             foreach (Tuple<string, SheetKind?> k in new[] {
                 Tuple.Create("Not on a sheet", (SheetKind?)null),
-                Tuple.Create("Plans", (SheetKind?)SheetKind.Plan),
-                Tuple.Create("Details", (SheetKind?)SheetKind.Detail),
-                Tuple.Create("Schedules", (SheetKind?)SheetKind.Schedule)
+                Tuple.Create("Plans", (SheetKind?)SheetKind.FloorPlan),
+                Tuple.Create("Details", (SheetKind?)SheetKind.Details),
+                Tuple.Create("Schedules", (SheetKind?)SheetKind.Schedules)
             }) {
                 string label = k.Item1;
                 SheetKind? kind = k.Item2;
@@ -283,7 +283,7 @@ namespace RevitTools.Ui.Windows {
                     _inventory = outcome.Result;
                     _chrome.Stale.Visibility = Visibility.Collapsed;
                     _ticked.RemoveAll(delegate(long id) {
-                        return _inventory.View(id) == null || (_inventory.View(id).Placed && _inventory.View(id).Kind != RevitTools.Core.Placement.PlaceableKind.Viewport);
+                        return _inventory.View(id) == null || (_inventory.View(id).Placed && _inventory.View(id).Kind != RevitTools.Core.Placement.PlaceableKind.Legend);
                     });
                     _moves.Clear();
                     FillOptions();
@@ -426,8 +426,8 @@ namespace RevitTools.Ui.Windows {
                     : _inventory.Sheets.Select(delegate(PlacerSheet s) { return s.Number; }).ToList(),
                 _inventory.SheetNumbers);
             string kindText = _rec == null || _rec.Kind == SheetKind.Unknown ? string.Empty
-                : _rec.Kind == SheetKind.Plan ? "PLANS"
-                : _rec.Kind == SheetKind.Detail ? "DETAILS" : "SCHEDULES";
+                : _rec.Kind == SheetKind.FloorPlan ? "PLANS"
+                : _rec.Kind == SheetKind.Details ? "DETAILS" : "SCHEDULES";
             NewSheetDialog dialog = new NewSheetDialog(this, suggested, kindText);
             if (dialog.ShowDialog() != true || dialog.Rule == null) return;
             _newRule = dialog.Rule;
@@ -565,7 +565,7 @@ namespace RevitTools.Ui.Windows {
             _issues.Children.Clear();
             // Views the plan could not place.
             ShowNotPlaced(plan);
-            foreach (PlacementRow row in plan.Rows.Where(delegate(PlacementRow r) { return r.Status == PlacementStatus.Placed && r.Conflict.Length > 0; })) {
+            foreach (PlacementRow row in plan.Rows.Where(delegate(PlacementRow r) { return r.Status == PlacementStatus.Place && r.Conflict.Length > 0; })) {
                 _issues.Children.Add(new TextBlock {
                     Text = row.ViewName + " (moved): " + row.Conflict + ". Move it again before you place.",
                     Foreground = Theme.Bad, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0)
@@ -681,12 +681,12 @@ namespace RevitTools.Ui.Windows {
                     if (done.Verified < result.Plan.PlaceCount) notes.Add(PlacerText.Placed(done.Verified, result.Plan.PlaceCount, 0));
                     if (done.Larger.Count > 0) notes.Add(done.Larger.Count + " read back larger than planned: check those sheets for overlaps.");
                     notes.AddRange(done.Messages.Take(4));
-                    Notify(notes.Count > 0 ? RevitTools.Core.Popups.NoticeKind.Partial : RevitTools.Core.Popups.NoticeKind.Done,
+                    Notify(notes.Count > 0 ? RevitTools.Core.Popups.NoticeKind.DoneWithNotes : RevitTools.Core.Popups.NoticeKind.Done,
                         RevitTools.Core.Popups.ResultText.Placed(done.Verified,
-                            result.Plan.Rows.Where(delegate(PlacementRow r) { return r.Status == PlacementStatus.Placed; }).Select(delegate(PlacementRow r) { return r.SheetNumber; })),
+                            result.Plan.Rows.Where(delegate(PlacementRow r) { return r.Status == PlacementStatus.Place; }).Select(delegate(PlacementRow r) { return r.SheetNumber; })),
                         new[] { "One Ctrl+Z in Revit undoes it." }.Concat(notes));
                     HashSet<long> placed = new HashSet<long>(
-                        result.Plan.Rows.Where(delegate(PlacementRow r) { return r.Status == PlacementStatus.Placed; }).Select(delegate(PlacementRow r) { return r.ViewId; }));
+                        result.Plan.Rows.Where(delegate(PlacementRow r) { return r.Status == PlacementStatus.Place; }).Select(delegate(PlacementRow r) { return r.ViewId; }));
                     _ticked.RemoveAll(placed.Contains);
                     _moves.Clear();
                     _userChoseSheet = false;
@@ -694,12 +694,12 @@ namespace RevitTools.Ui.Windows {
                     // The status says what was placed and that the views left
                     // behind can still be picked.
                     string placedTitle = RevitTools.Core.Popups.ResultText.Placed(done.Verified,
-                        result.Plan.Rows.Where(delegate(PlacementRow r) { return r.Status == PlacementStatus.Placed; }).Select(delegate(PlacementRow r) { return r.SheetNumber; }));
+                        result.Plan.Rows.Where(delegate(PlacementRow r) { return r.Status == PlacementStatus.Place; }).Select(delegate(PlacementRow r) { return r.SheetNumber; }));
                     string placedText = placedTitle + " Pick more views if there are others to place.";
                     SetStatus(placedText, null);
                     Read(placedText);
                 } else {
-                    Notify(RevitTools.Core.Popups.NoticeKind.Warning, "Nothing was changed",
+                    Notify(RevitTools.Core.Popups.NoticeKind.Problem, "Nothing was changed",
                         RevitTools.Core.Popups.ResultText.Reasons(done.Messages),
                         RevitTools.Core.Popups.PopupKind.Error);
                     SetStatus(ReportChrome.NothingChanged(done.Messages), Theme.Bad);

@@ -69,7 +69,7 @@ namespace RevitTools.Ui.Windows
             CancelRequested = true;
         }
 
-        public void SetBusy(bool busy, string text)
+        public void SetBusy(bool busy, string text = "")
         {
             Running = busy;
             CancelRequested = false;
@@ -121,7 +121,7 @@ namespace RevitTools.Ui.Windows
 
         // Enter zooms to the selected rows; where the caller asks for it, a double
         // click on a row does the same.
-        public static void ZoomShortcuts(DataGrid grid, System.Action zoom, bool doubleClick)
+        public static void ZoomShortcuts(DataGrid grid, System.Action zoom, bool doubleClick = true)
         {
             grid.PreviewKeyDown += delegate(object s, KeyEventArgs e)
             {

@@ -95,7 +95,7 @@ public sealed class StyleCleanupWindow : ToolWindow
         _exportDry = AddExport("Export dry run...", (_, _) => ExportPlan(false));
         _exportResult = AddExport("Export result...", (_, _) => ExportPlan(true));
         _reload = AddButton("Reload Latest", (_, _) => ReloadLatest(), false);
-        AddButton("Close", (_, _) => Close(), false, cancel: true);
+        AddButton("Close", (_, _) => Close(), false, isCancel: true);
         _reload.ToolTip = "Reload Latest from central (only when you click it). Text and dimensions out of date "
             + "with central are skipped until then.";
         _reload.Visibility = _host.Setup.Workshared ? Visibility.Visible : Visibility.Collapsed;
@@ -127,7 +127,7 @@ public sealed class StyleCleanupWindow : ToolWindow
         stack.Children.Add(_target);
         var targetRow = new WrapPanel();
         SmallButton(targetRow, "Set target", "Map the picked types to the standard type chosen above.", SetTarget);
-        SmallButton(targetRow, "Leave as is", "Do not change the picked types.", () => SetChoice(null, ProposalRule.LeaveAsIs));
+        SmallButton(targetRow, "Leave as is", "Do not change the picked types.", () => SetChoice(null, ProposalRule.UserLeaveAsIs));
         SmallButton(targetRow, "Use the suggestion", "Go back to the standard type Setwise suggested.", ResetChoice);
         stack.Children.Add(targetRow);
         stack.Children.Add(Theme.Hint(
@@ -322,7 +322,7 @@ public sealed class StyleCleanupWindow : ToolWindow
         var changeActions = new StackPanel { Orientation = Orientation.Horizontal };
         ReportChrome.RowButton(changeActions, changeButtons, "Zoom to", "Open an existing view that shows the "
             + "element, zoom and select it.", ZoomToChange);
-        ReportChrome.ZoomShortcuts(_changeGrid, ZoomToChange, needsSelection: true);
+        ReportChrome.ZoomShortcuts(_changeGrid, ZoomToChange, doubleClick: true);
         ReportChrome.RowButton(changeActions, changeButtons, "Select in model", "Add the picked rows' elements "
             + "to the Revit selection.", SelectChanges);
         ReportChrome.RowButton(changeActions, changeButtons, "Copy rows", "Copy the picked rows (tab-separated).",
@@ -354,10 +354,10 @@ public sealed class StyleCleanupWindow : ToolWindow
         ReportChrome.Column(_viewGrid, "Refused", nameof(StyleViewRow.Refused), 70);
         _viewsTab.Content = new Border { Margin = new Thickness(0, 4, 0, 0), Child = _viewGrid };
 
-        ReportChrome.Column(_copyGrid, "Action", nameof(CopyInGridRow.ActionText), 140);
-        ReportChrome.Column(_copyGrid, "Kind", nameof(CopyInGridRow.KindText), 140);
-        ReportChrome.Column(_copyGrid, "Standard type", nameof(CopyInGridRow.Name), 200);
-        ReportChrome.Column(_copyGrid, "Reason", nameof(CopyInGridRow.Reason), 480);
+        ReportChrome.Column(_copyGrid, "Action", nameof(CopyInRow.ActionText), 140);
+        ReportChrome.Column(_copyGrid, "Kind", nameof(CopyInRow.KindText), 140);
+        ReportChrome.Column(_copyGrid, "Standard type", nameof(CopyInRow.Name), 200);
+        ReportChrome.Column(_copyGrid, "Reason", nameof(CopyInRow.Reason), 480);
         _copyTab.Content = new Border { Margin = new Thickness(0, 4, 0, 0), Child = _copyGrid };
 
         _tabs.Items.Add(_typesTab);
@@ -401,7 +401,7 @@ public sealed class StyleCleanupWindow : ToolWindow
             if (!quiet)
             {
                 Tell("Standard not opened", "It lists a type twice or maps a type twice. Fix these in the file, "
-                    + "then open it again. Nothing was changed.", PopupKind.TargetHasLog,
+                    + "then open it again. Nothing was changed.", PopupKind.Warning,
                     string.Join("\n", ex.Problems) + "\n" + path);
             }
             ShowStandardText($"The standard {Path.GetFileName(path)} was not opened: " + string.Join(" ", ex.Problems));
@@ -411,7 +411,7 @@ public sealed class StyleCleanupWindow : ToolWindow
             Log.Warn("Style standard not loaded (" + ex.Message + "): " + path);
             if (!quiet)
             {
-                Tell("Standard file not loaded", "Check the file, then open it again.", PopupKind.CantRead,
+                Tell("Standard file not loaded", "Check the file, then open it again.", PopupKind.Warning,
                     ex.Message + "\n" + path);
             }
             ShowStandardText(quiet ? $"The last standard file ({path}) could not be read: {ex.Message}" : null);
@@ -526,7 +526,7 @@ public sealed class StyleCleanupWindow : ToolWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Tell("Standard file not saved", "It may be read-only on the network. Pick another place, or ask for "
-                + "write access.", PopupKind.CantRead, ex.Message);
+                + "write access.", PopupKind.Warning, ex.Message);
             return false;
         }
     }
@@ -538,7 +538,7 @@ public sealed class StyleCleanupWindow : ToolWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or XlsxException)
         {
             Tell("Standard file not saved", "The standard file could not be read again, so nothing was saved.",
-                PopupKind.CantRead, ex.Message);
+                PopupKind.Warning, ex.Message);
             return null;
         }
     }
@@ -581,7 +581,7 @@ public sealed class StyleCleanupWindow : ToolWindow
             return;
         }
         if (!Confirm("Add " + PopupText.Count(added, "type") + " to the standard?",
-            "They are added to the standard file " + _standardPath + ".", "Add to standard", "Go back", preferBack: false)) return;
+            "They are added to the standard file " + _standardPath + ".", "Add to standard", "Go back", recommended: true)) return;
         var path = SaveTarget();
         if (path is null || !TrySave(standard, path)) return;
         LoadStandardFrom(path, quiet: false);
@@ -601,8 +601,8 @@ public sealed class StyleCleanupWindow : ToolWindow
         var skipped = 0;
         foreach (var row in _analysis.Rows.Where(r => r.Status != StyleStatus.Standard))
         {
-            if (!_choices.TryGetValue(row.Type.Id, out var choice) || choice.Rule == ProposalRule.None) continue;
-            if (choice.LeaveAsIs && choice.Rule != ProposalRule.LeaveAsIs && choice.Rule != ProposalRule.SameName) continue;
+            if (!_choices.TryGetValue(row.Type.Id, out var choice) || choice.Rule == ProposalRule.NoCandidate) continue;
+            if (choice.LeaveAsIs && choice.Rule != ProposalRule.UserLeaveAsIs && choice.Rule != ProposalRule.SameName) continue;
             if (!SavedMappingRule.WorthSaving(choice.Rule)) { skipped++; continue; }
             standard.SetMapping(row.Type.Kind, row.Type.DimensionStyle, row.Type.Name, choice.LeaveAsIs ? null : choice.TargetName);
             saved.Add(row.Type.Kind + "|" + row.Type.DimensionStyle + "|" + row.Type.Name);
@@ -617,7 +617,7 @@ public sealed class StyleCleanupWindow : ToolWindow
         }
         if (!Confirm("Save " + PopupText.Count(count, "mapping") + " to the standard?", "Your choices, leave as is, same name "
             + "and same properties go into " + _standardPath + ". The next project with these type names maps them the "
-            + "same way." + guess, "Save mappings", "Go back", preferBack: false)) return;
+            + "same way." + guess, "Save mappings", "Go back", recommended: true)) return;
         var path = SaveTarget();
         if (path is null || !TrySave(standard, path)) return;
         var kept = _choices;
@@ -712,8 +712,8 @@ public sealed class StyleCleanupWindow : ToolWindow
         _copyContext = context;
         _copyGrid.ItemsSource = plan.Rows.ToList();
         _tabs.SelectedItem = _copyTab;
-        var text = plan.CopyCount + " to copy, " + plan.Rows.Count(r => r.Action == CopyInAction.Skipped) + " skipped (name exists), "
-            + plan.Rows.Count(r => r.Action == CopyInAction.Missing) + " not in \"" + plan.Source + "\".";
+        var text = plan.CopyCount + " to copy, " + plan.Rows.Count(r => r.Action == CopyInAction.SkipExists) + " skipped (name exists), "
+            + plan.Rows.Count(r => r.Action == CopyInAction.NotInSource) + " not in \"" + plan.Source + "\".";
         if (result is not null)
         {
             text = (result.Outcome.Applied ? "Copied as one undo step. " : "Nothing was copied. ") + text
@@ -765,7 +765,7 @@ public sealed class StyleCleanupWindow : ToolWindow
             }
             else
             {
-                Notify(NoticeKind.Nothing, "Nothing was copied", applied.Outcome.Messages, PopupKind.CantRead);
+                Notify(NoticeKind.Problem, "Nothing was copied", applied.Outcome.Messages, PopupKind.Warning);
                 SetStatus("Nothing was copied. " + string.Join(" ", applied.Outcome.Messages.Take(2)), Theme.Bad);
             }
             if (applied.Outcome.Applied) Analyze();
@@ -813,7 +813,7 @@ public sealed class StyleCleanupWindow : ToolWindow
         _analysis = StyleAnalysis.Analyze(_inventory, _standard);
         // Keep picks that still apply, add proposals for types that are new.
         var fresh = StylePlanner.DefaultChoices(_analysis);
-        foreach (var choice in _choices.Values.Where(c => c.Rule is ProposalRule.LeaveAsIs or ProposalRule.ChosenByUser)
+        foreach (var choice in _choices.Values.Where(c => c.Rule is ProposalRule.UserLeaveAsIs or ProposalRule.UserChoice)
             .Where(c => fresh.ContainsKey(c.FromTypeId)))
         {
             fresh[choice.FromTypeId] = choice;
@@ -893,7 +893,7 @@ public sealed class StyleCleanupWindow : ToolWindow
     void SetTarget()
     {
         if (_target.SelectedItem is not string name) return;
-        SetChoice(name == Leave ? null : name, name == Leave ? ProposalRule.LeaveAsIs : ProposalRule.ChosenByUser);
+        SetChoice(name == Leave ? null : name, name == Leave ? ProposalRule.UserLeaveAsIs : ProposalRule.UserChoice);
     }
 
     void SetChoice(string? target, ProposalRule rule)
@@ -1074,14 +1074,14 @@ public sealed class StyleCleanupWindow : ToolWindow
                         + (applied.NowUnused.Count > 8 ? ", ..." : string.Empty) + " (remove them with Revit's Purge Unused if you want).");
                 }
                 extras.AddRange(applied.Messages.Take(4));
-                Notify(extras.Count > 0 ? NoticeKind.NeedsLook : NoticeKind.Done,
+                Notify(extras.Count > 0 ? NoticeKind.DoneWithNotes : NoticeKind.Done,
                     ResultText.Done("Changed the type of", result.Plan.ChangeCount, "note or dimension", "notes and dimensions"),
                     ["One Ctrl+Z in Revit undoes it.", .. extras]);
                 SetStatus("To keep a record, click Export result... (an Excel list of the old and new types). Click Analyze to see the model now.");
             }
             else
             {
-                Notify(NoticeKind.Nothing, "Nothing was changed", ResultText.Reasons(applied.Messages), PopupKind.CantRead);
+                Notify(NoticeKind.Problem, "Nothing was changed", ResultText.Reasons(applied.Messages), PopupKind.Warning);
                 SetStatus(ReportChrome.NothingChanged(applied.Messages), Theme.Bad);
             }
             UpdateButtons();
@@ -1095,7 +1095,7 @@ public sealed class StyleCleanupWindow : ToolWindow
         yield return new KeyValuePair<string, string>("Standard types", _standard.Types.Count.ToString(CultureInfo.InvariantCulture));
         yield return new KeyValuePair<string, string>("Saved mappings", _standard.Mappings.Count.ToString(CultureInfo.InvariantCulture));
         yield return new KeyValuePair<string, string>("Targets picked by you",
-            _choices.Values.Count(c => c.Rule == ProposalRule.ChosenByUser || c.Rule == ProposalRule.LeaveAsIs).ToString(CultureInfo.InvariantCulture));
+            _choices.Values.Count(c => c.Rule == ProposalRule.UserChoice || c.Rule == ProposalRule.UserLeaveAsIs).ToString(CultureInfo.InvariantCulture));
     }
 
     void ExportAnalysis()

@@ -22,7 +22,7 @@ public sealed class StyleTypeGridRow
         WhereUsed = row.WhereUsed;
         Differs = string.Join("; ", row.DiffersFromStandard);
 
-        if (row.Status == StyleStatus.OK)
+        if (row.Status == StyleStatus.Standard)
         {
             Target = "(standard)";
             return;
@@ -31,13 +31,13 @@ public sealed class StyleTypeGridRow
         {
             Target = "(leave as is)";
             ChosenBy = choice is null ? string.Empty : StyleReport.RuleTitle(choice.Rule);
-            Why = choice?.Rule == ProposalRule.Ambiguous ? row.Proposal.Reason : string.Empty;
+            Why = choice?.Rule == ProposalRule.NoCandidate ? row.Proposal.Reason : string.Empty;
             return;
         }
         var c = choice!;
         Target = c.TargetName;
         ChosenBy = StyleReport.RuleTitle(c.Rule);
-        Why = c.Rule == ProposalRule.UserPicked ? "Picked by you" : row.Proposal.Reason;
+        Why = c.Rule == ProposalRule.UserChoice ? "Picked by you" : row.Proposal.Reason;
         if (targetMissing) Why = "Not in this model yet: copy it in first. " + Why;
     }
 
@@ -64,7 +64,7 @@ public sealed class StyleChangeGridRow
     internal StyleChangeGridRow(StyleChangeRow c, StyleApplyOutcome? outcome)
     {
         Id = c.InstanceId;
-        Status = c.Status == StyleChangeStatus.OK
+        Status = c.Status == StyleChangeStatus.Change
             ? outcome is not null ? (outcome.Applied ? "Changed" : "Not applied") : "Change"
             : c.Status.ToString();
         What = c.What;

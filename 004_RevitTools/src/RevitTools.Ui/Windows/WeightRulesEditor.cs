@@ -32,7 +32,7 @@ namespace RevitTools.Ui.Windows
             _changed = changed;
 
             _state = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold };
-            _use = Theme.Button("Use these values", accent: true);
+            _use = Theme.Button("Use these values", primary: true);
             _save = Theme.Button("Save rules", false);
             _reset = Theme.Button("Reset to starter values", false);
             _copy = Theme.Button("Save a copy...", false);

@@ -132,7 +132,7 @@ public sealed class SheetsRequest
 {
     public SheetPlanKind Kind { get; set; }
     public SheetIndexOptions IndexOptions { get; set; }
-    public Func<SheetModel, SheetPlan> Planner { get; set; } = m => new SheetPlan(SheetPlanKind.DrawingIndex);
+    public Func<SheetModel, SheetPlan> Planner { get; set; } = m => new SheetPlan(SheetPlanKind.Index);
     public Func<string, int, int, bool> Progress { get; set; } = (_, _, _) => true;
 }
 

@@ -42,7 +42,7 @@ public sealed class DiffuserWindow : ToolWindow
     public DiffuserWindow(nint owner, IDiffuserHost host)
         : base(owner, "Diffuser Count",
             "Counts air terminals and adds up the airflow Revit holds for them, by kind of air and by system. Reads the model only; never changes it.",
-            IconKind.DiffuserCount, minHeight: 330, helpTopic: "diffuser-count")
+            IconKind.DiffuserCount, leftWidth: 330, helpAnchor: "diffuser-count")
     {
         _host = host ?? throw new ArgumentNullException(nameof(host));
 
@@ -67,8 +67,8 @@ public sealed class DiffuserWindow : ToolWindow
 
         SetMain(BuildMain());
 
-        _run = AddButton("Run", (_, _) => StartRun(), primary: true);
-        AddButton("Close", (_, _) => Close(), cancel: true);
+        _run = AddButton("Run", (_, _) => StartRun(), isDefault: true);
+        AddButton("Close", (_, _) => Close(), isCancel: true);
 
         _grid.SelectionChanged += (_, _) => UpdateButtons();
         UpdateButtons();

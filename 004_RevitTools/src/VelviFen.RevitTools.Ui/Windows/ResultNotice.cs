@@ -57,7 +57,7 @@ namespace RevitTools.Ui.Windows
                     TextWrapping = TextWrapping.Wrap,
                     Margin = new Thickness(0, 4, 0, 0)
                 });
-            if (kind == NoticeKind.WideList)
+            if (kind == NoticeKind.Problem)
                 // Long enough for a corner; capped so a bad day's several dozen
                 // errors are reachable rather than pushing the window off-screen.
                 text.Children.Add(new ScrollViewer
@@ -185,12 +185,12 @@ namespace RevitTools.Ui.Windows
             try
             {
                 var list = (lines ?? Enumerable.Empty<string>()).Where(l => !string.IsNullOrWhiteSpace(l)).Select(l => l.Trim()).ToList();
-                var accent = (dot ?? (kind == NoticeKind.WideList ? Common.Warning
-                    : kind == NoticeKind.Wide ? Common.Warning : Common.Good)) switch
+                var accent = (dot ?? (kind == NoticeKind.Problem ? Common.Warning
+                    : kind == NoticeKind.License ? Common.Warning : Common.Good)) switch
                 {
                     Common.Good => Theme.Good,
                     Common.Warning => Theme.Warning,
-                    Common.Bad => Theme.Bad,
+                    Common.Error => Theme.Bad,
                     _ => Theme.Accent
                 };
                 var toast = new ResultNotice(owner, kind, accent, heading.Trim(), list);
@@ -211,7 +211,7 @@ namespace RevitTools.Ui.Windows
         {
             if (string.IsNullOrWhiteSpace(text)) return;
             var (heading, lines) = NoticeRules.License("Setwise", text, trial);
-            Show(owner, NoticeKind.Wide, heading, lines, trial ? Common.Info : Common.Warning);
+            Show(owner, NoticeKind.License, heading, lines, trial ? Common.Info : Common.Warning);
         }
 
         private void Place(IntPtr owner) => NativeWindows.PlacePopup(this, owner);

@@ -543,7 +543,7 @@ public sealed class SheetsWindow : ToolWindow
         _loading = true;
         _ruleUpdate.IsChecked = _settings.Collision == CollisionRule.UpdateIt;
         _ruleSkip.IsChecked = _settings.Collision == CollisionRule.Skip;
-        _ruleRefuse.IsChecked = _settings.Collision == CollisionRule.Refuse;
+        _ruleRefuse.IsChecked = _settings.Collision == CollisionRule.RefuseImport;
         _convertPlaceholders.IsChecked = _settings.ConvertPlaceholders;
         _remind.IsChecked = _settings.RemindBeforePrint;
 
@@ -554,7 +554,7 @@ public sealed class SheetsWindow : ToolWindow
 
     private void ReadSettings()
     {
-        _settings.Collision = _ruleRefuse.IsChecked == true ? CollisionRule.Refuse
+        _settings.Collision = _ruleRefuse.IsChecked == true ? CollisionRule.RefuseImport
             : _ruleSkip.IsChecked == true ? CollisionRule.Skip
             : CollisionRule.UpdateIt;
         _settings.ConvertPlaceholders = _convertPlaceholders.IsChecked == true;
@@ -705,7 +705,7 @@ public sealed class SheetsWindow : ToolWindow
         {
             SequenceParameter = _xParam.SelectedItem as string ?? string.Empty,
             TotalParameter = _yParam.SelectedItem is string y && y != NoY ? y : string.Empty,
-            Order = IndexOrder.None,
+            Order = IndexOrder.Natural,
             Format = _settings.Index.Format
         };
     }
@@ -713,7 +713,7 @@ public sealed class SheetsWindow : ToolWindow
     private SheetCreateOptions CreateOptions() => new()
     {
         DefaultTitleBlockId = _titleBlockId,
-        Collision = _ruleRefuse.IsChecked == true ? CollisionRule.Refuse
+        Collision = _ruleRefuse.IsChecked == true ? CollisionRule.RefuseImport
             : _ruleSkip.IsChecked == true ? CollisionRule.Skip
             : CollisionRule.UpdateIt,
         AsPlaceholders = _asPlaceholders.IsChecked == true,
@@ -781,10 +781,10 @@ public sealed class SheetsWindow : ToolWindow
                         && row.NewName.IndexOf(find, StringComparison.OrdinalIgnoreCase) < 0
                         && row.OldNumber.IndexOf(find, StringComparison.OrdinalIgnoreCase) < 0)
                         continue;
-                    bool placeholder = row.Action == SheetAction.CreatePlaceholder
+                    bool placeholder = row.Action == SheetAction.NewPlaceholder
                         || (row.SheetId is not null && placeholderIds.Contains(row.SheetId.Value)
                             && row.Action != SheetAction.ConvertPlaceholder);
-                    bool inSet = !placeholder && (row.Action != SheetAction.Refuse || row.SheetId is not null);
+                    bool inSet = !placeholder && (row.Action != SheetAction.Error || row.SheetId is not null);
                     _rows.Add(new SheetSetRow(row, inSet, Ticked, TypedXOfY));
                 }
             }
@@ -882,6 +882,14 @@ public sealed class SheetsWindow : ToolWindow
 
     private static SheetSetRow? RowAt(DependencyObject? d) =>
         FindAncestor<DataGridRow>(d)?.Item as SheetSetRow;
+
+    /// <summary>The nearest element of type <typeparamref name="T"/> at or above <paramref name="d"/> in the visual tree.</summary>
+    private static T? FindAncestor<T>(DependencyObject? d) where T : DependencyObject
+    {
+        while (d is not null and not T)
+            d = d is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D ? System.Windows.Media.VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+        return d as T;
+    }
 
     // === Buttons ============================================================
 
@@ -1029,7 +1037,7 @@ public sealed class SheetsWindow : ToolWindow
         var snapshot = _input.Clone();
         var request = new SheetsRequest
         {
-            Kind = SheetPlanKind.BuildSet,
+            Kind = SheetPlanKind.Set,
             IndexOptions = snapshot.Index,
             Planner = model => SheetSetPlanner.Plan(model, snapshot, CultureInfo.CurrentCulture),
             Progress = _chrome.OnProgress
@@ -1102,7 +1110,7 @@ public sealed class SheetsWindow : ToolWindow
             }
             else
             {
-                Notify(NoticeKind.NotApplied, "Nothing was changed",
+                Notify(NoticeKind.Problem, "Nothing was changed",
                     ResultText.Reasons(applied.Outcome.Messages), PopupKind.Warning);
                 SetStatus(ReportChrome.NothingChanged(applied.Outcome.Messages), Theme.Bad);
             }
@@ -1113,7 +1121,7 @@ public sealed class SheetsWindow : ToolWindow
     private static string AppliedText(SheetPlan plan)
     {
         var changed = plan.Rows.Where(r => r.Changes).ToList();
-        int created = changed.Count(r => r.Action is SheetAction.Create or SheetAction.CreatePlaceholder);
+        int created = changed.Count(r => r.Action is SheetAction.NewSheet or SheetAction.NewPlaceholder);
         int edited = changed.Count - created;
         var parts = new List<string>();
         if (created > 0) parts.Add($"Created {created} {(created == 1 ? "sheet" : "sheets")}");
@@ -1129,7 +1137,7 @@ public sealed class SheetsWindow : ToolWindow
         foreach (var row in plan.Rows)
         {
             var item = _input.Items.FirstOrDefault(i => i.Key == row.Key);
-            if (item is null || row.Action is SheetAction.KeepUntouched or SheetAction.Refuse) continue;
+            if (item is null || row.Action is SheetAction.Unchanged or SheetAction.Error) continue;
             if (item.IsNew)
             {
                 if (!outcome.CreatedIds.TryGetValue(row.Line, out long id))
@@ -1368,7 +1376,7 @@ public sealed class SheetsWindow : ToolWindow
             }
             else if (apply)
             {
-                Notify(NoticeKind.NotApplied, "Drawing index not changed",
+                Notify(NoticeKind.Problem, "Drawing index not changed",
                     state.Problem.Length > 0 ? new[] { state.Problem } : state.Messages, PopupKind.Warning);
                 SetStatus("The drawing index was not changed.", Theme.Bad);
             }

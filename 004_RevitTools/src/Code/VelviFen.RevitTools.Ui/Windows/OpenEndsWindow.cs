@@ -88,7 +88,7 @@ public sealed class OpenEndsWindow : ToolWindow
         : base(owner, "Open Ends",
         "A model-wide list of duct and pipe ends that connect to nothing, and terminals on no " +
         "system. A report: it never connects, caps, moves or deletes anything.", IconKind.OpenEnds,
-        minHeight: 330, id: "open-ends")
+        leftWidth: 330, helpAnchor: "open-ends")
     {
         _host = host ?? throw new ArgumentNullException(nameof(host));
         WatchModel(_host, _host.Setup.ModelName);
@@ -570,8 +570,8 @@ public sealed class OpenEndsWindow : ToolWindow
                 "System" => row.System,
                 _ => row.Workset,
             },
-            row.Category, row.FamilyType, row.System, row.Note, row.AcceptedNote,
-            row.ElementId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            new[] { row.Category, row.FamilyType, row.System, row.Note, row.AcceptedNote,
+            row.ElementId.ToString(System.Globalization.CultureInfo.InvariantCulture) });
     }
 
     private void OnModelChanged(object? sender, EventArgs e) =>

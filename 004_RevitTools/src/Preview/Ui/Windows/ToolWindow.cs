@@ -59,7 +59,7 @@ public class ToolWindow : Window
         HelpAnchor = helpAnchor ?? string.Empty;
         Title = $"{ProductName}: {title}";
         Icon = Icons.Vector(icon, Theme.IconTone);
-        Theme.Apply(this, resizable: true);
+        Theme.Apply(this, titleBar: true);
         ShowInTaskbar = false;
         ResizeMode = ResizeMode.CanResize;
         WindowStartupLocation = owner == IntPtr.Zero ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner;
@@ -433,7 +433,7 @@ public class ToolWindow : Window
     /// <summary>
     /// Tells one piece of news in a message window owned by this window.
     /// </summary>
-    protected void Tell(string heading, string text, PopupKind kind = PopupKind.Information, string? details = null)
+    protected void Tell(string heading, string text, PopupKind kind = PopupKind.Info, string? details = null)
         => MessageWindow.Tell(this, heading, text, kind, details);
 
     /// <summary>The warning case of <see cref="Tell"/>.</summary>
@@ -451,7 +451,7 @@ public class ToolWindow : Window
     protected void TellExportFailed(Exception ex)
         => Tell("Export not written",
             "If the file is open in Excel, close it there or pick another name, then export again.",
-            PopupKind.Failure, ex?.Message);
+            PopupKind.Error, ex?.Message);
 
     /// <summary>
     /// The screen that stops before a change: the verb on <paramref name="applyLabel"/>
@@ -490,12 +490,12 @@ public class ToolWindow : Window
     {
         if (problem is null)
         {
-            Notify(NoticeKind.StepDone, "Reloaded the latest from central.", new[] { nextStep });
+            Notify(NoticeKind.Done, "Reloaded the latest from central.", new[] { nextStep });
             SetStatus(nextStep);
         }
         else
         {
-            Notify(NoticeKind.Attention, "Reload Latest did not finish", new[] { problem });
+            Notify(NoticeKind.Problem, "Reload Latest did not finish", new[] { problem });
             SetStatus(problem, Theme.Warning);
         }
     }
@@ -577,7 +577,7 @@ internal static class UnhandledErrors
                 "An unexpected problem stopped this step before it finished. Revit keeps running. "
                 + "Try the step again. If it happens again, the details below and in the log help "
                 + "support find the cause.",
-                PopupKind.Failure, $"{e.Exception.Message}\nLog: {Log.CurrentFile}");
+                PopupKind.Error, $"{e.Exception.Message}\nLog: {Log.CurrentFile}");
         }
         catch (Exception confirmationError)
         {

@@ -44,7 +44,7 @@ public sealed class DuctCheckWindow : ToolWindow
 
     public DuctCheckWindow(nint owner, IDuctCheckHost host, SettingsFile? settings = null)
         : base(owner, "Duct Velocity and Friction", "Lists the ducts whose velocity or friction, as Revit holds them, is over limits you set. Reads the model only; never changes it.",
-              IconKind.DuctCheck, minHeight: 330, helpTopic: "duct-velocity")
+              IconKind.DuctCheck, leftWidth: 330, helpAnchor: "duct-velocity")
     {
         _scopeSelection = ReportChrome.Radio("Current selection", "dv-scope");
         _scopeView = ReportChrome.Radio("Visible in this view", "dv-scope");
@@ -87,8 +87,8 @@ public sealed class DuctCheckWindow : ToolWindow
         SetSettings(panel);
 
         SetMain(BuildMain());
-        _run = AddButton("Run", (_, _) => StartRun(), primary: true);
-        AddButton("Close", (_, _) => Close(), secondary: true);
+        _run = AddButton("Run", (_, _) => StartRun(), isDefault: true);
+        AddButton("Close", (_, _) => Close(), isCancel: true);
 
         UpdateButtons();
         SetStatus("Pick what to read and set the limits, then click Run.");
@@ -158,7 +158,7 @@ public sealed class DuctCheckWindow : ToolWindow
         ReportChrome.Column(_grid, "Over", nameof(DuctRowView.Over), 150);
         _grid.Margin = new Thickness(0, 8, 0, 0);
         _grid.SelectionChanged += (_, _) => UpdateButtons();
-        ReportChrome.ZoomShortcuts(_grid, ZoomToSelected, overWords: true);
+        ReportChrome.ZoomShortcuts(_grid, ZoomToSelected, doubleClick: true);
 
         root.Children.Add(_grid);
         return root;

@@ -94,7 +94,7 @@ public sealed class FixtureUnitsWindow : ToolWindow
 
         SetMain(BuildMain(out _zoom, out _select, out _copy));
         _run = AddButton("Run", (_, _) => StartRun(), isDefault: true);
-        AddButton("Close", (_, _) => Close(), cancel: true);
+        AddButton("Close", (_, _) => Close(), isCancel: true);
 
         foreach (var radio in new[] { _byLevel, _bySanitary, _byCold })
         {
@@ -227,7 +227,7 @@ public sealed class FixtureUnitsWindow : ToolWindow
         ReportChrome.Column(_grid, "Note", "Note", 200);
         _grid.Margin = new Thickness(0, 8, 0, 0);
         _grid.SelectionChanged += (_, _) => UpdateButtons();
-        ReportChrome.ZoomShortcuts(_grid, ZoomToSelected, ctrlA: true);
+        ReportChrome.ZoomShortcuts(_grid, ZoomToSelected, doubleClick: true);
         outer.Children.Add(_grid);
 
         return outer;
