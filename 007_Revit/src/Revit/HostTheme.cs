@@ -30,7 +30,7 @@ public static class HostTheme
 	}
 
 	/// <summary>The tone to colour the ribbon button pictures in, following the current Revit theme.</summary>
-	public static IconTone RibbonTone => IsDark ? IconTone.Dark : IconTone.Light;
+	public static IconTone RibbonTone => IsDark ? IconTone.OnDark : IconTone.OnLight;
 
 	public static void Attach(UIControlledApplication application)
 	{
@@ -113,20 +113,20 @@ public sealed class ThemedTaskDialog
 		};
 		spec.Links.AddRange(_links);
 		if ((CommonButtons & TaskDialogCommonButtons.Ok) == TaskDialogCommonButtons.Ok)
-			spec.Add("OK", "OK", global::RevitTools.Core.Popups.PopupButtonRole.Secondary);
+			spec.Add("OK", "OK", global::RevitTools.Core.Popups.PopupButtonRole.Normal);
 		if ((CommonButtons & TaskDialogCommonButtons.Cancel) == TaskDialogCommonButtons.Cancel)
-			spec.Add("Cancel", _links.Count > 0 ? "Close" : "Cancel", global::RevitTools.Core.Popups.PopupButtonRole.Secondary);
+			spec.Add("Cancel", _links.Count > 0 ? "Close" : "Cancel", global::RevitTools.Core.Popups.PopupButtonRole.Normal);
 		if ((CommonButtons & TaskDialogCommonButtons.Close) == TaskDialogCommonButtons.Close)
-			spec.Add("Close", "Close", global::RevitTools.Core.Popups.PopupButtonRole.Secondary);
+			spec.Add("Close", "Close", global::RevitTools.Core.Popups.PopupButtonRole.Normal);
 		if (spec.Buttons.Count == 0 && spec.Links.Count == 0)
-			spec.Add("OK", "OK", global::RevitTools.Core.Popups.PopupButtonRole.Secondary);
+			spec.Add("OK", "OK", global::RevitTools.Core.Popups.PopupButtonRole.Normal);
 		spec.DefaultId = DefaultButton == TaskDialogResult.None ? string.Empty : ResultId(DefaultButton);
 		spec.RecommendedLinkId = RecommendedLink == TaskDialogResult.None ? string.Empty : RecommendedLink.ToString();
 		return ResultFor(MessageWindow.Show(null, RevitWindow(), spec));
 	}
 
 	/// <summary>A Revit-themed notice with a heading, text, optional details and OK.</summary>
-	public static void Tell(string heading, string text, PopupKind kind = PopupKind.Information, string? details = null, string? title = null) =>
+	public static void Tell(string heading, string text, PopupKind kind = PopupKind.Info, string? details = null, string? title = null) =>
 		new ThemedTaskDialog(title ?? "Setwise")
 		{
 			MainInstruction = heading,

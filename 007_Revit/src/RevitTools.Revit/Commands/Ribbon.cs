@@ -60,13 +60,13 @@ public static class Ribbon
             Panel: "Sheets",
             Id: "RT_ViewportAlign", Text: "Sheet\nLayout",
             Command: typeof(SheetLayoutCommand),
-            Icon: IconKind.SheetLayout,
+            Icon: IconKind.ViewportAlign,
             Tip: "Sheet Layout: keeps standard items (notes, graphic scales, logos) in the same place on every sheet, walks you through text and views that overlap or sit too close, and lines views up across sheets. Moves are previewed and confirmed, one undo step, skip what others own. The overlap check moves nothing. Never adds or deletes anything."),
         new(
             Panel: "Sheets",
             Id: "RT_ViewPlacer", Text: "Place\nViews",
             Command: typeof(PlaceViewsCommand),
-            Icon: IconKind.PlaceViews,
+            Icon: IconKind.ViewPlacer,
             Tip: "Place Views: pick the views, pick a sheet (the tool recommends one only when it is sure), check where they go in a preview where you can drag views and they snap to the margins and to each other, then place them. Previewed and confirmed, one undo step, skips what others own. Never moves anything already on a sheet; never deletes anything."),
         new(
             Panel: "Standards",
@@ -85,7 +85,7 @@ public static class Ribbon
             Panel: "Developer",
             Id: "RT_SyntheticModel", Text: "Synthetic\nTest Model",
             Command: typeof(SyntheticModelCommand),
-            Icon: IconKind.SyntheticModel,
+            Icon: IconKind.Developer,
             Tip: "Developer only: builds an acceptance-test model (M1, M2, M4, QC1, G2 and G6, G5, G4, VP1, DV1, OA1 or FU1) from code in a new, unsaved project.",
             Tool: false, Developer: true),
         new(
