@@ -163,12 +163,12 @@ internal sealed class OnlineActivationPanel : StackPanel
 
         switch (result.Kind)
         {
-            case OnlineResultKind.Success:
+            case OnlineResultKind.Done:
                 _key.Clear();
                 ShowNameRow(false);
                 Show(result.Message, result.Verdict?.State == LicenseState.Valid ? Theme.Good : Theme.Warning);
                 break;
-            case OnlineResultKind.NeedsName:
+            case OnlineResultKind.NeedsUserName:
                 ShowNameRow(true);
                 Show("Type your name, then click Activate.", Theme.Warning);
                 _name.Focus();
@@ -192,11 +192,11 @@ internal sealed class OnlineActivationPanel : StackPanel
             return;
         }
 
-        if (result.Kind == OnlineResultKind.Success)
+        if (result.Kind == OnlineResultKind.Done)
         {
             Show(result.Message, Theme.Good);
         }
-        else if (result.Kind == OnlineResultKind.NotLeased)
+        else if (result.Kind == OnlineResultKind.NothingToDo)
         {
             Show("This license does not need a check-in.", Theme.Muted);
         }
@@ -226,7 +226,7 @@ internal sealed class OnlineActivationPanel : StackPanel
             return;
         }
 
-        if (result.Kind == OnlineResultKind.Success)
+        if (result.Kind == OnlineResultKind.Done)
         {
             Show(result.Message, Theme.Good);
         }
@@ -256,7 +256,7 @@ internal sealed class OnlineActivationPanel : StackPanel
             return;
         }
 
-        if (result.Kind == OnlineResultKind.Success)
+        if (result.Kind == OnlineResultKind.Done)
         {
             Show(result.Message, result.Verdict?.State == LicenseState.Valid ? Theme.Good : Theme.Warning);
         }

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using ZalveRix.Ui.Accessibility;
 using ZalveRix.Ui.Hosting;
 
 namespace ZalveRix.Ui.Windows;
@@ -26,7 +25,7 @@ public class SetwiseWindow : Window
     {
         Title = (ProductName + ": " + title);
         Icon = Icons.Vector(icon, Theme.IconTone);
-        Theme.Apply(this, dark: true);
+        Theme.Apply(this, titleBar: true);
         ShowInTaskbar = false;
         ResizeMode = ResizeMode.CanResize;
         NativeWindows.CentreOnOwner(this, owner);
@@ -56,7 +55,7 @@ public class SetwiseWindow : Window
         help.ToolTip = "Opens the Setwise for AutoCAD quick start in your browser (F1): https://velvifen.com/help/setwise-autocad";
         System.Windows.Automation.AutomationProperties.SetAutomationId(help, "ZalveRix.Help");
         help.Click += (s, e) => OpenHelp();
-        _root.Children.Add(Theme.Header(ProductName, title, description, Icons.Vector(icon, Theme.IconTone), actions: help));
+        _root.Children.Add(Theme.Header(ProductName, title, description, Icons.Vector(icon, Theme.IconTone), right: help));
 
         if (steps is { Length: > 0 })
         {

@@ -13,7 +13,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Microsoft.Win32;
 using ZalveRix.Core.SheetSet;
-using ZalveRix.Core.SheetSet.Xlsx;
+using RevitTools.Core.Xlsx;
 using ZalveRix.Ui.Diagnostics;
 using ZalveRix.Ui.Hosting;
 
@@ -214,7 +214,7 @@ public sealed class SheetSetWindow : SetwiseWindow
         SetStatusWraps();
 
         _undo = AddButton("Undo last run", (_, _) => UndoLast(), isDefault: false);
-        AddButton("Close", (_, _) => { DialogResult = false; }, cancel: true);
+        AddButton("Close", (_, _) => { DialogResult = false; }, isCancel: true);
         // The list is not kept, so do not let a mis-click throw it away.
         Closing += (_, e) =>
         {
@@ -400,8 +400,8 @@ public sealed class SheetSetWindow : SetwiseWindow
                 ShowFields();
             };
             var badge = Theme.Chip(
-                match.Field == TitleField.Ignore ? "not matched" : (match.Guessed ? "matched" : "chosen"),
-                match.Field == TitleField.Ignore ? Theme.Warning : Theme.Good);
+                match.Field == TitleField.Leave ? "not matched" : (match.Guessed ? "matched" : "chosen"),
+                match.Field == TitleField.Leave ? Theme.Warning : Theme.Good);
             badge.VerticalAlignment = VerticalAlignment.Center;
 
             Grid.SetRow(label, row); Grid.SetColumn(label, 0);
@@ -889,7 +889,7 @@ public sealed class SheetSetWindow : SetwiseWindow
             ? Theme.Muted
             : _plan.Status == default
                 ? Theme.Good
-                : _plan.Status is SheetStatus.WillSkip or SheetStatus.WillReplace
+                : _plan.Status is SheetStatus.FileExists or SheetStatus.WillReplace
                     ? Theme.Warning
                     : Theme.Bad;
 

@@ -51,7 +51,7 @@ namespace ZalveRix.Ui.Windows
                 {
                     var close = PopupRules.CloseHover(values["Bad"], values["Hover"], values["Text"]);
                     var closeHover = close.Hover;
-                    var closeGlyph = close.Glyph;
+                    var closeGlyph = close.Fore;
                     values["CloseHover"] = closeHover;
                     values["CloseGlyph"] = closeGlyph;
                 }

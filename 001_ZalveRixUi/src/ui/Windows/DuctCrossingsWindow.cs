@@ -97,12 +97,12 @@ namespace ZalveRix.Ui.Windows
             };
             SetMain(scroll);
 
-            AddButton("Cancel", (s, e) => Close(DuctCrossingsAction.Cancel, -1), cancel: true);
+            AddButton("Cancel", (s, e) => Close(DuctCrossingsAction.Cancel, -1), isCancel: true);
             _draw = AddButton("Draw", (s, e) =>
             {
                 if (Unanswered() == 0)
                     Close(DuctCrossingsAction.Draw, -1);
-            }, isPrimary: true);
+            }, isDefault: true);
             Theme.ExplainWhenGreyedOut(_draw,
                 "A crossing has no answer. Say which duct is below at every crossing first.");
 

@@ -43,7 +43,7 @@ namespace ZalveRix.Ui.Windows
             });
 
             var add = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
-            var click = Theme.Button("Click a spot on a run...", big: false);
+            var click = Theme.Button("Click a spot on a run...", primary: false);
             click.Click += (s, e) => Close(DuctRisesAction.ClickSpot, -1);
             add.Children.Add(click);
             var hint = Theme.Hint("Click as many as you need. Enter comes back here.");
@@ -54,8 +54,8 @@ namespace ZalveRix.Ui.Windows
 
             SetMain(main);
 
-            AddButton("Cancel", (s, e) => Close(DuctRisesAction.Cancel, -1), cancel: true);
-            AddButton(DuctText.RisesButton(crossings), (s, e) => Close(DuctRisesAction.Draw, -1), isPrimary: true);
+            AddButton("Cancel", (s, e) => Close(DuctRisesAction.Cancel, -1), isCancel: true);
+            AddButton(DuctText.RisesButton(crossings), (s, e) => Close(DuctRisesAction.Draw, -1), isDefault: true);
 
             Rebuild();
         }

@@ -35,7 +35,7 @@ public static class LicensePromptText
     public static PopupMessage Popup(string? message)
     {
         return new PopupMessage(PopupKind.Warning, Heading, string.IsNullOrWhiteSpace(message) ? Fallback : message)
-            .Link(EnterKeyId, EnterKey, EnterKeyHint, primary: true)
+            .Link(EnterKeyId, EnterKey, EnterKeyHint, recommended: true)
             .Link(BuyId, Buy, BuyHint)
             .Button(CloseId, CloseId, PopupRole.Normal)
             .Cancel(CloseId);

@@ -367,7 +367,7 @@ public sealed class LicenseWindow : Window
     {
         var roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         return roaming.Length > 0 && path.StartsWith(roaming, StringComparison.OrdinalIgnoreCase)
-            ? "%APPDATA%" + path[roaming.Length..]
+            ? "%APPDATA%" + path.Substring(roaming.Length)
             : path;
     }
 
@@ -411,7 +411,7 @@ public sealed class LicenseWindow : Window
     /// </summary>
     private static bool IsTrialFile(LicenseStatus status) =>
         status.Mode == LicenseMode.Licensed &&
-        status.Data?.Edition == LicenseEdition.Evaluation &&
+        status.Data?.Edition == LicenseEdition.Trial &&
         status.Data.Expires.HasValue;
 
     /// <summary>The organization when there is one, otherwise the licensee.</summary>
@@ -490,8 +490,8 @@ public sealed class LicenseWindow : Window
             // The headline reads "{state}. {detail}": the first sentence is
             // the headline, the rest the detail line.
             var cut = status.Headline.IndexOf(". ", StringComparison.Ordinal);
-            _headline.Text = cut > 0 ? status.Headline[..cut] : status.Headline.TrimEnd('.');
-            _headlineDetail.Text = cut > 0 ? status.Headline[(cut + 2)..] : string.Empty;
+            _headline.Text = cut > 0 ? status.Headline.Substring(0, cut) : status.Headline.TrimEnd('.');
+            _headlineDetail.Text = cut > 0 ? status.Headline.Substring(cut + 2) : string.Empty;
             tone = Theme.Warning;
             _glyph.Text = "i";
         }
@@ -508,7 +508,7 @@ public sealed class LicenseWindow : Window
         _tile.Background = tone is SolidColorBrush s && !Theme.HighContrast
             ? Theme.Frozen(Theme.Mix(s.Color, ((SolidColorBrush)Theme.Background).Color, .16))
             : Theme.Surface2;
-        _chip.Content = Theme.Chip(licensed ? "Licensed" : status.Mode == LicenseMode.Unlicensed ? "Not licensed" : "Trial", tone);
+        _chip.Content = Theme.Chip(licensed ? "Licensed" : status.Mode == LicenseMode.NotLicensed ? "Not licensed" : "Trial", tone);
         PlaceKeyBox(!licensed);
 
         _details.Children.Clear();
@@ -535,7 +535,7 @@ public sealed class LicenseWindow : Window
             if (status.Verdict?.SignedBy is { } key)
             {
                 // A support request can say which kind of key signed it.
-                Row("Signed by", (key.Role == KeyRole.Issuer ? "Web key " : "Offline key ") + key.KeyId);
+                Row("Signed by", (key.Role == KeyRole.Web ? "Web key " : "Offline key ") + key.KeyId);
             }
             if (data.Notes.Length > 0)
             {
@@ -553,7 +553,7 @@ public sealed class LicenseWindow : Window
             $"None found in {_check.Service.Locations.PerUserFolder} or {_check.Service.Locations.AllUsersFolder}");
         if (data?.LeaseUntil is { } lease && status.Verdict?.Seat is not null)
         {
-            Row("Online lease", status.Verdict.State == LicenseState.LeaseExpired
+            Row("Online lease", status.Verdict.State == LicenseState.CheckInRequired
                 ? $"Ended {LicenseData.FriendlyDate(lease)}. Check in to keep using this license."
                 : $"Until {LicenseData.FriendlyDate(lease)}. Renewed by itself when this computer is online.");
         }
@@ -756,7 +756,7 @@ public sealed class LicenseWindow : Window
         LicenseEdition.Founding => "Founding user (early access)",
         LicenseEdition.Firm => "Firm License",
         LicenseEdition.Site => "Site",
-        LicenseEdition.Evaluation => "Evaluation",
+        LicenseEdition.Trial => "Evaluation",
         LicenseEdition.Complimentary => "Complimentary",
         _ => "Single License"
     };
@@ -831,11 +831,11 @@ public sealed class LicenseWindow : Window
                 _paste.Clear();
                 SetResult("License installed. Thank you!", Theme.Good);
                 break;
-            case LicenseState.Rejected:
+            case LicenseState.Invalid:
                 Log.Warn($"License refused from {what}: {verdict.Message}");
                 SetResult($"Not installed: {verdict.Message}", Theme.Bad);
                 break;
-            case LicenseState.NotThisComputer:
+            case LicenseState.OtherComputer:
                 Log.Warn($"License for other computers refused from {what}: {verdict.File.Data.LicenseId}");
                 SetResult($"Not installed: {verdict.Message}", Theme.Bad);
                 break;
