@@ -213,7 +213,7 @@ public sealed class SyntheticModelCommand : CommandBase
         new ThemedTaskDialog("Setwise: Synthetic test model")
         {
             MainInstruction = ok ? "Synthetic test model built" : "Nothing was created",
-            Kind = ok ? PopupKind.Finding : PopupKind.Error,
+            Kind = ok ? PopupKind.Good : PopupKind.Error,
             MainContent = string.Join("\n", log.Select(l => "- " + l)),
             ExpandedContent = warnings.Count == 0 ? string.Empty
                 : string.Join("\n", warnings.Take(30))
