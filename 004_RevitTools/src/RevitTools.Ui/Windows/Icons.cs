@@ -34,7 +34,7 @@ public static class Icons
         return image;
     }
 
-    // A frozen bitmap of the given pixel size, for the ribbon; 16px and below use the small art.
+    // A frozen bitmap of the given pixel size, for the ribbon; at 16px and below About uses the product's small glyph.
     public static BitmapSource Bitmap(IconKind kind, int size, IconTone tone)
     {
         double scale = size / 32.0;
