@@ -38,6 +38,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool IsReadOnly { get; }
         public int Locks { get; internal set; }
         public List<string> SentStrings { get; } = new List<string>();
+        internal Interop.AcadDocument AcadDocument { get; } = new Interop.AcadDocument();
         public DocumentLock LockDocument() => new DocumentLock(this);
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => SentStrings.Add(command);
     }
@@ -52,8 +53,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Core.Application.DocumentManager.Close(doc);
         }
 
-        // The ActiveX document, late bound: the stand-in hands the Document itself.
-        public static object GetAcadDocument(this Document doc) => doc;
+        public static object GetAcadDocument(this Document doc) => doc.AcadDocument;
     }
 
     public static class DocumentCollectionExtension
@@ -135,6 +135,15 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             new System.Windows.Interop.WindowInteropHelper(formToShow).Owner = owner;
             formToShow.Show();
         }
+    }
+}
+
+namespace Autodesk.AutoCAD.Interop
+{
+    // The ActiveX document the plug-in asks by late binding: whether the drawing has no unsaved changes.
+    public sealed class AcadDocument
+    {
+        public bool Saved { get; set; } = true;
     }
 }
 

@@ -401,15 +401,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void CopyLists() => _attributes = new List<ObjectId>();
     }
 
-    // A table's cells as plain text.
+    // A table's cells as plain text, row by row.
     [Serializable]
     public sealed class Table : Entity
     {
-        private string[,] _cells = new string[0, 0];
-        public void SetSize(int rows, int columns) { _cells = new string[rows, columns]; }
-        public RowCollection Rows => new RowCollection(_cells.GetLength(0));
-        public ColumnCollection Columns => new ColumnCollection(_cells.GetLength(1));
+        private string[][] _cells = new string[0][];
+        public void SetSize(int rows, int columns) { _cells = Enumerable.Range(0, rows).Select(r => new string[columns]).ToArray(); }
+        public RowCollection Rows => new RowCollection(_cells.Length);
+        public ColumnCollection Columns => new ColumnCollection(_cells.Length == 0 ? 0 : _cells[0].Length);
         public CellRange Cells => new CellRange(_cells);
+        internal override void CopyLists() => _cells = _cells.Select(r => (string[])r.Clone()).ToArray();
     }
 
     public sealed class RowCollection { internal RowCollection(int count) { Count = count; } public int Count { get; } }
@@ -417,16 +418,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class CellRange
     {
-        private readonly string[,] _cells;
-        internal CellRange(string[,] cells) { _cells = cells; }
+        private readonly string[][] _cells;
+        internal CellRange(string[][] cells) { _cells = cells; }
         public Cell this[int row, int column] => new Cell(_cells, row, column);
     }
 
     public sealed class Cell
     {
-        private readonly string[,] _cells; private readonly int _row, _column;
-        internal Cell(string[,] cells, int row, int column) { _cells = cells; _row = row; _column = column; }
-        public string TextString { get => _cells[_row, _column] ?? string.Empty; set => _cells[_row, _column] = value; }
+        private readonly string[][] _cells; private readonly int _row, _column;
+        internal Cell(string[][] cells, int row, int column) { _cells = cells; _row = row; _column = column; }
+        public string TextString { get => _cells[_row][_column] ?? string.Empty; set => _cells[_row][_column] = value; }
     }
 
     [Serializable]
