@@ -49,6 +49,100 @@ namespace ZalveRix.Ui.Windows
         private bool _showOnlyTicked;
         private List<string> _layerOrder;
 
+        public PlumbingIsoWindow(nint owner, IsoSetup setup, IReadOnlyList<string> layers, int mepPipes, string drawing,
+            SymbolChoice symbols, int insunits, string unitsCode)
+            : base(owner, "Plumbing Isometric", "Draws a riser diagram from the pipes on the ticked layers.", IconKind.PlumbingIso)
+        {
+            _draft = setup;
+            _layers = layers;
+            _mepPipes = mepPipes;
+            _currentDrawing = drawing;
+            _symbols = symbols;
+            UseOnePane();
+
+            var main = new StackPanel();
+            _units = new DrawingUnitsRow(insunits, unitsCode);
+            main.Children.Add(_units);
+
+            main.Children.Add(Step("1  Diagram"));
+            _waste = new RadioButton { Content = "Waste and vent", GroupName = "iso-kind", IsChecked = setup.Kind == DiagramKind.Waste };
+            _water = new RadioButton { Content = "Domestic water", GroupName = "iso-kind", IsChecked = setup.Kind == DiagramKind.Water };
+            _waste.Checked += OnWasteOrWater;
+            _water.Checked += OnWater;
+            main.Children.Add(Theme.Segmented(_waste, _water));
+
+            _layersStep = Step(string.Empty);
+            main.Children.Add(_layersStep);
+            var tools = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
+            var pickLayer = Theme.Button("Click a pipe...");
+            pickLayer.Click += OnPickLayer;
+            _onlyTicked = Theme.SmallButton("Show only ticked");
+            _onlyTicked.Click += OnShowOnlyTicked;
+            _layerFilter = new TextBox { Width = 180, MinHeight = 26 };
+            _layerFilter.TextChanged += OnLayerFilter;
+            pickLayer.Margin = _onlyTicked.Margin = new Thickness(0, 0, 8, 0);
+            tools.Children.Add(pickLayer);
+            tools.Children.Add(_onlyTicked);
+            tools.Children.Add(Placeholder.Wrap(_layerFilter, "Filter layers"));
+            main.Children.Add(tools);
+            _layerList = new StackPanel();
+            main.Children.Add(new Border { BorderBrush = Theme.Divider, BorderThickness = new Thickness(1), Background = Theme.Field, Child = Scrolling(_layerList), MaxHeight = 240 });
+            _layerCount = Theme.Hint(string.Empty);
+            main.Children.Add(_layerCount);
+
+            main.Children.Add(Step("3  Riser and plot scale"));
+            _riser = new TextBox { Width = 80, MinHeight = 26, Text = setup.RiserLengthFt.ToString(System.Globalization.CultureInfo.InvariantCulture) };
+            _riser.TextChanged += OnRiserChanged;
+            main.Children.Add(SideBySide(new TextBlock { Text = "Riser length (feet)", Margin = new Thickness(0, 0, 12, 0) }, _riser));
+            _scale = new ComboBox { Width = 160, ItemsSource = IsoLabels.Scales.Select(x => x.Name).ToList(), SelectedItem = IsoLabels.Scale(setup.PlotScale).Name, Margin = new Thickness(0, 8, 0, 0) };
+            main.Children.Add(SideBySide(new TextBlock { Text = "Plot scale", Margin = new Thickness(0, 8, 12, 0) }, _scale));
+
+            main.Children.Add(Step("4  Floors"));
+            _oneFloor = new RadioButton { Content = "This floor only", GroupName = "iso-floors", IsChecked = !setup.SeveralFloors };
+            _severalFloors = new RadioButton { Content = "Several floors", GroupName = "iso-floors", IsChecked = setup.SeveralFloors };
+            _oneFloor.Checked += OnOneFloor;
+            _severalFloors.Checked += OnSeveralFloors;
+            main.Children.Add(Theme.Segmented(_oneFloor, _severalFloors));
+            _floorsPart = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
+            _floorRows = new StackPanel();
+            _floorsPart.Children.Add(_floorRows);
+            var floorTools = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+            foreach (var (text, click) in new (string, RoutedEventHandler)[] { ("Add this floor", OnAddHere), ("Add from another drawing...", OnAddOther),
+                ("Move up", OnMoveUp), ("Move down", OnMoveDown), ("Take out", OnTakeOut) })
+            {
+                var b = Theme.SmallButton(text);
+                b.Margin = new Thickness(0, 0, 8, 0);
+                b.Click += click;
+                floorTools.Children.Add(b);
+            }
+            _floorsPart.Children.Add(floorTools);
+            _spacing = new TextBox { Width = 80, MinHeight = 26, Text = setup.FloorSpacingFt.ToString(System.Globalization.CultureInfo.InvariantCulture) };
+            _spacing.TextChanged += OnSpacing;
+            _floorsPart.Children.Add(SideBySide(new TextBlock { Text = "Floor to floor (feet)", Margin = new Thickness(0, 8, 12, 0) }, _spacing));
+            main.Children.Add(_floorsPart);
+
+            _symbolsPart = new StackPanel();
+            _symbolsPart.Children.Add(Step("5  Fixture symbols"));
+            _firmBlocks = new RadioButton { Content = "The firm's blocks", GroupName = "iso-symbols", IsChecked = symbols.FirmBlocks };
+            _trapOnly = new RadioButton { Content = "A trap at each fixture", GroupName = "iso-symbols", IsChecked = !symbols.FirmBlocks };
+            _firmBlocks.Checked += OnFirmBlocks;
+            _trapOnly.Checked += OnAutocadTrap;
+            _symbolsPart.Children.Add(Theme.Segmented(_firmBlocks, _trapOnly));
+            _symbolCard = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
+            _symbolsPart.Children.Add(_symbolCard);
+            main.Children.Add(_symbolsPart);
+            _waterSymbolsHint = Theme.Hint("A water diagram draws its valves and heaters with the tool's own symbols.");
+            main.Children.Add(_waterSymbolsHint);
+            SetMain(Scrolling(main));
+
+            AddButton("Cancel", OnCancel, isCancel: true);
+            AddButton("Update a diagram...", OnUpdateDiagram);
+            _go = AddButton("Select the area...", OnConfirm, isDefault: true);
+            FillLayers();
+            FillSymbols();
+            ShowFloors();
+        }
+
         public int FloorIndex { get; private set; }
 
         /// <summary>The drawing of the floor that was added from another drawing.</summary>

@@ -65,6 +65,72 @@ public sealed class BatchPageSetupWindow : SetwiseWindow
     // Set until the window has loaded and while the dropdown is being filled.
     private bool _loading = true;
 
+    public BatchPageSetupWindow(nint owner, IBatchPageSetupHost host, PageSetupJob job)
+        : base(owner, "Batch Page Setup", "Gives the layouts of several drawings one page setup at once. Every drawing is backed up first.", IconKind.BatchPageSetup)
+    {
+        _host = host;
+        _job = job;
+
+        var left = new StackPanel();
+        left.Children.Add(Theme.Section("Page setup to give"));
+        _setup = new ComboBox { ItemsSource = _choices, MinHeight = 28 };
+        _setup.SelectionChanged += SetupSelectionChanged;
+        left.Children.Add(_setup);
+        _fromFile = Theme.SmallButton("From another file...");
+        _fromFile.Margin = new Thickness(0, 8, 0, 0);
+        _fromFile.HorizontalAlignment = HorizontalAlignment.Left;
+        _fromFile.Click += FromFileClick;
+        left.Children.Add(_fromFile);
+        _facts = new Grid { Margin = new Thickness(0, 12, 0, 0) };
+        left.Children.Add(_facts);
+        _replaceHint = Theme.Hint(string.Empty);
+        left.Children.Add(_replaceHint);
+        _skip = new CheckBox { Content = "Skip the layouts that need attention", Margin = new Thickness(0, 16, 0, 0) };
+        _skip.Checked += SkipChecked;
+        _skip.Unchecked += SkipUnchecked;
+        left.Children.Add(_skip);
+        SetSettings(left);
+
+        var main = new DockPanel();
+        var tools = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+        Button Tool(string text, RoutedEventHandler click)
+        {
+            var b = Theme.SmallButton(text);
+            b.Margin = new Thickness(0, 0, 8, 0);
+            b.Click += click;
+            tools.Children.Add(b);
+            return b;
+        }
+        _add = Tool("Add drawings...", AddClick);
+        _remove = Tool("Take out", RemoveClick);
+        _tickAll = Tool("Tick all", TickAllClick);
+        _untickAll = Tool("Untick all", UntickAllClick);
+        _closeOpen = Tool("Close open drawings", CloseOpenClick);
+        DockPanel.SetDock(tools, Dock.Top);
+        main.Children.Add(tools);
+        _count = Theme.Hint(string.Empty);
+        DockPanel.SetDock(_count, Dock.Bottom);
+        main.Children.Add(_count);
+        var columns = new GridView();
+        columns.Columns.Add(new GridViewColumn { CellTemplate = TickCell(), Width = 32 });
+        columns.Columns.Add(new GridViewColumn { Header = "Layout", DisplayMemberBinding = new Binding("Layout"), Width = 140 });
+        columns.Columns.Add(new GridViewColumn { Header = "Now", DisplayMemberBinding = new Binding("Now"), Width = 150 });
+        columns.Columns.Add(new GridViewColumn { Header = "After", DisplayMemberBinding = new Binding("After"), Width = 150 });
+        columns.Columns.Add(new GridViewColumn { Header = "Status", CellTemplate = StatusCell(), Width = 260 });
+        var view = new CollectionViewSource { Source = _lines };
+        view.GroupDescriptions.Add(new PropertyGroupDescription("Drawing"));
+        _list = new ListView { ItemsSource = view.View, View = columns, SelectionMode = SelectionMode.Single };
+        _list.GroupStyle.Add(new GroupStyle { HeaderTemplate = GroupHeader() });
+        _list.SelectionChanged += ListSelectionChanged;
+        main.Children.Add(_list);
+        SetMain(main);
+
+        _undo = AddButton("Undo last run", UndoClick);
+        AddButton("Cancel", CancelClick, isCancel: true);
+        _apply = AddButton("Apply", ApplyClick, isDefault: true);
+        Loaded += WindowLoaded;
+    }
+
     /// <summary>What was chosen, or nothing when the dialog was left.</summary>
     public BatchPageSetupAction Action { get; private set; } = BatchPageSetupAction.None;
 
@@ -283,7 +349,7 @@ public sealed class BatchPageSetupWindow : SetwiseWindow
             ? "Takes the selected drawing out of the list. The drawing itself is not changed."
             : row is null ? "Click a layout of a drawing you added first." : "The drawing open now stays in the list. Untick its layouts to leave them as they are.";
         var open = _plan.Rows
-            .Where(r => r.Status == PageSetupStatus.NeedsClosing)
+            .Where(r => r.Status == PageSetupStatus.OpenInAutoCad)
             .Select(r => r.Path)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Count();
@@ -669,7 +735,7 @@ public sealed class BatchPageSetupWindow : SetwiseWindow
     private void CloseOpenClick(object sender, RoutedEventArgs e)
     {
         CloseOpen(_plan.Rows
-            .Where(r => r.Status == PageSetupStatus.NeedsClosing)
+            .Where(r => r.Status == PageSetupStatus.OpenInAutoCad)
             .Select(r => r.Path)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList());
@@ -735,8 +801,8 @@ public sealed class BatchPageSetupWindow : SetwiseWindow
             Status = row.StatusText;
             Ticked = row.Ticked;
             TickVisibility = row.Layout.Length > 0 ? Visibility.Visible : Visibility.Hidden;
-            CloseVisibility = row.Status == PageSetupStatus.NeedsClosing ? Visibility.Visible : Visibility.Collapsed;
-            StatusBrush = row.NeedsAttention ? Theme.Bad : row.Status == PageSetupStatus.WillChange ? Theme.Warning : row.Status == PageSetupStatus.Same ? Theme.Muted : Theme.Text;
+            CloseVisibility = row.Status == PageSetupStatus.OpenInAutoCad ? Visibility.Visible : Visibility.Collapsed;
+            StatusBrush = row.NeedsAttention ? Theme.Bad : row.Status == PageSetupStatus.WillChange ? Theme.Warning : row.Status == PageSetupStatus.AlreadySame ? Theme.Muted : Theme.Text;
         }
 
         public PageSetupRow Row { get; }

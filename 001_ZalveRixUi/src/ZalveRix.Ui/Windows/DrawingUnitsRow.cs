@@ -71,6 +71,6 @@ internal sealed class DrawingUnitsRow : DockPanel
     {
         var using_ = Units;
         _hint.Text = DrawingUnits.SetupHint(using_);
-        _hint.Foreground = using_.Source == UnitSource.Guessed ? Theme.Warning : Theme.Muted;
+        _hint.Foreground = using_.Source == UnitSource.NotSet ? Theme.Warning : Theme.Muted;
     }
 }

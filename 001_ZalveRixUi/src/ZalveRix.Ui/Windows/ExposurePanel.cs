@@ -25,6 +25,47 @@ namespace ZalveRix.Ui.Windows
         private bool _closingFromCommand;
         public void CloseFromCommand() { _closingFromCommand = true; Close(); }
 
+        public ExposurePanel(nint owner)
+        {
+            Title = SetwiseWindow.ProductName + ": Area and Exterior Exposure";
+            Theme.Apply(this);
+            ShowInTaskbar = false;
+            Width = 380;
+            SizeToContent = SizeToContent.Height;
+            NativeWindows.CentreOnOwner(this, owner);
+
+            StackPanel body = new StackPanel { Margin = new Thickness(16) };
+            body.Children.Add(Notice());
+            _unitsLine = Theme.Hint(string.Empty);
+            body.Children.Add(_unitsLine);
+            _latest = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
+            body.Children.Add(_latest);
+            body.Children.Add(Theme.Section("Earlier rooms"));
+            GridView columns = new GridView();
+            columns.Columns.Add(new GridViewColumn { Header = "Room", Width = 170, DisplayMemberBinding = new System.Windows.Data.Binding("Name") });
+            columns.Columns.Add(new GridViewColumn { Header = "SF", Width = 70, DisplayMemberBinding = new System.Windows.Data.Binding("Area") });
+            columns.Columns.Add(new GridViewColumn { Header = "Exposure", Width = 90, DisplayMemberBinding = new System.Windows.Data.Binding("Lf") });
+            _earlier = new ListView { View = columns, MaxHeight = 220 };
+            body.Children.Add(_earlier);
+
+            WrapPanel buttons = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
+            _log = Theme.SmallButton("Room log");
+            _log.Click += delegate { Ask(ExposurePanelAction.Log); };
+            Button setup = Theme.SmallButton("Setup...");
+            setup.Click += OnSetup;
+            Button copy = Theme.SmallButton("Copy");
+            copy.Click += OnCopy;
+            Button done = Theme.Button("Done", primary: true);
+            done.Click += OnClose;
+            foreach (Button b in new[] { _log, setup, copy, done }) { b.Margin = new Thickness(0, 0, 8, 0); buttons.Children.Add(b); }
+            body.Children.Add(buttons);
+            Content = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+
+            // Esc on the panel ends the tool, as closing it does.
+            KeyDown += (s, e) => { if (e.Key == System.Windows.Input.Key.Escape) OnCloseWindow(s, e); };
+            Closing += OnClosed;
+        }
+
         /// <summary>The caution that goes with the panel's numbers.</summary>
         internal static Border Notice()
         {
@@ -42,7 +83,7 @@ namespace ZalveRix.Ui.Windows
 			_units = units ?? throw new ArgumentNullException("units");
 
 			_unitsLine.Text = DrawingUnits.Line(_units) + ".";
-			_unitsLine.Foreground = _units.Source == UnitSource.Guessed ? Theme.Warning : Theme.Muted;
+			_unitsLine.Foreground = _units.Source == UnitSource.NotSet ? Theme.Warning : Theme.Muted;
 
 			_log.Content = "Room log (" + log.Entries.Count.ToString(CultureInfo.InvariantCulture) + ")";
             _latest.Children.Clear();
@@ -50,7 +91,7 @@ namespace ZalveRix.Ui.Windows
 			else
 			{
 				_latest.Children.Add(Latest(log.Entries[0]));
-				if (log.Entries[0].NameSource == RoomNameSource.Guessed && !string.IsNullOrEmpty(log.Entries[0].Suggestion)) _latest.Children.Add(SuggestionBox(log.Entries[0]));
+				if (log.Entries[0].NameSource == RoomNameSource.Suggested && !string.IsNullOrEmpty(log.Entries[0].Suggestion)) _latest.Children.Add(SuggestionBox(log.Entries[0]));
 			}
             _earlier.ItemsSource = log.Entries.Skip(1).Select(e => new { e.Name, Area = ExposureText.Area(e.AreaSf), Lf = ExposureText.ShortExposure(e.Lf) }).ToList();
         }
@@ -135,7 +176,7 @@ namespace ZalveRix.Ui.Windows
 
         private void Copy()
         {
-            try { Clipboard.SetText("Quick check only. Not a load calculation. Check every area and length before you rely on it." + Environment.NewLine + ExposureText.CopyTable(_roomLog, ExposureUnits.Feet)); }
+            try { Clipboard.SetText("Quick check only. Not a load calculation. Check every area and length before you rely on it." + Environment.NewLine + ExposureText.CopyTable(_roomLog, ExposureUnits.Lf)); }
             catch (System.Runtime.InteropServices.ExternalException e)
             {
                 ZalveRix.Ui.Diagnostics.Log.Warn("Area and Exterior Exposure copy: " + e.Message);
@@ -144,9 +185,9 @@ namespace ZalveRix.Ui.Windows
         }
 
         private void OnCopy(object s, RoutedEventArgs e) { Copy(); }
-        private void OnCloseWindow(object s, RoutedEventArgs e) { Ask(ExposurePanelAction.Closed); }
+        private void OnCloseWindow(object s, RoutedEventArgs e) { Ask(ExposurePanelAction.TurnOff); }
         private void OnSetup(object s, RoutedEventArgs e) { Ask(ExposurePanelAction.Setup); }
-        private void OnClose(object s, RoutedEventArgs e) { Ask(ExposurePanelAction.Cancel); }
-        private void OnClosed(object s, System.ComponentModel.CancelEventArgs e) { if (!_closingFromCommand) Ask(ExposurePanelAction.Closed); }
+        private void OnClose(object s, RoutedEventArgs e) { Ask(ExposurePanelAction.TurnOff); }
+        private void OnClosed(object s, System.ComponentModel.CancelEventArgs e) { if (!_closingFromCommand) Ask(ExposurePanelAction.TurnOff); }
     }
 }

@@ -36,6 +36,70 @@ namespace ZalveRix.Ui.Windows
         private readonly Border _outlineChip;
         private UnitsInUse Units { get { return DrawingUnits.Resolve(_insunits, _draft.Units); } }
 
+        public ExposureSetupWindow(nint owner, ExposureSetup draft, string fileName, IReadOnlyList<string> layers, int insunits, bool roomScheduleOnly)
+            : base(owner, roomScheduleOnly ? "Room Schedule setup" : "Area and Exterior Exposure setup",
+                  "Kept in " + fileName + ". Each button closes this window while you pick in the drawing.", IconKind.AreaExposure)
+        {
+            _draft = draft;
+            _layers = layers;
+            _insunits = insunits;
+            _roomScheduleOnly = roomScheduleOnly;
+            UseOnePane();
+            Height = SetupHeightMemory.Read() ?? SetupOpeningHeight;
+
+            StackPanel main = new StackPanel();
+            _units = new DrawingUnitsRow(insunits, draft.Units);
+            _units.Changed += OnUnitsPicked;
+            main.Children.Add(_units);
+            _height = new TextBox { Width = 90, MinHeight = 26, Text = draft.WallHeightFt.HasValue ? FeetInches.Format(draft.WallHeightFt.Value) : string.Empty };
+            _height.TextChanged += OnUnits;
+            _outlineState = new TextBlock { FontSize = 12 };
+            _outlineChip = new Border { CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), Padding = new Thickness(8, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center, Child = _outlineState };
+            if (!roomScheduleOnly)
+            {
+                main.Children.Add(Step("North"));
+                Button north = Theme.Button("Click the north arrow...");
+                north.Click += OnPickNorth;
+                main.Children.Add(Row(north, draft.NorthAngle.HasValue ? "Set" : "Not set"));
+                main.Children.Add(Step("Wall height (feet)"));
+                main.Children.Add(_height);
+                main.Children.Add(Step("Building outline"));
+                StackPanel outline = new StackPanel { Orientation = Orientation.Horizontal };
+                Button pick = Theme.Button("Pick a closed polyline...");
+                pick.Click += OnPickOutline;
+                Button corners = Theme.Button("Click the corners...");
+                corners.Click += OnClickOutline;
+                pick.Margin = corners.Margin = new Thickness(0, 0, 8, 0);
+                outline.Children.Add(pick);
+                outline.Children.Add(corners);
+                outline.Children.Add(_outlineChip);
+                main.Children.Add(outline);
+            }
+            main.Children.Add(Step("Wall layers"));
+            StackPanel tools = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
+            Button wall = Theme.Button("Click a wall...");
+            wall.Click += OnPickWall;
+            _onlyTicked = Theme.SmallButton("Show only ticked");
+            _onlyTicked.Click += OnShowTicked;
+            _layerFilter = new TextBox { Width = 180, MinHeight = 26 };
+            _layerFilter.TextChanged += OnFilter;
+            wall.Margin = _onlyTicked.Margin = new Thickness(0, 0, 8, 0);
+            tools.Children.Add(wall);
+            tools.Children.Add(_onlyTicked);
+            tools.Children.Add(Placeholder.Wrap(_layerFilter, "Filter layers"));
+            main.Children.Add(tools);
+            _layerList = new StackPanel();
+            main.Children.Add(new Border { BorderBrush = Theme.Divider, BorderThickness = new Thickness(1), Background = Theme.Field, Child = new ScrollViewer { Content = _layerList, MaxHeight = 280, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } });
+            _layerCount = Theme.Hint(string.Empty);
+            main.Children.Add(_layerCount);
+            SetMain(new ScrollViewer { Content = main, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+
+            AddButton("Cancel", OnCancel, isCancel: true);
+            _save = AddButton("Save", OnSave, isDefault: true);
+            Closing += OnClosing;
+            FillLayers();
+        }
+
         /// <summary>Shows what the drawing's units are being read as and checks the saved outline against them.</summary>
         private void ShowUnits()
         {

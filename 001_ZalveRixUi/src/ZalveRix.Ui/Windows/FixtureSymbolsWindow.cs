@@ -30,6 +30,42 @@ public sealed class FixtureSymbolsWindow : SetwiseWindow
     public string SavedPath { get; private set; }
     /// <summary>The set as it stands.</summary>
     public SymbolSet Set => _set;
+    public FixtureSymbolsWindow(nint owner, SymbolSet loaded, string pairsFile, Func<string, RiserTemplate> readTemplate)
+        : base(owner, "Fixture symbols", "Pair your firm's riser blocks with the fixture types once; the pairs are saved in one file.", IconKind.PlumbingIso)
+    {
+        _readTemplate = readTemplate;
+        _startPath = pairsFile ?? string.Empty;
+        _set = loaded ?? new SymbolSet();
+        _template = new RiserTemplate();
+        SavedPath = string.Empty;
+        UseOnePane();
+
+        var main = new StackPanel();
+        main.Children.Add(Step("1  Your firm's riser template drawing", top: false));
+        var pick = new DockPanel();
+        var browse = Theme.Button("Browse...");
+        browse.Click += OnBrowseClick;
+        DockPanel.SetDock(browse, Dock.Right);
+        pick.Children.Add(browse);
+        _templatePath = new TextBox { IsReadOnly = true, MinHeight = 26, VerticalContentAlignment = VerticalAlignment.Center };
+        pick.Children.Add(_templatePath);
+        main.Children.Add(pick);
+        _templateHint = Theme.Hint("Browse to the drawing that holds your firm's riser blocks.");
+        main.Children.Add(_templateHint);
+        main.Children.Add(Step("2  Pair each type with a block"));
+        _pairHint = Theme.Hint(string.Empty);
+        main.Children.Add(_pairHint);
+        _table = new Grid { Margin = new System.Windows.Thickness(0, 8, 0, 0) };
+        foreach (var width in new[] { 170d, 220d, 52d, 150d, 120d })
+            _table.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(width) });
+        main.Children.Add(_table);
+        SetMain(new ScrollViewer { Content = main, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+
+        AddButton("Cancel", OnCancelClick, isCancel: true);
+        _save = AddButton("Save...", OnSaveClick, isDefault: true);
+        if (_set.TemplatePath.Length > 0) Load(_set.TemplatePath, guess: false);
+        else Fill();
+    }
     private static TextBlock Step(string text, bool top = true)
     {
         var line = Theme.Section(text);

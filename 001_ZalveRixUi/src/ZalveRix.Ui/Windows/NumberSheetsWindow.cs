@@ -45,6 +45,97 @@ public sealed class NumberSheetsWindow : SetwiseWindow
 
     private const double StatusCellWidth = 268;
 
+    public NumberSheetsWindow(nint owner, INumberSheetsHost host, NumberSet set)
+        : base(owner, "Number Sheets", "Fills in the sheet number (X) and the total (Y) on every drawing of a set, in list order.", IconKind.NumberSheets)
+    {
+        _host = host;
+        Set = set;
+        _loading = true;
+        _states = new List<SheetFileState>();
+        _plan = NumberPlanner.Plan(set, _states);
+        Width = NumberSheetsLayout.OpeningWidth;
+
+        var left = new StackPanel();
+        left.Children.Add(Theme.Section("What to fill in"));
+        _both = new RadioButton { Content = "X and Y", GroupName = "ns-fill", IsChecked = !set.XOnly };
+        _xOnly = new RadioButton { Content = "X only", GroupName = "ns-fill", IsChecked = set.XOnly };
+        _both.Checked += BothChecked;
+        _xOnly.Checked += XOnlyChecked;
+        left.Children.Add(Theme.Segmented(_both, _xOnly));
+        _xOnlyHelp = Theme.Hint("X is the sheet number (3 of 3 OF 5), Y the total (5). X only leaves the totals as they are.");
+        left.Children.Add(_xOnlyHelp);
+        _separate = new RadioButton { Content = "Two texts: 3 and 5", GroupName = "ns-add", IsChecked = !set.Combined };
+        _combined = new RadioButton { Content = "One text: 3 OF 5", GroupName = "ns-add", IsChecked = set.Combined };
+        _separate.Checked += SeparateChecked;
+        _combined.Checked += CombinedChecked;
+        _asRow = Theme.Segmented(_separate, _combined);
+        _asRow.Margin = new Thickness(0, 8, 0, 0);
+        left.Children.Add(_asRow);
+        left.Children.Add(Theme.Section("Where the numbers go"));
+        _pickX = Theme.Button("Pick X...");
+        _pickX.Click += PickX;
+        _xState = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        left.Children.Add(PickRow(_pickX, _xState));
+        _pickY = Theme.Button("Pick Y...");
+        _pickY.Click += PickY;
+        _yState = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        _yPanel = new StackPanel();
+        _yPanel.Children.Add(PickRow(_pickY, _yState));
+        left.Children.Add(_yPanel);
+        left.Children.Add(Theme.Section("Numbers"));
+        _startAt = new TextBox { Width = 80, MinHeight = 26, Text = set.StartAt.ToString(CultureInfo.InvariantCulture) };
+        _startAt.TextChanged += StartAtChanged;
+        left.Children.Add(Theme.Label("Start at (X of the first sheet)"));
+        left.Children.Add(_startAt);
+        _total = new TextBox { Width = 80, MinHeight = 26, Text = set.Total > 0 ? set.Total.ToString(CultureInfo.InvariantCulture) : string.Empty };
+        _total.TextChanged += TotalChanged;
+        _totalBox = new StackPanel();
+        _totalBox.Children.Add(Theme.Label("Total (Y)"));
+        _totalBox.Children.Add(_total);
+        left.Children.Add(_totalBox);
+        _skip = new CheckBox { Content = "Skip the sheets that need attention", Margin = new Thickness(0, 16, 0, 0) };
+        _skip.Checked += SkipChecked;
+        _skip.Unchecked += SkipUnchecked;
+        left.Children.Add(_skip);
+        SetSettings(left);
+
+        var main = new DockPanel();
+        var tools = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+        Button Tool(string text, RoutedEventHandler click)
+        {
+            var b = Theme.SmallButton(text);
+            b.Margin = new Thickness(0, 0, 8, 0);
+            b.Click += click;
+            tools.Children.Add(b);
+            return b;
+        }
+        _add = Tool("Add drawings...", AddAnother);
+        _remove = Tool("Take out", RemoveClicked);
+        _up = Tool("Move up", MoveUp);
+        _down = Tool("Move down", MoveDown);
+        _closeOpen = Tool("Close open drawings", CloseOpenClicked);
+        DockPanel.SetDock(tools, Dock.Top);
+        main.Children.Add(tools);
+        _emptyList = Theme.Hint("No drawings yet. Click Add drawings... to list the sheets of the set in their order.");
+        DockPanel.SetDock(_emptyList, Dock.Bottom);
+        main.Children.Add(_emptyList);
+        _grid = new GridView();
+        _lines = new ObservableCollection<Line>();
+        _list = new ListView { ItemsSource = _lines, View = _grid, AllowDrop = true, SelectionMode = SelectionMode.Single };
+        _list.SelectionChanged += SelectionChanged;
+        _list.PreviewMouseMove += OnDragStart;
+        _list.Drop += OnDrop;
+        main.Children.Add(_list);
+        SetMain(main);
+
+        _removeNumbers = AddButton("Remove numbers...", RemoveNumbers);
+        _undo = AddButton("Undo last run", UndoLastClicked);
+        AddButton("Cancel", CancelClicked, isCancel: true);
+        _apply = AddButton("Apply", OnApply, isDefault: true);
+        SizeChanged += HeightChanged;
+        Loaded += OnLoaded;
+    }
+
     private void Refresh()
     {
         if (_loading) return;
@@ -136,7 +227,7 @@ public sealed class NumberSheetsWindow : SetwiseWindow
             : " Pick it again so new numbers know their look.");
     }
 
-    private static string Shorten(string text) => text.Length > 20 ? text[..20] + "..." : text;
+    private static string Shorten(string text) => text.Length > 20 ? text.Substring(0, 20) + "..." : text;
 
     private static FrameworkElement PickRow(Button button, TextBlock state)
     {
@@ -258,7 +349,7 @@ public sealed class NumberSheetsWindow : SetwiseWindow
             : "There is no run to undo yet. After you click Apply, Undo last run can put the drawings back.";
 
         // The drawings that are open in AutoCAD, taken from the rows just built.
-        int open = _plan.Rows.Count(r => r.Status == SheetStatus.ListedFileAlreadyOpen);
+        int open = _plan.Rows.Count(r => r.Status == SheetStatus.OpenInAutoCad);
         _closeOpen.IsEnabled = open > 0;
         _closeOpen.ToolTip = open > 0
             ? "Closes the drawings of the list that are open in AutoCAD, so they can be numbered."
@@ -549,7 +640,7 @@ public sealed class NumberSheetsWindow : SetwiseWindow
     private void TotalChanged(object s, TextChangedEventArgs e) => NumbersChanged();
     private void AddAnother(object s, RoutedEventArgs e) => AddDrawings();
     private void RemoveClicked(object s, RoutedEventArgs e) => RemoveSelected();
-    private void CloseOpenClicked(object s, RoutedEventArgs e) => CloseOpen(_plan.Rows.Where(r => r.Status == SheetStatus.ListedFileAlreadyOpen).Select(r => r.Path).ToList());
+    private void CloseOpenClicked(object s, RoutedEventArgs e) => CloseOpen(_plan.Rows.Where(r => r.Status == SheetStatus.OpenInAutoCad).Select(r => r.Path).ToList());
     private void MoveUp(object s, RoutedEventArgs e) => Move(-1);
     private void MoveDown(object s, RoutedEventArgs e) => Move(1);
     private void PickX(object s, RoutedEventArgs e) => ChooseAndPick(NumberSheetsAction.PickX);
@@ -579,7 +670,7 @@ public sealed class NumberSheetsWindow : SetwiseWindow
             YNow = numberThere;
             YAfter = picksDone && !xOnly ? row.YAfter.ToString() : string.Empty;
             Status = picksDone ? row.StatusText : waiting;
-            CloseVisibility = row.Status == SheetStatus.ListedFileAlreadyOpen ? Visibility.Visible : Visibility.Collapsed;
+            CloseVisibility = row.Status == SheetStatus.OpenInAutoCad ? Visibility.Visible : Visibility.Collapsed;
         }
 
         public Visibility CloseVisibility { get; }

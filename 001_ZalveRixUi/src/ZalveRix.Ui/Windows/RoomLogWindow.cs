@@ -25,11 +25,12 @@ public sealed class RoomLogWindow : SetwiseWindow
     /// <summary>Whether a room was renamed or taken out, so the drawing can be saved again.</summary>
     public bool Changed { get; private set; }
 
-    public RoomLogWindow(RoomLog log, IRoomHighlighter? highlighter = null)
+    public RoomLogWindow(nint owner, RoomLog log, IRoomHighlighter? highlighter, string drawingName)
+        : base(owner, "Room log", "The rooms you clicked, with their areas and exterior exposure.", IconKind.AreaExposure)
     {
         _log = log;
         _highlighter = highlighter;
-        _drawingName = string.IsNullOrWhiteSpace(log.DrawingName) ? "untitled" : log.DrawingName;
+        _drawingName = string.IsNullOrWhiteSpace(drawingName) ? "untitled" : drawingName;
 
         Title = $"Setwise: Room log, {_drawingName}";
         Width = 920;
@@ -99,12 +100,13 @@ public sealed class RoomLogWindow : SetwiseWindow
 
         var body = new System.Windows.Controls.Border { Child = root };
         DockPanel.SetDock(body, Dock.Top);
-        ((DockPanel)Content).Children.Insert(1, body);
+        UseOnePane();
+        SetMain(body);
         Closed += OnWindowClosed;
     }
 
-    private ExposureUnits Units => _sf.IsChecked == true ? ExposureUnits.SquareFeet
-        : _both.IsChecked == true ? ExposureUnits.Both : ExposureUnits.LinearFeet;
+    private ExposureUnits Units => _sf.IsChecked == true ? ExposureUnits.Sf
+        : _both.IsChecked == true ? ExposureUnits.Both : ExposureUnits.Lf;
 
     private void Fill()
     {
@@ -142,7 +144,7 @@ public sealed class RoomLogWindow : SetwiseWindow
 
         Selected();
         SetStatus(
-            $"Exposure in {(units == ExposureUnits.LinearFeet ? "linear feet" : units == ExposureUnits.SquareFeet ? "square feet" : "linear and square feet")}. SF = LF x wall height.",
+            $"Exposure in {(units == ExposureUnits.Lf ? "linear feet" : units == ExposureUnits.Sf ? "square feet" : "linear and square feet")}. SF = LF x wall height.",
             null);
     }
 
@@ -174,11 +176,11 @@ public sealed class RoomLogWindow : SetwiseWindow
         {
             Entry = entry;
             Cells = cells.Select(ExposureText.Show).ToArray();
-            if (entry?.NameSource == RoomNameSource.LabelNotFound)
+            if (entry?.NameSource == RoomNameSource.Numbered)
             {
                 Cells[0] += "  (no tag found)";
             }
-            else if (entry?.NameSource == RoomNameSource.LabelOutside)
+            else if (entry?.NameSource == RoomNameSource.Suggested)
             {
                 Cells[0] += $"  (tag outside: {entry.Suggestion})";
             }

@@ -11,6 +11,7 @@ namespace ZalveRix.Core.RoomExposure
         TurnOff,
         UseSuggestion,
         Rename,
+        Copy,
     }
 
     /// <summary>Which unit the exposure list shows.</summary>

@@ -52,9 +52,9 @@ namespace ZalveRix.AutoCad.RoomSchedule
                     ? draft.Rooms[window.RoomIndex] : null;
                 switch (window.Action)
                 {
-                    case ScheduleAction.None:
+                    case ScheduleAction.Cancel:
                         return;
-                    case ScheduleAction.Setup:
+                    case ScheduleAction.OpenSetup:
                         ExposureCommand.RunSetup(context, setup, insunits, true);
                         setup = ExposureStore.ReadSetup(db);
                         read = DrawingUnits.Resolve(insunits, setup.Units);
@@ -72,13 +72,13 @@ namespace ZalveRix.AutoCad.RoomSchedule
                     case ScheduleAction.SelectFloor:
                         SelectFloor(context, draft, setup);
                         break;
-                    case ScheduleAction.Zoom:
+                    case ScheduleAction.ZoomTo:
                         if (room != null)
                         {
                             Zoom(context, room, draft.UnitsPerFoot);
                         }
                         break;
-                    case ScheduleAction.Split:
+                    case ScheduleAction.SplitLine:
                         if (room != null)
                         {
                             Split(context, draft, setup, room);
@@ -90,17 +90,17 @@ namespace ZalveRix.AutoCad.RoomSchedule
                             ClickCorners(context, draft, setup, room);
                         }
                         break;
-                    case ScheduleAction.Keep:
+                    case ScheduleAction.Refind:
                         // Keeping the suggestions finds every floor again with the decisions as they stand.
                         for (var i = 0; i < draft.Floors.Count; i++)
                         {
                             Refind(context, draft, setup, i);
                         }
                         break;
-                    case ScheduleAction.Update:
+                    case ScheduleAction.UpdateSchedule:
                         Update(context);
                         return;
-                    case ScheduleAction.Place:
+                    case ScheduleAction.PlaceTable:
                         if (Place(context, draft, setup))
                         {
                             return;
@@ -358,7 +358,7 @@ namespace ZalveRix.AutoCad.RoomSchedule
                         {
                             return false;
                         }
-                        if (report.Action == ScheduleReportAction.View)
+                        if (report.Action == ScheduleReportAction.ZoomTo)
                         {
                             double height = Zoom(context, room, draft.UnitsPerFoot);
                             marker.Show(room.Outline != null && room.Outline.Count > 0 ? ExposureGeometry.Centroid(room.Outline) : room.At, height);

@@ -87,8 +87,8 @@ namespace ZalveRix.AutoCad.AreaExposure
                             ExposurePanelAction action = pending;
                             pending = ExposurePanelAction.None;
                             Log.Info("Area and Exterior Exposure prompt: panel button " + action);
-                            if (action == ExposurePanelAction.Region) return;
-                            if (action == ExposurePanelAction.Apply && log.Entries.Count > 0)
+                            if (action == ExposurePanelAction.TurnOff) return;
+                            if (action == ExposurePanelAction.UseSuggestion && log.Entries.Count > 0)
                             {
                                 RoomLog.UseSuggestion(log.Entries[0]);
                                 Save(context, log, panel, setup, units);
@@ -224,22 +224,22 @@ namespace ZalveRix.AutoCad.AreaExposure
                         ExposureStore.WriteSetup(context.Document, draft);
                         context.Say("Setup kept in this drawing. Save the drawing to keep it.");
                         return true;
-                    case ExposureSetupAction.AddNorth:
+                    case ExposureSetupAction.PickNorth:
                         double? north = North(context);
                         if (north == null) continue;
                         draft.NorthAngle = north;
                         continue;
-                    case ExposureSetupAction.AddOutline:
+                    case ExposureSetupAction.PickOutline:
                         List<Vec> traced = PickOutline(context);
                         if (traced == null) continue;
                         draft.Outline = traced;
                         continue;
-                    case ExposureSetupAction.AddOutlineCorners:
+                    case ExposureSetupAction.ClickOutline:
                         List<Vec> drawn = Corners(context, null, outline: true);
                         if (drawn == null) continue;
                         draft.Outline = drawn;
                         continue;
-                    case ExposureSetupAction.AddWallLayer:
+                    case ExposureSetupAction.PickWallLayer:
                         string layer = PickWallLayer(context);
                         if (layer != null)
                         {

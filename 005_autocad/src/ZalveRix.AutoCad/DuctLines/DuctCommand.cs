@@ -150,14 +150,14 @@ namespace ZalveRix.AutoCad.DuctLines
                 var win = new DuctRisesWindow(context.Owner, rises, showRise, plan.Crossings.Count);
                 DuctApp.ShowModalWindow(context.Owner, win);
                 if (win.Action == DuctRisesAction.Cancel || pass > 200) return false;
-                if (win.Action == DuctRisesAction.Zoom)
+                if (win.Action == DuctRisesAction.ZoomTo)
                 {
                     showRise = win.ZoomIndex;
                     if (showRise >= 0 && showRise < rises.Count)
                         ZoomTo(context.Editor, rises[showRise].At, 15 * upf);
                     continue;
                 }
-                if (win.Action == DuctRisesAction.AddRiseDrop)
+                if (win.Action == DuctRisesAction.ClickSpot)
                 {
                     ClickRisesDrops(context.Editor, input, plan, rises);
                     showRise = -1;

@@ -58,14 +58,14 @@ namespace ZalveRix.AutoCad.Commands
                         .ShowModalWindow(context.Owner, window, false);
                     if (window.Action == NumberSheetsAction.Cancel)
                         return;
-                    if (window.Action == NumberSheetsAction.Close)
+                    if (window.Action == NumberSheetsAction.CloseDrawings)
                     {
                         context = CloseDrawings(context, window.ClosePaths);
                         continue;
                     }
                     var sample = window.SampleFile ?? string.Empty;
                     var refusal = SamplePickFlow.Start(
-                        context, set, sample, window.Action == NumberSheetsAction.PickAgain);
+                        context, set, sample, window.Action == NumberSheetsAction.PickY);
                     if (refusal == null)
                     {
                         handed = true;

@@ -29,7 +29,7 @@ namespace ZalveRix.AutoCad.Commands
                 var window = new BatchPageSetupWindow(context.Owner, host, job);
                 Autodesk.AutoCAD.ApplicationServices.Core.Application
                     .ShowModalWindow(context.Owner, window, false);
-                if (window.Action != BatchPageSetupAction.Close) break;
+                if (window.Action != BatchPageSetupAction.CloseDrawings) break;
                 CloseDrawings(context, window.ClosePaths);
             }
         }

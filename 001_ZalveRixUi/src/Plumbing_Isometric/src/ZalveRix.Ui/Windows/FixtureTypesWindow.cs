@@ -204,7 +204,7 @@ namespace ZalveRix.Ui.Windows
                     zoom.Click += (s, e) =>
                     {
                         ZoomTag = tag;
-                        Close(TagTypeAction.ZoomTo);
+                        Close(TagTypeAction.ZoomToTag);
                     };
                     Place(zoom, line, 4);
                 }

@@ -65,7 +65,7 @@ public static class IsoCommand
                 case IsoAction.Cancel:
                     return;
 
-                case IsoAction.Symbols:
+                case IsoAction.SetUpSymbols:
                     IsoSymbolsFlow.SetUp(context, window.Symbols);
                     break;
 
@@ -93,15 +93,15 @@ public static class IsoCommand
                     SharedFloors.Remember(setup);
                     break;
 
-                case IsoAction.OpenOtherDrawing:
+                case IsoAction.AddFloorOther:
                     OpenOther(context, window.OtherDrawingPath);
                     return;
 
-                case IsoAction.DrawUpdate:
+                case IsoAction.UpdateDiagram:
                     Update(context);
                     return;
 
-                case IsoAction.DrawFloors:
+                case IsoAction.Build:
                     if (DrawFloors(context, setup, setup.Floors.ToList(), units)) { return; }
                     break;
 
@@ -266,15 +266,15 @@ public static class IsoCommand
             report =>
             {
                 Vec? at = null;
-                if (report.Action == IsoReportAction.PickUnlabeled && diagram.Unlabeled.Count > 0)
+                if (report.Action == IsoReportAction.ZoomToPipe && diagram.Unlabeled.Count > 0)
                 {
                     at = (diagram.Unlabeled.FirstOrDefault(u => u.Tagged) ?? diagram.Unlabeled[0]).DiagramAt;
                 }
-                else if (report.Action == IsoReportAction.PickNoTag && diagram.Untagged.Count + diagram.GuessedTags.Count > 0)
+                else if (report.Action == IsoReportAction.ZoomToFixture && diagram.Untagged.Count + diagram.GuessedTags.Count > 0)
                 {
                     at = (diagram.Untagged.Count > 0 ? diagram.Untagged[0] : diagram.GuessedTags[0]).DiagramAt;
                 }
-                else if (report.Action == IsoReportAction.PickGuessedTag)
+                else if (report.Action == IsoReportAction.ZoomToSymbol)
                 {
                     at = report.ZoomAt;
                 }
