@@ -15,7 +15,8 @@ public sealed class RoomScheduleUpdateWindow : SetwiseWindow
 {
     public bool Confirmed { get; private set; }
 
-    public RoomScheduleUpdateWindow(ScheduleDiff diff, string missing, bool jumpToNext)
+    public RoomScheduleUpdateWindow(nint owner, ScheduleSource source, ScheduleDiff diff, bool metric)
+        : base(owner, "Update the room schedule", "Areas in " + (metric ? "m2" : "SF") + ". Nothing changes until you click Write new.", IconKind.RoomSchedule)
     {
         Title = "ZalveRix - Update the room schedule";
         Width = 560;
@@ -26,7 +27,7 @@ public sealed class RoomScheduleUpdateWindow : SetwiseWindow
         MaxHeight = SystemParameters.PrimaryScreenHeight - 60;
         ResizeMode = ResizeMode.CanResizeWithGrip;
         AutomationProperties.SetName(this, Title);
-        Background = Theme.Window;
+        Background = Theme.Background;
 
         FrameworkElement groupSetup = new StackPanel
         {
@@ -35,25 +36,21 @@ public sealed class RoomScheduleUpdateWindow : SetwiseWindow
                 Theme.Section("Where the new tables go"),
                 new TextBlock
                 {
-                    Text = "" +
-                           "Off keeps the new tables stacked at the edge. " +
-                           (jumpToNext
-                               ? "On spreads them across the drawing, this time from the left."
-                               : "On spreads each floor under its own table on the old one's left."),
+                    Text = ScheduleText.UpdateNote,
                     Foreground = Theme.Muted, TextWrapping = TextWrapping.Wrap
                 }
             }
         };
-        if (diff.Setup) groupSetup = SetupCue.AtFirstRun(groupSetup);
+        if (source.Drawn.Length == 0) groupSetup = SetupCue.AtFirstRun(groupSetup);
 
         FrameworkElement schedulePanel = new StackPanel
         {
             Children =
             {
-                Theme.Section(diff.Heading),
+                Theme.Section(ScheduleText.UpdateIntro(source.Drawn, string.Join(", ", source.Levels))),
                 new TextBlock
                 {
-                    Text = diff.Setup
+                    Text = source.Drawn.Length == 0
                         ? "This schedule has no name of its own yet, so writing it gives it one: that is what " +
                           "file building remembers, and what finds it again on a drawing this one is opened on."
                         : "The old table is not touched until the drawing is saved both ways.",
@@ -73,7 +70,7 @@ public sealed class RoomScheduleUpdateWindow : SetwiseWindow
             {
                 continue;
             }
-            body.Children.Add(Theme.SubSection(diff.HeadingFor(k)));
+            body.Children.Add(Theme.Label(diff.HeadingFor(k)));
 
             foreach (var item in items.Take(shown))
             {
@@ -110,9 +107,9 @@ public sealed class RoomScheduleUpdateWindow : SetwiseWindow
             Margin = new Thickness(0, 0, 0, 8)
         };
 
-        var yes = Theme.MainButton("Write new");
+        var yes = Theme.Button("Write new", primary: true);
         yes.Click += (s, e) => { Confirmed = true; DialogResult = true; };
-        var no = Theme.SecondaryButton("Cancel");
+        var no = Theme.Button("Cancel");
         no.Click += (s, e) => { Confirmed = false; DialogResult = false; };
 
         var content = new StackPanel { Margin = new Thickness(16, 8, 16, 16) };
@@ -121,6 +118,9 @@ public sealed class RoomScheduleUpdateWindow : SetwiseWindow
             section.Margin = new Thickness(0, 16, 0, 8);
             content.Children.Add(section);
         }
-        Compose(TopBar(), SetwiseWindow.Row(no, yes), content);
+        UseOnePane();
+        var buttons = new WrapPanel { Children = { no, yes } };
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        SetMain(new DockPanel { Children = { buttons, content } });
     }
 }

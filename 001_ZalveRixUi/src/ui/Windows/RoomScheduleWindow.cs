@@ -61,7 +61,8 @@ public sealed class RoomScheduleWindow : SetwiseWindow
         return box;
     }
 
-    public RoomScheduleWindow(ScheduleDraft draft, bool wallLayers, string drawingName)
+    public RoomScheduleWindow(nint owner, ScheduleDraft draft, bool wallLayers, string drawingName)
+        : base(owner, ScheduleText.Title, ScheduleText.Subtitle, IconKind.RoomSchedule)
     {
         _draft = draft;
         _wallLayers = wallLayers;
@@ -75,12 +76,12 @@ public sealed class RoomScheduleWindow : SetwiseWindow
         MaxHeight = System.Windows.SystemParameters.PrimaryScreenHeight - 60;
         ResizeMode = ResizeMode.CanResizeWithGrip;
         AutomationProperties.SetName(this, Title);
-        Background = Theme.Window;
+        Background = Theme.Background;
 
         // ----- Step 1: the floor ---------------------------------------------
 
         _floorRows = new StackPanel();
-        _select = Theme.MainButton("Select the floor...");
+        _select = Theme.Button("Select the floor...", primary: true);
         _select.Click += (s, e) => Close(ScheduleAction.SelectFloor);
         AutomationProperties.SetName(_select, "In step 1, Select the floor, starts picking in the drawing");
         FrameworkElement floorBody = new StackPanel { Children =
@@ -88,7 +89,7 @@ public sealed class RoomScheduleWindow : SetwiseWindow
             new TextBlock { Text = "Select the rooms' tags, not their outlines.", Foreground = Theme.Muted,
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) },
             Box(_floorRows, 130),
-            SetwiseWindow.Row(_select, new TextBlock { Text = "Optional", Foreground = Theme.Muted, VerticalAlignment = VerticalAlignment.Center })
+            new WrapPanel { Children = { _select, new TextBlock { Text = "Optional", Foreground = Theme.Muted, VerticalAlignment = VerticalAlignment.Center } } }
         } };
         if (_draft.Setup) floorBody = SetupCue.AtFirstRun(floorBody);
 
@@ -108,7 +109,7 @@ public sealed class RoomScheduleWindow : SetwiseWindow
         _untaggedBox = Box(new StackPanel { Children = { _untaggedHint, _untaggedRows } },
             System.Windows.SystemParameters.PrimaryScreenHeight * 0.42);
 
-        _place = Theme.MainButton("Create schedule");
+        _place = Theme.Button("Create schedule", primary: true);
         _place.Click += (s, e) => Place();
         AutomationProperties.SetName(_place, "Place the ticked rooms as a table in the drawing");
 
@@ -120,7 +121,7 @@ public sealed class RoomScheduleWindow : SetwiseWindow
         settings.Click += (s, e) => Close(ScheduleAction.OpenSetup);
         var update = Theme.SmallButton("Update schedule");
         update.Click += (s, e) => Close(ScheduleAction.UpdateSchedule);
-        var quick = SetwiseWindow.Row(settings, update, _excel);
+        var quick = new WrapPanel { Children = { settings, update, _excel } };
         quick.Margin = new Thickness(0, 12, 0, 0);
 
         var content = new StackPanel { Margin = new Thickness(16, 8, 16, 16) };
@@ -135,8 +136,8 @@ public sealed class RoomScheduleWindow : SetwiseWindow
 
         // ----- Footer: where it goes, and the only two buttons that leave ----
 
-        var scales = new List<string> { IsoLabels.Automatic };
-        foreach (var named in IsoLabels.MetricDrawing ? IsoLabels.Metric : IsoLabels.Imperial)
+        var scales = new List<string>();
+        foreach (var named in IsoLabels.Scales)
         {
             scales.Add(named.Name);
         }
@@ -160,7 +161,7 @@ public sealed class RoomScheduleWindow : SetwiseWindow
             Foreground = Theme.Muted, TextWrapping = TextWrapping.Wrap
         }, _scale } };
 
-        var cancel = Theme.SecondaryButton("Cancel");
+        var cancel = Theme.Button("Cancel");
         cancel.Click += (s, e) => Close(ScheduleAction.Cancel);
 
         var buttons = new StackPanel
@@ -168,13 +169,15 @@ public sealed class RoomScheduleWindow : SetwiseWindow
             Children =
             {
                 scaleRow,
-                SetwiseWindow.Row(
+                new WrapPanel { Children = {
                     cancel,
-                    _place)
+                    _place } }
             }
         };
 
-        Compose(TopBar(), buttons, content);
+        UseOnePane();
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        SetMain(new DockPanel { Children = { buttons, new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } } });
         Fill();
     }
 
@@ -212,7 +215,7 @@ public sealed class RoomScheduleWindow : SetwiseWindow
         _untaggedRows.Children.Clear();
         var untagged = _draft.Rooms
             .Select((r, i) => (r, i))
-            .Where(x => x.r.Status == RoomStatus.NoTag)
+            .Where(x => x.r.Status == RoomStatus.Untagged)
             .ToList();
         foreach (var (r, i) in untagged)
         {
@@ -331,16 +334,16 @@ public sealed class RoomScheduleWindow : SetwiseWindow
 
         var status = (r.Status) switch
         {
-            RoomStatus.Simple => Theme.Good,
-            RoomStatus.DoorGapsFilled => Theme.Good,
+            RoomStatus.FromSpace => Theme.Good,
+            RoomStatus.FromWalls => Theme.Good,
             RoomStatus.Joined => Theme.Good,
-            RoomStatus.SplitApart => Theme.Good,
-            RoomStatus.Cluster => Theme.Good,
-            RoomStatus.ClosedDoorGap => r.Accepted ? Theme.Good : Theme.Warning,
-            RoomStatus.DoorGap => Theme.Bad,
+            RoomStatus.Split => Theme.Good,
+            RoomStatus.Clicked => Theme.Good,
+            RoomStatus.GapToAccept => r.Accepted ? Theme.Good : Theme.Warning,
+            RoomStatus.NotClosed => Theme.Bad,
             _ => Theme.Warning
         };
-        Place(Theme.Chip(r.Status == RoomStatus.ClosedDoorGap && r.Accepted ? "Door gap accepted" : ScheduleText.StatusWords(r.Status), status), 5);
+        Place(Theme.Chip(r.Status == RoomStatus.GapToAccept && r.Accepted ? "Door gap accepted" : ScheduleText.StatusWords(r.Status), status), 5);
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal };
         void Action(string text, RoutedEventHandler click)
@@ -351,16 +354,16 @@ public sealed class RoomScheduleWindow : SetwiseWindow
             actions.Children.Add(button);
         }
         Action("Zoom to", (s, e) => Close(ScheduleAction.ZoomTo, index));
-        if (r.Status == RoomStatus.SharedSpace)
+        if (r.Status == RoomStatus.Shared)
         {
             Action("Decide", (s, e) => Decide(index));
         }
-        if (r.Status == RoomStatus.Joined || r.Status == RoomStatus.SplitApart)
+        if (r.Status == RoomStatus.Joined || r.Status == RoomStatus.Split)
         {
             // Undo is never a third dialog: one match, one decision, back.
             Action("Change", (s, e) => Undecide(r));
         }
-        if (r.Status == RoomStatus.ClosedDoorGap && !r.Accepted)
+        if (r.Status == RoomStatus.GapToAccept && !r.Accepted)
         {
             Action("Accept", (s, e) =>
             {
@@ -369,7 +372,7 @@ public sealed class RoomScheduleWindow : SetwiseWindow
                 Fill();
             });
         }
-        if (r.Status == RoomStatus.DoorGap)
+        if (r.Status == RoomStatus.NotClosed)
         {
             Action("Click corners...", (s, e) => Close(ScheduleAction.ClickCorners, index));
         }
@@ -470,7 +473,7 @@ public sealed class RoomScheduleWindow : SetwiseWindow
             return;
         }
 
-        int undecided = _draft.Rooms.Count(r => r.Ticked && r.Status == RoomStatus.SharedSpace);
+        int undecided = _draft.Rooms.Count(r => r.Ticked && r.Status == RoomStatus.Shared);
         if (undecided > 0)
         {
             SetStatus(ScheduleText.UndecidedShared(undecided), Theme.Warning);
@@ -478,7 +481,7 @@ public sealed class RoomScheduleWindow : SetwiseWindow
         }
 
         // Ticked door gaps nobody has checked yet.
-        var unaccepted = _draft.Rooms.Where(r => r.Ticked && r.Status == RoomStatus.ClosedDoorGap && !r.Accepted).ToList();
+        var unaccepted = _draft.Rooms.Where(r => r.Ticked && r.Status == RoomStatus.GapToAccept && !r.Accepted).ToList();
         if (unaccepted.Count > 0)
         {
             var ask = new PopupMessage(PopupKind.Question, "Door gaps not checked",

@@ -53,6 +53,17 @@ namespace ZalveRix.Core.RoomSchedule
         public bool Nothing => Changes.Count == 0;
         public IEnumerable<ScheduleChange> Of(ChangeKind kind) => Changes.Where(c => c.Kind == kind);
 
+        /// <summary>The heading over the changes of one kind.</summary>
+        public string HeadingFor(ChangeKind kind) =>
+            kind == ChangeKind.AreaChanged ? "Area changed" : kind == ChangeKind.Renamed ? "Renamed" : kind == ChangeKind.Added ? "New" : "Gone";
+
+        /// <summary>One change: the room, then what it was and what it is now.</summary>
+        public string LineFor(ScheduleChange c) =>
+            (c.Level + " " + c.Number + " " + c.Name).Trim() + ": " + (c.Was.Length > 0 ? c.Was : "-") + " -> " + (c.Now.Length > 0 ? c.Now : "-");
+
+        /// <summary>Said when nothing changed.</summary>
+        public string EmptyLine => "Nothing changed since the table was drawn: " + Same + (Same == 1 ? " room is" : " rooms are") + " the same.";
+
         public static ScheduleDiff Compare(ScheduleSnapshot old, ScheduleSnapshot now)
         {
             if (old == null) { throw new ArgumentNullException(nameof(old)); }

@@ -104,4 +104,7 @@ public sealed class ScheduleDraft
 
     public int Ticked => Rooms.Count(r => r.Ticked && r.Status != RoomStatus.Shared);
     public int NeedDecision => Rooms.Count(r => r.NeedsDecision);
+
+    /// <summary>At the first run: no floor selected yet, so the window cues where to start.</summary>
+    public bool Setup => Floors.Count == 0;
 }
