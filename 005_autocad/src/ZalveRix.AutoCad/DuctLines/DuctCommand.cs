@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Geometry;
 using ZalveRix.AutoCad.AreaExposure;
 using ZalveRix.AutoCad.Commands;
-using ZalveRix.AutoCad.OpeningAnnotation;
 using ZalveRix.AutoCad.PlumbingIso;
 using ZalveRix.AutoCad.Ribbon;
 using ZalveRix.Core;
@@ -19,7 +18,6 @@ using ZalveRix.Core.DuctLines;
 using ZalveRix.Core.PlumbingIso;
 using ZalveRix.Core.RoomExposure;
 using DuctApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using ZalveRix.Core.OpeningAnnotation;
 using ZalveRix.Ui.Diagnostics;
 using ZalveRix.Ui.Windows;
 
