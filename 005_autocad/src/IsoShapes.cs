@@ -305,12 +305,12 @@ namespace ZalveRix.AutoCad.PlumbingIso
                         var role = Core.PlumbingIso.IsoReading.RoleOf(name, layer, raw,
                             haveExtents ? hi.X - lo.X : -1, haveExtents ? hi.Y - lo.Y : -1,
                             _input.UnitsPerFoot, def.IsFromExternalReference);
-                        if (textsOnly && role != Core.PlumbingIso.BlockRole.Hardware &&
-                            role != Core.PlumbingIso.BlockRole.None && role != Core.PlumbingIso.BlockRole.TagGroup)
+                        if (textsOnly && role != Core.PlumbingIso.BlockRole.Part &&
+                            role != Core.PlumbingIso.BlockRole.Contents && role != Core.PlumbingIso.BlockRole.Tag)
                             return;
                         switch (role)
                         {
-                            case Core.PlumbingIso.BlockRole.Ignore:
+                            case Core.PlumbingIso.BlockRole.Callout:
                                 break;
                             case Core.PlumbingIso.BlockRole.Keynote:
                                 // A keynote marker is not a fixture; only its number matters.
@@ -324,11 +324,11 @@ namespace ZalveRix.AutoCad.PlumbingIso
                                 // A cleanout is labelled by its raw tag attribute, not the fixture tag.
                                 AddFixture(block, name, raw, lo, hi, m, _input.Cleanouts, layer);
                                 break;
-                            case Core.PlumbingIso.BlockRole.TagGroup:
+                            case Core.PlumbingIso.BlockRole.Tag:
                                 AddTagAttributes(tr, block, lo, hi, layer, null);
                                 if (depth < MaxDepth) Walk(tr, def, m * block.BlockTransform, depth + 1, layer, textsOnly: true);
                                 break;
-                            case Core.PlumbingIso.BlockRole.Hardware:
+                            case Core.PlumbingIso.BlockRole.Part:
                                 // On a picked layer the block marks a zone of its system and is kept as
                                 // a part; otherwise its attributes are read as a tag.
                                 if (!textsOnly && SystemOf(layer) is var hwSystem && hwSystem != null &&

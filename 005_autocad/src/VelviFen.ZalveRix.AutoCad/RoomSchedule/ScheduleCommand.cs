@@ -168,7 +168,7 @@ namespace ZalveRix.AutoCad.RoomSchedule
 
         private static IReadOnlyList<string> WallLayersOf(ExposureSetup setup)
         {
-            return setup.WallLayers ?? Array.Empty<string>();
+            return (IReadOnlyList<string>)setup.WallLayers ?? Array.Empty<string>();
         }
 
         // Picks a rectangle around a whole level, names the level from the texts nearby and finds every room in it.

@@ -159,10 +159,10 @@ namespace ZalveRix.AutoCad.Align
                     case AlignOutcome.NotParallel:
                         context.Say("Not parallel to the reference. Pick another.");
                         return null;
-                    case AlignOutcome.AlreadyAligned:
+                    case AlignOutcome.AlreadyLinedUp:
                         context.Say("Already lined up.");
                         return null;
-                    case AlignOutcome.NothingFound:
+                    case AlignOutcome.NothingToLineUp:
                         context.Say("Align cannot line this up. Pick text, a block, a line, a polyline or a circle.");
                         return null;
                 }
@@ -264,7 +264,7 @@ namespace ZalveRix.AutoCad.Align
 
                     AlignResult result = AlignGeometry.Solve(reference, shape.Parts, click, axisX);
                     if (result.Part != null) preview.ShowPart(result.Part, shape.Outline);
-                    if (result.Outcome == AlignOutcome.Moving)
+                    if (result.Outcome == AlignOutcome.Move)
                         preview.ShowLanding(shape.Outline, shape.Closed, result.Move);
                     tr.Commit();
                 }

@@ -363,7 +363,7 @@ namespace ZalveRix.AutoCad.AreaExposure
             SpaceOutline space = SpaceAt(context, click, unitsPerFoot, "click");
             if (space != null)
             {
-                source = RoomSource.ArchitectSpace;
+                source = RoomSource.Space;
                 spaceName = space.Name;
                 return space.Outline.ToList();
             }
@@ -557,7 +557,7 @@ namespace ZalveRix.AutoCad.AreaExposure
                 try
                 {
                     GInt.Point3d point = e.Context.ComputedPoint;
-                    if (_state.Moved(new Vec(point.X, point.Y), DateTime.UtcNow) == HoverMove.Away) Clear();
+                    if (_state.Moved(new Vec(point.X, point.Y), DateTime.UtcNow) == HoverMove.Clear) Clear();
                 }
                 catch (Exception ex) when (ex is Adtk.Exception || ex is InvalidOperationException)
                 {
@@ -568,7 +568,7 @@ namespace ZalveRix.AutoCad.AreaExposure
             private void Tick()
             {
                 Vec point = default;
-                if (!_on || !_state.ShouldTrace(DateTime.UtcNow, ref point)) return;
+                if (!_on || !_state.ShouldTrace(DateTime.UtcNow, out point)) return;
                 try
                 {
                     if (!ExposureGeometry.Contains(_setup.Outline, point) && ExposureGeometry.DistanceToEdges(_setup.Outline, point) > _unitsPerFoot * 0.5)

@@ -107,7 +107,7 @@ namespace ZalveRix.AutoCad.NumberSheets
             }
 
             var candidate = SampleOpenPlanner.Plan(facts);
-            if (candidate.Kind == SampleOpenKind.Refused)
+            if (candidate.Kind == SampleOpenKind.Refuse)
             {
                 Log.Info($"Number Sheets skipped the pick on {sampleFile}: {candidate.Refusal}");
                 return candidate.Refusal;
@@ -122,7 +122,7 @@ namespace ZalveRix.AutoCad.NumberSheets
                 session.OpenedByTool = true;
             }
 
-            if (candidate.Kind == SampleOpenKind.Open)
+            if (candidate.Kind == SampleOpenKind.OpenReadOnly)
             {
                 try
                 {
@@ -205,7 +205,7 @@ namespace ZalveRix.AutoCad.NumberSheets
 
             switch (session.End)
             {
-                case SamplePickEnd.Chosen:
+                case SamplePickEnd.Picked:
                     context.Say("Number Sheets: " + session.Message);
                     session.Set.FromLastPicks = false;
                     SaveSet(session.Set);

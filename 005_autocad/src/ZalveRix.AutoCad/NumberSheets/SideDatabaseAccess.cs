@@ -208,7 +208,7 @@ namespace ZalveRix.AutoCad.NumberSheets
                         return "object " + pair.Key + " changed its type or layer";
                     if (changes.TryGetValue(pair.Key, out var edit))
                     {
-                        if (!NumberRunner.ChangedAsPlanned(now.Text, then.Text, edit.Kind == SheetTextKind.Multi, edit)) return "the text " + pair.Key + " changed in more than its digits, or does not hold " + edit.NewNumber;
+                        if (!NumberRunner.ChangedAsPlanned(now.Text, then.Text, edit.Kind == SheetTextKind.MultiLine, edit)) return "the text " + pair.Key + " changed in more than its digits, or does not hold " + edit.NewNumber;
                     }
                     else if (!string.Equals(now.Text, then.Text, StringComparison.Ordinal))
                         return "the text " + pair.Key + " changed, and it should not have";
@@ -405,12 +405,12 @@ namespace ZalveRix.AutoCad.NumberSheets
                 var point = single.HorizontalMode == TextHorizontalMode.TextLeft
                     && single.VerticalMode == TextVerticalMode.TextBase
                     ? single.Position : single.AlignmentPoint;
-                return Make(e, SheetTextKind.Single, point.X * factor, point.Y * factor,
+                return Make(e, SheetTextKind.SingleLine, point.X * factor, point.Y * factor,
                     single.Height * factor, single.TextString, tr, layers);
             }
             if (e is MText multi)
             {
-                return Make(e, SheetTextKind.Multi, multi.Location.X * factor, multi.Location.Y * factor,
+                return Make(e, SheetTextKind.MultiLine, multi.Location.X * factor, multi.Location.Y * factor,
                     multi.TextHeight * factor, multi.Contents, tr, layers);
             }
             return null;

@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.Windows;
 using ZalveRix.AutoCad.Commands;
 using ZalveRix.AutoCad.Logic;
-using RevitTools.Core.Ribbon;
+using ZalveRix.Core.Ribbon;
 using ZalveRix.Ui.Diagnostics;
 using ZalveRix.Ui.Windows;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -257,7 +257,7 @@ namespace ZalveRix.AutoCad.Ribbon
         {
             Buttons.RemoveAll(b => b.Button.Id == button.Id);
             Buttons.Add((button, icon));
-            IconTone tone = IsDark ? IconTone.Light : IconTone.Dark;
+            IconTone tone = IsDark ? IconTone.OnDark : IconTone.OnLight;
             button.LargeImage = Icons.Bitmap(icon, 32, tone);
             button.Image = Icons.Bitmap(icon, 16, tone);
         }
@@ -268,7 +268,7 @@ namespace ZalveRix.AutoCad.Ribbon
             {
                 bool dark = IsDark;
                 Theme.SetMode(dark ? ThemeMode.Dark : ThemeMode.Light);
-                IconTone tone = dark ? IconTone.Light : IconTone.Dark;
+                IconTone tone = dark ? IconTone.OnDark : IconTone.OnLight;
                 foreach ((RibbonButton button, IconKind icon) in Buttons)
                 {
                     button.LargeImage = Icons.Bitmap(icon, 32, tone);

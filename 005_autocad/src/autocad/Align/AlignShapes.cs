@@ -68,7 +68,7 @@ internal static class AlignShapes
 
                 case Dimension dimension:
                     shape.What = "dimension text";
-                    shape.Parts = new[] { new AlignPart("text", AlignPartKind.Text, V(dimension.TextPosition)) };
+                    shape.Parts = new[] { new AlignPart("text", AlignPartKind.Center, V(dimension.TextPosition), null) };
                     shape.Outline = Cross(V(dimension.TextPosition), Size(dimension) / 2);
                     break;
 

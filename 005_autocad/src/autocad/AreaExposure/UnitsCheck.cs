@@ -37,7 +37,7 @@ namespace ZalveRix.AutoCad.AreaExposure
             string answer = Dialogs.Show(new PopupMessage(
                 PopupKind.Warning, "Check the drawing units first", doubt)
                 .Button(GoOnId, "Draw anyway")
-                .Button(BackId, "Go back", PopupRole.Default)
+                .Button(BackId, "Go back", PopupRole.Recommended)
                 .Cancel(BackId));
             Log.Info(tool + ": drawing units doubt answered " + answer);
             return answer == GoOnId;

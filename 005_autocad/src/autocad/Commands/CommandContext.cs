@@ -18,6 +18,16 @@ namespace ZalveRix.AutoCad.Commands
             Document = doc;
         }
 
+        /// <summary>The active drawing's context, for a command that runs outside CommandRunner; null with no drawing open.</summary>
+        public static CommandContext Active
+        {
+            get
+            {
+                var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                return doc == null ? null : new CommandContext(doc);
+            }
+        }
+
         public Document Document { get; }
         public Database Database => Document.Database;
         public Editor Editor => Document.Editor;

@@ -42,7 +42,7 @@ namespace ZalveRix.AutoCad.Commands
                     return;
                 }
 
-                var status = License.Current.Check(LicenseCheckPoint.Normal, name);
+                var status = License.Current.Check(LicenseCheckPoint.Command, name);
                 if (!status.Allowed)
                 {
                     var text = status.Message ?? "Setwise for AutoCAD is not licensed on this computer.";

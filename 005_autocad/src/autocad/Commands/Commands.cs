@@ -11,6 +11,7 @@ using ZalveRix.Ui.Diagnostics;
 using ZalveRix.Ui.Windows;
 using AreaAlign = ZalveRix.AutoCad.Align.AlignCommand;
 using ExposureCommand = ZalveRix.AutoCad.AreaExposure.ExposureCommand;
+using Exception = System.Exception;
 
 namespace ZalveRix.AutoCad.Commands
 {

@@ -94,8 +94,8 @@ namespace ZalveRix.AutoCad.Commands
             int copies = backup.Copies.Count;
             var choice = Dialogs.Show(new PopupMessage(PopupKind.Question,
                 NumberSheetsText.UndoTitle(copies), backup.UndoQuestion())
-                    .Button("Undo", "Undo last run", PopupRole.Primary)
-                    .Button("Keep", "Keep the numbers", PopupRole.Affirm)
+                    .Button("Undo", "Undo last run", PopupRole.Recommended)
+                    .Button("Keep", "Keep the numbers", PopupRole.Normal)
                     .Cancel("Keep"));
             if (choice != "Undo") return;
 
@@ -131,9 +131,9 @@ namespace ZalveRix.AutoCad.Commands
                     OpenDrawings.IsActive(open),
                     tool,
                     readOnly,
-                    unsaved: !(tool && readOnly) && OpenDrawings.HasUnsavedChanges(open));
+                    hasUnsavedChanges: !(tool && readOnly) && OpenDrawings.HasUnsavedChanges(open));
 
-                if (decision.Action == CloseAction.Skip)
+                if (decision.Action == CloseAction.Refuse)
                 {
                     skipped.Add(StartedFromRule.StartedFromText(name));
                     continue;
@@ -150,14 +150,14 @@ namespace ZalveRix.AutoCad.Commands
                     }
                 }
 
-                if (decision.Action == CloseAction.Ask)
+                if (decision.Action == CloseAction.AskSaveOrLeave)
                 {
                     var answer = Dialogs.Show(new PopupMessage(PopupKind.Question,
                         $"{name} has unsaved changes",
                         "Save the changes and close it, so the number can be filled in? "
                         + "Or leave it open; it is then skipped.")
-                        .Button("Save", "Save and close", PopupRole.Primary)
-                        .Button("Leave", "Leave it open", PopupRole.Affirm)
+                        .Button("Save", "Save and close", PopupRole.Recommended)
+                        .Button("Leave", "Leave it open", PopupRole.Normal)
                         .Cancel("Leave"));
                     if (answer != "Save")
                     {

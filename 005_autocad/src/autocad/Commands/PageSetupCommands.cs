@@ -55,8 +55,8 @@ namespace ZalveRix.AutoCad.Commands
                         $"{name} has unsaved changes",
                         "Save the changes and close it, so its layouts can get the "
                         + "page setup? Or leave it open; it is then skipped.")
-                        .Button("Save", "Save and close", PopupRole.Primary)
-                        .Button("Leave", "Leave it open", PopupRole.Affirm)
+                        .Button("Save", "Save and close", PopupRole.Recommended)
+                        .Button("Leave", "Leave it open", PopupRole.Normal)
                         .Cancel("Leave"));
                     if (answer != "Save")
                     {

@@ -132,7 +132,7 @@ namespace ZalveRix.AutoCad.Commands
             {
                 AllowNone = false,
             };
-            asked.Keywords.Default = match.Field == TitleField.None ? "Title" : match.Field.ToString();
+            asked.Keywords.Default = match.Field == TitleField.Leave ? "Title" : match.Field.ToString();
 
             PromptResult result = editor.GetKeywords(asked);
             if (result.Status != PromptStatus.OK) return;
@@ -143,7 +143,7 @@ namespace ZalveRix.AutoCad.Commands
             {
                 foreach (FieldMatch other in job.Fields.Where(f => !ReferenceEquals(f, match) && f.Field == chosen))
                 {
-                    other.Field = TitleField.None;
+                    other.Field = TitleField.Leave;
                     other.Guessed = false;
                 }
             }

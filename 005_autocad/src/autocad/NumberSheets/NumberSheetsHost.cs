@@ -66,10 +66,10 @@ namespace ZalveRix.AutoCad.NumberSheets
             if (state.OpenInAutoCad)
             {
                 state.OpenedBy = OpenDrawings.ByTool.Contains(OpenDrawings.Canonical(path))
-                    ? OpenOrigin.OpenedByTool
-                    : OpenOrigin.OpenedByUser;
+                    ? OpenOrigin.ByTool
+                    : OpenOrigin.ByUser;
                 Log.Info("Number Sheets: " + path + " is open in AutoCAD ("
-                         + (state.OpenedBy == OpenOrigin.OpenedByTool
+                         + (state.OpenedBy == OpenOrigin.ByTool
                              ? "opened by the tool" : "already open") + ").");
             }
             state.Locked = !state.OpenInAutoCad

@@ -58,7 +58,7 @@ namespace ZalveRix.AutoCad.PlumbingIso
             out SymbolOptions symbols)
         {
             symbols = null;
-            bool plan = kind == DiagramKind.Plan;
+            bool plan = kind == DiagramKind.WasteAndVent;
             SymbolChoice choice = UserSettings.IsoSymbols();
             SymbolOptions built = new SymbolOptions
             {
@@ -243,10 +243,10 @@ namespace ZalveRix.AutoCad.PlumbingIso
             int found = 0, none = 0;
             foreach (TagTypeRow row in rows)
             {
-                if (fromDrawing.TryGetValue(row.Tag, out RiserPart? part))
+                if (fromDrawing.TryGetValue(row.Tag, out RiserPart part))
                 {
                     // A pick the user saved stays; any other pick gives way to the schedule.
-                    if (!working.ContainsKey(row.Tag) || row.Source != TypeSource.Saved)
+                    if (!working.ContainsKey(row.Tag) || row.Source != TypeSource.Picked)
                     {
                         working[row.Tag] = part;
                     }

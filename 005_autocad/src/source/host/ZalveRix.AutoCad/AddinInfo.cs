@@ -1,6 +1,11 @@
 using System;
 using System.Reflection;
 
+// What AutoCAD reads when it loads the assembly: the class it starts, and the classes that hold the commands.
+[assembly: Autodesk.AutoCAD.Runtime.ExtensionApplication(typeof(ZalveRix.AutoCad.App))]
+[assembly: Autodesk.AutoCAD.Runtime.CommandClass(typeof(ZalveRix.AutoCad.Commands.Commands))]
+[assembly: Autodesk.AutoCAD.Runtime.CommandClass(typeof(ZalveRix.AutoCad.Commands.LicenseCommands))]
+
 namespace ZalveRix.AutoCad
 {
     public static class AddinInfo
@@ -43,7 +48,7 @@ namespace ZalveRix.AutoCad
                 Ui.Platform.RegistryOfflineSwitch.Install();
 
                 Ui.Licensing.LicenseResult check = Ui.Licensing.License.Current.Check(
-                    Ui.Licensing.LicenseCheckPoint.Startup, "Startup");
+                    Ui.Licensing.LicenseCheckPoint.Ribbon, "Startup");
                 if (!check.Allowed)
                     Ui.Diagnostics.Log.Warn("License check at startup: " + check.Message);
 

@@ -157,7 +157,7 @@ namespace ZalveRix.AutoCad.SheetSet
             if (read == null) return null;
             BlockTableRecord layoutSpace = (BlockTableRecord)tr.GetObject(layout.BlockTableRecordId, OpenMode.ForWrite);
 
-            if (read.BlockName.Length > 0 && job.Fields.Any(f => f.Field != SetwiseField.None))
+            if (read.BlockName.Length > 0 && job.Fields.Any(f => f.Field != TitleField.Leave))
             {
                 BlockReference title = layoutSpace.Cast<ObjectId>()
                     .Select(id => tr.GetObject(id, OpenMode.ForRead) as BlockReference)

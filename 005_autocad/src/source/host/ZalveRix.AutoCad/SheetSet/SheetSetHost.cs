@@ -34,7 +34,7 @@ namespace ZalveRix.AutoCad.SheetSet
             }
 
             DateTime made = DateTime.Now;
-            var existing = plan.Rows.Where(r => r.Status == SheetStatus.Replace && File.Exists(r.Path)).Select(r => r.Path).ToList();
+            var existing = plan.Rows.Where(r => r.Status == SheetStatus.WillReplace && File.Exists(r.Path)).Select(r => r.Path).ToList();
             if (existing.Count > 0)
             {
                 try { result.BackupFolder = ZalveRix.Core.NumberSheets.NumberBackup.Create(existing, plan.Folder, made, "_SheetSet-Backup").Folder; }
@@ -48,12 +48,12 @@ namespace ZalveRix.AutoCad.SheetSet
             {
                 string name = Label(row);
                 if (!row.WillRun) { result.Skipped.Add(name + ": " + SheetSetText.SkipReason(row.Status)); continue; }
-                if (NumberSheets.OpenDrawings.IsOpen(row.Path)) { result.Skipped.Add(name + ": " + SheetSetText.SkipReason(SheetStatus.Open)); continue; }
+                if (NumberSheets.OpenDrawings.IsOpen(row.Path)) { result.Skipped.Add(name + ": " + SheetSetText.SkipReason(SheetStatus.OpenInAutoCad)); continue; }
 
-                bool replace = row.Status == SheetStatus.Replace && File.Exists(row.Path);
+                bool replace = row.Status == SheetStatus.WillReplace && File.Exists(row.Path);
                 if (!replace && File.Exists(row.Path))
                     // The file may have appeared since the plan read the disk.
-                    { result.Skipped.Add(name + ": " + SheetSetText.SkipReason(SheetStatus.Exists)); continue; }
+                    { result.Skipped.Add(name + ": " + SheetSetText.SkipReason(SheetStatus.FileExists)); continue; }
 
                 string temp = Path.ChangeExtension(row.Path, ".setwise-tmp.dwg");
                 try
