@@ -22,6 +22,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal List<ObjectId> Reactors = new List<ObjectId>();
 
         public Database Database => Db;
+        public ObjectId OwnerId => Owner;
         public ObjectId ObjectId => Db == null ? ObjectId.Null : new ObjectId(this);
         public Handle Handle => new Handle(HandleValue);
         public bool IsErased => _erased;
