@@ -102,7 +102,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 namespace Autodesk.AutoCAD.ApplicationServices.Core
 {
-    // System variables are what the host set; reading one it did not set is eInvalidInput, as for an unknown name.
+    // TILEMODE and INSUNITS are read from the working drawing; the other system variables are what the host set,
+    // and reading one it did not set is eInvalidInput, as for an unknown name.
     public static class Application
     {
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
@@ -112,7 +113,13 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static event SystemVariableChangedEventHandler SystemVariableChanged;
 
         public static object GetSystemVariable(string name)
-            => SystemVariables.TryGetValue(name, out object value) ? value : throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, name);
+        {
+            Database db = HostApplicationServices.WorkingDatabase;
+            if (db != null && name.Equals("TILEMODE", StringComparison.OrdinalIgnoreCase))
+                return (short)(db.CurrentSpaceId == SymbolUtilityServices.GetBlockModelSpaceId(db) ? 1 : 0);
+            if (db != null && name.Equals("INSUNITS", StringComparison.OrdinalIgnoreCase)) return (short)db.Insunits;
+            return SystemVariables.TryGetValue(name, out object value) ? value : throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, name);
+        }
 
         public static void SetSystemVariable(string name, object value)
         {

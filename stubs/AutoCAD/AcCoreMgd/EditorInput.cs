@@ -199,8 +199,16 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptResult GetKeywords(PromptKeywordOptions options) => Next(options, (s, k) => new PromptResult(s, k));
         public PromptResult GetString(PromptStringOptions options) => Next(options, (s, k) => new PromptResult(s, k));
         public PromptSelectionResult GetSelection(PromptSelectionOptions options) => GetSelection(options, null);
+        // The picked objects that pass the filter's type names, as AutoCAD keeps only those.
         public PromptSelectionResult GetSelection(PromptSelectionOptions options, SelectionFilter filter)
-            => Next(options, (s, k) => new PromptSelectionResult(s, null));
+        {
+            PromptSelectionResult picked = Next(options, (s, k) => new PromptSelectionResult(s, null));
+            if (picked.Status != PromptStatus.OK || filter == null) return picked;
+            ObjectId[] kept;
+            using (Transaction tr = _document.Database.TransactionManager.StartOpenCloseTransaction())
+                kept = picked.Value.GetObjectIds().Where(id => Passes((Entity)tr.GetObject(id, OpenMode.ForRead), filter)).ToArray();
+            return kept.Length == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, SelectionSet.FromObjectIds(kept));
+        }
 
         public PromptSelectionResult SelectImplied()
             => PickFirst == null || PickFirst.Count == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, PickFirst);
@@ -209,20 +217,25 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptSelectionResult SelectCrossingWindow(Point3d pt1, Point3d pt2, SelectionFilter filter)
         {
             Point3d a = pt1.TransformBy(CurrentUserCoordinateSystem), b = pt2.TransformBy(CurrentUserCoordinateSystem);
-            string[] names = filter?.Value.Where(v => v.TypeCode == (int)DxfCode.Start).SelectMany(v => ((string)v.Value).Split(',')).ToArray();
             var found = new List<ObjectId>();
             Database db = _document.Database;
             using (Transaction tr = db.TransactionManager.StartOpenCloseTransaction())
                 foreach (ObjectId id in (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead))
                 {
                     var e = (Entity)tr.GetObject(id, OpenMode.ForRead);
-                    if (names != null && names.Length > 0 && !names.Contains(DxfName(e), StringComparer.OrdinalIgnoreCase)) continue;
+                    if (!Passes(e, filter)) continue;
                     Extents3d box;
                     try { box = e.GeometricExtents; } catch (Runtime.Exception) { continue; }
                     if (box.MaxPoint.X >= Math.Min(a.X, b.X) && box.MinPoint.X <= Math.Max(a.X, b.X)
                         && box.MaxPoint.Y >= Math.Min(a.Y, b.Y) && box.MinPoint.Y <= Math.Max(a.Y, b.Y)) found.Add(id);
                 }
             return found.Count == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, SelectionSet.FromObjectIds(found.ToArray()));
+        }
+
+        private static bool Passes(Entity e, SelectionFilter filter)
+        {
+            string[] names = filter?.Value.Where(v => v.TypeCode == (int)DxfCode.Start).SelectMany(v => ((string)v.Value).Split(',')).ToArray();
+            return names == null || names.Length == 0 || names.Contains(DxfName(e), StringComparer.OrdinalIgnoreCase);
         }
 
         private static string DxfName(Entity e)
@@ -248,7 +261,7 @@ namespace Autodesk.AutoCAD.EditorInput
             SamplerStatus sampled = draw.Sampler(prompts);
             if (sampled == SamplerStatus.Cancel) return new PromptResult(PromptStatus.Cancel);
             draw.WorldDraw(new WorldDraw());
-            return new PromptResult(prompts.Last.Status, prompts.Last.StringResult);
+            return new PromptResult(prompts.Last?.Status ?? PromptStatus.Cancel, prompts.Last?.StringResult);
         }
 
         public ViewTableRecord GetCurrentView()
@@ -269,7 +282,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
 namespace Autodesk.AutoCAD.GraphicsInterface
 {
-    // What is drawn as transients now, by the viewports it was given for.
+    // What is drawn as transients now, with its drawing mode.
     public sealed class TransientManager
     {
         public static TransientManager CurrentTransientManager { get; } = new TransientManager();
