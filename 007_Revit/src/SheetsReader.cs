@@ -34,7 +34,7 @@ internal static class SheetsReader
                      .OfClass(typeof(FamilyInstance))
                      .Cast<FamilyInstance>())
         {
-            long owner = t.OwnerViewId.Value();
+            long owner = Ids.Value(t.OwnerViewId);
             if (!map.TryGetValue(owner, out var list))
             {
                 map[owner] = list = new List<FamilyInstance>();
@@ -47,7 +47,7 @@ internal static class SheetsReader
         // same one every scan rather than reshuffling.
         foreach (var list in map.Values)
         {
-            list.Sort((a, b) => a.Id.Value().CompareTo(b.Id.Value()));
+            list.Sort((a, b) => Ids.Value(a.Id).CompareTo(Ids.Value(b.Id)));
         }
 
         return map;
@@ -88,18 +88,18 @@ internal static class SheetsReader
 
                     return p.Definition.GetDataType() == SpecTypeId.Int.Integer
                         ? ValueKind.Integer
-                        : ValueKind.Unsupported;   // enumerations and other forms
+                        : ValueKind.Other;   // enumerations and other forms
                 case StorageType.Double:
                     return p.Definition.GetDataType() == SpecTypeId.Number
                         ? ValueKind.Number
-                        : ValueKind.Unsupported;   // lengths, currency and the like
+                        : ValueKind.Other;   // lengths, currency and the like
                 default:
-                    return ValueKind.Unsupported;
+                    return ValueKind.Other;
             }
         }
         catch (Autodesk.Revit.Exceptions.ApplicationException)
         {
-            return ValueKind.Unsupported;
+            return ValueKind.Other;
         }
     }
 
@@ -150,7 +150,7 @@ internal static class SheetsReader
             return "g:" + p.GUID.ToString("D");
         }
 
-        long id = p.Id.Value();
+        long id = Ids.Value(p.Id);
         return id < 0
             ? "b:" + id.ToString(System.Globalization.CultureInfo.InvariantCulture)  // built-in
             : "n:" + p.Definition.Name;                                              // family or project
@@ -161,7 +161,7 @@ internal static class SheetsReader
     {
         if (!p.IsShared)
         {
-            return p.Id.Value() < 0 ? "Built-in" : "Family or project";
+            return Ids.Value(p.Id) < 0 ? "Built-in" : "Family or project";
         }
 
         // Told apart in the column as well as on the identity.
@@ -183,7 +183,7 @@ internal static class SheetsReader
 
     /// <summary>Whether a parameter belongs in the grid at all.</summary>
     private static bool Fillable(Parameter p) =>
-        !NotFillable.Contains(p.Id.Value()) && p.Definition is not null;
+        !NotFillable.Contains(Ids.Value(p.Id)) && p.Definition is not null;
 
     /// <summary>The parameters of an element that carry a definition.</summary>
     /// <remarks>
@@ -246,7 +246,7 @@ internal static class SheetsReader
         {
             model.TitleBlocks.Add(new TitleBlockType
             {
-                Id = symbol.Id.Value(),
+                Id = Ids.Value(symbol.Id),
                 Family = symbol.FamilyName,
                 Type = symbol.Name,
             });
@@ -261,7 +261,7 @@ internal static class SheetsReader
         // not in the window, which is never handed the document.
         var usage = new Dictionary<long, int>();
         foreach (long typeId in titleBlocks.Values.SelectMany(l => l)
-                     .Select(t => t.GetTypeId().Value()))
+                     .Select(t => Ids.Value(t.GetTypeId())))
         {
             usage[typeId] = usage.TryGetValue(typeId, out int c) ? c + 1 : 1;
         }
@@ -286,7 +286,7 @@ internal static class SheetsReader
             ViewSheet sheet = sheets[i];
             var existing = new ExistingSheet
             {
-                Id = sheet.Id.Value(),
+                Id = Ids.Value(sheet.Id),
                 Number = sheet.SheetNumber,
                 Name = sheet.Name,
                 IsPlaceholder = sheet.IsPlaceholder,

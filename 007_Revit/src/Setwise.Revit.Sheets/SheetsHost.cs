@@ -97,7 +97,7 @@ namespace RevitTools.Revit.Sheets
 
                 string title = plan.Kind == SheetPlanKind.Set ? "Sheets"
                     : plan.Kind == SheetPlanKind.Create ? "Sheets create"
-                    : plan.Kind == SheetPlanKind.Renumber ? "Sheets rename and renumber"
+                    : plan.Kind == SheetPlanKind.Rename ? "Sheets rename and renumber"
                     : "Sheet Index";
                 var warnings = new List<string>();
                 if (BulkEdit.Run(Document, "Setwise: " + title, step =>
@@ -107,7 +107,7 @@ namespace RevitTools.Revit.Sheets
                     ApplySheetPlan(plan, result.Outcome, request.Progress);
                     if (t.Commit() != TransactionStatus.Committed)
                         throw new System.InvalidOperationException(BulkEdit.NotCommitted("changes"));
-                }, warnings, logWarnings: true)) {
+                }, warnings, allowForcedFailure: true)) {
                     result.Outcome.Applied = true;
                 }
                 result.Outcome.Messages.AddRange(warnings);
@@ -159,7 +159,7 @@ namespace RevitTools.Revit.Sheets
                 ApplySetPlan(plan, rows, outcome, progress, Existing, TitleBlock);
                 return;
             }
-            if (plan.Kind == SheetPlanKind.Renumber) {
+            if (plan.Kind == SheetPlanKind.Rename) {
                 foreach (RenumberStep st in plan.Steps) {
                     if (!progress("Renumbering sheets", step++, total)) throw new System.OperationCanceledException();
                     ExistingById(st.SheetId).SheetNumber = st.To;
@@ -174,19 +174,19 @@ namespace RevitTools.Revit.Sheets
                     throw new System.OperationCanceledException();
                 }
                 ViewSheet vs;
-                if (r.Action == SheetAction.Create) {
+                if (r.Action == SheetAction.NewSheet) {
                     vs = ViewSheet.Create(doc, TitleBlock(r));
                     vs.SheetNumber = r.NewNumber;
                     vs.Name = r.NewName;
                     outcome.CreatedIds[r.Line] = Ids.Value(vs.Id);
-                } else if (r.Action == SheetAction.CreatePlaceholder) {
+                } else if (r.Action == SheetAction.NewPlaceholder) {
                     vs = ViewSheet.CreatePlaceholder(doc);
                     vs.SheetNumber = r.NewNumber;
                     vs.Name = r.NewName;
                     outcome.CreatedIds[r.Line] = Ids.Value(vs.Id);
                 } else {
                     vs = Existing(r);
-                    if (r.Action == SheetAction.ConvertToSheet) {
+                    if (r.Action == SheetAction.ConvertPlaceholder) {
                         vs.ConvertToRealSheet(TitleBlock(r));
                         if (vs.Name != r.NewName) vs.Name = r.NewName;
                     } else if (r.Action == SheetAction.Rename) {
@@ -224,19 +224,19 @@ namespace RevitTools.Revit.Sheets
                     throw new System.OperationCanceledException();
                 ViewSheet vs;
                 switch (r.Action) {
-                    case SheetAction.Create:
+                    case SheetAction.NewSheet:
                         vs = ViewSheet.Create(doc, titleBlock(r));
                         vs.SheetNumber = r.NewNumber;
                         vs.Name = r.NewName;
                         outcome.CreatedIds[r.Line] = Ids.Value(vs.Id);
                         break;
-                    case SheetAction.CreatePlaceholder:
+                    case SheetAction.NewPlaceholder:
                         vs = ViewSheet.CreatePlaceholder(doc);
                         vs.SheetNumber = r.NewNumber;
                         vs.Name = r.NewName;
                         outcome.CreatedIds[r.Line] = Ids.Value(vs.Id);
                         break;
-                    case SheetAction.ConvertToSheet: {
+                    case SheetAction.ConvertPlaceholder: {
                         vs = existing(r);
                         vs.ConvertToRealSheet(titleBlock(r));
                         if (vs.Name != r.NewName) vs.Name = r.NewName;
@@ -312,7 +312,7 @@ namespace RevitTools.Revit.Sheets
                         + "a schedule it did not create. Pick another name.";
                 if (problem == null && existing != null) {
                     var permit = EditGuard.Check(doc, existing.Id);
-                    if (permit.Decision != EditDecision.Proceed)
+                    if (permit.Decision != EditDecision.Edit)
                         problem = permit.Reason + ".";
                 }
                 if (problem != null) {
@@ -371,7 +371,7 @@ namespace RevitTools.Revit.Sheets
                     Configure(schedule, spec, update, state.Messages);
                     if (t.Commit() != TransactionStatus.Committed)
                         throw new InvalidOperationException(BulkEdit.NotCommitted("schedule"));
-                }, warnings, logWarnings: true)) {
+                }, warnings, allowForcedFailure: true)) {
                     state.Applied = true;
                 }
                 state.Messages.AddRange(warnings);

@@ -129,6 +129,7 @@ public class ViewSchedule : View
         schedule.Definition.CategoryId = categoryId;
         return schedule;
     }
+    public static ViewSchedule CreateSheetList(Document document) => CreateSchedule(document, new ElementId(BuiltInCategory.OST_Sheets));
 }
 
 public class TableData

@@ -75,6 +75,13 @@ namespace RevitTools.Revit.Hosting
                 : (type.FamilyName.Length > 0 ? type.FamilyName + ": " : string.Empty) + type.Name;
         }
 
+        /// <summary>The name of the element's level, or of an MEP curve's reference level; empty when it has none.</summary>
+        public static string LevelName(Document doc, Element e)
+        {
+            Level level = doc.GetElement(e.LevelId) as Level ?? (e as MEPCurve)?.ReferenceLevel;
+            return level?.Name ?? string.Empty;
+        }
+
         public static string Text(Parameter p)
         {
             if (p == null || !p.HasValue) { return string.Empty; }

@@ -313,8 +313,8 @@ internal static class PlacerReader
       return schedule.IsTitleblockRevisionSchedule || schedule.IsInternalKeynoteSchedule ? null : PlaceableKind.Schedule;
     return view.ViewType switch
     {
-      ViewType.DraftingView => PlaceableKind.Drafting,
-      ViewType.Detail => PlaceableKind.Detail,
+      ViewType.DraftingView => PlaceableKind.DraftingView,
+      ViewType.Detail => PlaceableKind.DetailView,
       ViewType.Legend => PlaceableKind.Legend,
       ViewType.FloorPlan or ViewType.EngineeringPlan or ViewType.AreaPlan => PlaceableKind.FloorPlan,
       ViewType.CeilingPlan => PlaceableKind.CeilingPlan,

@@ -32,13 +32,6 @@ internal static class PrintReminder
     {
         try
         {
-            string path = SettingsFile.Default.ReadSection("sheets");
-
-            if (!SheetsSettings.FromJson(path).RemindBeforePrint)
-            {
-                return;
-            }
-
             Autodesk.Revit.DB.Document doc = e.Document;
 
             if (doc == null || doc.IsFamilyDocument)
@@ -47,6 +40,13 @@ internal static class PrintReminder
             }
 
             string id = ElementFacts.ModelId(doc).Item1;
+
+            // The model's own choice, as the Sheets window saves it; else the last one saved.
+            if (!SheetsSettings.FromJson(ProjectSettings.Read(SettingsFile.Default, "sheets", id)).RemindBeforePrint)
+            {
+                return;
+            }
+
             string recordPath = IndexRecord.DefaultPath(id);
 
             IndexRecord record = IndexRecord.Load(recordPath, id);

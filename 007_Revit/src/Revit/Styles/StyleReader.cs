@@ -157,7 +157,7 @@ internal static class StyleReader
                 foreach (Dimension d in new FilteredElementCollector(doc).OfClass(instance).WhereElementIsNotElementType().Cast<Dimension>())
                 {
                     // Dimensions of category -2000262 are left out.
-                    if (d.Category != null && d.Category.Id.Value() == -2000262L)
+                    if (d.Category != null && Ids.Value(d.Category.Id) == -2000262L)
                     {
                         continue;
                     }
@@ -198,25 +198,25 @@ internal static class StyleReader
 
             StyleInstance use = new()
             {
-                Id = element.Id.Value(),
+                Id = Ids.Value(element.Id),
                 TypeId = style.Id,
                 Kind = kind,
-                ViewId = view.IsValid() ? view.Value() : 0,
+                ViewId = Ids.IsValid(view) ? Ids.Value(view) : 0,
                 ViewName = viewName.Length > 0 ? viewName : "(no view)",
                 ViewType = viewType
             };
 
-            if (view.IsValid() && viewSheets.TryGetValue(view, out List<string>? placed))
+            if (Ids.IsValid(view) && viewSheets.TryGetValue(view, out List<string>? placed))
             {
                 use.Sheets.AddRange(placed);
             }
 
-            if (element.GroupId.IsValid())
+            if (Ids.IsValid(element.GroupId))
             {
                 if (!groupNames.TryGetValue(element.GroupId, out string? name))
                 {
                     name = (doc.GetElement(element.GroupId) as Group)?.Name
-                        ?? "group " + element.GroupId.Value().ToString(CultureInfo.InvariantCulture);
+                        ?? "group " + Ids.Value(element.GroupId).ToString(CultureInfo.InvariantCulture);
 
                     groupNames[element.GroupId] = name;
                 }
@@ -260,7 +260,7 @@ internal static class StyleReader
         // The display name and view type of a view, remembered per id.
         (string name, string type) ViewLabel(ElementId id)
         {
-            if (!id.IsValid())
+            if (!Ids.IsValid(id))
             {
                 return (string.Empty, string.Empty);
             }
@@ -272,7 +272,7 @@ internal static class StyleReader
 
             (string name, string type) result = doc.GetElement(id) is View found
                 ? (found is ViewSheet onSheet ? onSheet.SheetNumber + " - " + onSheet.Name : found.Name, found.ViewType.ToString())
-                : ("(view " + id.Value().ToString(CultureInfo.InvariantCulture) + ")", string.Empty);
+                : ("(view " + Ids.Value(id).ToString(CultureInfo.InvariantCulture) + ")", string.Empty);
 
             views[id] = result;
             return result;
@@ -299,7 +299,7 @@ internal static class StyleReader
     {
         StyleType style = new()
         {
-            Id = t.Id.Value(),
+            Id = Ids.Value(t.Id),
             Name = t.Name
         };
 
@@ -406,7 +406,7 @@ internal static class StyleReader
 
         ElementId id = p.AsElementId();
 
-        return id.IsValid() ? doc.GetElement(id)?.Name ?? "None" : "None";
+        return Ids.IsValid(id) ? doc.GetElement(id)?.Name ?? "None" : "None";
     }
 
     /// <summary>A dimension style's units as a label plus accuracy, or

@@ -33,16 +33,16 @@ internal static class EditGuard
         if (lost is not null && lost.TryGetValue(Ids.Value(id), out (EditDecision Decision, string Owner) why))
             return new OwnershipCheck(id, why.Decision, why.Owner);
         CheckoutStatus status = WorksharingUtils.GetCheckoutStatus(doc, id, out string user);
-        Ownership ownership = status == CheckoutStatus.OwnedByOtherUser ? Ownership.OwnedByOther
+        Ownership ownership = status == CheckoutStatus.OwnedByOtherUser ? Ownership.OwnedByOtherUser
             : status == CheckoutStatus.OwnedByCurrentUser ? Ownership.OwnedByMe
-            : Ownership.Free;
+            : Ownership.NotOwned;
         ModelUpdatesStatus currency = WorksharingUtils.GetModelUpdatesStatus(doc, id);
-        CentralState central = currency == ModelUpdatesStatus.DeletedInCentral ? CentralState.Deleted
-            : currency == ModelUpdatesStatus.UpdatedInCentral ? CentralState.Changed
+        CentralState central = currency == ModelUpdatesStatus.DeletedInCentral ? CentralState.DeletedInCentral
+            : currency == ModelUpdatesStatus.UpdatedInCentral ? CentralState.UpdatedInCentral
             : currency == ModelUpdatesStatus.CurrentWithCentral ? CentralState.InSync
             : CentralState.Unknown;
         return new OwnershipCheck(id, OwnershipRules.Decide(ownership, central),
-            ownership == Ownership.OwnedByOther ? user ?? string.Empty : string.Empty);
+            ownership == Ownership.OwnedByOtherUser ? user ?? string.Empty : string.Empty);
     }
 
     public static List<OwnershipCheck> CheckAll(Document doc, IEnumerable<ElementId> ids) =>
@@ -88,11 +88,11 @@ internal static class EditGuard
             if (borrowedIds.Contains(Ids.Value(id)))
                 continue;
             ModelUpdatesStatus currency = WorksharingUtils.GetModelUpdatesStatus(doc, id);
-            CentralState central = currency == ModelUpdatesStatus.DeletedInCentral ? CentralState.Deleted
-                : currency == ModelUpdatesStatus.UpdatedInCentral ? CentralState.Changed : CentralState.InSync;
+            CentralState central = currency == ModelUpdatesStatus.DeletedInCentral ? CentralState.DeletedInCentral
+                : currency == ModelUpdatesStatus.UpdatedInCentral ? CentralState.UpdatedInCentral : CentralState.InSync;
             EditDecision why = CheckoutOutcome.Refused(central);
             string owner = string.Empty;
-            if (why == EditDecision.WillSkip)
+            if (why == EditDecision.SkipOwnedByOther)
             {
                 lost.Owned++;
                 owner = WorksharingUtils.GetCheckoutStatus(doc, id, out string who) == CheckoutStatus.OwnedByOtherUser && !string.IsNullOrWhiteSpace(who)

@@ -14,6 +14,7 @@ using RevitTools.Core.Reports;
 using RevitTools.Core.Sheets;
 using RevitTools.Core.Styles;
 using RevitTools.Core.Synthetic;
+using PlannedSheet = RevitTools.Core.Synthetic.PlannedSheet;
 using RevitTools.Revit.Hosting;
 using RevitTools.Revit.Placement;
 using RevitTools.Revit.Styles;
@@ -293,7 +294,7 @@ internal sealed class SyntheticModelBuilder
     private void BuildDuctVelocity()
     {
         var plan = MepCheckPlans.DuctVelocity();
-        Level level = LevelNamed(plan.Level.Level, plan.Level.Elevation);
+        Level level = LevelNamed(plan.Level.Name, plan.Level.Elevation);
         DuctType ductType = new FilteredElementCollector(_doc).OfClass(typeof(DuctType)).Cast<DuctType>().OrderBy(t => t.Name).First();
         var systemType = SystemTypeFor(MEPSystemClassification.SupplyAir)!;
         // Terminal families by name: the supply inlet is the best-ranked of them, the return inlet the first
@@ -362,7 +363,7 @@ internal sealed class SyntheticModelBuilder
 
         try
         {
-            Duct lone = Duct.Create(_doc, systemType.Id, ductType.Id, level.Id, At(plan.LoneDuct.From), At(plan.LoneDuct.To));
+            Duct lone = Duct.Create(_doc, systemType.Id, ductType.Id, level.Id, At(plan.LoneDuct.Start), At(plan.LoneDuct.End));
             lone.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.Set(plan.LoneDuct.Mark);
             Parameter? width = lone.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM);
             Parameter? height = lone.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM);
@@ -396,8 +397,8 @@ internal sealed class SyntheticModelBuilder
     {
         var plan = MepCheckPlans.OutsideAir();
         var levels = plan.Levels.ToDictionary(l => l.Name, l => LevelNamed(l.Name, l.Elevation));
-        var views = plan.Views.ToDictionary(v => v.Level, v => Plan(v.Name, levels[v.Level], null));
-        foreach (var run in plan.Separations.GroupBy(s => s.View))
+        var views = plan.Views.ToDictionary(v => v.Level, v => Plan(v.View, levels[v.Level], null));
+        foreach (var run in plan.Separations.GroupBy(s => s.Level))
         {
             Level level = levels[run.Key];
             var sketch = SketchPlane.Create(_doc, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, level.Elevation)));
@@ -449,7 +450,7 @@ internal sealed class SyntheticModelBuilder
     private void BuildFixtureUnits()
     {
         var plan = MepCheckPlans.FixtureUnits();
-        var levels = plan.Levels.ToDictionary(l => l.Level, l => LevelNamed(l.Level, l.Elevation));
+        var levels = plan.Levels.ToDictionary(l => l.Name, l => LevelNamed(l.Name, l.Elevation));
         FamilySymbol source = PlaceableSymbol(BuiltInCategory.OST_PlumbingFixtures)!;
         var types = plan.Types.Select(name =>
         {
@@ -467,7 +468,7 @@ internal sealed class SyntheticModelBuilder
         }
         _doc.Regenerate();
         Note($"FU1: {placed.Count} fixtures of {source.FamilyName} as types {string.Join(", ", plan.Types)}, " +
-            $"on {string.Join(" and ", plan.Levels.Select(l => l.Level))}.");
+            $"on {string.Join(" and ", plan.Levels.Select(l => l.Name))}.");
         foreach ((string group, string cold, string hot) in plan.SystemNames)
         {
             var members = placed.Where(p => string.Equals(p.Plan.Systems, group, StringComparison.Ordinal))
@@ -549,10 +550,10 @@ internal sealed class SyntheticModelBuilder
     private void BuildDeviceCount()
     {
         DeviceCountPlan plan = SyntheticModels.DeviceCount();
-        var levels = plan.Levels.ToDictionary(l => l.Level, l => LevelNamed(l.Level, l.Elevation));
+        var levels = plan.Levels.ToDictionary(l => l.Level, l => LevelNamed(l.Level, l.Z));
         // The best-ranked supply diffuser, else any placeable air terminal.
         FamilySymbol source = SupplyTerminalSymbol() ?? PlaceableSymbol(BuiltInCategory.OST_DuctTerminal)!;
-        var types = plan.Types.Select(t => TypeCopy(source, t.Type, t.Mark)).ToList();
+        var types = plan.Types.Select(t => TypeCopy(source, t.Name, t.Mark)).ToList();
         _doc.Regenerate();
         var placed = plan.Diffusers.Select(d => Instance(types[d.TypeIndex], levels[d.Level], d.At, d.Mark)).ToList();
         Note($"Placed {placed.Count} diffusers ({source.FamilyName}, types {string.Join(" and ", types.Select(t => t.Name))}): " +
@@ -711,7 +712,7 @@ internal sealed class SyntheticModelBuilder
     private void BuildOpenEnds()
     {
         OpenEndsPlan plan = SyntheticModels.OpenEnds();
-        var levels = plan.Levels.ToDictionary(l => l.Name, l => LevelNamed(l.Name, l.Elevation));
+        var levels = plan.Levels.ToDictionary(l => l.Level, l => LevelNamed(l.Level, l.Z));
         PipeType pipeType = new FilteredElementCollector(_doc).OfClass(typeof(PipeType)).Cast<PipeType>().OrderBy(t => t.Name).First();
         var systems = new FilteredElementCollector(_doc).OfClass(typeof(PipingSystemType)).Cast<PipingSystemType>().ToList();
         PipingSystemType system = systems.FirstOrDefault(s => s.SystemClassification == MEPSystemClassification.DomesticColdWater) ?? systems.First();
@@ -818,7 +819,7 @@ internal sealed class SyntheticModelBuilder
     private ElementType MakeStyleType(PlannedStyleType t, List<string> missing)
     {
         ElementType type;
-        if (t.Kind == StyleKind.TextNote)
+        if (t.Kind == StyleKind.Text)
         {
             var types = new FilteredElementCollector(_doc).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().ToList();
             TextNoteType? existing = types.FirstOrDefault(x => x.Name == t.Name);
@@ -838,7 +839,7 @@ internal sealed class SyntheticModelBuilder
         Set(type, BuiltInParameter.TEXT_STYLE_BOLD, v.Bold, missing, "bold");
         Set(type, BuiltInParameter.TEXT_STYLE_ITALIC, v.Italic, missing, "italic");
         Set(type, BuiltInParameter.TEXT_STYLE_UNDERLINE, v.Underline, missing, "underline");
-        Set(type, t.Kind == StyleKind.TextNote ? BuiltInParameter.TEXT_BACKGROUND : BuiltInParameter.DIM_BACKGROUND, v.Transparent, missing, "background");
+        Set(type, t.Kind == StyleKind.Text ? BuiltInParameter.TEXT_BACKGROUND : BuiltInParameter.DIM_BACKGROUND, v.Transparent, missing, "background");
         return type;
     }
 
@@ -947,7 +948,7 @@ internal sealed class SyntheticModelBuilder
     private void BuildViewPlacer()
     {
         var plan = ViewPlacerTestPlan.Create(24);
-        ViewSheet sheet = Sheet(plan.Sheet.Number, plan.Sheet.Name);
+        ViewSheet sheet = Sheet(plan.Sheet.Item1, plan.Sheet.Item2);
         ViewSheet placeholder = ViewSheet.CreatePlaceholder(_doc);
         try { placeholder.SheetNumber = plan.Placeholder; placeholder.Name = "RT VP Placeholder"; }
         catch (Autodesk.Revit.Exceptions.ArgumentException) { Note($"Sheet number {plan.Placeholder} is taken; the placeholder is {placeholder.SheetNumber}."); }

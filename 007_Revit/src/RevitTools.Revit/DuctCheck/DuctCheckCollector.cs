@@ -39,7 +39,7 @@ internal sealed class DuctCheckCollector
         FilteredElementCollector collector;
         switch (_scope)
         {
-            case UiScope.Current:
+            case UiScope.Selection:
                 input.ScopeText = "Current selection (" + _selection.Count + " picked)";
                 if (_selection.Count == 0) return input;
                 collector = new FilteredElementCollector(_doc, _selection);

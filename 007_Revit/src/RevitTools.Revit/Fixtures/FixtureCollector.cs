@@ -3,6 +3,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.Exceptions;
+using ApplicationException = Autodesk.Revit.Exceptions.ApplicationException;
 using RevitTools.Core.Fixtures;
 using RevitTools.Revit.Hosting;
 using RevitTools.Ui.Hosting;
@@ -41,7 +42,7 @@ internal sealed class FixtureCollector
         FilteredElementCollector collector;
         switch (_scope)
         {
-            case UiScope.Current:
+            case UiScope.Selection:
                 input.ScopeText = "Current selection (" + _selection.Count + " picked)";
                 if (_selection.Count == 0) { input.NothingSelected = true; return input; }
                 collector = new FilteredElementCollector(_doc, _selection);

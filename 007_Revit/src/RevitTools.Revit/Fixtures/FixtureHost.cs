@@ -28,13 +28,13 @@ internal sealed class FixtureHost : ReportHostBase, IFixtureHost
             app =>
             {
                 var uiDoc = app.ActiveUIDocument;
-                if ((uiDoc is null || !uiDoc.Document.Equals(Document)) && request.Scope != UiScope.Model)
+                if ((uiDoc is null || !uiDoc.Document.Equals(Document)) && request.Scope != UiScope.WholeModel)
                     throw new InvalidOperationException(
                         $"Switch to the model \"{Document.Title}\" first: the selection and the active view are read there.");
                 // Only the current-selection scope reads the selection, and only the
                 // active-view scope reads the view.
                 System.Collections.Generic.ICollection<Autodesk.Revit.DB.ElementId> selection =
-                    request.Scope != UiScope.Current
+                    request.Scope != UiScope.Selection
                         ? (System.Collections.Generic.ICollection<Autodesk.Revit.DB.ElementId>)new List<Autodesk.Revit.DB.ElementId>()
                         : uiDoc.Selection.GetElementIds();
                 var view = request.Scope == UiScope.ActiveView ? uiDoc.ActiveView : null;
@@ -65,5 +65,5 @@ internal sealed class FixtureHost : ReportHostBase, IFixtureHost
         }, done);
 
     public void ZoomTo(long elementId, Action<string?> done)
-        => Act("Zoom to", app => ElementFacts.ZoomTo(app, Document, Ids.Make(elementId)), done);
+        => Act("Zoom to", app => ElementFacts.ZoomTo(app, Document, Ids.Make(elementId), null), done);
 }

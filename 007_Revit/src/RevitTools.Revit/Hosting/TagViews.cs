@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
+using ApplicationException = Autodesk.Revit.Exceptions.ApplicationException;
 
 namespace RevitTools.Revit.Hosting;
 

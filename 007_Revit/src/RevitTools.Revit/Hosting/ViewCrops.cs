@@ -1,6 +1,7 @@
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
+using ApplicationException = Autodesk.Revit.Exceptions.ApplicationException;
 
 namespace RevitTools.Revit.Hosting;
 

@@ -76,7 +76,7 @@ internal class ViewportAlignHost : ReportHostBase, IViewportAlignHost
                 }
 
                 // Take every object the plan writes before the transaction starts.
-                var rows = plan.Rows.Where(r => r.Status == LayoutRowStatus.Ok).ToList();
+                var rows = plan.Rows.Where(r => r.Status == LayoutRowStatus.Move).ToList();
                 var editing = rows.Select(r => RevitTools.Revit.Hosting.Ids.Make(r.ItemId))
                     .Concat(rows.Where(r => r.AssignSavedPosition)
                         .Select(r => inventory.Items.FirstOrDefault(i => i.Id == r.ItemId))

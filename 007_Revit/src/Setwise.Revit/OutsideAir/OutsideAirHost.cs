@@ -28,7 +28,7 @@ internal sealed class OutsideAirHost : ReportHostBase, IOutsideAirHost
 			app =>
 			{
 				var uiDoc = app.ActiveUIDocument;
-				if ((uiDoc == null || !uiDoc.Document.Equals(Document)) && request.Scope != RoomScope.Whole)
+				if ((uiDoc == null || !uiDoc.Document.Equals(Document)) && request.Scope != RoomScope.WholeModel)
 				{
 					throw new InvalidOperationException(
 						$"Switch to the model \"{Document.Title}\" first: the selection and the active view are read there.");

@@ -76,7 +76,7 @@ internal sealed class ViewPlacerHost : ReportHostBase, IViewPlacerHost
 						return result;
 					}
 				}
-				var placed = plan.Rows.Where(r => r.Status == PlacementStatus.Ok).ToList();
+				var placed = plan.Rows.Where(r => r.Status == PlacementStatus.Place).ToList();
 				var write = placed.Select(r => Ids.Make(r.ViewId))
 					.Concat(plan.UsedSheets.Where(s => !s.New).Select(s => Ids.Make(s.ExistingId!.Value)));
 				var guard = EditGuard.Obtain(Document, write);

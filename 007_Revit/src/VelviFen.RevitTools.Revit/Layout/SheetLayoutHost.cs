@@ -116,7 +116,7 @@ internal sealed class SheetLayoutHost
                 }
                 if (step.Commit() != TransactionStatus.Committed)
                     throw new InvalidOperationException(BulkEdit.NotCommitted("moves"));
-            }, outcome.Messages, allowRestart: true);
+            }, outcome.Messages, allowForcedFailure: true);
             outcome.Applied = applied;
 
             if (applied)

@@ -34,7 +34,7 @@ internal sealed class StyleCleanupHost : ReportHostBase, IStyleCleanupHost
                      System.Action<ReportOutcome<StyleInventory>> done)
     {
         RunReport<StyleInventory>("Style Cleanup analyze",
-            app => StyleReader.Read(Document, withParamCount: true, progress),
+            app => StyleReader.Read(Document, ownership: true, progress),
             i => i.Types.Count + " types, " + i.Instances.Count + " instances read",
             done);
     }
@@ -43,7 +43,7 @@ internal sealed class StyleCleanupHost : ReportHostBase, IStyleCleanupHost
 
     private StylePlan Plan(StyleRequest request)
     {
-        var inv = StyleReader.Read(Document, withParamCount: true, request.Progress);
+        var inv = StyleReader.Read(Document, ownership: true, request.Progress);
         request.Progress("Planning", 1, 1);
         return StylePlanner.Plan(inv, request.Standard, request.Choices, RevitCheck);
     }
@@ -98,7 +98,7 @@ internal sealed class StyleCleanupHost : ReportHostBase, IStyleCleanupHost
             }
 
             var check = EditGuard.Obtain(Document, plan.Changes
-                .Where(c => c.Status == StyleChangeStatus.WillChange && c.ToTypeId != null)
+                .Where(c => c.Status == StyleChangeStatus.Change && c.ToTypeId != null)
                 .Select(c => Ids.Make(c.InstanceId)));
             if (check.Missing > 0)
             {
@@ -111,7 +111,7 @@ internal sealed class StyleCleanupHost : ReportHostBase, IStyleCleanupHost
             var types = StyleReader.Types(Document);
             // Group by destination: one ChangeTypeId call per target type.
             var batches = plan.Changes
-                .Where(c => c.Status == StyleChangeStatus.WillChange && c.ToTypeId != null)
+                .Where(c => c.Status == StyleChangeStatus.Change && c.ToTypeId != null)
                 .GroupBy(c => c.ToTypeId.Value)
                 .Select(g => (Target: Ids.Make(g.Key),
                               Ids: g.Select(c => Ids.Make(c.InstanceId)).ToList()))
@@ -142,13 +142,13 @@ internal sealed class StyleCleanupHost : ReportHostBase, IStyleCleanupHost
             result.Outcome.Applied = committed;
             result.Outcome.Messages.AddRange(messages);
             result.Outcome.TypesBefore = types.Count;
-            var inv = StyleReader.Read(Document, withParamCount: false, null);
+            var inv = StyleReader.Read(Document, ownership: false, null);
             result.Outcome.TypesAfter = inv.Types.Count;
             if (committed)
             {
                 var now = inv.Instances.ToDictionary(i => i.Id, i => i.TypeId);
                 result.Outcome.Verified = plan.Changes.Count(c =>
-                    c.Status == StyleChangeStatus.WillChange && now.TryGetValue(c.InstanceId, out var t) &&
+                    c.Status == StyleChangeStatus.Change && now.TryGetValue(c.InstanceId, out var t) &&
                     t == c.ToTypeId);
                 var counts = inv.CountByType();
                 foreach (var m in plan.Mappings.Where(m => m.Changes > 0))
@@ -205,7 +205,7 @@ internal sealed class StyleCleanupHost : ReportHostBase, IStyleCleanupHost
         {
             var other = Other(app, key) ?? throw new System.InvalidOperationException(
                 "That document is no longer open. Open it again, then pick it.");
-            return StyleReader.Read(other, withParamCount: false, null);
+            return StyleReader.Read(other, ownership: false, null);
         }, i => i.Types.Count + " types read from " + i.ModelName, done);
     }
 
@@ -215,8 +215,8 @@ internal sealed class StyleCleanupHost : ReportHostBase, IStyleCleanupHost
         source = Other(app, request.SourceKey)
             ?? throw new System.InvalidOperationException(
                 "The source document is no longer open. Open it again, then pick it.");
-        var target = StyleReader.Read(Document, withParamCount: false, request.Progress);
-        var model = StyleReader.Read(source, withParamCount: false, request.Progress);
+        var target = StyleReader.Read(Document, ownership: false, request.Progress);
+        var model = StyleReader.Read(source, ownership: false, request.Progress);
         return CopyInPlanner.Plan(request.Standard, target, model, source.Title, request.Only);
     }
 
@@ -240,7 +240,7 @@ internal sealed class StyleCleanupHost : ReportHostBase, IStyleCleanupHost
                 result.Replanned = true;
                 return result;
             }
-            var rows = model.Rows.Where(r => r.Action == CopyInAction.AddToModel &&
+            var rows = model.Rows.Where(r => r.Action == CopyInAction.Copy &&
                                              r.SourceTypeId != null).ToList();
             if (rows.Count == 0)
             {

@@ -120,7 +120,7 @@ internal static class LayoutReader
             switch (elem)
             {
                 case TextNote tn:
-                    kind = AnnotationKind.Text; key = AnnotationKeys.Text(tn.Text);
+                    kind = AnnotationKind.TextNote; key = AnnotationKeys.Text(tn.Text);
                     break;
                 case ImageInstance img:
                     kind = AnnotationKind.Image;
@@ -130,7 +130,7 @@ internal static class LayoutReader
                                             && Ids.Value(cat.Id) != (long)BuiltInCategory.OST_TitleBlocks:
                     key = ElementFacts.FamilyType(doc, fi);
                     // Graphic scales are told apart from other symbols by their family type.
-                    kind = AnnotationKeys.IsGraphicScale(key) ? AnnotationKind.Scale : AnnotationKind.Symbol;
+                    kind = AnnotationKeys.IsGraphicScale(key) ? AnnotationKind.GraphicScale : AnnotationKind.Symbol;
                     break;
                 default: continue;
             }
@@ -159,7 +159,7 @@ internal static class LayoutReader
         var item = new SheetItem
         {
             Id = Ids.Value(vp.Id),
-            Kind = view.ViewType == ViewType.Legend ? SheetItemKind.Legend : SheetItemKind.Viewport,
+            Kind = view.ViewType == ViewType.Legend ? SheetItemKind.Legend : SheetItemKind.View,
             SheetId = sheet.Id, SheetNumber = sheet.Number, SheetName = sheet.Name,
             ViewId = Ids.Value(view.Id), ViewName = view.Name,
             ViewKind = Kind(view.ViewType),

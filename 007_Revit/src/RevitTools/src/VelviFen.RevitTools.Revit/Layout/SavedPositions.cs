@@ -40,7 +40,7 @@ internal static class SavedPositions
         Document doc, string name, Viewport reference, AlignMethod method,
         BoxAnchor anchor, IEnumerable<View> targets)
     {
-        ViewAnchor theirs = method == AlignMethod.ExactPosition ? ViewAnchor.ViewCenter : Map(anchor);
+        ViewAnchor theirs = method == AlignMethod.ExactPosition ? ViewAnchor.ViewOrigin : Map(anchor);
         var position = reference.GetPositionAtViewAnchor(theirs);
         var vp = ViewPosition.Create(doc, name, position, theirs);
         if (doc.GetElement(reference.ViewId) is View src) src.ViewPositionId = vp.Id;
@@ -54,6 +54,6 @@ internal static class SavedPositions
         BoxAnchor.BottomLeft => ViewAnchor.BottomLeft,
         BoxAnchor.TopLeft => ViewAnchor.TopLeft,
         BoxAnchor.TopRight => ViewAnchor.TopRight,
-        _ => ViewAnchor.BoxCenter
+        _ => ViewAnchor.Center
     };
 }
