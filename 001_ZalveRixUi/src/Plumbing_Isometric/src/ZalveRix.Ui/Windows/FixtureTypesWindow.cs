@@ -73,12 +73,12 @@ namespace ZalveRix.Ui.Windows
             content.Children.Add(card);
             content.Children.Add(extras);
 
-            var unresolved = _rows.Where(r => r.Type.HasValue && r.Source != TypeSource.Manual).ToList();
+            var unresolved = _rows.Where(r => r.Type.HasValue && r.Source != TypeSource.Picked).ToList();
             content.Children.Add(Theme.Hint(RiserSymbolText.NoTypeHint(
                 unresolved.Count,
-                unresolved.Where(r => r.Source == TypeSource.Keyword).Select(r => r.Tag),
-                unresolved.Where(r => r.Source == TypeSource.Generic).Select(r => r.Tag),
-                unresolved.Where(r => r.Source == TypeSource.Description).Select(r => r.Tag))));
+                unresolved.Where(r => r.Source == TypeSource.TagLetters).Select(r => r.Tag),
+                unresolved.Where(r => r.Source == TypeSource.BlockName).Select(r => r.Tag),
+                unresolved.Where(r => r.Source == TypeSource.Layer).Select(r => r.Tag))));
 
             if (!string.IsNullOrEmpty(scheduleNote))
             {
