@@ -16,5 +16,8 @@ namespace ZalveRix.Core.Ribbon
         }
 
         public void Set(string key, string value) { _values[key] = value; }
+
+        /// <summary>Every key with its words, for writing them back to the settings file.</summary>
+        public IEnumerable<KeyValuePair<string, string>> Pairs { get { return _values; } }
     }
 }
