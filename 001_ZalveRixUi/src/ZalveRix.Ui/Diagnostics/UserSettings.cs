@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using RevitTools.Core.Json;
+using RevitTools.Core.Ribbon;
 using ZalveRix.Core.Ribbon;
 
 namespace ZalveRix.Ui.Diagnostics;
@@ -14,29 +15,12 @@ namespace ZalveRix.Ui.Diagnostics;
 /// </summary>
 public static partial class UserSettings
 {
-    private const string RibbonSection = "ribbon";
-
     private static SettingsFile Settings => new SettingsFile(AppPaths.SettingsFile);
 
-    /// <summary>The tool keys the user hides from the ribbon; keys with no tool behind them are dropped.</summary>
-    public static HashSet<string> HiddenRibbonTools(IReadOnlyList<RibbonToolEntry> tools)
-    {
-        var known = new HashSet<string>(tools.Select(t => t.Key), StringComparer.Ordinal);
-        var hidden = new HashSet<string>(StringComparer.Ordinal);
-        try
-        {
-            if (Settings.ReadSection(RibbonSection)?.Get("hiddenTools") is List<object> keys)
-                foreach (var key in keys.OfType<string>().Where(known.Contains)) hidden.Add(key);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            Log.Error("Ribbon buttons setting not read", ex);
-        }
-        return hidden;
-    }
+    /// <summary>The tool keys the user hides from the ribbon (the shared RibbonChoice: "ribbon": {"hiddenTools": [...]}).</summary>
+    public static HashSet<string> HiddenRibbonTools(IReadOnlyList<RibbonToolEntry> tools) => RibbonChoice.Load(tools, Settings);
 
-    public static bool SaveHiddenRibbonTools(IReadOnlyList<RibbonToolEntry> tools, HashSet<string> hidden)
-        => Write(RibbonSection, new JsonObject { { "hiddenTools", tools.Where(t => hidden.Contains(t.Key)).Select(t => (object)t.Key).ToList() } });
+    public static bool SaveHiddenRibbonTools(IReadOnlyList<RibbonToolEntry> tools, HashSet<string> hidden) => RibbonChoice.Save(tools, hidden, Settings);
 
     /// <summary>A section's words; empty when the file or the section is missing or unreadable.</summary>
     private static KeyValueText Read(string section)

@@ -9,7 +9,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using ZalveRix.Core.DuctLines;
 using ZalveRix.Core.PlumbingIso;
-using ZalveRix.Core.Ribbon;
+using RevitTools.Core.Ribbon;
+using RibbonTexts = ZalveRix.Core.Ribbon.RibbonTexts;
 using ZalveRix.Ui.Diagnostics;
 using ZalveRix.Ui.Hosting;
 
