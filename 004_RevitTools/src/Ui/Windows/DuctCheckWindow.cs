@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using RevitTools.Core.DuctCheck;
 using RevitTools.Ui.Hosting;
 
+#if DUCTCHECKWINDOW_COPY // the older Duct Check window: the newer copy in src/tools/Ui/Windows/DuctCheckWindow.cs is built
 /// <summary>
 /// Checks the sized ducts in the model against velocity limits by system.
 /// Reads only; never changes a size, a route or a fitting.
@@ -228,6 +229,7 @@ public sealed class DuctCheckWindow : ToolWindow
             : "Windows would not let the table be copied; try again.");
     }
 }
+#endif
 
 /// <summary>One checked duct as a line of the on-screen table.</summary>
 public sealed class DuctRowView
