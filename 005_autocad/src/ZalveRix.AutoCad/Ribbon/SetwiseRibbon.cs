@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.Windows;
 using ZalveRix.AutoCad.Commands;
 using ZalveRix.AutoCad.Logic;
-using ZalveRix.Core.Ribbon;
+using RevitTools.Core.Ribbon;
 using ZalveRix.Ui.Diagnostics;
 using ZalveRix.Ui.Windows;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using ZalveRix.Core.Ribbon;
+using RevitTools.Core.Ribbon;
 using ZalveRix.Ui.Windows;
 
 namespace ZalveRix.AutoCad.Commands
