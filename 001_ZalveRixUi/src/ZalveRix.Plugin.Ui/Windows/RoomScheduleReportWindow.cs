@@ -18,7 +18,7 @@ namespace ZalveRix.Ui.Windows
             MaxHeight = System.Windows.SystemParameters.WorkArea.Height * 0.9;
             Width = 600;
 
-            var ticked = draft.Rooms.Where(r => r.Ticked && r.Status != RoomStatus.From).ToList();
+            var ticked = draft.Rooms.Where(r => r.Ticked && r.Status != RoomStatus.Shared).ToList();
 
             var body = new StackPanel();
             body.Children.Add(PlumbingIsoReportWindow.Row("In the table", Theme.Good,
@@ -28,7 +28,7 @@ namespace ZalveRix.Ui.Windows
             {
                 int index = draft.Rooms.IndexOf(r);
                 var line = new DockPanel { LastChildFill = true };
-                if (r.Status == RoomStatus.Edited)
+                if (r.Status == RoomStatus.NotClosed)
                 {
                     var corners = Theme.SmallButton("Click corners...");
                     corners.Margin = new Thickness(8, 0, 0, 0);
@@ -58,7 +58,7 @@ namespace ZalveRix.Ui.Windows
                 body.Children.Add(line);
             }
 
-            foreach (var r in ticked.Where(r => r.Status == RoomStatus.UserCorners))
+            foreach (var r in ticked.Where(r => r.Status == RoomStatus.Clicked))
                 body.Children.Add(PlumbingIsoReportWindow.Row("Added by you", Theme.Good,
                     (r.Name.Length > 0 ? r.Name : "A space") + " (no tag), " +
                         ScheduleTable.Text(ScheduleTable.Shown(r.Area, draft.UnitsPerFoot, draft.Metric),
