@@ -44,6 +44,42 @@ namespace RevitTools.Core.Layout
             Items[kind] = StandardPlanner.OnSheet(inventory, sheetId).Where(p => ids.Contains(p.Id))
                 .Select(p => new StandardItem { Kind = p.Kind, Key = p.Key, Offset = p.Corner - origin }).ToList();
         }
+
+        /// <summary>The layout as a settings section: per kind of sheet, each item's kind, key and offset.</summary>
+        public Json.JsonObject ToJson()
+        {
+            var section = new Json.JsonObject();
+            foreach (var pair in Items)
+                section.Add(pair.Key.ToString(), pair.Value.Select(i =>
+                {
+                    var record = new Json.JsonObject();
+                    record.Add("kind", i.Kind);
+                    record.Add("key", i.Key);
+                    record.Add("offset", i.Offset.Exact());
+                    return (object)record;
+                }).ToList());
+            return section;
+        }
+
+        /// <summary>Reads a section back; an item whose offset does not read is left out.</summary>
+        public static StandardLayout FromJson(Json.JsonObject o)
+        {
+            var layout = new StandardLayout();
+            foreach (var pair in o?.Pairs ?? Enumerable.Empty<KeyValuePair<string, object>>())
+            {
+                if (!Enum.TryParse(pair.Key, out StandardLayoutKind kind) || !(pair.Value is List<object> items)) continue;
+                layout.Items[kind] = items.OfType<Json.JsonObject>()
+                    .Select(r => (Record: r, Parts: (r.Get("offset") as string ?? "").Split(',')))
+                    .Where(r => r.Parts.Length == 2 && LayoutUnits.TryExact(r.Parts[0], out _) && LayoutUnits.TryExact(r.Parts[1], out _))
+                    .Select(r =>
+                    {
+                        LayoutUnits.TryExact(r.Parts[0], out double x);
+                        LayoutUnits.TryExact(r.Parts[1], out double y);
+                        return new StandardItem { Kind = r.Record.Get("kind") as string ?? "", Key = r.Record.Get("key") as string ?? "", Offset = new Vec2(x, y) };
+                    }).ToList();
+            }
+            return layout;
+        }
     }
 
     /// <summary>One standard item on one sheet, and where the layout puts it.</summary>

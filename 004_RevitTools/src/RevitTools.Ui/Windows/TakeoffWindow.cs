@@ -166,6 +166,7 @@ public sealed class TakeoffWindow : ToolWindow
         _tabs.Items.Add(new TabItem { Header = "Component counts", Content = _counts });
         _rulesTab.Content = _editor.Root;
         _tabs.Items.Add(_rulesTab);
+        _tabs.SelectedIndex = 0;
         _tabs.SelectionChanged += (_, e) => { if (e.OriginalSource == _tabs) UpdateButtons(); };
 
         var center = new Grid();
