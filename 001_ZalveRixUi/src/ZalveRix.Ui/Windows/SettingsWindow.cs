@@ -182,8 +182,8 @@ public sealed class SettingsWindow : SetwiseWindow
 
         _radius.IsChecked = fittings.Elbows == ElbowStyle.Radius;
         _square.IsChecked = fittings.Elbows == ElbowStyle.SquareWithVanes;
-        _shoe.IsChecked = fittings.Branches == BranchStyle.TakeoffShoe;
-        _tee.IsChecked = fittings.Branches == BranchStyle.Tee;
+        _shoe.IsChecked = fittings.Branches == BranchStyle.FortyFiveEntry;
+        _tee.IsChecked = fittings.Branches == BranchStyle.StraightTee;
         _innerRadius.Text = fittings.InnerRadius.ToString("0.##", CultureInfo.InvariantCulture);
         _angle.Text = fittings.TransitionAngle.ToString("0.##", CultureInfo.InvariantCulture);
         AutomationProperties.SetName(_innerRadius, "Inner radius, times the duct width");
@@ -332,7 +332,7 @@ public sealed class SettingsWindow : SetwiseWindow
         {
             Elbows = _square.IsChecked == true ? ElbowStyle.SquareWithVanes : ElbowStyle.Radius,
             InnerRadius = innerRadius,
-            Branches = _tee.IsChecked == true ? BranchStyle.Tee : BranchStyle.TakeoffShoe,
+            Branches = _tee.IsChecked == true ? BranchStyle.StraightTee : BranchStyle.FortyFiveEntry,
             TransitionAngle = angle,
             SupplyFlex = _supplyFlex.IsChecked == true,
             ReturnFlex = _returnFlex.IsChecked == true,

@@ -456,7 +456,7 @@ public sealed class SheetLayoutWindow : ToolWindow
             if (!ConfirmApply("Move the standard items?", standard.Summary() + " The moves are one undo step; what others own is skipped. Nothing is added or deleted. Continue?", "Move items")) return;
             _chrome.SetBusy(true, "Moving the standard items...");
             UpdateButtons();
-            _host.ApplyStandard(_standardJob, standard.Fingerprint(), outcome => Applied(outcome, r => (r.Plan, r.Replanned, r.ReplanReason, r.Applied, r.Messages),
+            _host.ApplyStandard(_standardJob, standard.Fingerprint(), outcome => Applied(outcome, r => (r.Replanned, r.ReplanReason, r.Applied, r.Messages),
                 r => _standardPlan = r.Plan, r => $"{r.Verified} of the moved items read back at their planned spot."));
         }
         else if (_tabs.SelectedIndex == 1 && _layoutJob is not null && _layoutPlan is { CanApply: true } plan)
@@ -464,12 +464,12 @@ public sealed class SheetLayoutWindow : ToolWindow
             if (!ConfirmApply(plan.Title, plan.ConfirmText(), "Move views", plan.GoBackIsDefault)) return;
             _chrome.SetBusy(true, "Moving the views...");
             UpdateButtons();
-            _host.Apply(_layoutJob, plan.Fingerprint(), outcome => Applied(outcome, r => (r.Plan, r.Replanned, r.ReplanReason, r.Outcome.Applied, r.Outcome.Messages),
+            _host.Apply(_layoutJob, plan.Fingerprint(), outcome => Applied(outcome, r => (r.Replanned, r.ReplanReason, r.Outcome.Applied, r.Outcome.Messages),
                 r => { _layoutPlan = r.Plan; _layoutOutcome = r.Outcome.Applied ? r.Outcome : null; }, r => $"{r.Outcome.Verified} of the moved views read back at their planned spot."));
         }
     }
 
-    private void Applied<T>(ReportOutcome<T> outcome, Func<T, (object? Plan, bool Replanned, string Reason, bool Applied, List<string> Messages)> read,
+    private void Applied<T>(ReportOutcome<T> outcome, Func<T, (bool Replanned, string Reason, bool Applied, List<string> Messages)> read,
         Action<T> keep, Func<T, string> verified) where T : class
     {
         _chrome.SetBusy(false, string.Empty);
@@ -533,9 +533,11 @@ public sealed class SheetLayoutWindow : ToolWindow
         if (_inventory is null || _moves.SelectedItem is not { } picked || !_rowIds.TryGetValue(picked, out var at)) return;
         var sheet = _inventory.Sheet(at.SheetId);
         if (sheet is null) return;
-        var moved = _tabs.SelectedIndex == 0
-            ? (_standardPlan?.Rows ?? new List<StandardRow>()).Where(r => r.SheetId == sheet.Id && r.Status == StandardStatus.OutOfPlace).ToDictionary(r => r.ElementId, r => r.Delta)
-            : (_layoutPlan?.Rows ?? new List<LayoutRow>()).Where(r => r.SheetId == sheet.Id && r.Status == LayoutRowStatus.Move).ToDictionary(r => r.ItemId, r => r.Delta);
+        var moved = new Dictionary<long, Vec2>();
+        if (_tabs.SelectedIndex == 0)
+            foreach (var r in (_standardPlan?.Rows ?? new List<StandardRow>()).Where(r => r.SheetId == sheet.Id && r.Status == StandardStatus.OutOfPlace)) moved[r.ElementId] = r.Delta;
+        else
+            foreach (var r in (_layoutPlan?.Rows ?? new List<LayoutRow>()).Where(r => r.SheetId == sheet.Id && r.Status == LayoutRowStatus.Move)) moved[r.ItemId] = r.Delta;
         var things = _inventory.OnSheet(sheet.Id).Select(i => (i.Id, Name: i.ViewName, i.Box, Kind: i.Kind == SheetItemKind.Schedule ? PlaceableKind.Schedule : i.Kind == SheetItemKind.Legend ? PlaceableKind.Legend : PlaceableKind.FloorPlan))
             .Concat(_inventory.AnnotationsOn(sheet.Id).Select(a => (a.Id, Name: a.Label, a.Box, Kind: PlaceableKind.Legend))).ToList();
         if (things.Count == 0 && sheet.TitleBlockBox is null) return;
