@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using ZalveRix.Ui.Diagnostics;
 using ZalveRix.Ui.Hosting;
 
 namespace ZalveRix.Ui.Windows;
@@ -73,7 +74,11 @@ public static class MessageWindow
         {
             var copyButton = Theme.SmallButton("Copy");
             copyButton.ToolTip = "Copies the message, to paste into an email to support.";
-            copyButton.Click += (s, e) => { try { Clipboard.SetText(PopupRules.CopyText(message)); } catch (System.Runtime.InteropServices.COMException) { } };
+            copyButton.Click += (s, e) =>
+            {
+                try { Clipboard.SetText(PopupRules.CopyText(message)); }
+                catch (System.Runtime.InteropServices.COMException ex) { Log.Warn("The message could not be copied: " + ex.Message); }
+            };
             copy = copyButton;
         }
         var root = new DockPanel();
