@@ -1,5 +1,6 @@
 using RevitTools.Core.Xlsx;
 using ZalveRix.Core.Align;
+using ZalveRix.Core.DuctLines;
 using ZalveRix.Core.RoomExposure;
 using ZalveRix.Core.RoomSchedule;
 using Xunit;
@@ -78,5 +79,49 @@ public class RoomsTests
             new[] { new TagText("101 OFFICE", new Vec(120, 60)) }), Upf, double.MaxValue);
         Assert.Equal(RoomStatus.NotClosed, Assert.Single(rooms).Status);
         Assert.Equal(ScheduleTable.NotClosed, ScheduleTable.Rows(rooms, new[] { "LEVEL 1" }, Upf, false)[0].AreaText);
+    }
+}
+
+public class DuctTests
+{
+    const string Supply = "M-DUCT-SUPPLY";
+
+    // A 16x12 main east 20 ft, then north 15 ft (an elbow), and a 10x8 branch south from its middle.
+    static DuctInput Input()
+    {
+        var input = new DuctInput { UnitsPerFoot = 12 };
+        input.Segments.Add(new DuctSegment(new Vec(0, 0), new Vec(240, 0), Supply, 0));
+        input.Segments.Add(new DuctSegment(new Vec(240, 0), new Vec(240, 180), Supply, 1));
+        input.Segments.Add(new DuctSegment(new Vec(120, 0), new Vec(120, -120), Supply, 2));
+        input.Texts.Add(new DuctPlanText(new Vec(60, 14), "16x12"));
+        input.Texts.Add(new DuctPlanText(new Vec(134, -60), "10x8"));
+        return input;
+    }
+
+    [Fact]
+    public void SingleLineDuctsAreDrawnDoubleWithAnElbowABranchAndSizeLabels()
+    {
+        var input = Input();
+        var plan = DuctBuilder.Analyze(input);
+        Assert.Empty(plan.Skipped);
+        Assert.Equal(new[] { "10x8", "16x12", "16x12", "16x12" }, plan.Graph.Edges.Select(e => plan.Sizes[e].ToString()).OrderBy(s => s));
+
+        var result = DuctBuilder.Draw(input);
+        Assert.Equal(4, result.DrawnPieces);
+        Assert.Equal(new[] { 8.0, 24.0 }, result.Arcs.Select(a => a.Radius));                      // the radius elbow's two sides
+        Assert.Equal(new Vec(120, 0), Assert.Single(result.Takeoffs));                              // the branch
+        Assert.Contains(result.Lines, l => l.A.Y == 8 && l.B.Y == 8);                                // the main's side, 8 in off its center line
+        Assert.Equal(new[] { "16\"x12\"", "10\"x8\"" }, result.Labels.Select(l => l.Text));
+        Assert.All(result.Labels, l => Assert.True(l.Inside));
+    }
+
+    [Fact]
+    public void ADuctWithNoSizeIsSkippedAndNotDrawn()
+    {
+        var input = new DuctInput { UnitsPerFoot = 12 };
+        input.Segments.Add(new DuctSegment(new Vec(0, 0), new Vec(240, 0), Supply, 0));
+
+        Assert.StartsWith("Duct run on layer", Assert.Single(DuctBuilder.Analyze(input).Skipped).Description);
+        Assert.Equal(0, DuctBuilder.Draw(input).DrawnPieces);
     }
 }
