@@ -243,7 +243,11 @@ public sealed class OutsideAirWindow : ToolWindow
     }
 
     // The grid is still committing the edit: the rows are made again once it has.
-    private void Later() => Dispatcher.BeginInvoke(new Action(Recompute), DispatcherPriority.Background);
+    private void Later() => Dispatcher.BeginInvoke(new Action(() =>
+    {
+        _grid.CommitEdit(DataGridEditingUnit.Row, true);
+        Recompute();
+    }), DispatcherPriority.Background);
 
     private void TypePicked(RoomRowView row, string type)
     {
