@@ -63,15 +63,18 @@ namespace ZalveRix.Core.RoomExposure
         /// </summary>
         public static List<(Vec A, Vec B)> DoorGaps(List<(Vec A, Vec B)> walls, double unitsPerFoot)
         {
-            double tol = unitsPerFoot / 12.0;
+            double tol = unitsPerFoot / 12.0, reach = MaxDoorFt * unitsPerFoot;
             var gaps = new List<(Vec A, Vec B)>();
             var ends = walls.SelectMany((w, i) => new[] { (Wall: i, At: w.A, Out: (w.A - w.B).Unit), (Wall: i, At: w.B, Out: (w.B - w.A).Unit) }).ToList();
-            for (int i = 0; i < ends.Count; i++)
+            // Ends by grid cell a door wide, so each end is asked only of the ends near it.
+            var grid = ends.Select((e, i) => (e, i)).ToLookup(x => ((long)Math.Floor(x.e.At.X / reach), (long)Math.Floor(x.e.At.Y / reach)), x => x.i);
+            foreach (var p in ends)
             {
-                var p = ends[i];
-                var best = ends.Where(q => q.Wall != p.Wall && q.Out.Dot(p.Out) < -0.999)
+                long cx = (long)Math.Floor(p.At.X / reach), cy = (long)Math.Floor(p.At.Y / reach);
+                var best = Enumerable.Range(-1, 3).SelectMany(dx => Enumerable.Range(-1, 3).SelectMany(dy => grid[(cx + dx, cy + dy)]))
+                    .Select(i => ends[i]).Where(q => q.Wall != p.Wall && q.Out.Dot(p.Out) < -0.999)
                     .Select(q => (q, Span: (q.At - p.At).Length))
-                    .Where(x => x.Span >= MinDoorFt * unitsPerFoot && x.Span <= MaxDoorFt * unitsPerFoot
+                    .Where(x => x.Span >= MinDoorFt * unitsPerFoot && x.Span <= reach
                         && Math.Abs((x.q.At - p.At).Cross(p.Out)) <= tol && (x.q.At - p.At).Dot(p.Out) > 0)
                     .OrderBy(x => x.Span).Select(x => (Vec?)x.q.At).FirstOrDefault();
                 if (best is not Vec b) continue;
