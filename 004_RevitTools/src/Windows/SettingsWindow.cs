@@ -140,9 +140,11 @@ namespace RevitTools.Ui.Windows
         {
             try
             {
-                var settings = SheetsSettings.FromJson(SettingsFile.Default.ReadSection("sheets"));
+                var section = SettingsFile.Default.ReadSection("sheets") ?? new JsonObject();
+                var settings = SheetsSettings.FromJson(section);
                 settings.RemindBeforePrint = remind.IsChecked == true;
-                SettingsFile.Default.WriteSection("sheets", settings.ToJson());
+                foreach (var pair in settings.ToJson()) section.Add(pair.Key, pair.Value);
+                SettingsFile.Default.WriteSection("sheets", section);
             }
             catch (System.Exception ex)
             {
