@@ -1,4 +1,4 @@
-// Stand-in for AutoCAD's AcCoreMgd: Core.Application, Document and DocumentCollection; system variables and events the host raises.
+// Stand-in for AutoCAD's AcCoreMgd: Core.Application, Document and DocumentCollection; system variables; the events the plug-in subscribes to.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -126,8 +126,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             SystemVariables[name] = value;
             SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name));
         }
-
-        public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
 
         public static bool? ShowModalWindow(IntPtr owner, System.Windows.Window formToShow) => ShowModalWindow(owner, formToShow, true);
 

@@ -181,7 +181,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
         public event PointMonitorEventHandler PointMonitor;
 
-        public void RaisePointMonitor(PointMonitorEventArgs e) => PointMonitor?.Invoke(this, e);
         public void WriteMessage(string message, params object[] parameter) => Messages.Add(parameter.Length == 0 ? message : string.Format(message, parameter));
 
         private T Next<T>(PromptOptions options, Func<PromptStatus, string, T> other) where T : PromptResult

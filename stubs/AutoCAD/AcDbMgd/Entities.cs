@@ -121,8 +121,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double TotalAngle => EndParam - StartParam;
         public override double StartParam => StartAngle;
         public override double EndParam => EndAngle < StartAngle ? EndAngle + 2 * Math.PI : EndAngle;
-        public override Point3d StartPoint { get => Round.At(Center, Radius, StartAngle); set { } }
-        public override Point3d EndPoint { get => Round.At(Center, Radius, EndAngle); set { } }
+        public override Point3d StartPoint { get => Round.At(Center, Radius, StartAngle); set => throw new Runtime.Exception(ErrorStatus.NotApplicable); }
+        public override Point3d EndPoint { get => Round.At(Center, Radius, EndAngle); set => throw new Runtime.Exception(ErrorStatus.NotApplicable); }
         public override Point3d GetPointAtParameter(double value) => Round.At(Center, Radius, value);
         internal override IEnumerable<Point3d> Points() => Round.Points(Center, Radius, StartParam, EndParam);
         internal override void Transform(Matrix3d m)
@@ -152,8 +152,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Elevation { get; set; }
         public double ConstantWidth { get; set; }
         public Vector3d Normal => Vector3d.ZAxis;
-        public override Point3d StartPoint { get => GetPoint3dAt(0); set { } }
-        public override Point3d EndPoint { get => GetPoint3dAt(_vertices.Count - 1); set { } }
+        public override Point3d StartPoint { get => GetPoint3dAt(0); set => throw new Runtime.Exception(ErrorStatus.NotApplicable); }
+        public override Point3d EndPoint { get => GetPoint3dAt(_vertices.Count - 1); set => throw new Runtime.Exception(ErrorStatus.NotApplicable); }
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) => _vertices.Insert(index, (pt, bulge));
         public Point3d GetPoint3dAt(int value) => new Point3d(_vertices[value].Point.X, _vertices[value].Point.Y, Elevation);
         public double GetBulgeAt(int index) => _vertices[index].Bulge;

@@ -16,7 +16,6 @@ namespace Autodesk.AutoCAD.Ribbon
     public sealed class RibbonPaletteSet
     {
         public event EventHandler WorkspaceLoaded;
-        public void RaiseWorkspaceLoaded() => WorkspaceLoaded?.Invoke(this, EventArgs.Empty);
     }
 
     // The ribbon palette exists once the host made it (CreateRibbonPaletteSet raises RibbonPaletteSetCreated).
