@@ -21,7 +21,7 @@ namespace Autodesk.Revit.ApplicationServices
         public List<DB.Document> Documents { get; } = [];
         public Creation.Application Create { get; } = new();
         public string SharedParametersFilename { get; set; } = string.Empty;
-        public DefinitionFile? OpenSharedParameterFile() => File.Exists(SharedParametersFilename) ? new DefinitionFile(SharedParametersFilename) : null;
+        public DefinitionFile? OpenSharedParameterFile() => File.Exists(SharedParametersFilename) ? new DefinitionFile() : null;
     }
 
     public class ControlledApplication

@@ -36,9 +36,8 @@ public class DefinitionGroups : List<DefinitionGroup>
     }
 }
 
-public class DefinitionFile(string filename)
+public class DefinitionFile
 {
-    public string Filename { get; } = filename;
     public DefinitionGroups Groups { get; } = [];
 }
 

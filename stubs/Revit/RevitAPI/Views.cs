@@ -56,8 +56,6 @@ public class ViewSheet : View
             Document.Add(new FamilyInstance { TypeId = typeId, Category = symbol.Category, OwnerViewId = Id, Location = new LocationPoint(XYZ.Zero) });
         return this;
     }
-    public ICollection<ElementId> GetAllViewports() =>
-        Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
     public ISet<ElementId> GetAllPlacedViews() =>
         Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId).ToHashSet();
 }

@@ -179,9 +179,8 @@ namespace Autodesk.Revit.UI.Events
 {
     public class ThemeChangedEventArgs : EventArgs;
 
-    public class ViewActivatedEventArgs(View? previousActiveView, View currentActiveView) : EventArgs
+    public class ViewActivatedEventArgs(View currentActiveView) : EventArgs
     {
-        public View? PreviousActiveView { get; } = previousActiveView;
         public View CurrentActiveView { get; } = currentActiveView;
     }
 }
