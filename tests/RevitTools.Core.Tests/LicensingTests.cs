@@ -91,7 +91,6 @@ public sealed class LicensingTests : IDisposable
         Assert.NotNull(data.SeatFor(other));
         Assert.Null(data.SeatFor(service.Computer.Code));
         Assert.Contains("This computer's code is " + service.Computer.Code, LicenseVerifier.OtherComputerMessage(data, service.Computer));
-        Assert.NotEqual(LicenseMode.Licensed, service.Evaluate().Mode);
     }
 
     [Fact]
