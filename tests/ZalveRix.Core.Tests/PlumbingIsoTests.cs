@@ -34,7 +34,7 @@ public class PlumbingIsoTests
         => MultiFloor.Build(floors.Select(f => new FloorInput(f.Floor, f.Input)).ToList(), 8, null);
 
     [Fact]
-    public void WasteAndVentRiserIsSizedLabelledAndItsCleanoutPlaced()
+    public void WasteAndVentRiserIsSizedLabelledItsCleanoutPlacedAndAnUnventedFixtureReported()
     {
         var d = Build(("", WasteRiser(true)));
 
@@ -46,6 +46,9 @@ public class PlumbingIsoTests
         Assert.Single(d.Texts, t => t.Kind == IsoTextKind.Cleanout && t.Text == "CO");
         // The turn of the drain has the plan's cleanout upstream of it: IPC 708 is met.
         Assert.Equal(("at a change of direction of the building drain, near WC-1", CodeCleanoutState.Covered), Assert.Single(d.CodeCleanouts));
+        // The lavatory's arm has no vent on the plan; the water closet's has.
+        Assert.Contains(d.Checks, c => c.Description == "L-1 (lavatory): not vented on the plan, check");
+        Assert.DoesNotContain(d.Checks, c => c.Description.StartsWith("WC-1"));
     }
 
     [Fact]
@@ -56,15 +59,6 @@ public class PlumbingIsoTests
         Assert.Equal(CodeCleanoutState.Added, Assert.Single(d.CodeCleanouts).State);
         Assert.Single(d.Texts, t => t.Kind == IsoTextKind.Cleanout && t.Text == "CO-1");
         Assert.Contains(d.Checks, c => c.Description.StartsWith("Cleanout CO-1 added at a change of direction"));
-    }
-
-    [Fact]
-    public void AFixtureWithNoVentConnectionIsReported()
-    {
-        var checks = Build(("", WasteRiser(true))).Checks.Select(c => c.Description).ToList();
-
-        Assert.Contains("L-1 (lavatory): not vented on the plan, check", checks);
-        Assert.DoesNotContain(checks, c => c.StartsWith("WC-1"));
     }
 
     [Fact]
