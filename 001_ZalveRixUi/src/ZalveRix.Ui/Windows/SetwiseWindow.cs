@@ -1,5 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
+#if UI_ACCESSIBILITY // no ZalveRix.Ui.Accessibility namespace exists: AccessKeys stands in ZalveRix.Ui.Windows (NoticeCard.cs)
+using ZalveRix.Ui.Accessibility;
+#endif
 using ZalveRix.Ui.Hosting;
 
 namespace ZalveRix.Ui.Windows;

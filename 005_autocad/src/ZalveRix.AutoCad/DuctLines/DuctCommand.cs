@@ -10,6 +10,9 @@ using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Geometry;
 using ZalveRix.AutoCad.AreaExposure;
 using ZalveRix.AutoCad.Commands;
+#if OPENING_ANNOTATION // no OpeningAnnotation namespace exists in the project, and nothing here uses one
+using ZalveRix.AutoCad.OpeningAnnotation;
+#endif
 using ZalveRix.AutoCad.PlumbingIso;
 using ZalveRix.AutoCad.Ribbon;
 using ZalveRix.Core;
@@ -18,6 +21,9 @@ using ZalveRix.Core.DuctLines;
 using ZalveRix.Core.PlumbingIso;
 using ZalveRix.Core.RoomExposure;
 using DuctApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+#if OPENING_ANNOTATION // as above
+using ZalveRix.Core.OpeningAnnotation;
+#endif
 using ZalveRix.Ui.Diagnostics;
 using ZalveRix.Ui.Windows;
 
