@@ -57,7 +57,7 @@ public sealed class SetupWindow:WizardWindow {
     var summary=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,4,0,0)};
     var list=new StackPanel{Visibility=Visibility.Collapsed,Margin=new Thickness(0,8,0,0)};
     if(_product.HasRevit)list.Children.Add(Theme.Hint(_product.RevitGroupDescription));
-    foreach(var c in _product.Components(ProductInfo.SupportedRevitYears,_product.HasAutoCad)){
+    foreach(var c in _product.Components(BuildInfo.RevitYears,_product.HasAutoCad)){
       var found=c.IsAutoCad?_detection.AutoCad:_detection.RevitYears.Contains(c.RevitYear);
       var given=c.IsAutoCad?_args.AutoCad:_args.Revit;
       var box=new CheckBox{Content=c.Label,ToolTip=c.Description,VerticalAlignment=VerticalAlignment.Center,
