@@ -280,12 +280,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ShadePlotType ShadePlot { get; set; }
         public ObjectId ShadePlotId { get; set; }
 
-        // Takes the other's plot settings; its own name, kind and place in the drawing stay.
+        // Takes the other's plot settings and their name, as AutoCAD's does; its own kind and place in the drawing stay.
         public void CopyFrom(DBObject source)
         {
             var from = (PlotSettings)source;
             foreach (PropertyInfo p in typeof(PlotSettings).GetProperties())
-                if (p.CanWrite && p.Name != nameof(PlotSettingsName) && p.Name != nameof(ModelType)) p.SetValue(this, p.GetValue(from));
+                if (p.CanWrite && p.Name != nameof(ModelType)) p.SetValue(this, p.GetValue(from));
         }
 
         public void AddToPlotSettingsDictionary(Database toDatabase)
