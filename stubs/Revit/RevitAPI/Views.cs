@@ -125,6 +125,8 @@ public class ViewSchedule : View
     {
         var schedule = document.Add(new ViewSchedule { ViewType = ViewType.Schedule });
         schedule.Definition.CategoryId = categoryId;
+        schedule.Definition.SchedulableFields.AddRange(document.Elements.Where(e => e.Category?.Id == categoryId).SelectMany(e => e.Parameters)
+            .DistinctBy(p => p.Definition.Name).Select(p => new SchedulableField(p.Id, p.Definition.Name)));
         return schedule;
     }
     public static ViewSchedule CreateSheetList(Document document) => CreateSchedule(document, new ElementId(BuiltInCategory.OST_Sheets));
