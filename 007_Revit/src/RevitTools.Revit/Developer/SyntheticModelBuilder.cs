@@ -469,12 +469,12 @@ internal sealed class SyntheticModelBuilder
         _doc.Regenerate();
         Note($"FU1: {placed.Count} fixtures of {source.FamilyName} as types {string.Join(", ", plan.Types)}, " +
             $"on {string.Join(" and ", plan.Levels.Select(l => l.Name))}.");
-        foreach ((string group, string cold, string hot) in plan.SystemNames)
+        foreach ((string group, string sanitary, string cold) in plan.SystemNames)
         {
             var members = placed.Where(p => string.Equals(p.Plan.Systems, group, StringComparison.Ordinal))
                 .Select(p => p.Instance).ToList();
+            MakePipingSystem(members, PipeSystemType.Sanitary, sanitary);
             MakePipingSystem(members, PipeSystemType.DomesticColdWater, cold);
-            MakePipingSystem(members, PipeSystemType.DomesticHotWater, hot);
         }
         foreach (PlannedFixture f in plan.Fixtures.Where(f => f.Systems.Length == 0)) Note($"{f.Mark} is on no system on purpose.");
         foreach ((string name, string level) in plan.Views) Plan(name, levels[level], null);
