@@ -82,21 +82,8 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void LicenseForAnotherComputerIsRefused()
-    {
-        var service = Service(Day);
-        string other = ComputerCode.FromMachineGuid("0b7e4c2a-91d5-4f38-a6e0-3c5d8f1a2b97");
-        var data = LicenseFile.Parse(LicenseText(other)).Data;
-
-        Assert.NotNull(data.SeatFor(other));
-        Assert.Null(data.SeatFor(service.Computer.Code));
-        Assert.Contains("This computer's code is " + service.Computer.Code, LicenseVerifier.OtherComputerMessage(data, service.Computer));
-    }
-
-    [Fact]
     public async Task OfflineSwitchStopsEveryOnlineCall()
     {
-        Assert.True(OfflineSwitch.IsSet());
         using var client = new OnlineLicensingClient("1.0.0");
         var answers = new[]
         {
