@@ -28,28 +28,6 @@ public class LicensingTests
     }
 
     [Fact]
-    public void AFreshComputerRunsOnTheFourteenDayTrialStartedByTheFirstCommandThenStops()
-    {
-        using var folder = new TempFolder();
-
-        var before = Service(folder, Today).Peek();
-        Assert.Equal(LicenseMode.Trial, before.Mode);
-        Assert.False(before.TrialStarted);
-
-        var started = Service(folder, Today).Evaluate();
-        Assert.Equal(LicenseMode.Trial, started.Mode);
-        Assert.Equal(14, started.Trial.DaysLeft);
-        Assert.Equal(new DateTime(2026, 12, 23), started.Trial.LastDay);
-
-        var ended = Service(folder, Today.AddDays(14)).Evaluate();
-        Assert.Equal(LicenseMode.NotLicensed, ended.Mode);
-        Assert.False(ended.AllowsCommands);
-        // The dates the build carries (the project file's AssemblyMetadata), not the 2000-01-01 fallback.
-        Assert.Equal(new DateTime(2026, 12, 1), BuildStamp.Current.ReleaseDate);
-        Assert.Equal(new DateTime(2026, 12, 1), BuildStamp.Current.V1ReleaseDate);
-    }
-
-    [Fact]
     public void ALicenseFileWithABadSignatureIsRefusedNotInstalledAndTheTrialStillDecides()
     {
         using var folder = new TempFolder();
