@@ -46,6 +46,10 @@ public class PreflightTests
         var stop = Preflight.Check(Setwise, false, registry, new FixtureFiles(), @"C:\PF", @"C:\PD");
         Assert.Equal(8, stop.ExitCode);
         Assert.Null(Preflight.Check(Setwise, true, registry, new FixtureFiles(), @"C:\PF", @"C:\PD"));
+
+        // Without the entry, the add-in file (any of them, here the last) for all users of a Revit year before 2027 stops it.
+        var files = new FixtureFiles(@"C:\PD\Autodesk\Revit\Addins\2026\" + Setwise.AddinFileNames[^1]);
+        Assert.Equal(8, Preflight.Check(Setwise, false, new FixtureRegistry(), files, @"C:\PF", @"C:\PD").ExitCode);
     }
 
     [Fact]
@@ -73,10 +77,9 @@ public class EngineAndUninstallTests
         var choices = new InstallChoices { AllUsers = true, License = @"C:\My Docs\key.lic", LogFile = @"C:\t\setup.log" };
         choices.RevitYears.Add(2026);
         choices.RevitYears.Add(2024);
-        var expected = "/S" + (product.SupportsAllUsers ? " /ALLUSERS" : "") + " /REVIT=2024,2026"
-            + " /LICENSE=\"C:\\My Docs\\key.lic\" /LOG=C:\\t\\setup.log";
-        Assert.Equal(expected, EngineCommand.Install(product, choices, autoCadBuilt: false));
-        Assert.StartsWith("/S /REVIT=none", EngineCommand.Install(product, new InstallChoices(), false).Replace(" /ALLUSERS", ""));
+        Assert.Equal("/S /ALLUSERS /REVIT=2024,2026 /LICENSE=\"C:\\My Docs\\key.lic\" /LOG=C:\\t\\setup.log",
+            EngineCommand.Install(product, choices, autoCadBuilt: false));
+        Assert.Equal("/S /REVIT=none", EngineCommand.Install(product, new InstallChoices(), false));
     }
 
     [Fact]
