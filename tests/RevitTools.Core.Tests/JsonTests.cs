@@ -41,20 +41,21 @@ public class MiniJsonTests
         Assert.Equal(MiniJson.Canonical(o), MiniJson.Canonical(back));
     }
 
+    // One input per throw site of MiniJson.Parse and its Reader, in the order they stand in the parser.
     [Theory]
-    [InlineData("")]
-    [InlineData("   ")]
-    [InlineData("{")]
-    [InlineData("{\"a\":}")]
-    [InlineData("{\"a\" 1}")]
-    [InlineData("{a:1}")]
-    [InlineData("[1,]")]
-    [InlineData("[1 2]")]
-    [InlineData("\"open")]
-    [InlineData("\"bad \\x escape\"")]
-    [InlineData("tru")]
-    [InlineData("-")]
+    [InlineData(null)]
     [InlineData("{\"a\":1} extra")]
+    [InlineData("\"open")]
+    [InlineData("{\"a\" 1}")]
+    [InlineData("")]
+    [InlineData("{\"a\":}")]
+    [InlineData("{a:1}")]
+    [InlineData("{\"a\":1 \"b\":2}")]
+    [InlineData("[1 2]")]
+    [InlineData("\"tab\there\"")]
+    [InlineData("\"\\u12G4\"")]
+    [InlineData("\"bad \\x escape\"")]
+    [InlineData("-")]
     public void BrokenTextThrowsFormatException(string text)
     {
         Assert.Throws<FormatException>(() => MiniJson.Parse(text));

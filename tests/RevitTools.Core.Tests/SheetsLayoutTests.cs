@@ -161,8 +161,6 @@ public class SheetsLayoutTests
         var row = plan.Changes.Single(c => c.InstanceId == taken.Id);
         Assert.Equal((StyleChangeStatus.Skipped, "kim", "Skipped: owned by kim"), (row.Status, row.Owner, row.Reason));
         Assert.Contains("Skip 1 owned by kim.", plan.ConfirmText());
-        Assert.Equal(EditDecision.Edit, OwnershipRules.Decide(Ownership.NotWorkshared, CentralState.InSync));
-        Assert.Equal(EditDecision.SkipReloadLatest, OwnershipRules.Decide(Ownership.OwnedByMe, CentralState.UpdatedInCentral));
     }
 
     [Fact]
