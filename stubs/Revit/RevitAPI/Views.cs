@@ -46,9 +46,9 @@ public class ViewSheet : View
     public string SheetNumber { get; set; } = string.Empty;
     public bool IsPlaceholder { get; set; }
     public static ViewSheet Create(Document document, ElementId titleBlockTypeId) =>
-        document.Add(new ViewSheet { ViewType = ViewType.DrawingSheet }).WithTitleBlock(titleBlockTypeId);
+        document.Add(new ViewSheet { ViewType = ViewType.DrawingSheet, Category = Category.GetCategory(document, BuiltInCategory.OST_Sheets) }).WithTitleBlock(titleBlockTypeId);
     public static ViewSheet CreatePlaceholder(Document document) =>
-        document.Add(new ViewSheet { ViewType = ViewType.DrawingSheet, IsPlaceholder = true });
+        document.Add(new ViewSheet { ViewType = ViewType.DrawingSheet, IsPlaceholder = true, Category = Category.GetCategory(document, BuiltInCategory.OST_Sheets) });
     public void ConvertToRealSheet(ElementId titleBlockTypeId) { IsPlaceholder = false; WithTitleBlock(titleBlockTypeId); }
     private ViewSheet WithTitleBlock(ElementId typeId)
     {
@@ -121,15 +121,18 @@ public class ViewSchedule : View
     public bool IsTitleblockRevisionSchedule { get; set; }
     public bool IsInternalKeynoteSchedule { get; set; }
     public TableData GetTableData() => TableData;
-    public static ViewSchedule CreateSchedule(Document document, ElementId categoryId)
+    public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) => CreateSchedule(document, categoryId, []);
+    private static ViewSchedule CreateSchedule(Document document, ElementId categoryId, IEnumerable<SchedulableField> builtIn)
     {
         var schedule = document.Add(new ViewSchedule { ViewType = ViewType.Schedule });
         schedule.Definition.CategoryId = categoryId;
-        schedule.Definition.SchedulableFields.AddRange(document.Elements.Where(e => e.Category?.Id == categoryId).SelectMany(e => e.Parameters)
-            .DistinctBy(p => p.Definition.Name).Select(p => new SchedulableField(p.Id, p.Definition.Name)));
+        schedule.Definition.SchedulableFields.AddRange(builtIn.Concat(document.Elements.Where(e => e.Category?.Id == categoryId).SelectMany(e => e.Parameters)
+            .Select(p => new SchedulableField(p.Id, p.Definition.Name))).DistinctBy(f => f.GetName(document)));
         return schedule;
     }
-    public static ViewSchedule CreateSheetList(Document document) => CreateSchedule(document, new ElementId(BuiltInCategory.OST_Sheets));
+    // Every sheet list offers Sheet Number and Sheet Name, then what the sheets carry.
+    public static ViewSchedule CreateSheetList(Document document) => CreateSchedule(document, new ElementId(BuiltInCategory.OST_Sheets),
+        new[] { BuiltInParameter.SHEET_NUMBER, BuiltInParameter.SHEET_NAME }.Select(p => new SchedulableField(new ElementId(p), LabelUtils.GetLabelFor(p))));
 }
 
 public class TableData
