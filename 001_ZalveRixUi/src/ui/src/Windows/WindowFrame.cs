@@ -43,14 +43,16 @@ public static class WindowFrame
             window.Template = template;
 
             // The resize border follows later changes of the resize mode.
-            System.ComponentModel.DependencyPropertyDescriptor.FromProperty(Window.ResizeModeProperty, typeof(Window))
-                ?.AddValueChanged(window, (s, e) => chrome.ResizeBorderThickness = ResizeBorder(window.ResizeMode));
+            var resizeModeDescriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(Window.ResizeModeProperty, typeof(Window));
+            EventHandler onResizeModeChanged = (s, e) => chrome.ResizeBorderThickness = ResizeBorder(window.ResizeMode);
+            resizeModeDescriptor?.AddValueChanged(window, onResizeModeChanged);
+            window.Closed += (s, e) => resizeModeDescriptor?.RemoveValueChanged(window, onResizeModeChanged);
 
             window.CommandBindings.Add(new CommandBinding(SystemCommands.CloseWindowCommand,
                 (s, e) => SystemCommands.CloseWindow(window)));
             window.CommandBindings.Add(new CommandBinding(SystemCommands.MinimizeWindowCommand,
                 (s, e) => SystemCommands.MinimizeWindow(window),
-                (s, e) => e.CanExecute = Resizable(window.ResizeMode)));
+                (s, e) => e.CanExecute = window.ResizeMode != ResizeMode.NoResize));
             window.CommandBindings.Add(new CommandBinding(SystemCommands.MaximizeWindowCommand,
                 (s, e) => SystemCommands.MaximizeWindow(window),
                 (s, e) => e.CanExecute = Resizable(window.ResizeMode)));
