@@ -221,7 +221,8 @@ namespace RevitTools.Core.DeviceCount
                     // The offered-level order; a level that was not offered sorts after them,
                     // and the no-level stamp sorts last.
                     Dictionary<string, int> order = input.Levels.Select((l, i) => new { Level = l, I = i })
-                        .ToDictionary(x => x.Level, x => x.I, StringComparer.Ordinal);
+                        .GroupBy(x => x.Level, StringComparer.Ordinal)
+                        .ToDictionary(g => g.Key, g => g.First().I, StringComparer.Ordinal);
                     int Order(string l)
                     {
                         if (l == NoLevel) { return int.MaxValue; }
