@@ -24,14 +24,16 @@ namespace RevitTools.Core.Json
         public static void Write(SettingsFile file, string section, string modelId, string modelName, JsonObject settings, DateTime saved)
         {
             JsonObject projects = file.ReadSection(section)?.Get(Projects) as JsonObject ?? new JsonObject();
+            JsonObject own = new JsonObject();
+            foreach (var pair in settings.Pairs) if (pair.Key != Projects) own.Add(pair.Key, pair.Value);
             projects.Add(modelId ?? string.Empty, new JsonObject
             {
                 { "name", modelName },
                 { "saved", saved.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) },
-                { "settings", settings }
+                { "settings", own }
             });
             JsonObject all = new JsonObject();
-            foreach (var pair in settings.Pairs) all.Add(pair.Key, pair.Value);
+            foreach (var pair in own.Pairs) all.Add(pair.Key, pair.Value);
             all.Add(Projects, projects);
             file.WriteSection(section, all);
         }
