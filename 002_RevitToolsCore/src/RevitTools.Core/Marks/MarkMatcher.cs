@@ -112,7 +112,7 @@ namespace RevitTools.Core.Marks
             for (int i = 0; i < key.Length; i++)
             {
                 char c = key[i];
-                bool startsNumber = i == 0 || !char.IsDigit(key[i - 1]);
+                bool startsNumber = allowed.Length == 0 || !char.IsDigit(allowed[allowed.Length - 1]);
                 bool leadingZero = c == '0' && startsNumber
                     && i + 1 < key.Length && char.IsDigit(key[i + 1]);
                 if (!leadingZero)
