@@ -129,7 +129,8 @@ namespace RevitTools.Core.Popups
             var destructive = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(buttons, b => b.Role == PopupButtonRole.Destructive), b => b.Id));
             // The escape is what Cancel does. A window whose caller named no Cancel but offered
             // a careful recommended button escapes on that button.
-            string cancel = System.Linq.Enumerable.FirstOrDefault(buttons, b => b.Role == PopupButtonRole.Cancel || b.Role == PopupButtonRole.CarefulRecommended)?.Id
+            string cancel = System.Linq.Enumerable.FirstOrDefault(buttons, b => b.Role == PopupButtonRole.Cancel)?.Id
+                ?? System.Linq.Enumerable.FirstOrDefault(buttons, b => b.Role == PopupButtonRole.CarefulRecommended)?.Id
                 ?? (buttons.Count == 1 ? buttons[0].Id
                 : System.Linq.Enumerable.LastOrDefault(buttons, b => b.Role == PopupButtonRole.Normal)?.Id
                 ?? CancelAnswer);
