@@ -34,6 +34,19 @@ public class SheetsLayoutTests
         Assert.Equal("4 rows: 1 new sheet, 1 rename, 2 errors", plan.Summary());
     }
 
+    [Fact(Timeout = 10000)]
+    public async Task ARenumberOntoANumberASheetKeepsIsRefusedAndASwapStillGoesThroughATemporaryNumber()
+    {
+        var sheets = new[] { (1L, "A101"), (2L, "A102") };
+        // A102 stays where it is, so A101 can never land on it: refused, not looped over.
+        await Task.Run(() => Assert.Throws<InvalidOperationException>(() => RenumberSequencer.Order(sheets, new[] { (1L, "A101", "A102") })));
+
+        var swap = RenumberSequencer.Order(sheets, new[] { (1L, "A101", "A102"), (2L, "A102", "A101") });
+
+        Assert.Equal(new Dictionary<long, string> { [1] = "A102", [2] = "A101" }, RenumberSequencer.Simulate(sheets, swap));
+        Assert.Single(swap, s => s.Temporary);
+    }
+
     [Fact]
     public void DrawingIndexUpdateAddsAndRemovesFieldsAndKeepsTheGrouping()
     {

@@ -70,8 +70,15 @@ namespace RevitTools.Core.Sheets
                 }
 
                 // Everything left collides: a cycle or a chain into an old number that
-                // stays busy. Move one sheet to a number nothing uses, then carry on.
-                var stuck = pending[0];
+                // stays busy. Move a sheet that sits on another move's target to a number
+                // nothing uses, then carry on. A target held by a sheet with no move never frees.
+                int blocked = pending.FindIndex(m => pending.Any(p => p.Item1 == holder[m.Item3]));
+                if (blocked < 0)
+                {
+                    throw new InvalidOperationException("Sheet number " + pending[0].Item3 + " is held by a sheet that is not being renumbered.");
+                }
+
+                var stuck = pending.First(p => p.Item1 == holder[pending[blocked].Item3]);
                 string temporary;
                 do
                 {
