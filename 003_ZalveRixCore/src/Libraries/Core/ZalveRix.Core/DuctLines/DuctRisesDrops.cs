@@ -310,7 +310,7 @@ namespace ZalveRix.Core.DuctLines
                     DuctEdge next = null;
                     if (around.Count == 2) next = ReferenceEquals(around[0], prev) ? around[1] : around[0];
                     else if (around.Count >= 3) next = DuctGraph.StraightOn(prev, node);
-                    if (next == null || !spine.Add(next)) break;
+                    if (next == null || !plan.Sizes.ContainsKey(next) || !spine.Add(next)) break;
                     prev = next;
                     node = next.Other(node);
                 }
