@@ -99,4 +99,21 @@ public class NumberSheetsTests
         Assert.Equal("drawing A", File.ReadAllText(a));
         Assert.False(Directory.Exists(Path.Combine(folder.Path, NumberBackup.RootName)));
     }
+
+    [Fact]
+    public void RemovingXAndYTakesTheYNumberOffASheetThatHasNoXText()
+    {
+        var set = new NumberSet
+        {
+            StartAt = 1,
+            Total = 5,
+            X = new SheetTextPick { Layout = "Layout1", Layer = "NUM", File = "A.dwg", X = 10, Y = 2, Height = 0.2 },
+            Y = new SheetTextPick { Layout = "Layout1", Layer = "NUM", File = "A.dwg", X = 20, Y = 2, Height = 0.2 },
+        };
+
+        var row = NumberPlanner.PlanRemoval(set, new[] { Sheet("A.dwg", ("5", 20)) }, true).Rows[0];
+
+        Assert.Equal(SheetStatus.Ready, row.Status);
+        Assert.Equal("H20", row.YHandle);
+    }
 }

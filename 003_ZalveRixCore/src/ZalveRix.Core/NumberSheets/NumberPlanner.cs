@@ -222,6 +222,7 @@ namespace ZalveRix.Core.NumberSheets
                 {
                     row.Status = SheetStatus.NoX;
                     row.Detail = "pick X again so the tool knows the look of a new number";
+                    FindYText(set, read, y, row);
                     return;
                 }
 
@@ -297,6 +298,23 @@ namespace ZalveRix.Core.NumberSheets
             }
 
             return plan;
+        }
+
+        /// <summary>Notes the Y text on a sheet whose X could not be used, so Remove numbers can still find it.</summary>
+        private static void FindYText(NumberSet set, SheetLayoutRead read, SheetTextPick y, SheetRow row)
+        {
+            if (!set.NeedsY)
+            {
+                return;
+            }
+
+            var ym = SpotFinder.Find(read.Texts, y, true, false);
+            if (ym.Status == SheetStatus.Ready && ym.Text != null)
+            {
+                row.YHandle = ym.Text.Handle;
+                row.YKind = ym.Text.Kind;
+                row.YNow = ym.Digits;
+            }
         }
 
         private static double Distance(TextCandidate c, SheetTextPick p)
