@@ -192,8 +192,8 @@ namespace ZalveRix.Core.NumberSheets
 
             if (!plan.AddMissing)
             {
-                edits.Add(new NumberEdit { Handle = row.XHandle, Kind = row.XKind, NewNumber = row.XAfter });
-                if (!plan.XOnly)
+                edits.Add(new NumberEdit { Handle = row.XHandle, Kind = row.XKind, NewNumber = row.XAfter, NewNumber2 = plan.Combined ? row.YAfter : (int?)null });
+                if (!plan.XOnly && !plan.Combined)
                 {
                     edits.Add(new NumberEdit { Handle = row.YHandle, Kind = row.YKind, NewNumber = row.YAfter });
                 }
