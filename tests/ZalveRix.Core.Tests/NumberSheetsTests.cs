@@ -116,4 +116,11 @@ public class NumberSheetsTests
         Assert.Equal(SheetStatus.Ready, row.Status);
         Assert.Equal("H20", row.YHandle);
     }
+
+    [Fact]
+    public void AParagraphBreakOrTheWordSheetLeavesTheNumbersToWrite()
+    {
+        Assert.Equal("SHEET\\P3", NumberText.Replace("SHEET\\P12", true, 3));
+        Assert.Equal("SHEET 3 OF 5", NumberText.ReplacePair("SHEET #### OF ####", false, 3, 5));
+    }
 }

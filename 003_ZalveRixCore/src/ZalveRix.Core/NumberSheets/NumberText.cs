@@ -54,7 +54,7 @@ namespace ZalveRix.Core.NumberSheets
         /// MTEXT codes that take an argument ending in ';' (\H2;, \fArial|b0|i0|c0|p34;). Listed so
         /// the digits inside them are never mistaken for numbers.
         /// </summary>
-        private const string ArgumentCodes = "fFHWCcQTApP";
+        private const string ArgumentCodes = "fFHWCcQTAp";
 
         public static NumberFind Find(string contents, bool multiline)
         {
@@ -214,7 +214,7 @@ namespace ZalveRix.Core.NumberSheets
 
             if (find.Runs.Exists(r => r.IsPlaceholder))
             {
-                var hasWords = Array.Exists(words.ToString().Split(new[] { ' ' }), w => w.Length > 0 && w != "OF");
+                var hasWords = Array.Exists(words.ToString().Split(new[] { ' ' }), w => w.Length > 0 && w != "OF" && w != "SHEET");
                 if (hasWords)
                 {
                     var digits = new List<NumberRun>(find.Runs.FindAll(r => !r.IsPlaceholder));
