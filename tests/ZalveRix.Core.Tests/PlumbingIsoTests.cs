@@ -62,6 +62,18 @@ public class PlumbingIsoTests
     }
 
     [Fact]
+    public void ADrainDrawnHalfAnInchOffLevelIsSquaredUp()
+    {
+        var input = new IsoInput { Kind = DiagramKind.WasteAndVent, UnitsPerFoot = 12, TextHeight = 6 };
+        input.Pipes.Add(new PipeSegment(Ft(0, 0), Ft(20, 1 / 24.0), PipeSystem.Waste));
+
+        var d = Build(("", input));
+
+        var run = Assert.Single(d.Lines, l => l.System == PipeSystem.Waste && l.Kind == IsoLineKind.Pipe);
+        Assert.Equal(Math.Tan(Math.PI / 6), (run.B.Y - run.A.Y) / (run.B.X - run.A.X), 9);  // drawn as a level run along X
+    }
+
+    [Fact]
     public void DomesticWaterPastAMixingValveIsMarkedTempered()
     {
         var input = new IsoInput { Kind = DiagramKind.DomesticWater, UnitsPerFoot = 12, TextHeight = 6 };

@@ -122,7 +122,8 @@ namespace ZalveRix.Core.PlumbingIso
                 Math.Abs(e.A.At.X - e.B.At.X) <= e.Length * 1e-6 + 1e-12).ToList().Count == 0)
                 return 0.0;
 
-            var mains = g.Edges.Where(e => Math.Abs(e.A.At.Y - e.B.At.Y) <= e.Length * 1e-6 + 1e-12).ToList();
+            var mains = g.Edges.Where(e => axis ? Math.Abs(e.A.At.Y - e.B.At.Y) <= e.Length * 1e-6 + 1e-12 :
+                Math.Abs(e.A.At.X - e.B.At.X) <= e.Length * 1e-6 + 1e-12).ToList();
             int up = 0, down = 0;
             var seen = new HashSet<PipeNode>();
             foreach (var m in mains) foreach (var n in new[] { m.A, m.B })
@@ -178,7 +179,7 @@ namespace ZalveRix.Core.PlumbingIso
                     if (vals.Max() - vals.Min() <= IdTol) continue;
                     var target = comp.Select(line).GroupBy(v => Math.Round(v, 6))
                         .OrderByDescending(x => x.Count()).ThenBy(x => x.Key).First().First();
-                    if (vals.Any(v => Math.Abs(v - target) > IdTol)) continue;
+                    if (vals.Any(v => Math.Abs(v - target) > upf)) continue;
                     foreach (var n in comp)
                     {
                         if (Math.Abs(across(n.At) - target) <= IdTol) continue;
@@ -234,7 +235,7 @@ namespace ZalveRix.Core.PlumbingIso
             }
             made.AddRange(bridges.Select(b => b.vertex));
             if (bridges.Count == 0) return g;
-            var segments = g.Edges.Where(e => CyclePipe(e)).Select(e => new PipeSegment(e.A.At, e.B.At, e.System, e.Layer, e.OwnSize)).ToList();
+            var segments = g.Edges.Where(e => !used.Contains(e)).Select(e => new PipeSegment(e.A.At, e.B.At, e.System, e.Layer, e.OwnSize)).ToList();
             foreach (var bridge in bridges)
             {
                 var head = bridge.run[0]; segments.Add(new PipeSegment(bridge.p.At, bridge.vertex, head.System, head.Layer, head.OwnSize));
