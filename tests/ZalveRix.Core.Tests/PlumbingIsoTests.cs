@@ -94,6 +94,20 @@ public class PlumbingIsoTests
     }
 
     [Fact]
+    public void ACirculatingPumpWithAValveOnEachSideIsNotReportedUnisolated()
+    {
+        var input = new IsoInput { Kind = DiagramKind.DomesticWater, UnitsPerFoot = 12, TextHeight = 6 };
+        input.Pipes.Add(new PipeSegment(Ft(0, 0), Ft(20, 0), PipeSystem.HotWaterReturn));
+        foreach (var t in new[] { Text(7, 0.3, "SOV-1"), Text(10, 0.3, "CP-1"), Text(13, 0.3, "SOV-2") })
+            input.Texts.Add(t);
+
+        var d = Build(("", input));
+
+        Assert.Equal(3, d.Parts.Count);
+        Assert.DoesNotContain(d.Checks, c => c.Description.StartsWith("CP-1: no isolation valves"));
+    }
+
+    [Fact]
     public void TwoFloorsStackOneAboveTheOtherWithTheirRisersJoined()
     {
         var d = Build(("SECOND FLOOR", WasteRiser(true)), ("FIRST FLOOR", WasteRiser(true)));

@@ -99,7 +99,7 @@ namespace ZalveRix.Core.PlumbingIso
                             break;
                         }
                         case RiserPart.CirculatingPump:
-                            if (sk.Parts.Count(x => x.Part == RiserPart.CirculatingPump) < 2)
+                            if (!wired(p))
                                 sk.Checks.Add((PlanPt.Of(p.PlanAt), deskZ, IsoText.PumpNoIsolation(PartName(p)), p.PlanAt));
                             break;
                         case RiserPart.BoosterPump:
