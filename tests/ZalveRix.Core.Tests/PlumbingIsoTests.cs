@@ -74,6 +74,18 @@ public class PlumbingIsoTests
     }
 
     [Fact]
+    public void ADrainNotJoinedToTheExitLeavesTheCleanoutsPlaced()
+    {
+        var input = WasteRiser(true);
+        input.Pipes.Add(new PipeSegment(Ft(40, 0), Ft(50, 0), PipeSystem.Waste));  // a second drain, apart from the exit, with a turn
+        input.Pipes.Add(new PipeSegment(Ft(50, 0), Ft(50, 6), PipeSystem.Waste));
+
+        var d = Build(("", input));
+
+        Assert.Equal(("at a change of direction of the building drain, near WC-1", CodeCleanoutState.Covered), Assert.Single(d.CodeCleanouts));
+    }
+
+    [Fact]
     public void DomesticWaterPastAMixingValveIsMarkedTempered()
     {
         var input = new IsoInput { Kind = DiagramKind.DomesticWater, UnitsPerFoot = 12, TextHeight = 6 };

@@ -136,7 +136,7 @@ namespace ZalveRix.Core.PlumbingIso
                     var root = graph.Ends.Where(n => graph.Nodes.Contains(n))
                         .Where(n => n.System == PipeSystem.Waste && (n.At - at).Length <= join * 2)
                         .OrderBy(n => (n.At - at).Length).FirstOrDefault();
-                    if (root != null && (root.At - at).Length <= join * 2 && dist[root] > 0)
+                    if (root != null && (root.At - at).Length <= join * 2 && dist.TryGetValue(root, out var rd) && rd > 0)
                     {
                         sk.Checks.Add((p.Item3, sk.Zs(PipeSystem.Waste, riser), IsoText.DownAgainstFall(Regex.Replace(note.Text, @"\s+", " ").Trim()), at));
                     }
@@ -175,7 +175,7 @@ namespace ZalveRix.Core.PlumbingIso
                     turns.Add((n, ang));
                 }
                 var keep = sk.CodeCleanouts.Count;
-                foreach (var (n, _) in turns.OrderByDescending(x => dist[x.Item1]).ThenBy(x => x.Item1.Id))
+                foreach (var (n, _) in turns.OrderByDescending(x => dist.TryGetValue(x.Item1, out var dv) ? dv : 0).ThenBy(x => x.Item1.Id))
                 {
                     var e = walk.Downstream(n);
                     if (e == null)
@@ -186,7 +186,7 @@ namespace ZalveRix.Core.PlumbingIso
                     walk.AddCleanout("at a change of direction of the building drain", n, n.At - back, null, n.At, n, CleanoutRunFt, false);
                 }
                 sk.CodeCleanouts.Reverse(keep, sk.CodeCleanouts.Count - keep);
-                foreach (var (n, s) in directed.OrderBy(x => dist[x.Item1]).ThenBy(x => x.Item1.Id))
+                foreach (var (n, s) in directed.OrderBy(x => dist.TryGetValue(x.Item1, out var dv) ? dv : 0).ThenBy(x => x.Item1.Id))
                 {
                     var nm = s;
                     sk.CodeCleanouts.Add((nm, CodeCleanoutState.Fixture));
