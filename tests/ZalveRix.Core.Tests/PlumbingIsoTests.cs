@@ -86,6 +86,12 @@ public class PlumbingIsoTests
     }
 
     [Fact]
+    public void ACleanoutKeynoteWrittenCODotIsReadAsACleanout()
+    {
+        Assert.Equal(KeynoteMeaning.Cleanout, Keynotes.Meaning("PROVIDE C.O."));
+    }
+
+    [Fact]
     public void DomesticWaterPastAMixingValveIsMarkedTempered()
     {
         var input = new IsoInput { Kind = DiagramKind.DomesticWater, UnitsPerFoot = 12, TextHeight = 6 };

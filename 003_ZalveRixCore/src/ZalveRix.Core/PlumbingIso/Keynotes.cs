@@ -32,7 +32,7 @@ namespace ZalveRix.Core.PlumbingIso
         private static readonly Regex Heading = new Regex(@"\b(KEY\s*NOTES?|KEYED\s+NOTES?|SHEET\s+(KEY\s*)?NOTES?|KEYNOTE\s+LEGEND|NOTES\s+BY\s+SYMBOL|REFERENCE\s+NOTES)\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
         private static readonly Regex Continuation = new Regex(@"\b(CONT|CONTD|CONT'D|CONTINUATION|CONTINUED|CONTINUES|CONTINUE|TO CIVIL|SEE CIVIL|TO SITE|SEE SITE|SEE (SHEET |DWG |DRAWING )?[A-Z]{1,2}-?[0-9]{1,3}(\.[0-9]{1,3})?[A-Z]?)\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
-        private static readonly Regex Cleanout = new Regex(@"\b(CLEANOUT|CLEAN OUT|C\.O\.|CO|FCO|WCO|ECO|GCO)\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+        private static readonly Regex Cleanout = new Regex(@"\b(CLEANOUT|CLEAN OUT|CO|FCO|WCO|ECO|GCO)\b|\bC\.O\.", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
         /// <summary>
         /// Whether a text is a keynote number: one or two digits and at most
