@@ -57,6 +57,16 @@ public class SheetSetTests
     }
 
     [Fact]
+    public void AHeaderRowWithTheTitleBlockFirstDoesNotReadItAsTheNumberOrName()
+    {
+        var noNumber = SheetListReader.FromPaste(PastedTableParser.Parse("Title block\tTitle\tSheet\nA1\tCover\tM-001\n"), true);
+        var noName = SheetListReader.FromPaste(PastedTableParser.Parse("Title block\tSheet number\tSheet\nA1\tM-001\tCover\n"), true);
+
+        Assert.Equal(("M-001", "Cover", "A1"), (noNumber.Rows[0].Number, noNumber.Rows[0].Name, noNumber.Rows[0].TitleBlock));
+        Assert.Equal(("M-001", "Cover", "A1"), (noName.Rows[0].Number, noName.Rows[0].Name, noName.Rows[0].TitleBlock));
+    }
+
+    [Fact]
     public void CommasInsideNamesDoNotSplitThePaste()
     {
         Assert.Equal(PasteSeparator.FirstSpace, PastedTableParser.Parse("M-101 Plan, north\nM-102 Plan, south").Separator);

@@ -57,8 +57,10 @@ namespace ZalveRix.Core.SheetSet
 
             int name = Find(h => !IsTitleBlock(h) && (h.Contains("name") || h.Contains("title") || h.Contains("description")));
 
-            result.Number = number >= 0 ? number : 0;
-            result.Name = name >= 0 && name != result.Number ? name : (result.Number == 0 ? 1 : 0);
+            result.Number = number >= 0 ? number : (title == 0 ? (name == 1 ? 2 : 1) : 0);
+            int spare = 0;
+            while (spare == result.Number || spare == title) spare += 1;
+            result.Name = name >= 0 && name != result.Number ? name : spare;
             result.TitleBlock = title;
 
             for (int i = 0; i < headers.Count; i += 1)
