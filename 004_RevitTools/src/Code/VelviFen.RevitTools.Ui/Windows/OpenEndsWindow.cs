@@ -143,7 +143,7 @@ public sealed class OpenEndsWindow : ToolWindow
 
         _run = AddButton("Run", (_, _) => StartRun(), isDefault: true);
         _exportXlsx = AddExport("Export to Excel...", (_, _) => Export(csv: false));
-        _exportCsv = new Button();
+        _exportCsv = AddExport("Export to CSV...", (_, _) => Export(csv: true));
         AddButton("Close", (_, _) => Close(), isCancel: true);
         _exportXlsx.IsEnabled = _exportCsv.IsEnabled = false;
 
