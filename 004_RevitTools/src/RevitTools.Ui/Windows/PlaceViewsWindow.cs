@@ -453,7 +453,9 @@ namespace RevitTools.Ui.Windows {
                 ? _ticked.Where(delegate(long id) { return _rec.ViewIds.Contains(id); }).ToList()
                 : new List<long>(_ticked);
             double gap;
-            if (!double.TryParse(_gap.Text.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out gap) || gap < 0 || gap > 6) {
+            if ((!double.TryParse(_gap.Text.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out gap)
+                    && !double.TryParse(_gap.Text.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out gap))
+                    || gap < 0 || gap > 6) {
                 problem = "Type the space between views in inches, from 0 to 6.";
                 gap = 0.25;
             }
