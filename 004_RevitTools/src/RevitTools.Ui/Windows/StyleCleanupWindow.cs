@@ -265,7 +265,7 @@ public sealed class StyleCleanupWindow : ToolWindow
         var rowActions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
         var typesButtons = new List<Button>();
         ReportChrome.RowButton(rowActions, typesButtons, "Copy rows", "Copy the picked rows (tab-separated).",
-            () => SetStatus(ReportChrome.Copy(_typesGrid)
+            () => SetStatus(CopyTypeRows()
                 ? "Copied " + _typesGrid.SelectedItems.Count + " rows." : "The clipboard is busy; try again."));
         ReportChrome.RowButton(rowActions, typesButtons, "Select instances", "Add every text note or dimension of the "
             + "picked types to the Revit selection.", SelectTypeInstances);
@@ -289,7 +289,7 @@ public sealed class StyleCleanupWindow : ToolWindow
         _typesGrid.RowDetailsVisibilityMode = DataGridRowDetailsVisibilityMode.VisibleWhenSelected;
         CommandManager.AddPreviewExecutedHandler(_typesGrid, (_, e) =>
         {
-            if (e.Command == ApplicationCommands.Copy) { CopyTypeRows(); e.Handled = true; }
+            if (e.Command == ApplicationCommands.Copy) { if (!CopyTypeRows()) SetStatus("The clipboard is busy; try again."); e.Handled = true; }
         });
         _typesGrid.SelectionChanged += (_, _) => PickedChanged();
         filters.Children.Add(_typesGrid);
@@ -463,7 +463,7 @@ public sealed class StyleCleanupWindow : ToolWindow
         column.Width = new DataGridLength(share, DataGridLengthUnitType.Star);
     }
 
-    void CopyTypeRows()
+    bool CopyTypeRows()
     {
         string[] headers = ["Status", "Kind", "Type", "Properties", "Instances", "Views", "Where used", "Target",
             "Chosen by", "Why", "Differs from standard"];
@@ -481,7 +481,7 @@ public sealed class StyleCleanupWindow : ToolWindow
             lines.Add(string.Join("\t", cells.Select(c => (Convert.ToString(c, CultureInfo.InvariantCulture) ?? string.Empty)
                 .Replace("\t", " ").Replace("\r", " ").Replace("\n", " "))));
         }
-        Clipboard.SetText(string.Join("\r\n", lines) + "\r\n");
+        return CopyText(string.Join("\r\n", lines) + "\r\n");
     }
 
     List<StyleType> PickedTypes() => [.. _typesGrid.SelectedItems.OfType<StyleTypeGridRow>().Select(r => r.Row.Type)];
@@ -584,7 +584,10 @@ public sealed class StyleCleanupWindow : ToolWindow
             "They are added to the standard file " + _standardPath + ".", "Add to standard", "Go back", recommended: true)) return;
         var path = SaveTarget();
         if (path is null || !TrySave(standard, path)) return;
+        var kept = _choices;
         LoadStandardFrom(path, quiet: false);
+        foreach (var type in types) kept.Remove(type.Id);
+        _choices = kept;
         Reanalyze();
     }
 
