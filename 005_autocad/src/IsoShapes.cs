@@ -113,7 +113,7 @@ namespace ZalveRix.AutoCad.PlumbingIso
                     var scale = Scale(m);
                     switch (e)
                     {
-                        case DBText t when !string.IsNullOrWhiteSpace(t.TextString):
+                        case DBText t when !string.IsNullOrWhiteSpace(t.TextString) && !(t is AttributeDefinition ad && !ad.Constant):
                             // The insertion point is where the baseline starts — left-aligned text can
                             // start to the RIGHT of the keynote it labels, so nearness must be measured
                             // from the lower left of the glyphs themselves.
@@ -126,6 +126,10 @@ namespace ZalveRix.AutoCad.PlumbingIso
                             if (depth >= 4) break;
                             if (!(tr.GetObject(r.BlockTableRecord, OpenMode.ForRead) is BlockTableRecord bd) || bd.IsLayout) break;
                             if (bd.IsFromExternalReference && !bd.IsResolved) break;
+                            foreach (ObjectId attId in r.AttributeCollection)
+                                if (tr.GetObject(attId, OpenMode.ForRead) is AttributeReference att &&
+                                    !att.Invisible && !string.IsNullOrWhiteSpace(att.TextString))
+                                    list.Add(new Core.PlumbingIso.SheetText(LowerLeft(att, att.Position, m), att.TextString, att.Height * scale, spaceName));
                             CollectTexts(tr, bd, m * r.BlockTransform, depth + 1, spaceName, list);
                             break;
                     }
