@@ -223,7 +223,7 @@ namespace ZalveRix.AutoCad.PlumbingIso
                 ? new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                 : d.PartTemplatePath.Length > 0
                     ? CopyNeeded(db, tr, names, d.PartTemplatePath)
-                    : new HashSet<string>(names, StringComparer.OrdinalIgnoreCase);
+                    : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var table = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
             foreach (IsoPart part in d.Parts)
             {
