@@ -358,7 +358,7 @@ namespace ZalveRix.AutoCad.AreaExposure
             source = RoomSource.Traced;
             spaceName = null;
             Autodesk.AutoCAD.EditorInput.Editor editor = context.Editor;
-            List<Vec> polyline = PolylineAt(context, click);
+            List<Vec> polyline = PolylineAt(context, click, ExposureGeometry.Area(setup.Outline) * 0.98);
             if (polyline != null) return polyline;
             SpaceOutline space = SpaceAt(context, click, unitsPerFoot, "click");
             if (space != null)
@@ -431,7 +431,7 @@ namespace ZalveRix.AutoCad.AreaExposure
         }
 
         // A closed polyline drawn around the room, with an edge within a small reach of the click.
-        private static List<Vec> PolylineAt(CommandContext context, Vec click)
+        private static List<Vec> PolylineAt(CommandContext context, Vec click, double largest)
         {
             double reach = ViewSize() / 150d;
             Autodesk.AutoCAD.Geometry.Matrix3d toUcs = context.Editor.CurrentUserCoordinateSystem.Inverse();
@@ -440,6 +440,8 @@ namespace ZalveRix.AutoCad.AreaExposure
             Autodesk.AutoCAD.EditorInput.SelectionFilter filter = new Autodesk.AutoCAD.EditorInput.SelectionFilter(new[] { new Ada.TypedValue(0, "LWPOLYLINE,POLYLINE") });
             Autodesk.AutoCAD.EditorInput.PromptSelectionResult selected = context.Editor.SelectCrossingWindow(corner1, corner2, filter);
             if (selected.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK || selected.Value == null) return null;
+            List<Vec> best = null;
+            double bestArea = 0d;
             using (Ada.OpenCloseTransaction transaction = context.Database.TransactionManager.StartOpenCloseTransaction())
             {
                 foreach (Ada.ObjectId id in selected.Value.GetObjectIds())
@@ -447,12 +449,20 @@ namespace ZalveRix.AutoCad.AreaExposure
                     if (transaction.GetObject(id, Ada.OpenMode.ForRead) is Ada.Entity entity)
                     {
                         List<Vec> outline = ExposureShapes.ClosedOutline(entity);
-                        if (outline != null && outline.Count >= 3 && ExposureGeometry.DistanceToEdges(outline, click) <= reach) return outline;
+                        if (outline != null && outline.Count >= 3 && ExposureGeometry.DistanceToEdges(outline, click) <= reach && ExposureGeometry.Contains(outline, click))
+                        {
+                            double area = ExposureGeometry.Area(outline);
+                            if (area < largest && (best == null || area < bestArea))
+                            {
+                                best = outline;
+                                bestArea = area;
+                            }
+                        }
                     }
                 }
                 transaction.Commit();
             }
-            return null;
+            return best;
         }
 
         private static void Record(CommandContext context, ExposureSetup setup, RoomLog log, ExposurePanel panel, Marks marks, List<Vec> outline, int gaps, UnitsInUse units, RoomSource source = RoomSource.Traced, string spaceName = null)
