@@ -192,7 +192,7 @@ namespace ZalveRix.AutoCad.NumberSheets
                             && string.Equals(pair.Value.Type == "MText"
                                 ? LookPicker.Visible(pair.Value.Text, true) : pair.Value.Text,
                                 e.NewText, StringComparison.Ordinal)
-                            && string.Equals(pair.Value.Layer, e.Look?.Layer, StringComparison.OrdinalIgnoreCase));
+                            && string.Equals(pair.Value.Layer, e.Look?.Layer?.Length == 0 ? "0" : e.Look?.Layer, StringComparison.OrdinalIgnoreCase));
                         if (match == null) return "object " + pair.Key + " is new and is not the number text the tool added";
                         leftToAdd.Remove(match);
                     }
