@@ -177,7 +177,7 @@ namespace ZalveRix.AutoCad.NumberSheets
                     inUseByPick != null && Same(inUseByPick, path),
                     doc != null && commandDocument != null && ReferenceEquals(doc, commandDocument),
                     doc != null && doc.IsReadOnly,
-                    doc != null && HasChanges(doc));
+                    doc != null && HasUnsavedChanges(doc));
                 switch (decision.Action)
                 {
                     case SweepAction.Forget:
