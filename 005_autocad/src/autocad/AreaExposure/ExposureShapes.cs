@@ -112,7 +112,7 @@ namespace ZalveRix.AutoCad.AreaExposure
             }
             Walk(tr, db, stats, (e, m, layer, block) =>
             {
-                if (e is DBText text) Add(text.TextString, text.Position, m);
+                if (e is DBText text && !(e is AttributeDefinition definition && !definition.Constant)) Add(text.TextString, text.Position, m);
                 else if (e is MText mtext) Add(mtext.Text, mtext.Location, m);
             }, (reference, m) =>
             {
