@@ -167,7 +167,7 @@ namespace ZalveRix.Core.PlumbingIso
         private static readonly Regex SizeText = new Regex(@"^\s*(?<n>[0-9]+(?:[- ][0-9]+/[0-9]+)?|[0-9]+/[0-9]+|[0-9]*\.[0-9]+)\s*(?:""|''|IN\b)\s*(?<s>[A-Z]{0,5})\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// <summary>Words a vertical run carries about where it goes: below, above, or into the roof.</summary>
-        private static readonly Regex StackWords = new Regex(@"\b(VTR|V\.T\.R\.|UP|DN|DOWN|TO ROOF|THRU ROOF|THROUGH ROOF|RISER|DROP|FROM BELOW|FROM ABOVE)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        private static readonly Regex StackWords = new Regex(@"\b(VTR|V\.T\.R\.|UP|DN|DOWN|TO ROOF|THRU ROOF|THROUGH ROOF|RISER|DROP|FROM BELOW|FROM ABOVE)(?!\w)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         /// <summary>Words that say a run goes on elsewhere: to or from the site, street, meter or service, to the building sewer, see civil,
         /// continued.</summary>
         private static readonly Regex ContinuationWords = new Regex(@"\b(?:(?:FROM|TO)\s+(?:SITE|STREET|METER|CITY|UTILITY|WELL|CIVIL|SERVICE)|TO\s+(?:BLDG\.?|BUILDING)\s+SEWER|SEE\s+(?:CIVIL|SITE)|CONT(?:INUED|INUATION)?|CONT'D)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
