@@ -34,6 +34,18 @@ public class SheetsLayoutTests
         Assert.Equal("4 rows: 1 new sheet, 1 rename, 2 errors", plan.Summary());
     }
 
+    [Fact]
+    public void AHeaderRowWithTheTitleBlockFirstKeepsTheNumberAndNameOffIt()
+    {
+        var noNumber = PastedTableParser.Parse("Title block\tTitle\tSheet\nA1\tCover\tM-001\n");
+        var noName = PastedTableParser.Parse("Title block\tSheet number\tSheet\nA1\tM-001\tCover\n");
+
+        Assert.Equal(new[] { PasteColumnRole.TitleBlock, PasteColumnRole.Name, PasteColumnRole.Number },
+            SheetEntries.Guess(noNumber, true, new string[0]).Select(c => c.Role));
+        Assert.Equal(new[] { PasteColumnRole.TitleBlock, PasteColumnRole.Number, PasteColumnRole.Name },
+            SheetEntries.Guess(noName, true, new string[0]).Select(c => c.Role));
+    }
+
     [Fact(Timeout = 10000)]
     public async Task ARenumberOntoANumberASheetKeepsIsRefusedAndASwapStillGoesThroughATemporaryNumber()
     {

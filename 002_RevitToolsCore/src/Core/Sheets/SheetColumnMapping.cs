@@ -42,8 +42,10 @@ namespace RevitTools.Core.Sheets
                     || h.EndsWith(" no.", StringComparison.Ordinal) || h == "#" || h == "num" || h.EndsWith(" #", StringComparison.Ordinal)));
             int nm = Find(h => !IsTitleBlock(h) && (h.Contains("name") || h.Contains("title") || h.Contains("description")));
 
-            map.Number = num >= 0 ? num : 0;
-            map.Name = nm >= 0 && nm != map.Number ? nm : (map.Number == 0 ? 1 : 0);
+            map.Number = num >= 0 ? num : (tb == 0 ? (nm == 1 ? 2 : 1) : 0);
+            int spare = 0;
+            while (spare == map.Number || spare == tb) spare++;
+            map.Name = nm >= 0 && nm != map.Number ? nm : spare;
             map.TitleBlock = tb;
             for (int i = 0; i < headers.Count; i++)
             {
