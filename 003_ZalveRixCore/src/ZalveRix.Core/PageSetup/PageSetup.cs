@@ -52,7 +52,7 @@ namespace ZalveRix.Core.PageSetup
             Setups.FirstOrDefault(s => string.Equals(s.Name, name, System.StringComparison.OrdinalIgnoreCase));
     }
 
-#if PAGESETUPSTATUS_COPY // duplicate of PageSetupStatus: the copy in PageSetup.2.cs, which PageSetupPlanner sets, is built
+#if PAGESETUPSTATUS_COPY // duplicate of PageSetupStatus: the copy in IPageSetupDrawingAccess.cs, which PageSetupPlanner sets, is built
     // One page setup, with whether it still needs to be applied to the drawing it lives in.
     public enum PageSetupStatus
     {

@@ -20,7 +20,7 @@ namespace ZalveRix.Core.PlumbingIso
     }
 }
 
-// Named by usings in IsoClashes.cs and IsoBuilder.9.cs; nothing from them is used.
+// Named by usings in IsoClashes.cs and IsoBuilder.Cleanouts.cs; nothing from them is used.
 namespace ZalveRix.Core.PplBlocks { }
 namespace ZalveRix.Core.Geometry { }
 namespace ZalveRix.Core.PlumbingSymbols { }

@@ -17,7 +17,7 @@ namespace ZalveRix.Core.PlumbingIso
             if (input == null) throw new ArgumentNullException(nameof(input));
 
             var (upf, riser, textH) = Sizes(input);
-            // The scope the pieces (IsoBuilder.4/.5/.6/.9) run in: SketchOf's tables, handed over as they are made.
+            // The scope the pieces (IsoBuilder.Selectors, .PartChecks, .Scopes and .Cleanouts) run in: SketchOf's tables, handed over as they are made.
             var b = new BuildScope { input = input, upf = upf, riser = riser, textH = textH, symbols = symbols };
 
             // Every pipe the plan draws, with the bridges it leaves off closed here.

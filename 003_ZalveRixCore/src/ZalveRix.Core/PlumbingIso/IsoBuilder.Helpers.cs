@@ -5,7 +5,7 @@ using ZalveRix.Core.Align;
 
 namespace ZalveRix.Core.PlumbingIso
 {
-    // What the closure pieces (.4, .5, .6, .9) call and none of them holds.
+    // What the closure pieces (Selectors, PartChecks, Scopes and Cleanouts) call and none of them holds.
     public static partial class IsoBuilder
     {
         /// <summary>A pipe drawn as a pipe of the network (a run, a bridge or a bend), not a point.</summary>
