@@ -119,12 +119,12 @@ namespace ZalveRix.Core.DuctLines
             }
 
             // the text with its first letter in lower case, to go on a sentence
-            internal static string daj(string s)
+            internal static string LowerFirst(string s)
             {
                 return s.Length == 0 ? s : char.ToLowerInvariant(s[0]) + s.Substring(1);
             }
             // what to do about an up or down note that does not say where the duct goes
-            internal static string dak((string Text, string Problem, bool Up, Vec At, int Edge) nw)
+            internal static string NoWhereAdvice((string Text, string Problem, bool Up, Vec At, int Edge) nw)
             {
                 return !nw.Problem.StartsWith("has no ", StringComparison.Ordinal)
                     ? "Its note " + nw.Problem.Substring(9, nw.Problem.IndexOf(" on the plan", StringComparison.Ordinal) - 9)
