@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RevitTools.Core.Tests;
 
-/// <summary>Issue 11: what Sheet Layout's standard items and Viewport Align's read-back rest on.</summary>
+/// <summary>What Sheet Layout's standard items and Viewport Align's read-back rest on.</summary>
 public class SheetLayoutStandardTests
 {
     private static LayoutInventory TwoSheets()

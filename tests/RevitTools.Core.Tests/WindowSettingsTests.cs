@@ -5,7 +5,7 @@ using Xunit;
 
 namespace RevitTools.Core.Tests;
 
-// What the issue 12 windows keep in the settings file.
+// What the Takeoff and Sheet Layout windows keep in the settings file.
 public class WindowSettingsTests
 {
     // The Takeoff window keeps the rules in the settings file and in the office file: what is read back weighs the same.

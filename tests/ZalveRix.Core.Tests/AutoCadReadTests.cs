@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ZalveRix.Core.Tests;
 
-// What the AutoCAD side reads off a drawing, as the core takes it (issue 16).
+// What the AutoCAD side reads off a drawing, as the core takes it.
 public class AutoCadReadTests
 {
     [Fact]

@@ -63,8 +63,8 @@ namespace RevitTools.Core.Popups
 
         /// <summary>
         /// The licence notice: what it says, and the next step word for word — a trial notice
-        /// names its next step, so the heading and a "Next" row cannot say it twice
-        /// (Bug#96). One table so it cannot drift.
+        /// names its next step, so the heading and a "Next" row cannot say it twice.
+        /// One table so it cannot drift.
         /// </summary>
         /// <param name="product">The licensed Setwise add-in asking for a key.</param>
         /// <param name="text">The licence sentence to show.</param>

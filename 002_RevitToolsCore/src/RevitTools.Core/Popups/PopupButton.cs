@@ -111,8 +111,8 @@ namespace RevitTools.Core.Popups
         /// <remarks>
         /// A destructive button is never the default, even where the caller asks for it: a
         /// careful setup that moved Level on 795 sheets has to be beaten on purpose, so the
-        /// Enter an operator means for the window already open must close that window instead
-        /// (Bug#35). Only when nothing safer exists does a destructive button default.
+        /// Enter an operator means for the window already open must close that window instead.
+        /// Only when nothing safer exists does a destructive button default.
         ///
         /// The rest is a preference, not a rule: a caller's requested default is used when no
         /// recommended button or link comes before it.

@@ -13,7 +13,7 @@ namespace RevitTools.Core.Popups
         /// <summary>
         /// Beyond this a sentence is a paragraph and the worded heading became its first line.
         /// A heading that long is how the window came to drop "Continue?" from the question it
-        /// was asking (Bug#25). Any heading a caller wants should be a caller's to give and
+        /// was asking. Any heading a caller wants should be a caller's to give and
         /// worth reading — this only keeps a badly-formed one from doing damage.
         /// </summary>
         public const int MaxHeadingLength = 90;
@@ -37,7 +37,7 @@ namespace RevitTools.Core.Popups
         /// <remarks>
         /// A trailing "Continue?" is dropped. The first sentence becomes the heading, as a question,
         /// when it is short enough and on one line; otherwise the fallback heading is used and the
-        /// text is kept whole as the body (Bug#106).
+        /// text is kept whole as the body.
         /// </remarks>
         public static (string Heading, string Body) SplitConfirm(string text, string fallbackHeading)
         {

@@ -49,7 +49,7 @@ namespace RevitTools.Core.Popups
         /// <summary>
         /// Why something could not be done, in the same words the command log already printed for it.
         /// Drops the tool's own opening "Nothing was changed", because the window draws its own lead
-        /// line — and drawing both said the same thing twice one line apart (Bug#118).
+        /// line — and drawing both said the same thing twice one line apart.
         /// A sentence that does not follow that pattern is kept as written.
         /// </summary>
         public static IReadOnlyList<string> Reasons(IEnumerable<string> messages)
