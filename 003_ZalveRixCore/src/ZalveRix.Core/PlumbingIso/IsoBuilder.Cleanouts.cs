@@ -36,8 +36,8 @@ namespace ZalveRix.Core.PlumbingIso
             }
             internal void placeCleanouts()
             {
-                var coReach = 5 * upf;
-                var stub = 1.5 * upf;
+                var coReach = CodeCleanoutReachFt * upf;
+                var stub = CleanoutStubFt * upf;
                 var done = new List<ZalveRix.Core.Align.Vec>();
                 var exitNames = continuations.Where(c => c.Key.System == PipeSystem.Waste && IsSewerNote(c.Value))
                     .Select(c => c.Key).ToList();

@@ -11,7 +11,7 @@ namespace ZalveRix.Core.PlumbingIso
         {
             internal void CheckParts()
             {
-                double reach = 8 * upf;
+                double reach = PartNearFt * upf;
 
                 // A heater needs a shutoff on each pipe, or the set can't be isolated for service.
                 bool wired(SketchPart heater) =>
@@ -31,7 +31,7 @@ namespace ZalveRix.Core.PlumbingIso
                             if (fedCold) break;
                             IEnumerable<(PipeEdge E, double Distance)> coldSpans = graph.Edges.Where(x => x.System == PipeSystem.ColdWater)
                                 .Select(x => (x, AlignGeometry.SegmentDistance(x.A.At, x.B.At, p.PlanAt)));
-                            PipeEdge downstreamLeg = coldSpans.Where(x => x.Distance <= 10 * upf)
+                            PipeEdge downstreamLeg = coldSpans.Where(x => x.Distance <= MixingColdFt * upf)
                                 .OrderBy(x => x.Distance).ThenBy(x => x.E.A.At.X + x.E.A.At.Y).Select(x => x.E).FirstOrDefault();
                             IEnumerable<(PipeEdge E, double Distance)> outletSpans = graph.Edges.Where(x => x.System != PipeSystem.ColdWater)
                                 .Select(x => (x, AlignGeometry.SegmentDistance(x.A.At, x.B.At, p.PlanAt)));
@@ -170,7 +170,7 @@ namespace ZalveRix.Core.PlumbingIso
                 while (open.Count > 0)
                 {
                     PipeNode n = open.Pop();
-                    if (heaters.Any(h => (h - n.At).Length <= 4 * upf)) return;
+                    if (heaters.Any(h => (h - n.At).Length <= MixingHeaterReachFt * upf)) return;
                     foreach (PipeEdge e in n.Edges)
                     {
                         if (ReferenceEquals(e, valvePipe) || e.System != PipeSystem.HotWater) continue;
@@ -228,7 +228,7 @@ namespace ZalveRix.Core.PlumbingIso
                 while (open.Count > 0)
                 {
                     PipeNode n = open.Pop();
-                    if (heaters.Any(h => (h - n.At).Length <= 4 * upf)) return true;
+                    if (heaters.Any(h => (h - n.At).Length <= MixingHeaterReachFt * upf)) return true;
                     foreach (PipeEdge e in n.Edges)
                     {
                         if (ReferenceEquals(e, skip) || e.System != skip.System) continue;
