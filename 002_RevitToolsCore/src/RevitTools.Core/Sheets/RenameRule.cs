@@ -109,10 +109,10 @@ namespace RevitTools.Core.Sheets
                     return s;
                 case RenameOperation.Sequence:
                 {
-                    var value2 = Start + (long)index * Step;
-                    var magnitude = Math.Abs(value2).ToString(CultureInfo.InvariantCulture);
+                    var sequenceNumber = Start + (long)index * Step;
+                    var magnitude = Math.Abs(sequenceNumber).ToString(CultureInfo.InvariantCulture);
                     if (Pad > 0 && magnitude.Length < Pad) magnitude = new string('0', Pad - magnitude.Length) + magnitude;
-                    if (value2 < 0) magnitude = "-" + magnitude;
+                    if (sequenceNumber < 0) magnitude = "-" + magnitude;
                     return (KeepOwnPrefix ? SheetNaming.Prefix(Target == RenameTarget.Number ? s : number) : Text) + magnitude + SequenceSuffix;
                 }
                 default:
