@@ -72,18 +72,18 @@ namespace RevitTools.Core.Sheets {
 				return string.Equals(Text, text, System.StringComparison.Ordinal);
 			case ValueKind.Integer:
 			{
-				long value2;
-				return text.Length > 0 && ValueParser.TryInteger(text, culture, out value2) && value2 == Integer;
+				long integer;
+				return text.Length > 0 && ValueParser.TryInteger(text, culture, out integer) && integer == Integer;
 			}
 			case ValueKind.YesNo:
 			{
-				bool value;
-				return text.Length > 0 && ValueParser.TryYesNo(text, out value) && ((value ? 1 : 0) == Integer);
+				bool yes;
+				return text.Length > 0 && ValueParser.TryYesNo(text, out yes) && ((yes ? 1 : 0) == Integer);
 			}
 			case ValueKind.Number:
 			{
-				double value3;
-				return text.Length > 0 && ValueParser.TryNumber(text, culture, out value3) && value3.Equals(Number);
+				double number;
+				return text.Length > 0 && ValueParser.TryNumber(text, culture, out number) && number.Equals(Number);
 			}
 			default:
 				return false;
@@ -121,11 +121,11 @@ namespace RevitTools.Core.Sheets {
 					Refusal = parameter.NotWritableReason
 				};
 			}
-			bool flag = string.Equals(text.Trim(), "<clear>", System.StringComparison.OrdinalIgnoreCase);
+			bool clear = string.Equals(text.Trim(), "<clear>", System.StringComparison.OrdinalIgnoreCase);
 			switch (parameter.Kind)
 			{
 			case ValueKind.Text:
-				if (flag)
+				if (clear)
 				{
 					return Ok(new ParsedValue
 					{
@@ -141,64 +141,64 @@ namespace RevitTools.Core.Sheets {
 				});
 			case ValueKind.Integer:
 			{
-				if (flag)
+				if (clear)
 				{
 					return Refuse("Only text values can be cleared; type a whole number");
 				}
-				string text4 = text.Trim();
-				if (!TryInteger(text4, culture, out var value))
+				string trimmed = text.Trim();
+				if (!TryInteger(trimmed, culture, out var integer))
 				{
-					return Refuse("\"" + text4 + "\" is not a whole number");
+					return Refuse("\"" + trimmed + "\" is not a whole number");
 				}
-				if (HasLostLeadingZero(text4))
+				if (HasLostLeadingZero(trimmed))
 				{
-					return Refuse("\"" + text4 + "\" has leading zeros that a whole-number parameter cannot keep; use a text parameter");
+					return Refuse("\"" + trimmed + "\" has leading zeros that a whole-number parameter cannot keep; use a text parameter");
 				}
 				return Ok(new ParsedValue
 				{
 					Kind = ValueKind.Integer,
-					Integer = value,
-					Text = value.ToString(culture)
+					Integer = integer,
+					Text = integer.ToString(culture)
 				});
 			}
 			case ValueKind.Number:
 			{
-				if (flag)
+				if (clear)
 				{
 					return Refuse("Only text values can be cleared; type a number");
 				}
-				string text3 = text.Trim();
-				if (!TryNumber(text3, culture, out var value3))
+				string trimmed = text.Trim();
+				if (!TryNumber(trimmed, culture, out var number))
 				{
-					return Refuse("\"" + text3 + "\" is not a number in your culture (" + culture.Name + "; decimal separator \"" + culture.NumberFormat.NumberDecimalSeparator + "\")");
+					return Refuse("\"" + trimmed + "\" is not a number in your culture (" + culture.Name + "; decimal separator \"" + culture.NumberFormat.NumberDecimalSeparator + "\")");
 				}
-				if (HasLostLeadingZero(text3))
+				if (HasLostLeadingZero(trimmed))
 				{
-					return Refuse("\"" + text3 + "\" has leading zeros that a number parameter cannot keep; use a text parameter");
+					return Refuse("\"" + trimmed + "\" has leading zeros that a number parameter cannot keep; use a text parameter");
 				}
 				return Ok(new ParsedValue
 				{
 					Kind = ValueKind.Number,
-					Number = value3,
-					Text = text3
+					Number = number,
+					Text = trimmed
 				});
 			}
 			case ValueKind.YesNo:
 			{
-				if (flag)
+				if (clear)
 				{
 					return Refuse("Only text values can be cleared; type Yes or No");
 				}
-				string text2 = text.Trim();
-				if (!TryYesNo(text2, out var value2))
+				string trimmed = text.Trim();
+				if (!TryYesNo(trimmed, out var yes))
 				{
-					return Refuse("\"" + text2 + "\" is not a yes/no value (accepted: " + string.Join(", ", YesNoForms) + ")");
+					return Refuse("\"" + trimmed + "\" is not a yes/no value (accepted: " + string.Join(", ", YesNoForms) + ")");
 				}
 				return Ok(new ParsedValue
 				{
 					Kind = ValueKind.YesNo,
-					Integer = (value2 ? 1 : 0),
-					Text = (value2 ? "Yes" : "No")
+					Integer = (yes ? 1 : 0),
+					Text = (yes ? "Yes" : "No")
 				});
 			}
 			default:
@@ -296,8 +296,8 @@ namespace RevitTools.Core.Sheets {
 				options = new SheetCreateOptions();
 			}
 			SheetPlan sheetPlan = new SheetPlan(SheetPlanKind.Create);
-			TitleBlockType titleBlockType = ((!options.DefaultTitleBlockId.HasValue) ? null : model.TitleBlocks.FirstOrDefault((TitleBlockType t) => t.Id == options.DefaultTitleBlockId.Value));
-			if (options.DefaultTitleBlockId.HasValue && titleBlockType == null)
+			TitleBlockType defaultTitleBlock = ((!options.DefaultTitleBlockId.HasValue) ? null : model.TitleBlocks.FirstOrDefault((TitleBlockType t) => t.Id == options.DefaultTitleBlockId.Value));
+			if (options.DefaultTitleBlockId.HasValue && defaultTitleBlock == null)
 			{
 				sheetPlan.Notes.Add("The default title block is no longer loaded; rows without their own title block are refused.");
 			}
@@ -306,66 +306,66 @@ namespace RevitTools.Core.Sheets {
 				.GroupBy((SheetListRow r) => SheetNaming.Clean(r.Number), SheetNaming.LookAlikeComparer)
 				.Where((System.Linq.IGrouping<string, SheetListRow> g) => g.Count() > 1)
 				.ToDictionary((System.Linq.IGrouping<string, SheetListRow> g) => g.Key, (System.Linq.IGrouping<string, SheetListRow> g) => g.ToList(), SheetNaming.LookAlikeComparer);
-			int arg = rows.Count((SheetListRow r) => SheetNaming.Clean(r.Number).Any(char.IsDigit));
-			foreach (SheetListRow item2 in rows)
+			int numbersWithDigits = rows.Count((SheetListRow r) => SheetNaming.Clean(r.Number).Any(char.IsDigit));
+			foreach (SheetListRow row in rows)
 			{
-				string text = SheetNaming.Clean(item2.Number);
-				string text2 = SheetNaming.Clean(item2.Name);
+				string number = SheetNaming.Clean(row.Number);
+				string name = SheetNaming.Clean(row.Name);
 				SheetPlanRow planRow = new SheetPlanRow
 				{
-					Line = item2.Line,
-					NewNumber = text,
-					NewName = text2
+					Line = row.Line,
+					NewNumber = number,
+					NewName = name
 				};
 				sheetPlan.Rows.Add(planRow);
-				string text3 = TabProblem(item2.Line, text, text2) ?? SheetNaming.NumberProblem(text) ?? SheetNaming.NameProblem(text2) ?? ShapeProblem(item2.Line, text, text2) ?? WordProblem(item2.Line, text, arg);
-				if (text3 == null && dictionary.TryGetValue(text, out var value))
+				string rowProblem = TabProblem(row.Line, number, name) ?? SheetNaming.NumberProblem(number) ?? SheetNaming.NameProblem(name) ?? ShapeProblem(row.Line, number, name) ?? WordProblem(row.Line, number, numbersWithDigits);
+				if (rowProblem == null && dictionary.TryGetValue(number, out var value))
 				{
-					text3 = MoreThanOnce(text, value.Select((SheetListRow r) => r.Line), value.Select((SheetListRow r) => r.Number));
+					rowProblem = MoreThanOnce(number, value.Select((SheetListRow r) => r.Line), value.Select((SheetListRow r) => r.Number));
 				}
-				if (text3 != null)
+				if (rowProblem != null)
 				{
-					Error(planRow, text3);
+					Error(planRow, rowProblem);
 					continue;
 				}
-				bool flag = options.AsPlaceholders;
-				TitleBlockType titleBlockType2 = titleBlockType;
-				string text4 = SheetNaming.Clean(item2.TitleBlock);
-				if (text4.Length > 0)
+				bool asPlaceholder = options.AsPlaceholders;
+				TitleBlockType titleBlock = defaultTitleBlock;
+				string titleBlockText = SheetNaming.Clean(row.TitleBlock);
+				if (titleBlockText.Length > 0)
 				{
-					if (string.Equals(text4.Trim('<', '>'), "placeholder", System.StringComparison.OrdinalIgnoreCase))
+					if (string.Equals(titleBlockText.Trim('<', '>'), "placeholder", System.StringComparison.OrdinalIgnoreCase))
 					{
-						flag = true;
-						titleBlockType2 = null;
+						asPlaceholder = true;
+						titleBlock = null;
 					}
 					else
 					{
-						TitleBlockType titleBlockType3 = MatchTitleBlock(model.TitleBlocks, text4, out var reason);
-						if (titleBlockType3 == null)
+						TitleBlockType matched = MatchTitleBlock(model.TitleBlocks, titleBlockText, out var reason);
+						if (matched == null)
 						{
 							Error(planRow, reason);
 							continue;
 						}
-						titleBlockType2 = titleBlockType3;
-						flag = false;
+						titleBlock = matched;
+						asPlaceholder = false;
 					}
 				}
-				else if (options.DefaultTitleBlockId.HasValue && titleBlockType == null && !flag)
+				else if (options.DefaultTitleBlockId.HasValue && defaultTitleBlock == null && !asPlaceholder)
 				{
 					Error(planRow, "Load the title block family first: the default title block is not loaded");
 					continue;
 				}
-				planRow.TitleBlockId = (flag ? null : titleBlockType2?.Id);
-				planRow.TitleBlock = (flag ? "(placeholder sheet)" : (titleBlockType2?.Display ?? "(none)"));
-				ExistingSheet existingSheet = model.ByNumber(text);
-				if (!AddParameters(model, planRow, item2, existingSheet, options.Culture, out var problem))
+				planRow.TitleBlockId = (asPlaceholder ? null : titleBlock?.Id);
+				planRow.TitleBlock = (asPlaceholder ? "(placeholder sheet)" : (titleBlock?.Display ?? "(none)"));
+				ExistingSheet existingSheet = model.ByNumber(number);
+				if (!AddParameters(model, planRow, row, existingSheet, options.Culture, out var problem))
 				{
 					Error(planRow, problem);
 					continue;
 				}
 				if (existingSheet == null)
 				{
-					planRow.Action = (flag ? SheetAction.NewPlaceholder : SheetAction.NewSheet);
+					planRow.Action = (asPlaceholder ? SheetAction.NewPlaceholder : SheetAction.NewSheet);
 					continue;
 				}
 				planRow.SheetId = existingSheet.Id;
@@ -381,10 +381,10 @@ namespace RevitTools.Core.Sheets {
 				{
 					Skip(planRow, existingSheet.SkipReason, existingSheet.Owner);
 				}
-				else if (existingSheet.IsPlaceholder && options.ConvertPlaceholders && !flag)
+				else if (existingSheet.IsPlaceholder && options.ConvertPlaceholders && !asPlaceholder)
 				{
 					planRow.Action = SheetAction.ConvertPlaceholder;
-					planRow.Reason = "The placeholder sheet " + existingSheet.Number + " becomes a real sheet" + ((!string.Equals(existingSheet.Name, text2, System.StringComparison.Ordinal)) ? " and is renamed" : string.Empty);
+					planRow.Reason = "The placeholder sheet " + existingSheet.Number + " becomes a real sheet" + ((!string.Equals(existingSheet.Name, name, System.StringComparison.Ordinal)) ? " and is renamed" : string.Empty);
 				}
 				else if (options.Collision == CollisionRule.Skip)
 				{
@@ -393,20 +393,20 @@ namespace RevitTools.Core.Sheets {
 				}
 				else
 				{
-					bool num = !string.Equals(existingSheet.Name, text2, System.StringComparison.Ordinal);
+					bool renamed = !string.Equals(existingSheet.Name, name, System.StringComparison.Ordinal);
 					planRow.TitleBlock = ((existingSheet.TitleBlock.Length > 0) ? existingSheet.TitleBlock : (existingSheet.IsPlaceholder ? "(placeholder sheet)" : "(none)"));
 					planRow.TitleBlockId = null;
-					if (text4.Length > 0 && titleBlockType2 != null && existingSheet.TitleBlock.Length > 0 && !string.Equals(existingSheet.TitleBlock, titleBlockType2.Display, System.StringComparison.Ordinal))
+					if (titleBlockText.Length > 0 && titleBlock != null && existingSheet.TitleBlock.Length > 0 && !string.Equals(existingSheet.TitleBlock, titleBlock.Display, System.StringComparison.Ordinal))
 					{
 						planRow.Reason = "The sheet keeps its title block (" + existingSheet.TitleBlock + "); the listed one is used for new sheets only";
 					}
-					planRow.Action = (num ? SheetAction.Rename : ((planRow.Parameters.Count > 0) ? SheetAction.SetParameters : SheetAction.Unchanged));
+					planRow.Action = (renamed ? SheetAction.Rename : ((planRow.Parameters.Count > 0) ? SheetAction.SetParameters : SheetAction.Unchanged));
 				}
 			}
 			if (sheetPlan.Refused)
 			{
-				int num2 = sheetPlan.Rows.Count((SheetPlanRow r) => r.Action == SheetAction.Error && r.SheetId.HasValue);
-				sheetPlan.RefusedReason = num2 + ((num2 == 1) ? " listed number already exists" : " listed numbers already exist") + " and the rule is \"refuse the import\".";
+				int clashes = sheetPlan.Rows.Count((SheetPlanRow r) => r.Action == SheetAction.Error && r.SheetId.HasValue);
+				sheetPlan.RefusedReason = clashes + ((clashes == 1) ? " listed number already exists" : " listed numbers already exist") + " and the rule is \"refuse the import\".";
 			}
 			if (sheetPlan.Rows.Any((SheetPlanRow r) => r.Action == SheetAction.Rename))
 			{
@@ -428,10 +428,10 @@ namespace RevitTools.Core.Sheets {
 			reason = string.Empty;
 			string value = SheetNaming.Clean(text);
 			System.StringComparer cmp = System.StringComparer.OrdinalIgnoreCase;
-			System.Collections.Generic.List<TitleBlockType> list = types.Where((TitleBlockType x) => cmp.Equals(x.Display, value)).ToList();
-			if (list.Count == 1)
+			System.Collections.Generic.List<TitleBlockType> exact = types.Where((TitleBlockType x) => cmp.Equals(x.Display, value)).ToList();
+			if (exact.Count == 1)
 			{
-				return list[0];
+				return exact[0];
 			}
 			System.Func<TitleBlockType, bool>[] array = new System.Func<TitleBlockType, bool>[2]
 			{
@@ -440,14 +440,14 @@ namespace RevitTools.Core.Sheets {
 			};
 			foreach (System.Func<TitleBlockType, bool> predicate in array)
 			{
-				System.Collections.Generic.List<TitleBlockType> list2 = types.Where(predicate).ToList();
-				if (list2.Count == 1)
+				System.Collections.Generic.List<TitleBlockType> matches = types.Where(predicate).ToList();
+				if (matches.Count == 1)
 				{
-					return list2[0];
+					return matches[0];
 				}
-				if (list2.Count > 1)
+				if (matches.Count > 1)
 				{
-					reason = "\"" + value + "\" matches " + list2.Count + " title block types (" + string.Join(", ", list2.Take(4).Select((TitleBlockType x) => x.Display)) + "); type it as Family: Type";
+					reason = "\"" + value + "\" matches " + matches.Count + " title block types (" + string.Join(", ", matches.Take(4).Select((TitleBlockType x) => x.Display)) + "); type it as Family: Type";
 					return null;
 				}
 			}
