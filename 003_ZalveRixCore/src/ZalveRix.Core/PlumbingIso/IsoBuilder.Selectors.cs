@@ -260,14 +260,14 @@ public static partial class IsoBuilder
 
         internal Vec OriginalAt(PipeNode n)
         {
-            Vec value;
-            return origAt.TryGetValue(n, out value) ? value : n.At;
+            Vec original;
+            return origAt.TryGetValue(n, out original) ? original : n.At;
         }
 
         internal string TagOf(FixturePoint fp)
         {
-            string value;
-            return tags.TryGetValue(fp, out value) ? value : string.Empty;
+            string tag;
+            return tags.TryGetValue(fp, out tag) ? tag : string.Empty;
         }
 
         internal bool InCircle(PipeNode n)
@@ -282,8 +282,8 @@ public static partial class IsoBuilder
 
         internal void SpreadSizes()
         {
-            IsoBuilder.SizeSpread value = new IsoBuilder.SizeSpread();
-            value.owner = this;
+            IsoBuilder.SizeSpread spread = new IsoBuilder.SizeSpread();
+            spread.owner = this;
             foreach (PipeEdge item in shown.Keys.ToList())
             {
                 if (item.OwnSize != null)
@@ -292,13 +292,13 @@ public static partial class IsoBuilder
                 }
                 foreach (var tuple in new ValueTuple<PipeNode, PipeNode>[] { new ValueTuple<PipeNode, PipeNode>(item.A, item.B), new ValueTuple<PipeNode, PipeNode>(item.B, item.A) })
                 {
-                    PipeNode item2 = tuple.Item1;
-                    PipeNode item3 = tuple.Item2;
-                    if (item2.Edges.Count != 1 || fixtureOf.ContainsKey(item2) || InCircle(item2) || item3.Edges.Count < 3)
+                    PipeNode looseEnd = tuple.Item1;
+                    PipeNode junction = tuple.Item2;
+                    if (looseEnd.Edges.Count != 1 || fixtureOf.ContainsKey(looseEnd) || InCircle(looseEnd) || junction.Edges.Count < 3)
                     {
                         continue;
                     }
-                    PipeEdge pipeEdge = PipeGraph.StraightOn(item, item3);
+                    PipeEdge pipeEdge = PipeGraph.StraightOn(item, junction);
                     if (pipeEdge != null && !shown.ContainsKey(pipeEdge) && !sizes.ContainsKey(pipeEdge))
                     {
                         shown[pipeEdge] = shown[item];
@@ -309,50 +309,50 @@ public static partial class IsoBuilder
                 }
             }
 
-            value.reach = new Dictionary<PipeEdge, HashSet<string>>();
-            foreach (PipeEdge item4 in shown.Keys.ToList())
+            spread.reach = new Dictionary<PipeEdge, HashSet<string>>();
+            foreach (PipeEdge shownEdge in shown.Keys.ToList())
             {
-                PipeNode[] array = new PipeNode[2] { item4.A, item4.B };
+                PipeNode[] array = new PipeNode[2] { shownEdge.A, shownEdge.B };
                 foreach (PipeNode pipeNode in array)
                 {
-                    PipeEdge pipeEdge2 = item4;
-                    PipeNode pipeNode2 = pipeNode;
+                    PipeEdge walked = shownEdge;
+                    PipeNode walkEnd = pipeNode;
                     for (int num = 0; num < 10000; num++)
                     {
-                        PipeEdge pipeEdge3 = PipeGraph.StraightOn(pipeEdge2, pipeNode2) ?? BendNext(pipeEdge2, pipeNode2);
-                        if (pipeEdge3 == null || sizes.ContainsKey(pipeEdge3))
+                        PipeEdge next = PipeGraph.StraightOn(walked, walkEnd) ?? BendNext(walked, walkEnd);
+                        if (next == null || sizes.ContainsKey(next))
                         {
                             break;
                         }
 
-                        if (!value.reach.TryGetValue(pipeEdge3, out var value2))
+                        if (!spread.reach.TryGetValue(next, out var reached))
                         {
-                            value.reach[pipeEdge3] = value2 = new HashSet<string>(StringComparer.Ordinal);
+                            spread.reach[next] = reached = new HashSet<string>(StringComparer.Ordinal);
                         }
 
-                        value2.Add(shown[item4]);
-                        pipeNode2 = pipeEdge3.Other(pipeNode2);
-                        pipeEdge2 = pipeEdge3;
+                        reached.Add(shown[shownEdge]);
+                        walkEnd = next.Other(walkEnd);
+                        walked = next;
                     }
                 }
             }
 
-            foreach (KeyValuePair<PipeEdge, HashSet<string>> item5 in value.reach)
+            foreach (KeyValuePair<PipeEdge, HashSet<string>> entry in spread.reach)
             {
-                if (item5.Value.Count == 1)
+                if (entry.Value.Count == 1)
                 {
-                    sizes[item5.Key] = item5.Value.First();
+                    sizes[entry.Key] = entry.Value.First();
                 }
             }
 
-            foreach (PipeEdge item6 in graph.Edges.Where(value.openCheck ?? (value.openCheck = new Func<PipeEdge, bool>(value.IsOpen))).ToList())
+            foreach (PipeEdge openEdge in graph.Edges.Where(spread.openCheck ?? (spread.openCheck = new Func<PipeEdge, bool>(spread.IsOpen))).ToList())
             {
-                IsoBuilder.EdgeRef value3 = new IsoBuilder.EdgeRef();
-                value3.edge = item6;
-                string text = SizeAlong(value3.edge.A, ref value3);
-                if (text != null && text == SizeAlong(value3.edge.B, ref value3))
+                IsoBuilder.EdgeRef edgeRef = new IsoBuilder.EdgeRef();
+                edgeRef.edge = openEdge;
+                string text = SizeAlong(edgeRef.edge.A, ref edgeRef);
+                if (text != null && text == SizeAlong(edgeRef.edge.B, ref edgeRef))
                 {
-                    sizes[value3.edge] = text;
+                    sizes[edgeRef.edge] = text;
                 }
             }
 
@@ -368,17 +368,17 @@ public static partial class IsoBuilder
                     }
 
                     PipeNode[] array = new PipeNode[2] { edge.A, edge.B };
-                    foreach (PipeNode pipeNode3 in array)
+                    foreach (PipeNode joint in array)
                     {
-                        if (pipeNode3.Edges.Count != 2)
+                        if (joint.Edges.Count != 2)
                         {
                             continue;
                         }
 
-                        PipeEdge pipeEdge4 = ((pipeNode3.Edges[0] == edge) ? pipeNode3.Edges[1] : pipeNode3.Edges[0]);
-                        if (pipeEdge4.System == edge.System && sizes.TryGetValue(pipeEdge4, out var value4))
+                        PipeEdge neighbour = ((joint.Edges[0] == edge) ? joint.Edges[1] : joint.Edges[0]);
+                        if (neighbour.System == edge.System && sizes.TryGetValue(neighbour, out var neighbourSize))
                         {
-                            sizes[edge] = value4;
+                            sizes[edge] = neighbourSize;
                             flag = true;
                             break;
                         }
@@ -393,24 +393,24 @@ public static partial class IsoBuilder
             PipeNode pipeNode = from;
             for (int i = 0; i < 10000; i++)
             {
-                PipeEdge pipeEdge2 = PipeGraph.StraightOn(pipeEdge, pipeNode);
-                if (pipeEdge2 == null)
+                PipeEdge next = PipeGraph.StraightOn(pipeEdge, pipeNode);
+                if (next == null)
                 {
-                    pipeEdge2 = ((pipeNode.Edges.Count == 2 && !fixtureOf.ContainsKey(pipeNode)) ? ((pipeNode.Edges[0] == pipeEdge) ? pipeNode.Edges[1] : pipeNode.Edges[0]) : null);
+                    next = ((pipeNode.Edges.Count == 2 && !fixtureOf.ContainsKey(pipeNode)) ? ((pipeNode.Edges[0] == pipeEdge) ? pipeNode.Edges[1] : pipeNode.Edges[0]) : null);
                 }
 
-                if (pipeEdge2 == null)
+                if (next == null)
                 {
                     return null;
                 }
 
-                if (sizes.TryGetValue(pipeEdge2, out var value))
+                if (sizes.TryGetValue(next, out var size))
                 {
-                    return value;
+                    return size;
                 }
 
-                pipeNode = pipeEdge2.Other(pipeNode);
-                pipeEdge = pipeEdge2;
+                pipeNode = next.Other(pipeNode);
+                pipeEdge = next;
             }
 
             return null;
@@ -427,7 +427,7 @@ public static partial class IsoBuilder
                 }
 
                 Vec vec = item.B.At - item.A.At;
-                Vec vec2 = vec.Unit;
+                Vec direction = vec.Unit;
                 double num = Math.Cos(30.0 * Math.PI / 180.0);
                 List<PipeEdge> list = new List<PipeEdge> { item };
                 for (int i = 0; i < list.Count; i++)
@@ -436,14 +436,14 @@ public static partial class IsoBuilder
                     foreach (PipeNode node in array)
                     {
                         PipeEdge pipeEdge = PipeGraph.StraightOn(list[i], node) ?? BendNext(list[i], node);
-                        if (pipeEdge == null || hashSet.Contains(pipeEdge) || collapsed.Contains(pipeEdge) || !sizes.TryGetValue(pipeEdge, out var value) || !(value == sizes[item]))
+                        if (pipeEdge == null || hashSet.Contains(pipeEdge) || collapsed.Contains(pipeEdge) || !sizes.TryGetValue(pipeEdge, out var size) || !(size == sizes[item]))
                         {
                             continue;
                         }
 
                         vec = pipeEdge.B.At - pipeEdge.A.At;
                         vec = vec.Unit;
-                        if (!(Math.Abs(vec.Dot(vec2)) < num))
+                        if (!(Math.Abs(vec.Dot(direction)) < num))
                         {
                             hashSet.Add(pipeEdge);
                             list.Add(pipeEdge);
@@ -484,60 +484,60 @@ public static partial class IsoBuilder
 
         internal void ShiftVentGroups()
         {
-            IsoBuilder.MoveScope value = new IsoBuilder.MoveScope();
-            value.scope = this;
+            IsoBuilder.MoveScope move = new IsoBuilder.MoveScope();
+            move.scope = this;
             Dictionary<PipeNode, Vec> dictionary = new Dictionary<PipeNode, Vec>();
-            value.tol = IsoBuilder.JoinToleranceFt * upf;
-            foreach (var item4 in ventTies.OrderBy(IsoBuilder.Selectors.TieOrderSelector ?? (IsoBuilder.Selectors.TieOrderSelector = new Func<ValueTuple<Vec, PipeNode>, int>(IsoBuilder.Selectors.Instance.TieOrder))))
+            move.tol = IsoBuilder.JoinToleranceFt * upf;
+            foreach (var ventTie in ventTies.OrderBy(IsoBuilder.Selectors.TieOrderSelector ?? (IsoBuilder.Selectors.TieOrderSelector = new Func<ValueTuple<Vec, PipeNode>, int>(IsoBuilder.Selectors.Instance.TieOrder))))
             {
-                IsoBuilder.LoopGroup value2 = new IsoBuilder.LoopGroup();
-                value2.move = value;
-                var value3 = item4;
-                if (dictionary.ContainsKey(value3.Item2))
+                IsoBuilder.LoopGroup loop = new IsoBuilder.LoopGroup();
+                loop.move = move;
+                var tie = ventTie;
+                if (dictionary.ContainsKey(tie.Item2))
                 {
                     continue;
                 }
 
-                Vec? axis = IsoBuilder.AxisDirection(value3.Item1 - value3.Item2.At);
+                Vec? axis = IsoBuilder.AxisDirection(tie.Item1 - tie.Item2.At);
                 if (!axis.HasValue)
                 {
                     continue;
                 }
 
-                value2.u = axis.GetValueOrDefault();
-                value2.depth = value3.Item1.Dot(value2.u);
-                value2.group = new List<PipeNode> { value3.Item2 };
-                for (int i = 0; i < value2.group.Count; i++)
+                loop.u = axis.GetValueOrDefault();
+                loop.depth = tie.Item1.Dot(loop.u);
+                loop.group = new List<PipeNode> { tie.Item2 };
+                for (int i = 0; i < loop.group.Count; i++)
                 {
-                    IEnumerable<PipeEdge> enumerable = value2.group[i].Edges.Where(IsoBuilder.Selectors.TieEdgeSelector ?? (IsoBuilder.Selectors.TieEdgeSelector = new Func<PipeEdge, bool>(IsoBuilder.Selectors.Instance.IsTieEdge)));
-                    foreach (PipeEdge item5 in enumerable)
+                    IEnumerable<PipeEdge> enumerable = loop.group[i].Edges.Where(IsoBuilder.Selectors.TieEdgeSelector ?? (IsoBuilder.Selectors.TieEdgeSelector = new Func<PipeEdge, bool>(IsoBuilder.Selectors.Instance.IsTieEdge)));
+                    foreach (PipeEdge tieEdge in enumerable)
                     {
-                        PipeNode item = item5.Other(value2.group[i]);
-                        if (!value2.group.Contains(item) && item.At.Dot(value2.u) < value2.depth - value2.move.tol)
+                        PipeNode item = tieEdge.Other(loop.group[i]);
+                        if (!loop.group.Contains(item) && item.At.Dot(loop.u) < loop.depth - loop.move.tol)
                         {
-                            value2.group.Add(item);
+                            loop.group.Add(item);
                         }
                     }
                 }
 
-                if (!ventTies.Where(value2.InGroup).ToList().Any(value2.IsOffLoop) && !value2.group.Any(IsAnchored))
+                if (!ventTies.Where(loop.InGroup).ToList().Any(loop.IsOffLoop) && !loop.group.Any(IsAnchored))
                 {
-                    double num = value2.group.Max(value2.DepthGap);
-                    value2.share = ((num > 1.0 * upf) ? (1.0 * upf / num) : 1.0);
+                    double num = loop.group.Max(loop.DepthGap);
+                    loop.share = ((num > 1.0 * upf) ? (1.0 * upf / num) : 1.0);
                     bool flag = true;
-                    using List<PipeNode>.Enumerator enumerator3 = value2.group.GetEnumerator();
-                    while (enumerator3.MoveNext())
+                    using List<PipeNode>.Enumerator members = loop.group.GetEnumerator();
+                    while (members.MoveNext())
                     {
-                        IsoBuilder.LoopNodeScope value4 = new IsoBuilder.LoopNodeScope();
-                        value4.loop = value2;
-                        value4.n = enumerator3.Current;
-                        Vec vec = value4.loop.Apart(value4.n);
-                        IEnumerable<PipeEdge> enumerable2 = value4.n.Edges.Where(value4.edgeCheck ?? (value4.edgeCheck = new Func<PipeEdge, bool>(value4.LeavesGroup)));
-                        foreach (PipeEdge item6 in enumerable2)
+                        IsoBuilder.LoopNodeScope loopNode = new IsoBuilder.LoopNodeScope();
+                        loopNode.loop = loop;
+                        loopNode.n = members.Current;
+                        Vec vec = loopNode.loop.Apart(loopNode.n);
+                        IEnumerable<PipeEdge> exits = loopNode.n.Edges.Where(loopNode.edgeCheck ?? (loopNode.edgeCheck = new Func<PipeEdge, bool>(loopNode.LeavesGroup)));
+                        foreach (PipeEdge exit in exits)
                         {
-                            Vec other = item6.Other(value4.n).At;
-                            Vec vec2 = other - value4.n.At;
-                            if (!(Math.Abs(vec2.X * value4.loop.u.Y - vec2.Y * value4.loop.u.X) > value4.loop.move.tol) && !((other - vec).Dot(value4.loop.u) <= value4.loop.move.tol))
+                            Vec other = exit.Other(loopNode.n).At;
+                            Vec offset = other - loopNode.n.At;
+                            if (!(Math.Abs(offset.X * loopNode.loop.u.Y - offset.Y * loopNode.loop.u.X) > loopNode.loop.move.tol) && !((other - vec).Dot(loopNode.loop.u) <= loopNode.loop.move.tol))
                             {
                                 continue;
                             }
@@ -551,9 +551,9 @@ public static partial class IsoBuilder
                         continue;
                     }
 
-                    foreach (PipeNode node in value2.group)
+                    foreach (PipeNode node in loop.group)
                     {
-                        dictionary[node] = value2.Apart(node);
+                        dictionary[node] = loop.Apart(node);
                     }
                 }
             }
@@ -563,7 +563,7 @@ public static partial class IsoBuilder
                 return;
             }
 
-            value.byOld = dictionary.ToDictionary(
+            move.byOld = dictionary.ToDictionary(
                 IsoBuilder.Selectors.NewAtSelector ?? (IsoBuilder.Selectors.NewAtSelector = new Func<KeyValuePair<PipeNode, Vec>, Vec>(IsoBuilder.Selectors.Instance.NewAt)),
                 IsoBuilder.Selectors.OldAtSelector ?? (IsoBuilder.Selectors.OldAtSelector = new Func<KeyValuePair<PipeNode, Vec>, Vec>(IsoBuilder.Selectors.Instance.OldAt)));
             for (int j = 0; j < sk.Lines.Count; j++)
@@ -571,32 +571,32 @@ public static partial class IsoBuilder
                 SketchLine sketchLine = sk.Lines[j];
                 if (sketchLine.System == PipeSystem.Vent)
                 {
-                    sk.Lines[j] = new SketchLine(value.Remap(sketchLine.P), sketchLine.Zp, value.Remap(sketchLine.Q), sketchLine.Zq, sketchLine.System, sketchLine.Kind, sketchLine.Size)
+                    sk.Lines[j] = new SketchLine(move.Remap(sketchLine.P), sketchLine.Zp, move.Remap(sketchLine.Q), sketchLine.Zq, sketchLine.System, sketchLine.Kind, sketchLine.Size)
                     {
                         Tempered = sketchLine.Tempered
                     };
                 }
             }
 
-            foreach (List<Vec> value6 in ties.Values)
+            foreach (List<Vec> tiePoints in ties.Values)
             {
-                for (int k = 0; k < value6.Count; k++)
+                for (int k = 0; k < tiePoints.Count; k++)
                 {
-                    if (value.byOld.TryGetValue(value6[k], out var value5))
+                    if (move.byOld.TryGetValue(tiePoints[k], out var remapped))
                     {
-                        value6[k] = value5;
+                        tiePoints[k] = remapped;
                     }
                 }
             }
 
-            foreach (KeyValuePair<PipeNode, Vec> item2 in dictionary)
+            foreach (KeyValuePair<PipeNode, Vec> shift in dictionary)
             {
-                if (!origAt.ContainsKey(item2.Key))
+                if (!origAt.ContainsKey(shift.Key))
                 {
-                    origAt[item2.Key] = item2.Key.At;
+                    origAt[shift.Key] = shift.Key.At;
                 }
 
-                item2.Key.At = item2.Value;
+                shift.Key.At = shift.Value;
             }
         }
 
@@ -685,9 +685,9 @@ public static partial class IsoBuilder
 
             PipeEdge pipeEdge = n.Edges[0];
             Vec vec = n.At - pipeEdge.Other(n).At;
-            string text2 = ((Math.Abs(vec.X) >= Math.Abs(vec.Y)) ? ((vec.X > 0.0) ? "right" : "left") : ((!(vec.Y > 0.0)) ? "bottom" : "top"));
-            string text3 = ((!shown.TryGetValue(pipeEdge, out var value)) ? (sizes.TryGetValue(pipeEdge, out var value2) ? value2 : null) : value);
-            return IsoText.AtPipeEnd(text2, text3);
+            string side = ((Math.Abs(vec.X) >= Math.Abs(vec.Y)) ? ((vec.X > 0.0) ? "right" : "left") : ((!(vec.Y > 0.0)) ? "bottom" : "top"));
+            string size = ((!shown.TryGetValue(pipeEdge, out var shownSize)) ? (sizes.TryGetValue(pipeEdge, out var knownSize) ? knownSize : null) : shownSize);
+            return IsoText.AtPipeEnd(side, size);
         }
     }
 }
