@@ -46,6 +46,20 @@ public class SheetsLayoutTests
             SheetEntries.Guess(noName, true, new string[0]).Select(c => c.Role));
     }
 
+    [Fact]
+    public void SheetXOfYOnlySetsTheIndexParameterAndSaysNoRename()
+    {
+        var model = new SheetModel { SheetParameters = { new ParameterInfo { Name = "Index", Kind = ValueKind.Text } } };
+        model.Sheets.Add(new ExistingSheet { Id = 1, Number = "M-101", Name = "LEVEL 1" });
+        model.Sheets.Add(new ExistingSheet { Id = 2, Number = "M-102", Name = "ROOF" });
+
+        var plan = SheetIndexPlanner.Plan(model, new SheetIndexOptions { SequenceParameter = "Index" }, CultureInfo.InvariantCulture);
+
+        Assert.All(plan.Rows, r => Assert.Equal(SheetAction.SetParameters, r.Action));
+        Assert.Equal("1 of 2", plan.Rows[0].Parameters.Single().NewValue);
+        Assert.DoesNotContain("rename", plan.ConfirmText(), StringComparison.OrdinalIgnoreCase);
+    }
+
     [Fact(Timeout = 10000)]
     public async Task ARenumberOntoANumberASheetKeepsIsRefusedAndASwapStillGoesThroughATemporaryNumber()
     {

@@ -146,7 +146,7 @@ namespace RevitTools.Core.Sheets
                     target.Parameters.Clear();
                 }
                 else
-                    target.Action = target.Parameters.Count > 0 ? SheetAction.Rename : SheetAction.Unchanged;
+                    target.Action = target.Parameters.Count > 0 ? SheetAction.SetParameters : SheetAction.Unchanged;
             }
 
             var left = model.Sheets.Count - plan.Rows.Count;
