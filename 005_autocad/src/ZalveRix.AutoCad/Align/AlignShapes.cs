@@ -107,7 +107,8 @@ internal static class AlignShapes
         if (shape.Problem is not null)
             return null;
 
-        if (shape.Parts.FirstOrDefault(p => p.Kind is AlignPartKind.Edge or AlignPartKind.Segment) is { Direction: { } dir } edge)
+        if (entity is not (DBText or MText or BlockReference or MLeader)
+            && shape.Parts.FirstOrDefault(p => p.Kind is AlignPartKind.Edge or AlignPartKind.Segment) is { Direction: { } dir } edge)
             return AlignReference.Line(edge.Point, dir);
 
         if (entity is DBText or MText or BlockReference or MLeader)
