@@ -9,6 +9,20 @@ public class AlignTests
     static readonly Vec AxisX = new Vec(1, 0);
 
     [Fact]
+    public void ATextPickedAsTheReferenceGivesTheEdgeNearestTheClick()
+    {
+        var reference = typeof(ZalveRix.AutoCad.App).Assembly.GetType("ZalveRix.AutoCad.Align.AlignShapes")!.GetMethod("Reference")!;
+        var db = new Autodesk.AutoCAD.DatabaseServices.Database(true, true);
+        using var tr = db.TransactionManager.StartTransaction();
+        var text = new Autodesk.AutoCAD.DatabaseServices.DBText { TextString = "WALL", Height = 1 };   // a 4 x 1 box
+
+        var top = (AlignReference)reference.Invoke(null, new object[] { tr, text, new Vec(2, 0.95), AxisX })!;
+
+        Assert.Equal(new Vec(0, 1), top.Point);
+        Assert.Equal(AxisX, top.Direction);
+    }
+
+    [Fact]
     public void TheEdgeNearestTheClickMovesAcrossOntoTheReferenceLine()
     {
         var wall = AlignReference.Line(new Vec(0, 10), new Vec(1, 0));
