@@ -332,6 +332,7 @@ public sealed class FixtureUnitsWindow : ToolWindow
                 }
 
                 _input = outcome.Result;
+                _chrome.Stale.Visibility = Visibility.Collapsed;
                 Recompute();
                 SetStatus($"{_result!.Counted.ToString("#,0", System.Globalization.CultureInfo.CurrentCulture)} fixtures counted in {outcome.Seconds.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture)} s. Check the numbers, and the values behind them, before you rely on them.");
                 Log.Info("Fixture Unit Totals: " + FixtureEngine.Summary(_result));
@@ -349,7 +350,6 @@ public sealed class FixtureUnitsWindow : ToolWindow
         _result = result;
 
         _chrome.Summary.Text = FixtureEngine.Summary(result);
-        _chrome.Stale.Visibility = Visibility.Collapsed;
 
         Tile("count", result.Counted.ToString("#,0", System.Globalization.CultureInfo.CurrentCulture), result.LeftOut > 0 ? $"counted, {result.LeftOut} left out" : "counted");
         Tile("dfu", FixtureEngine.Units(result.Dfu), "drainage fixture units");

@@ -509,6 +509,7 @@ public sealed class OpenEndsWindow : ToolWindow
                 return;
             }
             _outcome = outcome;
+            _chrome.Stale.Visibility = Visibility.Collapsed;
             OpenEndsEngine.ApplyAccepted(outcome.Result, LoadAccepted());
             ShowResult();
             SetStatus(
@@ -533,7 +534,6 @@ public sealed class OpenEndsWindow : ToolWindow
         _view.Filter = Filter;
         _grid.ItemsSource = _view;
         _chrome.Summary.Text = OpenEndsEngine.Summary(result);
-        _chrome.Stale.Visibility = Visibility.Collapsed;
         ReportChrome.Fill(_filterReason, RowFilter.Choices(_rows.Select(r => r.Reason)));
         ReportChrome.Fill(_filterLevel, RowFilter.Choices(_rows.Select(r => r.Level)));
         ReportChrome.Fill(_filterSystem, RowFilter.Choices(_rows.Select(r => r.System)));

@@ -213,6 +213,7 @@ public sealed class OutsideAirWindow : ToolWindow
                 return;
             }
             _outcome = outcome;
+            _chrome.Stale.Visibility = Visibility.Collapsed;
             _choices.Clear();
             Recompute();
             SetStatus($"{outcome.Result.Rooms.Count.ToString("#,0", CultureInfo.CurrentCulture)} rooms read in {outcome.Seconds.ToString("0.0", CultureInfo.CurrentCulture)} s. Check the numbers, and the rates behind them, before you rely on them.");
@@ -226,7 +227,6 @@ public sealed class OutsideAirWindow : ToolWindow
         var result = OutsideAirEngine.Run(_outcome.Result, _rates.Table, _choices);
         _result = result;
         _chrome.Summary.Text = OutsideAirEngine.Summary(result);
-        _chrome.Stale.Visibility = Visibility.Collapsed;
         _totals.Text = $"{OutsideAirEngine.Whole(OutsideAirEngine.ShownOaCfm(result))} OA CFM for {OutsideAirEngine.Whole(OutsideAirEngine.ShownAreaSf(result))} sq ft and {OutsideAirEngine.PeopleText(result.People)} people";
         _notes.Children.Clear();
         foreach (var note in OutsideAirEngine.Notes(result))

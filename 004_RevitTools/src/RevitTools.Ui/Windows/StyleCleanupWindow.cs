@@ -802,6 +802,7 @@ public sealed class StyleCleanupWindow : ToolWindow
                 return;
             }
             _inventory = outcome.Result;
+            _chrome.Stale.Visibility = Visibility.Collapsed;
             _context = outcome.Context;
             Reanalyze();
             SetStatus("Analysis only: nothing has been changed. Check the targets, then click Preview."
@@ -823,7 +824,6 @@ public sealed class StyleCleanupWindow : ToolWindow
         }
         _choices = fresh;
         InvalidatePlan();
-        _chrome.Stale.Visibility = Visibility.Collapsed;
         _tabs.SelectedItem = _typesTab;
         ShowTypes();
     }

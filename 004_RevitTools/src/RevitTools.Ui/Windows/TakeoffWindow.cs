@@ -233,6 +233,7 @@ public sealed class TakeoffWindow : ToolWindow
                 return;
             }
             _outcome = outcome;
+            _chrome.Stale.Visibility = Visibility.Collapsed;
             _editor.Refresh(outcome.Result);
             Recompute();
             SaveSettings();
@@ -249,7 +250,6 @@ public sealed class TakeoffWindow : ToolWindow
         ReadControls();
         var weightsOn = _rules.Confirmed;
         _chrome.Summary.Text = TakeoffEngine.Summary(input, _rules, _settings.CountKinds);
-        _chrome.Stale.Visibility = Visibility.Collapsed;
         _table.ItemsSource = TakeoffEngine.Table(input, _settings.Groups, _rules).Select(r => new TakeoffRowView(r, weightsOn)).ToList();
 
         var counts = TakeoffEngine.Counts(input, _settings.CountKinds, _settings.CountBy, _settings.CountBySize);
